@@ -1,0 +1,35 @@
+using System.Security.Policy;
+using JalbeVex.Common.Models;
+using JalbeVex.Common.Models.BuildingBlockText;
+using JalbeVex.Common.Models.BuildingBlockText.RangeBlocks;
+using JalbeVex.Common.Parsers.FormulaParser;
+using JalbeVex.CommonForExcelAddins;
+using JalbeVex.CommonForExcelAddins.Parsers;
+using JalbeVex.Common.Services.Settings.Enumerators;
+using JalbeVex.CommonForExcelAddins.Services;
+using System.Windows.Forms;
+using JalbeVex.Common.Helpers;
+using JalbeVex.Common.Parsers.FormulaIntellisense;
+using JalbeVex.CommonForExcelAddins.ExtensionMethods;
+using JalbeVex.CommonForExcelAddins.Helpers;
+using JalbeVex.CommonForExcelAddins.Models;
+using JalbeVex.CommonForExcelAddins.Services.VersionManagement;
+using JalbeVex.CommonForExcelAddins.Services.VersionManagement.Properties;
+using JalbeVex.FormulaSpy.Services;
+
+namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
+{
+    public partial class UcFormulaMap : UserControl
+    {
+        /// <summary>
+        /// Builds the formula text box and worksheet map container from the designer layout; no
+        /// other setup is done here, so anything the map shows must be supplied after construction.
+        /// </summary>
+        public UcFormulaMap()
+        {
+            InitializeComponent();
+
+
+        }
+    }
+}
