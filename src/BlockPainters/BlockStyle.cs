@@ -68,15 +68,15 @@ namespace BlockPainters
         }
         public override void DisposeManagedResources()
         {
-            LiveCheckerQueue.smethod_2(regularFont);
-            LiveCheckerQueue.smethod_2(boldFont);
-            LiveCheckerQueue.smethod_2(italicFont);
-            LiveCheckerQueue.smethod_2(underlineFont);
-            LiveCheckerQueue.smethod_2(boldUnderlineFont);
-            LiveCheckerQueue.smethod_2(smallFont);
-            LiveCheckerQueue.smethod_2(outlinePen);
-            LiveCheckerQueue.smethod_2(errorPen);
-            LiveCheckerQueue.smethod_2(guidePen);
+            LiveCheckerQueue.DisposeItem(regularFont);
+            LiveCheckerQueue.DisposeItem(boldFont);
+            LiveCheckerQueue.DisposeItem(italicFont);
+            LiveCheckerQueue.DisposeItem(underlineFont);
+            LiveCheckerQueue.DisposeItem(boldUnderlineFont);
+            LiveCheckerQueue.DisposeItem(smallFont);
+            LiveCheckerQueue.DisposeItem(outlinePen);
+            LiveCheckerQueue.DisposeItem(errorPen);
+            LiveCheckerQueue.DisposeItem(guidePen);
         }
         public override void DisposeNativeResources()
         {

@@ -6,7 +6,7 @@ using JalbeVex.Common.Models.BuildingBlockText;
 
 namespace BlockPainters
 {
-    using JalbeVex.Common.Parsers;
+    using FormulaParser = JalbeVex.Common.Parsers.FormulaParser;
 
     /// <summary>
     /// A text fragment drawn in a chosen colour, black by default. In Mode2 it becomes a
@@ -72,7 +72,7 @@ namespace BlockPainters
         }
         public override Rectangle Draw(Graphics graphics, Point position)
         {
-            if (this.GetManager().genum1_0 == BlockManager.RenderMode.Mode2)
+            if (this.GetManager().FormulaBlockGenerationMode == BlockManager.RenderMode.Mode2)
             {
                 Rectangle rectangle2 = new Rectangle(position, graphics.MeasureString(this.Text, BlockStyle.Current.regularFont, 0, BlockStyle.Current.textFormat).ToSize());
                 rectangle2.Height = BlockStyle.Current.HeaderHeight;
@@ -104,7 +104,7 @@ namespace BlockPainters
             if (this.IsHighlighted) brush = this.highlightTextBrush;
             graphics.DrawString(this.Text, BlockStyle.Current.regularFont, brush, position, BlockStyle.Current.textFormat);
             if (IsSelected()) graphics.DrawRectangle(BlockStyle.Current.outlinePen, rectangle);
-            if (this.GetManager().genum1_0 == default(BlockManager.RenderMode)) SetBoundsNested(rectangle);
+            if (this.GetManager().FormulaBlockGenerationMode == default(BlockManager.RenderMode)) SetBoundsNested(rectangle);
             else SetBounds(rectangle);
             return rectangle;
         }

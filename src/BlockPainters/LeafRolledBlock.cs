@@ -2,7 +2,7 @@ using System.Data.SqlTypes;
 using System.Drawing;
 using JalbeVex.Common.Models;
 using JalbeVex.Common.Models.BuildingBlockText;
-using JalbeVex.Common.Parsers;
+using FormulaParser = JalbeVex.Common.Parsers.FormulaParser;
 
 namespace BlockPainters
 {
@@ -36,7 +36,7 @@ namespace BlockPainters
             if (IsSelected()) graphics.DrawRectangle(BlockStyle.Current.outlinePen, rectangle);
             // The default render mode lays out inline and reads BoundsNested. The other modes read
             // Bounds.
-            if (GetManager().genum1_0 == default(BlockManager.RenderMode)) SetBoundsNested(rectangle);
+            if (GetManager().FormulaBlockGenerationMode == default(BlockManager.RenderMode)) SetBoundsNested(rectangle);
             else SetBounds(rectangle);
             return rectangle;
         }

@@ -1,7 +1,7 @@
 using System.Drawing;
 using JalbeVex.Common.Models;
 using JalbeVex.Common.Models.BuildingBlockText;
-using JalbeVex.Common.Parsers;
+using FormulaParser = JalbeVex.Common.Parsers.FormulaParser;
 
 namespace BlockPainters
 {
@@ -62,7 +62,7 @@ namespace BlockPainters
             Rectangle rectangle = new Rectangle(position, graphics.MeasureString(Text, BlockStyle.Current.boldUnderlineFont, 0, BlockStyle.Current.textFormat).ToSize());
             // Mode2 does no painting here. It only returns a header-height rectangle for the
             // parent to place, and no bounds are stored.
-            if (GetManager().genum1_0 == BlockManager.RenderMode.Mode2)
+            if (GetManager().FormulaBlockGenerationMode == BlockManager.RenderMode.Mode2)
             {
                 rectangle.Height = BlockStyle.Current.HeaderHeight;
                 return rectangle;
@@ -73,10 +73,10 @@ namespace BlockPainters
             else if (IsSelected()) graphics.FillRectangle(highlightBrush, rectangle);
             Brush brush;
             if (IsError || IsCustomColored()) brush = this.errorBrush2;
-            else brush = GetManager().BlockSettings.IsFormulaViewerRangesColored ? GetManager().FormulaEngine.method_1(Address) : this.plainBrush;
+            else brush = GetManager().BlockSettings.IsFormulaViewerRangesColored ? GetManager().FormulaEngine.GetBrush(Address) : this.plainBrush;
             graphics.DrawString(Text, BlockStyle.Current.boldUnderlineFont, brush, position, BlockStyle.Current.textFormat);
             if (IsSelected()) graphics.DrawRectangle(BlockStyle.Current.outlinePen, rectangle);
-            if (GetManager().genum1_0 == default(BlockManager.RenderMode)) SetBoundsNested(rectangle);
+            if (GetManager().FormulaBlockGenerationMode == default(BlockManager.RenderMode)) SetBoundsNested(rectangle);
             else SetBounds(rectangle);
             return rectangle;
         }

@@ -1,6 +1,6 @@
 using JalbeVex.Common.Models;
 using JalbeVex.Common.Models.BuildingBlockText;
-using JalbeVex.Common.Parsers;
+using FormulaParser = JalbeVex.Common.Parsers.FormulaParser;
 
 namespace BlockPainters
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using JalbeVex.Common;
-using JalbeVex.Common.Parsers;
+using FormulaParser = JalbeVex.Common.Parsers.FormulaParser;
 using HostSupport;
 
 namespace FormulaIndenting

@@ -45,7 +45,7 @@ namespace TextBoxBehaviors
 				{
 					// Reached when the monitor query throws, for example when Shcore.dll or its
 					// export cannot be loaded.
-					SessionBootstrap.monitorScale = NativeWindowMethods.GetDeviceCaps(NativeWindowMethods.GetDC(new IntPtr(0)), 88) / 96f;
+					SessionBootstrap.monitorScale = SessionBootstrap.GdiDeviceCaps.GetDeviceCaps(NativeWindowMethods.GetDC(new IntPtr(0)), 88) / 96f;
 				}
 			}
 			num = SessionBootstrap.GdiDeviceCaps.GetGraphicsScale(IntPtr.Zero);
@@ -69,7 +69,7 @@ namespace TextBoxBehaviors
 		public static class GdiDeviceCaps
 		{
 			[DllImport("gdi32.dll", EntryPoint = "GetDeviceCaps")]
-			private static extern int GetDeviceCaps(IntPtr hdc, int index);
+			internal static extern int GetDeviceCaps(IntPtr hdc, int index);
 
 			public static float GetGraphicsScale(IntPtr hwnd)
 			{

@@ -9,7 +9,7 @@ namespace App.Extensions
         public static void SuspendRedraw(this Control control)
         {
             // Reading Handle on a disposed control would fail, so disposed controls are skipped.
-            if (!control.IsDisposed) AppSupport.NativeWindowMethods.smethod_2(control.Handle);
+            if (!control.IsDisposed) Addressing.WindowNativeMethods.SuspendRedraw(control.Handle);
         }
 
         /// <summary>
@@ -21,7 +21,7 @@ namespace App.Extensions
         {
             if (!control.IsDisposed)
             {
-                AppSupport.NativeWindowMethods.smethod_3(control.Handle);
+                Addressing.WindowNativeMethods.ResumeRedraw(control.Handle);
                 control.Refresh();
             }
         }

@@ -2,7 +2,7 @@ namespace JalbeVex.Common.Models.BuildingBlockText
 {
     using BlockPainters;
     using JalbeVex.Common.Models;
-    using JalbeVex.Common.Parsers;
+    using FormulaParser = JalbeVex.Common.Parsers.FormulaParser;
     using ns11;
     using System;
     using System.Collections.Generic;
@@ -167,8 +167,8 @@ namespace JalbeVex.Common.Models.BuildingBlockText
         {
             // Mode1 gives the dark stacked layout and Mode2 the white header layout. Any other
             // value, including the default, gives the inline layout.
-            if (this.GetManager().genum1_0 == BlockManager.RenderMode.Mode1) return Color4Dark(graphics, currentPosition);
-            else if (this.GetManager().genum1_0 == BlockManager.RenderMode.Mode2) return Color4White(graphics, currentPosition);
+            if (this.GetManager().FormulaBlockGenerationMode == BlockManager.RenderMode.Mode1) return Color4Dark(graphics, currentPosition);
+            else if (this.GetManager().FormulaBlockGenerationMode == BlockManager.RenderMode.Mode2) return Color4White(graphics, currentPosition);
             else return Color4Normal(graphics, currentPosition);
         }
 

@@ -1,0 +1,31 @@
+using System.Drawing;
+
+namespace ns11
+{
+    internal static class GeometryHelper
+    {
+        /// <summary>
+        /// The bottom-left corner.
+        /// </summary>
+        public static Point smethod_0(Rectangle bounds)
+        {
+            return new Point(bounds.Left, bounds.Bottom);
+        }
+
+        /// <summary>
+        /// The bottom-right corner.
+        /// </summary>
+        public static Point smethod_1(Rectangle bounds)
+        {
+            return new Point(bounds.Right, bounds.Bottom);
+        }
+
+        /// <summary>
+        /// Where the next block on the same line starts: the top-right corner.
+        /// </summary>
+        public static Point smethod_2(Rectangle bounds)
+        {
+            return new Point(bounds.Right, bounds.Top);
+        }
+    }
+}
