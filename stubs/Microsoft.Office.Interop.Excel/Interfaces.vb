@@ -3,17 +3,54 @@
 ' in Model.vb implement them over a workbook held in memory. Only the members the add-in calls.
 Imports System.Collections
 Imports System.Runtime.InteropServices
+Imports Microsoft.Office.Core
 
 Namespace Microsoft.Office.Interop.Excel
+
+    Public Enum XlMousePointer
+        xlDefault = -4143
+        xlWait = 2
+    End Enum
+
+    Public Enum XlFileFormat
+        xlOpenXMLWorkbook = 51
+    End Enum
+
+    Public Enum XlSaveAsAccessMode
+        xlNoChange = 1
+    End Enum
+
+    Public Enum XlReferenceStyle
+        xlA1 = 1
+        xlR1C1 = -4150
+    End Enum
+
+    Public Enum XlApplicationInternational
+        xlListSeparator = 5
+        xlDecimalSeparator = 3
+    End Enum
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000001")>
     Public Interface Application
         ReadOnly Property ActiveWorkbook As Workbook
         ReadOnly Property ActiveWindow As Window
+        ReadOnly Property ActiveSheet As Object
+        ReadOnly Property ActiveCell As Range
+        ReadOnly Property Selection As Object
         ReadOnly Property Workbooks As Workbooks
         ReadOnly Property Worksheets As Sheets
         Property DisplayAlerts As Boolean
         Property EnableEvents As Boolean
+        Property ScreenUpdating As Boolean
+        Property Cursor As XlMousePointer
+        Property FormulaBarHeight As Integer
+        ReadOnly Property Hwnd As Integer
+        ReadOnly Property Build As Integer
+        ReadOnly Property International(Optional Index As Object = Nothing) As Object
+        Property UseSystemSeparators As Boolean
+        Property DecimalSeparator As String
+        ReadOnly Property LanguageSettings As LanguageSettings
+        ReadOnly Property CommandBars As CommandBars
         ReadOnly Property Range(Cell1 As Object, Optional Cell2 As Object = Nothing) As Range
         Function Union(Arg1 As Range, Arg2 As Range) As Range
     End Interface
@@ -21,31 +58,65 @@ Namespace Microsoft.Office.Interop.Excel
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000002")>
     Public Interface Workbooks
         Inherits IEnumerable
+        ReadOnly Property Count As Integer
+        Default ReadOnly Property Item(Index As Object) As Workbook
+        Function Add(Optional Template As Object = Nothing) As Workbook
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000003")>
     Public Interface Workbook
         ReadOnly Property Name As String
+        ReadOnly Property FullName As String
+        Property Saved As Boolean
+        ReadOnly Property Worksheets As Sheets
+        ReadOnly Property Windows As Windows
+        ReadOnly Property Names As Names
+        Sub Activate()
+        Sub SaveAs(Optional Filename As Object = Nothing, Optional FileFormat As Object = Nothing, Optional Password As Object = Nothing, Optional WriteResPassword As Object = Nothing, Optional ReadOnlyRecommended As Object = Nothing, Optional CreateBackup As Object = Nothing, Optional AccessMode As XlSaveAsAccessMode = XlSaveAsAccessMode.xlNoChange)
+        Sub Close(Optional SaveChanges As Object = Nothing)
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000004")>
     Public Interface Sheets
         Inherits IEnumerable
+        ReadOnly Property Count As Integer
+        Default ReadOnly Property Item(Index As Object) As Object
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000005")>
     Public Interface Worksheet
         ReadOnly Property Name As String
+        ReadOnly Property Range(Cell1 As Object, Optional Cell2 As Object = Nothing) As Range
+        ReadOnly Property Cells As Range
+        Function Evaluate(Name As Object) As Object
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000006")>
     Public Interface Range
         ReadOnly Property Worksheet As Worksheet
+        ReadOnly Property Address(Optional RowAbsolute As Object = Nothing, Optional ColumnAbsolute As Object = Nothing, Optional ReferenceStyle As XlReferenceStyle = XlReferenceStyle.xlA1, Optional External As Object = Nothing, Optional RelativeTo As Object = Nothing) As String
+        Default ReadOnly Property Item(RowIndex As Object, Optional ColumnIndex As Object = Nothing) As Object
+        Property Value(Optional RangeValueDataType As Object = Nothing) As Object
+        Property Formula As Object
+        Property FormulaLocal As Object
+        ReadOnly Property Text As Object
+        ReadOnly Property Row As Integer
+        ReadOnly Property Column As Integer
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000007")>
     Public Interface Window
         ReadOnly Property VisibleRange As Range
+        ReadOnly Property Caption As Object
+        ReadOnly Property Parent As Object
+        Property Visible As Boolean
+        ReadOnly Property Hwnd As Integer
+    End Interface
+
+    <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-00000000000D")>
+    Public Interface Windows
+        Inherits IEnumerable
+        ReadOnly Property Count As Integer
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000008")>
@@ -63,6 +134,7 @@ Namespace Microsoft.Office.Interop.Excel
     Public Interface Name
         ReadOnly Property Name As String
         ReadOnly Property NameLocal As String
+        ReadOnly Property RefersTo As Object
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-00000000000B")>
@@ -73,6 +145,32 @@ Namespace Microsoft.Office.Interop.Excel
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-00000000000C")>
     Public Interface Style
         ReadOnly Property NameLocal As String
+    End Interface
+
+End Namespace
+
+Namespace Microsoft.Office.Core
+
+    Public Enum MsoAppLanguageID
+        msoLanguageIDInstall = 1
+        msoLanguageIDUI = 2
+    End Enum
+
+    <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000101")>
+    Public Interface CommandBars
+        Default ReadOnly Property Item(Index As Object) As CommandBar
+        Function GetEnabledMso(idMso As String) As Boolean
+        Sub ExecuteMso(idMso As String)
+    End Interface
+
+    <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000102")>
+    Public Interface CommandBar
+        ReadOnly Property Height As Integer
+    End Interface
+
+    <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000103")>
+    Public Interface LanguageSettings
+        ReadOnly Property LanguageID(Id As MsoAppLanguageID) As Integer
     End Interface
 
 End Namespace

@@ -78,6 +78,35 @@ namespace JalbeVex.CommonForExcelAddins
             IsKilled = true;
         }
         private int excelThreadId;
+
+        /// <summary>
+        /// Binds the helper to Excel. Called on Excel's thread, the only thread that may use App.
+        /// </summary>
+        public void BindToExcel()
+        {
+            excelThreadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
+        }
+
+        /// <summary>
+        /// Keeps a reference to Excel's command bars for each workbook, so their events stay
+        /// connected while the workbook is open.
+        /// </summary>
+        private void EnsureCommandBarsProcessed(Excel.Workbook workbook)
+        {
+            if (workbook == null || CommandBarEvents.ContainsKey(workbook.Name)) return;
+            CommandBarEvents[workbook.Name] = new List<Microsoft.Office.Core.CommandBars> { App.CommandBars };
+        }
+
+        /// <summary>
+        /// Drops the command bars of workbooks that are closed and takes those of the active one.
+        /// </summary>
+        private void RefreshCommandBarEventListener()
+        {
+            List<string> open = WorkbookNames;
+            foreach (string name in CommandBarEvents.Keys.Where(n => !open.Contains(n)).ToList())
+                CommandBarEvents.Remove(name);
+            EnsureCommandBarsProcessed(App.ActiveWorkbook);
+        }
         private Dictionary<string, string> localFunctionNames;
         private Dictionary<string, string> englishFunctionNames;
         private Excel.Workbook lastActiveWorkbook;
@@ -177,7 +206,7 @@ namespace JalbeVex.CommonForExcelAddins
             set
             {
                 if (this.App == null) return;
-                global::App.Extensions.ApplicationExtensions.smethod_0(this.App, value);
+                global::App.Extensions.ApplicationExtensions.SetEnableEvents(this.App, value);
                 return;
             }
         }
@@ -227,13 +256,13 @@ namespace JalbeVex.CommonForExcelAddins
 
                     // This is switched off around SaveAs and back on afterwards. If SaveAs throws,
                     // it is not switched back on here.
-                    global::App.Extensions.ApplicationEventExtensions.smethod_1(App, false);
+                    global::App.Extensions.ApplicationEventExtensions.SetDisplayAlertsQuietly(App, false);
                     var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString().Replace("-", ""));
                     if (!Directory.Exists(folder))
                         Directory.CreateDirectory(folder);
                     var filePath = Path.Combine(folder, name + ".xlsx");
                     newWorkbook.SaveAs(filePath, Excel.XlFileFormat.xlOpenXMLWorkbook, AccessMode: Excel.XlSaveAsAccessMode.xlNoChange);
-                    global::App.Extensions.ApplicationEventExtensions.smethod_1(App, true);
+                    global::App.Extensions.ApplicationEventExtensions.SetDisplayAlertsQuietly(App, true);
 
                     if (activeWorkbook != null)
                         activeWorkbook.Activate();
@@ -534,7 +563,7 @@ namespace JalbeVex.CommonForExcelAddins
                 Excel.Range range2 = null;
                 try
                 {
-                    range2 = global::App.Extensions.ApplicationExtensions.smethod_3(HostSupport.ServiceRegistry.GetAppServices().App);
+                    range2 = global::App.Extensions.ApplicationExtensions.GetVisibleRange(HostSupport.ServiceRegistry.GetAppServices().App);
                 }
                 catch
                 {
@@ -794,7 +823,7 @@ namespace JalbeVex.CommonForExcelAddins
             List<string> strList = new List<string>();
             if (ActiveWorkbook != null)
             {
-                foreach (Excel.Worksheet sheet in global::App.Extensions.ApplicationExtensions.smethod_1(App))
+                foreach (Excel.Worksheet sheet in global::App.Extensions.ApplicationExtensions.GetWorksheets(App))
                 {
                     if (sheet != null)
                         strList.Add(sheet.Name);
@@ -811,7 +840,7 @@ namespace JalbeVex.CommonForExcelAddins
         }
         public void PasteDisplayText(string fromAddress)
         {
-            Excel.Range range = global::App.Extensions.ApplicationExtensions.smethod_4(HostSupport.ServiceRegistry.GetAppServices().App, fromAddress);
+            Excel.Range range = global::App.Extensions.ApplicationExtensions.GetRangeByReference(HostSupport.ServiceRegistry.GetAppServices().App, fromAddress);
             if (range == null) return;
             
             object text = range.Text;
@@ -984,8 +1013,8 @@ namespace JalbeVex.CommonForExcelAddins
             var funcsNode = ns11.XmlAttributeHelper.smethod_0(documentRoot, "functions");
             foreach (string name in localFunctionNames.Keys)
                 funcsNode.AppendChild(Colors.XmlSettingsHelper.CreateValueElement(newDoc, name, this.localFunctionNames[name]));
-            var registryPath1 = string.Format("Software\\JalbeVex\\{0}", UpdateHelper.smethod_0());
-            var registryKey1 = TextBoxBehaviors.RegistryHelper.smethod_1(Microsoft.Win32.Registry.CurrentUser, registryPath1, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
+            var registryPath1 = string.Format("Software\\JalbeVex\\{0}", UpdateHelper.RegSection);
+            var registryKey1 = TextBoxBehaviors.RegistryHelper.OpenOrCreateSubKey(Microsoft.Win32.Registry.CurrentUser, registryPath1, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
             registryKey1?.SetValue($"Function Translations ({cultureCode})", newDoc.OuterXml);
         }
         /// <summary>
@@ -994,7 +1023,7 @@ namespace JalbeVex.CommonForExcelAddins
         /// </summary>
         private void GetCachedDictionaryFromRegistry()
         {
-            var registryPath = string.Format("Software\\JalbeVex\\{0}", UpdateHelper.smethod_0());
+            var registryPath = string.Format("Software\\JalbeVex\\{0}", UpdateHelper.RegSection);
             var registryKey1 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(registryPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
 
             if (registryKey1 == null)
@@ -1162,11 +1191,11 @@ namespace JalbeVex.CommonForExcelAddins
                     return this.lambdaAvailable.Value;
                 // The current state is saved and switched off during evaluation. In finally it is
                 // written back, but only if it differs from the saved value.
-                var bool_0 = global::App.Extensions.ApplicationEventExtensions.smethod_0(HostSupport.ServiceRegistry.GetAppServices().App);
+                var bool_0 = global::App.Extensions.ApplicationEventExtensions.GetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App);
                 try
                 {
                     if (bool_0)
-                        global::App.Extensions.ApplicationEventExtensions.smethod_1(HostSupport.ServiceRegistry.GetAppServices().App, false);
+                        global::App.Extensions.ApplicationEventExtensions.SetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App, false);
                     // Example with a comma separator: "=LAMBDA(x, x * 5)(3)", which evaluates to
                     // 15 where LAMBDA is supported.
                     var str = string.Format("=LAMBDA(x{0} x * 5)(3)", ListSeparator);
@@ -1180,8 +1209,8 @@ namespace JalbeVex.CommonForExcelAddins
                 }
                 finally
                 {
-                    if (global::App.Extensions.ApplicationEventExtensions.smethod_0(HostSupport.ServiceRegistry.GetAppServices().App) != bool_0)
-                        global::App.Extensions.ApplicationEventExtensions.smethod_1(HostSupport.ServiceRegistry.GetAppServices().App, bool_0);
+                    if (global::App.Extensions.ApplicationEventExtensions.GetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App) != bool_0)
+                        global::App.Extensions.ApplicationEventExtensions.SetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App, bool_0);
                 }
                 return this.lambdaAvailable.Value;
             }
@@ -1192,11 +1221,11 @@ namespace JalbeVex.CommonForExcelAddins
             {
                 if (this.letAvailable.HasValue)
                     return this.letAvailable.Value;
-                var bool_0 = global::App.Extensions.ApplicationEventExtensions.smethod_0(HostSupport.ServiceRegistry.GetAppServices().App);
+                var bool_0 = global::App.Extensions.ApplicationEventExtensions.GetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App);
                 try
                 {
                     if (bool_0)
-                        global::App.Extensions.ApplicationEventExtensions.smethod_1(HostSupport.ServiceRegistry.GetAppServices().App, false);
+                        global::App.Extensions.ApplicationEventExtensions.SetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App, false);
                     var str = string.Format("=LET(x{0} 3{0} x * 5)", ListSeparator);
                     bool isError;
                     var resultValue = this.evaluationService.EvaluateEx(GetFirstAvailableCell(), str, false, this.ActiveSheetName, out isError);
@@ -1208,8 +1237,8 @@ namespace JalbeVex.CommonForExcelAddins
                 }
                 finally
                 {
-                    if (global::App.Extensions.ApplicationEventExtensions.smethod_0(HostSupport.ServiceRegistry.GetAppServices().App) != bool_0)
-                        global::App.Extensions.ApplicationEventExtensions.smethod_1(HostSupport.ServiceRegistry.GetAppServices().App, bool_0);
+                    if (global::App.Extensions.ApplicationEventExtensions.GetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App) != bool_0)
+                        global::App.Extensions.ApplicationEventExtensions.SetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App, bool_0);
                 }
                 return this.letAvailable.Value;
             }
@@ -1220,11 +1249,11 @@ namespace JalbeVex.CommonForExcelAddins
             {
                 if (this.uniqueAvailable.HasValue)
                     return this.uniqueAvailable.Value;
-                var bool_0 = global::App.Extensions.ApplicationEventExtensions.smethod_0(HostSupport.ServiceRegistry.GetAppServices().App);
+                var bool_0 = global::App.Extensions.ApplicationEventExtensions.GetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App);
                 try
                 {
                     if (bool_0)
-                        global::App.Extensions.ApplicationEventExtensions.smethod_1(HostSupport.ServiceRegistry.GetAppServices().App, false);
+                        global::App.Extensions.ApplicationEventExtensions.SetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App, false);
                     var str = "=UNIQUE(A1)";
                     bool isError;
                     // Unlike the other probes, this one evaluates against the active cell, so it
@@ -1238,8 +1267,8 @@ namespace JalbeVex.CommonForExcelAddins
                 }
                 finally
                 {
-                    if (global::App.Extensions.ApplicationEventExtensions.smethod_0(HostSupport.ServiceRegistry.GetAppServices().App) != bool_0)
-                        global::App.Extensions.ApplicationEventExtensions.smethod_1(HostSupport.ServiceRegistry.GetAppServices().App, bool_0);
+                    if (global::App.Extensions.ApplicationEventExtensions.GetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App) != bool_0)
+                        global::App.Extensions.ApplicationEventExtensions.SetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App, bool_0);
                 }
                 return this.uniqueAvailable.Value;
             }

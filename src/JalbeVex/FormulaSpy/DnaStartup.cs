@@ -1,6 +1,5 @@
 using JalbeVex.Common;
 using JalbeVex.CommonForExcelAddins;
-using JalbeVex.FormulaSpy.ExcelDNA;
 using ExcelDna.Integration;
 using System;
 using System.Runtime.ExceptionServices;

@@ -1,12 +1,17 @@
 using JalbeVex.Common;
 using JalbeVex.CommonForExcelAddins;
-using JalbeVex.CommonModules;
-using JalbeVex.FormulaSpy.ExcelDNA;
 using ExcelDna.Integration;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HostSupport;
+using JalbeVex.Common.Services;
+using JalbeVex.Common.Services.Events;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace JalbeVex.FormulaSpy
 {
-    public class ExcelDnaHelper : ExcelDnaHelperBase
+    public class ExcelDnaHelper : ExcelDnaHelperBase, IAppServices
     {
         internal static ExcelDnaHelper _Instance;
 
@@ -49,5 +54,63 @@ namespace JalbeVex.FormulaSpy
                 excelDAddIn.Dispose();
             }
         }
+
+        private HashSet<string> namesLocalLowerCase;
+        private string namesWorkbook;
+
+        public event ExcelInfoServiceEvents.EmptyEvent ZoomChanged;
+        public event ExcelInfoServiceEvents.EmptyEvent ViewWindowsChanged;
+        public event ExcelInfoServiceEvents.StringEvent CopyCells;
+        public event ExcelInfoServiceEvents.EditModeChanged EditModeChanged;
+        public event ExcelInfoServiceEvents.BoolEvent RibbonHeightChanged;
+
+        public bool IgnoreWorkbookActivationEvent { get; set; }
+
+        public bool IgnoreWorkbookDeactivateEvent { get; set; }
+
+        /// <summary>
+        /// Read again when another workbook is active; until then callers share one set.
+        /// </summary>
+        public HashSet<string> NamesLocalLowerCase
+        {
+            get
+            {
+                Excel.Workbook workbook = ActiveWorkbook;
+                string workbookName = workbook?.Name;
+                if (namesLocalLowerCase == null || namesWorkbook != workbookName)
+                {
+                    namesLocalLowerCase = workbook == null ? new HashSet<string>() : new HashSet<string>(workbook.Names.Cast<Excel.Name>().Select(n => n.NameLocal.ToLowerInvariant()));
+                    namesWorkbook = workbookName;
+                }
+                return namesLocalLowerCase;
+            }
+        }
+
+        public HashSet<string> WorkbookNamesLower => new HashSet<string>(WorkbookNames.Select(n => n.ToLowerInvariant()));
+
+        public bool IsZoomChangedLive => ZoomChanged != null;
+
+        public void RaiseZoomChangedEvent() => ZoomChanged?.Invoke();
+
+        public int ViewWindowsCount { get; set; }
+
+        public void RaiseViewWindowsChanged() => ViewWindowsChanged?.Invoke();
+
+        public bool IsPasteAvailable { get; set; }
+
+        public void RaiseCopyCellsEvent(string text) => CopyCells?.Invoke(text);
+
+        public void RaiseEditModeChanged(bool isEditing) => EditModeChanged?.Invoke(isEditing);
+
+        public void RaiseRibbonHeightChanged(bool changed) => RibbonHeightChanged?.Invoke(changed);
+
+        /// <summary>
+        /// The primary language of Excel's user interface is English (language id 9).
+        /// </summary>
+        public bool IsEnglish => (App.LanguageSettings.LanguageID[Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI] & 0x3FF) == 9;
+
+        public IntPtr AppHwndPtr => AppHwndCached;
+
+        public string LicenseEmail => ServiceRegistry.GetDataAccess().LicenseEmail;
     }
 }

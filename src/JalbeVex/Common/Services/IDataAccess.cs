@@ -1,3 +1,5 @@
+using System;
+
 namespace JalbeVex.Common.Services
 {
     /// <summary>
@@ -5,7 +7,21 @@ namespace JalbeVex.Common.Services
     /// </summary>
     public interface IDataAccess
     {
+        DateTime LastUpdateCheck { get; set; }
+
+        /// <summary>
+        /// True when the add-in found no settings of an earlier run.
+        /// </summary>
+        bool IsFirstRun { get; }
+
         int FormulaBarIndentSize { get; }
+
+        string LicenseEmail { get; }
+
+        /// <summary>
+        /// Where the update check asks for the newest version; empty means no check.
+        /// </summary>
+        string UpdateAddress { get; }
 
         bool TryUpdateSetting(string key, string value);
     }

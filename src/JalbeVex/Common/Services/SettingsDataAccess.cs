@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.Xml;
+using Colors;
+
+namespace JalbeVex.Common.Services
+{
+    /// <summary>
+    /// The settings, kept as one XML file in the user's application-data folder, under
+    /// JalbeVex\&lt;section&gt;. Each change is written at once.
+    /// </summary>
+    public sealed class SettingsDataAccess : IDataAccess
+    {
+        private readonly string filePath;
+        private XmlDocument document = new XmlDocument();
+        private readonly XmlElement root;
+
+        public SettingsDataAccess(string section)
+        {
+            Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JalbeVex", section);
+            filePath = Path.Combine(Folder, "settings.xml");
+            IsFirstRun = !File.Exists(filePath);
+            try
+            {
+                if (!IsFirstRun)
+                    document.Load(filePath);
+            }
+            catch (XmlException)
+            {
+                // An unreadable file is replaced by the defaults on the next write.
+                document = new XmlDocument();
+            }
+            root = document.DocumentElement ?? (XmlElement)document.AppendChild(document.CreateElement("Settings"));
+        }
+
+        /// <summary>
+        /// The folder that holds the settings file.
+        /// </summary>
+        public string Folder { get; }
+
+        public bool IsFirstRun { get; }
+
+        public DateTime LastUpdateCheck
+        {
+            get { return XmlSettingsHelper.GetDateTime(root, "LastUpdateCheck", DateTime.MinValue); }
+            set { Write("LastUpdateCheck", value); }
+        }
+
+        public int FormulaBarIndentSize => XmlSettingsHelper.GetInt(root, "FormulaBarIndentSize", 4);
+
+        public string LicenseEmail => XmlSettingsHelper.GetString(root, "LicenseEmail", "");
+
+        public string UpdateAddress => XmlSettingsHelper.GetString(root, "UpdateAddress", "");
+
+        public bool TryUpdateSetting(string key, string value)
+        {
+            try
+            {
+                Write(key, value);
+                return true;
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is XmlException)
+            {
+                return false;
+            }
+        }
+
+        private void Write(string key, object value)
+        {
+            XmlNode node = XmlSettingsHelper.CreateValueElement(document, key, value);
+            XmlNode old = root.SelectSingleNode(key);
+            if (old != null)
+                root.ReplaceChild(node, old);
+            else
+                root.AppendChild(node);
+            Directory.CreateDirectory(Folder);
+            document.Save(filePath);
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System.IO;
+
+namespace ns15
+{
+    internal static class TempFolderLocator
+    {
+        /// <summary>
+        /// The folder that holds the add-in's temporary files.
+        /// </summary>
+        public static string smethod_0()
+        {
+            return Path.GetTempPath();
+        }
+    }
+}
