@@ -1,6 +1,10 @@
 // Plays the host's part for the add-in: builds a workbook in the in-memory Excel stand-in from
-// the command line, loads the add-in as Excel-DNA does, shows what the add-in sees, and unloads it.
+// the command line, loads the add-in as Excel-DNA does, does what a user of Excel would do, and
+// unloads it.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using ExcelDna.Integration;
 using ExcelStandIn;
 using JalbeVex.FormulaSpy;
@@ -8,16 +12,23 @@ using Excel = Microsoft.Office.Interop.Excel;
 
 internal static class Program
 {
+    private const string Usage = @"usage: FormulaSpyExample CELL=ENTRY ... [--call FUNCTION ARGUMENT ...] ...
+  CELL=ENTRY      types ENTRY into CELL: Sheet1!A1=5, B1==A1*2 (on the sheet named before)
+  --call F A ...  calls the worksheet function F by its Excel name; an argument that is an
+                  address (Sheet1!A1) is passed as a reference to that cell, a number as a number";
+
     [STAThread]
     private static int Main(string[] args)
     {
-        if (args.Length == 0)
+        int firstAction = Array.FindIndex(args, a => a.StartsWith("--"));
+        string[] entries = firstAction < 0 ? args : args.Take(firstAction).ToArray();
+        if (entries.Length == 0)
         {
-            Console.WriteLine("usage: FormulaSpyExample Sheet1!A1=5 B1==A1*2 ...");
+            Console.WriteLine(Usage);
             return 1;
         }
         var excel = new XlApplication();
-        var cells = excel.AddWorkbook("Book1").Enter(args);
+        var cells = excel.AddWorkbook("Book1").Enter(entries);
 
         AddInHost.Load(typeof(DnaStartup).Assembly, excel);
         Console.WriteLine("Add-in loaded.");
@@ -27,8 +38,36 @@ internal static class Program
         foreach (Excel.Range cell in cells)
             Console.WriteLine("{0}!{1}: {2}  ->  {3}", cell.Worksheet.Name, cell.Address[false, false], cell.Formula, cell.Text);
 
+        for (int i = Math.Max(firstAction, 0); firstAction >= 0 && i < args.Length; )
+        {
+            int next = Array.FindIndex(args, i + 1, a => a.StartsWith("--"));
+            string[] action = args.Skip(i).Take((next < 0 ? args.Length : next) - i).ToArray();
+            if (action[0] == "--call" && action.Length > 1)
+                Call(action[1], action.Skip(2).ToArray());
+            else
+                Console.WriteLine(Usage);
+            i = next < 0 ? args.Length : next;
+        }
+
         AddInHost.Unload();
         Console.WriteLine("Add-in unloaded; Excel shutting down seen: " + helper.ExcelIsShuttingDown + "; helper disposed: " + helper.IsDisposed);
         return 0;
+    }
+
+    private static void Call(string function, string[] arguments)
+    {
+        var values = new List<object>();
+        foreach (string argument in arguments)
+        {
+            double number;
+            if (AddInHost.Reference(argument) is ExcelReference reference)
+                values.Add(reference);
+            else if (double.TryParse(argument, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
+                values.Add(number);
+            else
+                values.Add(argument);
+        }
+        Console.WriteLine("={0}({1}):", function, string.Join(", ", arguments));
+        Console.WriteLine(AddInHost.Show(AddInHost.Call(function, values.ToArray())));
     }
 }

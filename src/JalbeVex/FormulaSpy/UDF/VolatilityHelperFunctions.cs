@@ -81,7 +81,7 @@ namespace JalbeVex.FormulaSpy.UDF
             {
                 Stopwatch stopWatch = new Stopwatch();
                 stopWatch.Start();
-                XlCall.TryExcel(XlCall.xlCoerce, out range);
+                XlCall.TryExcel(XlCall.xlCoerce, out object value, range);
 
                 stopWatch.Stop();
 
