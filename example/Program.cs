@@ -5,9 +5,11 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Windows.Forms;
 using ExcelDna.Integration;
 using ExcelStandIn;
 using JalbeVex.FormulaSpy;
+using JalbeVex.FormulaSpy.FormulaTools.UserControls;
 using Excel = Microsoft.Office.Interop.Excel;
 
 internal static class Program
@@ -15,7 +17,9 @@ internal static class Program
     private const string Usage = @"usage: FormulaSpyExample CELL=ENTRY ... [--call FUNCTION ARGUMENT ...] ...
   CELL=ENTRY      types ENTRY into CELL: Sheet1!A1=5, B1==A1*2 (on the sheet named before)
   --call F A ...  calls the worksheet function F by its Excel name; an argument that is an
-                  address (Sheet1!A1) is passed as a reference to that cell, a number as a number";
+                  address (Sheet1!A1) is passed as a reference to that cell, a number as a number
+  --show V CELL   shows the formula viewer V (slim or horizontal) for CELL in a window, as
+                  Excel shows a task pane; prints Excel's selection when the window is closed";
 
     [STAThread]
     private static int Main(string[] args)
@@ -44,6 +48,8 @@ internal static class Program
             string[] action = args.Skip(i).Take((next < 0 ? args.Length : next) - i).ToArray();
             if (action[0] == "--call" && action.Length > 1)
                 Call(action[1], action.Skip(2).ToArray());
+            else if (action[0] == "--show" && action.Length == 3)
+                Show(action[1], ((Excel.Application)excel).Range[action[2]]);
             else
                 Console.WriteLine(Usage);
             i = next < 0 ? args.Length : next;
@@ -52,6 +58,25 @@ internal static class Program
         AddInHost.Unload();
         Console.WriteLine("Add-in unloaded; Excel shutting down seen: " + helper.ExcelIsShuttingDown + "; helper disposed: " + helper.IsDisposed);
         return 0;
+    }
+
+    private static void Show(string viewer, Excel.Range cell)
+    {
+        // The user has the cell selected, as when Excel shows a pane for it.
+        cell.Worksheet.Select();
+        cell.Select();
+        var pane = new Form { Text = "Formula viewer: " + cell.Worksheet.Name + "!" + cell.Address[false, false], Width = 720, Height = 260 };
+        if (viewer == "slim")
+        {
+            var slim = new UcFormulaSlim { Dock = DockStyle.Fill };
+            pane.Controls.Add(slim);
+            slim.SetFormula((string)cell.FormulaLocal, cell, false, new List<string>());
+        }
+        else
+            pane.Controls.Add(new UcFormulaHorizontal { Dock = DockStyle.Fill, IncludeBreakdownView = viewer == "breakdown", Cell = cell });
+        Application.Run(pane);
+        var selection = (Excel.Range)cell.Application.Selection;
+        Console.WriteLine("Selection: {0}!{1}", selection.Worksheet.Name, selection.Address[false, false]);
     }
 
     private static void Call(string function, string[] arguments)

@@ -15,6 +15,47 @@ namespace CellReferences
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         public static extern IntPtr FindWindowEx(IntPtr parentHandle, IntPtr childAfter, string className, string windowTitle);
 
+        [DllImport("user32.dll")]
+        public static extern bool IsIconic(IntPtr windowHandle);
+
+        /// <summary>
+        /// command is a SW_ value, such as 9 to restore a minimised window.
+        /// </summary>
+        [DllImport("user32.dll")]
+        public static extern bool ShowWindow(IntPtr windowHandle, int command);
+
+        [DllImport("user32.dll")]
+        private static extern IntPtr GetForegroundWindow();
+
+        [DllImport("user32.dll")]
+        private static extern bool SetForegroundWindow(IntPtr windowHandle);
+
+        [DllImport("user32.dll")]
+        private static extern uint GetWindowThreadProcessId(IntPtr windowHandle, IntPtr processId);
+
+        [DllImport("user32.dll")]
+        private static extern bool AttachThreadInput(uint attachThread, uint attachToThread, bool attach);
+
+        [DllImport("kernel32.dll")]
+        private static extern uint GetCurrentThreadId();
+
+        /// <summary>
+        /// Brings the window to the foreground even while another thread's window has it:
+        /// for the moment of the call this thread shares input with the foreground window's.
+        /// With restoreIfMinimized, a minimised window is restored first.
+        /// </summary>
+        public static void ForceForegroundWindow(IntPtr windowHandle, bool restoreIfMinimized)
+        {
+            if (restoreIfMinimized && IsIconic(windowHandle))
+                ShowWindow(windowHandle, 9);
+            uint foregroundThread = GetWindowThreadProcessId(GetForegroundWindow(), IntPtr.Zero);
+            uint thisThread = GetCurrentThreadId();
+            bool attached = foregroundThread != thisThread && AttachThreadInput(thisThread, foregroundThread, true);
+            SetForegroundWindow(windowHandle);
+            if (attached)
+                AttachThreadInput(thisThread, foregroundThread, false);
+        }
+
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern int GetClassName(IntPtr windowHandle, StringBuilder className, int maxCount);
 

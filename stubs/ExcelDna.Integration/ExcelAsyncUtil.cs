@@ -12,8 +12,9 @@ namespace ExcelDna.Integration
 
         internal static void Bind()
         {
-            excelThread = new Control();
-            excelThread.CreateControl();
+            // A hidden window of Excel's thread: reading Handle creates it.
+            excelThread = new Control { Visible = false };
+            _ = excelThread.Handle;
         }
 
         internal static void Unbind()

@@ -25,6 +25,17 @@ Namespace Microsoft.Office.Interop.Excel
         xlR1C1 = -4150
     End Enum
 
+    Public Enum XlSheetVisibility
+        xlSheetVisible = -1
+        xlSheetHidden = 0
+        xlSheetVeryHidden = 2
+    End Enum
+
+    Public Enum XlCalculation
+        xlCalculationAutomatic = -4105
+        xlCalculationManual = -4135
+    End Enum
+
     Public Enum XlApplicationInternational
         xlListSeparator = 5
         xlDecimalSeparator = 3
@@ -42,6 +53,7 @@ Namespace Microsoft.Office.Interop.Excel
         Property DisplayAlerts As Boolean
         Property EnableEvents As Boolean
         Property ScreenUpdating As Boolean
+        Property Calculation As XlCalculation
         Property Cursor As XlMousePointer
         Property FormulaBarHeight As Integer
         ReadOnly Property Hwnd As Integer
@@ -65,6 +77,11 @@ Namespace Microsoft.Office.Interop.Excel
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000003")>
     Public Interface Workbook
+        Inherits _Workbook
+    End Interface
+
+    <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-00000000000E")>
+    Public Interface _Workbook
         ReadOnly Property Name As String
         ReadOnly Property FullName As String
         Property Saved As Boolean
@@ -86,6 +103,9 @@ Namespace Microsoft.Office.Interop.Excel
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000005")>
     Public Interface Worksheet
         ReadOnly Property Name As String
+        ReadOnly Property Parent As Object
+        Property Visible As XlSheetVisibility
+        Sub [Select](Optional Replace As Object = Nothing)
         ReadOnly Property Range(Cell1 As Object, Optional Cell2 As Object = Nothing) As Range
         ReadOnly Property Cells As Range
         Function Evaluate(Name As Object) As Object
@@ -102,6 +122,15 @@ Namespace Microsoft.Office.Interop.Excel
         ReadOnly Property Text As Object
         ReadOnly Property Row As Integer
         ReadOnly Property Column As Integer
+        ReadOnly Property Application As Application
+        ReadOnly Property Cells As Range
+        ReadOnly Property Count As Integer
+        ReadOnly Property CountLarge As Object
+        ReadOnly Property HasArray As Object
+        ''' <summary>Typed dynamic, as Excel's VARIANT properties are in embedded interop types.</summary>
+        <System.Runtime.CompilerServices.Dynamic> ReadOnly Property HasFormula As <System.Runtime.CompilerServices.Dynamic> Object
+        Sub [Select]()
+        Sub Show()
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000007")>

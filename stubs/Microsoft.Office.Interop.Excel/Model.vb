@@ -22,6 +22,7 @@ Namespace ExcelStandIn
         Public Property DisplayAlerts As Boolean = True Implements Application.DisplayAlerts
         Public Property EnableEvents As Boolean = True Implements Application.EnableEvents
         Public Property ScreenUpdating As Boolean = True Implements Application.ScreenUpdating
+        Public Property Calculation As XlCalculation = XlCalculation.xlCalculationAutomatic Implements Application.Calculation
         Public Property Cursor As XlMousePointer = XlMousePointer.xlDefault Implements Application.Cursor
         Public Property FormulaBarHeight As Integer = 1 Implements Application.FormulaBarHeight
         Public Property UseSystemSeparators As Boolean = True Implements Application.UseSystemSeparators
@@ -463,6 +464,21 @@ Namespace ExcelStandIn
             End Get
         End Property
 
+        Public ReadOnly Property Parent As Object Implements Worksheet.Parent
+            Get
+                Return Book
+            End Get
+        End Property
+
+        Public Property Visible As XlSheetVisibility = XlSheetVisibility.xlSheetVisible Implements Worksheet.Visible
+
+        ''' <summary>Makes this the active sheet of its workbook and the workbook the active one.</summary>
+        Public Sub [Select](Optional Replace As Object = Nothing) Implements Worksheet.Select
+            If Visible <> XlSheetVisibility.xlSheetVisible Then Throw XlApplication.NoSuchThing()
+            Book.ActiveSheetItem = Me
+            Book.Activate()
+        End Sub
+
         Public ReadOnly Property Range(Cell1 As Object, Optional Cell2 As Object = Nothing) As Range Implements Worksheet.Range
             Get
                 Return Book.Application.ResolveRange(Cell1, Cell2, Me)
@@ -632,11 +648,17 @@ Namespace ExcelStandIn
             End Set
         End Property
 
+        ''' <summary>A single cell's formula, or its constant as text; a 1-based array of those for a block.</summary>
         Public Property Formula As Object Implements Range.Formula
             Get
-                Dim found = Sheet.Cell(First.Row1, First.Col1)
-                If found Is Nothing Then Return ""
-                Return If(found.Formula, Values.ToText(found.Constant))
+                If Not First.IsSingleCell Then
+                    Dim result = Array.CreateInstance(GetType(Object), {First.Row2 - First.Row1 + 1, First.Col2 - First.Col1 + 1}, {1, 1})
+                    For Each cell In EachCell()
+                        result.SetValue(CellFormula(cell.Item1, cell.Item2), cell.Item1 - First.Row1 + 1, cell.Item2 - First.Col1 + 1)
+                    Next
+                    Return result
+                End If
+                Return CellFormula(First.Row1, First.Col1)
             End Get
             Set(value As Object)
                 Dim text = CStr(value)
@@ -656,6 +678,66 @@ Namespace ExcelStandIn
                 Formula = value
             End Set
         End Property
+
+        Private Function CellFormula(row As Integer, column As Integer) As String
+            Dim found = Sheet.Cell(row, column)
+            If found Is Nothing Then Return ""
+            Return If(found.Formula, Values.ToText(found.Constant))
+        End Function
+
+        Public ReadOnly Property Application As Application Implements Range.Application
+            Get
+                Return Sheet.Book.Application
+            End Get
+        End Property
+
+        Public ReadOnly Property Cells As Range Implements Range.Cells
+            Get
+                Return Me
+            End Get
+        End Property
+
+        Public ReadOnly Property CountLarge As Object Implements Range.CountLarge
+            Get
+                Return Areas.Sum(Function(a) CLng(a.Row2 - a.Row1 + 1) * (a.Col2 - a.Col1 + 1))
+            End Get
+        End Property
+
+        ''' <summary>Throws for a range too large for an Integer, as Excel does.</summary>
+        Public ReadOnly Property Count As Integer Implements Range.Count
+            Get
+                Return CInt(CountLarge)
+            End Get
+        End Property
+
+        ''' <summary>This Excel has no array formulas.</summary>
+        Public ReadOnly Property HasArray As Object Implements Range.HasArray
+            Get
+                Return False
+            End Get
+        End Property
+
+        ''' <summary>True when every cell holds a formula, False when none does, Nothing when some do.</summary>
+        Public ReadOnly Property HasFormula As Object Implements Range.HasFormula
+            Get
+                Dim withFormula = EachCell().LongCount(Function(c) Sheet.Cell(c.Item1, c.Item2)?.Formula IsNot Nothing)
+                If withFormula = 0 Then Return False
+                If withFormula = CLng(CountLarge) Then Return True
+                Return Nothing
+            End Get
+        End Property
+
+        ''' <summary>Selects the range; its sheet must be the active one.</summary>
+        Public Sub [Select]() Implements Range.Select
+            If Application.ActiveSheet IsNot Sheet Then Throw XlApplication.NoSuchThing()
+            Sheet.Selection = Me
+        End Sub
+
+        ''' <summary>Scrolls the window of the range's workbook so that the range is in view.</summary>
+        Public Sub Show() Implements Range.Show
+            Sheet.Book.Window.ScrollRow = First.Row1
+            Sheet.Book.Window.ScrollColumn = First.Col1
+        End Sub
 
         Public ReadOnly Property Text As Object Implements Range.Text
             Get

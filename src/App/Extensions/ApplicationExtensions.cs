@@ -125,6 +125,16 @@ namespace App.Extensions
             return application.Union(first, second);
         }
 
+        public static bool IsManualCalc(this Excel.Application application)
+        {
+            return application.Calculation == Excel.XlCalculation.xlCalculationManual;
+        }
+
+        public static void SetManualCalc(this Excel.Application application, bool manual)
+        {
+            application.Calculation = manual ? Excel.XlCalculation.xlCalculationManual : Excel.XlCalculation.xlCalculationAutomatic;
+        }
+
         /// <summary>
         /// An empty sequence yields null, and a single range is returned as it is. The first pass
         /// works because UnionRanges returns the other range when one is null.

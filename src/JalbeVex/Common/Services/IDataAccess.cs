@@ -18,6 +18,8 @@ namespace JalbeVex.Common.Services
 
         string LicenseEmail { get; }
 
+        bool IsFormulaViewerRangesColored { get; }
+
         /// <summary>
         /// Where the update check asks for the newest version; empty means no check.
         /// </summary>

@@ -48,6 +48,8 @@ namespace JalbeVex.Common.Services
 
         public int FormulaBarIndentSize => XmlSettingsHelper.GetInt(root, "FormulaBarIndentSize", 4);
 
+        public bool IsFormulaViewerRangesColored => XmlSettingsHelper.GetBool(root, "IsFormulaViewerRangesColored", true);
+
         public string LicenseEmail => XmlSettingsHelper.GetString(root, "LicenseEmail", "");
 
         public string UpdateAddress => XmlSettingsHelper.GetString(root, "UpdateAddress", "");

@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using Excel = Microsoft.Office.Interop.Excel;
 
@@ -30,6 +32,50 @@ namespace JalbeVex.CommonForExcelAddins.ExtensionMethods
             if (formulas && formula.StartsWith("="))
                 return formula;
             return shownText ? (string)cell.Text : System.Convert.ToString(cell.Value);
+        }
+    
+        public static string GetWorksheetName(this Excel.Range range)
+        {
+            return range.Worksheet.Name;
+        }
+
+        /// <summary>
+        /// True when a defined name of the range's workbook refers to exactly this range; name is
+        /// that name.
+        /// </summary>
+        public static bool IsNamedRange(this Excel.Range range, out string name)
+        {
+            string address = range.Address[true, true, Excel.XlReferenceStyle.xlA1, true];
+            foreach (Excel.Name definedName in range.Worksheet.GetParentWorkbook().Names)
+            {
+                try
+                {
+                    Excel.Range target = range.Application.Range[((string)definedName.RefersTo).TrimStart('=')];
+                    if (string.Equals(target.Address[true, true, Excel.XlReferenceStyle.xlA1, true], address, StringComparison.OrdinalIgnoreCase))
+                    {
+                        name = definedName.Name;
+                        return true;
+                    }
+                }
+                catch (COMException)
+                {
+                }
+            }
+            name = null;
+            return false;
+        }
+
+        /// <summary>
+        /// True for cells that all hold one data table formula, =TABLE(...), so that the formula
+        /// of the first cell stands for all of them.
+        /// </summary>
+        public static bool IsSingleCellTableFormula(this Excel.Range range)
+        {
+            object[,] formulas = range.FormulaLocal as object[,];
+            if (formulas == null)
+                return false;
+            string first = formulas.Cast<object>().First() as string;
+            return first != null && first.StartsWith("=TABLE(", StringComparison.OrdinalIgnoreCase) && formulas.Cast<object>().All(f => first.Equals(f));
         }
     }
 }

@@ -41,12 +41,12 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
         private Guid _DisposableId;
         public void LiveCheckerQueuePush()
         {
-            this.TriggerObjectCreated();
+            LiveCheckerQueue.Push(this);
         }
 
         public void LiveCheckerQueuePop()
         {
-            this.TriggerObjectDestroyed();
+            LiveCheckerQueue.Pop(this);
         }
 
         public bool IsDisposedEx
@@ -456,7 +456,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
                 tb.OnRangeBoxClicked -= ucTextBox1_OnRangeBoxClicked;
                 tb.OnRangeBoxDoubleClicked -= ucTextBox1_OnRangeBoxDoubleClicked;
                 Controls.Remove(tb);
-                tb.TriggerObjectDestroyed();
+                LiveCheckerQueue.DisposeItem(tb);
                 TextBoxes.RemoveAt(i);
             }
         }
@@ -546,8 +546,8 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
                 RolledBlock baseBlock;
 
 
-                using (var excelFormulaToken = formulaParser.ProcessFormula(false, true))
-                using (var textBlockProcessor = new TextBlockProcessor(excelFormulaToken, formulaParser.excelFormulaParser_0, formulaForParsing, false, IncludeLeadingEquals, Cell))
+                using (var excelFormulaToken = formulaParser.GetAllTokensGraph(false, true))
+                using (var textBlockProcessor = new TextBlockProcessor(excelFormulaToken, formulaParser.ExcelFormulaParserFlatList, formulaForParsing, false, IncludeLeadingEquals, Cell))
                 {
                     bool accountForStandAloneEqual = true;
                     bool displayHardCodedValuesAsText = true;
@@ -555,7 +555,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
                     bool namedRangeStandAloneEqual = true;
                     var buildFlatIncompleteCheckerList = new Dictionary<long, string>();
 
-                    baseBlock = textBlockProcessor.GetFormulaBlock(ref idx,
+                    baseBlock = textBlockProcessor.GetTextBlocksNew(ref idx,
                                                                     accountForStandAloneEqual,
                                                                     displayHardCodedValuesAsText,
                                                                     computeNamedRangeExpressions,
@@ -601,7 +601,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
         }
         private void WriteErrorNode(Token token, string extraCssClass, RolledBlock parentBlock)
         {
-            string tokenString = token.ExcelToken.GetTokenDescription();
+            string tokenString = token.ExcelToken.GetNote();
             BaseBlock rb = new TaggedBlock(token.ExcelToken.Value, tokenString, token);
 
             parentBlock.AddChild(rb);
@@ -685,7 +685,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
                 NativeWindowMethods.ShowWindow(excelHwnd, 9);
             }
 
-            NativeWindowMethods.ForceToForeground(excelHwnd, false);
+            NativeWindowMethods.ForceForegroundWindow(excelHwnd, false);
 
             //Restore TopMost state back to original
             if (parentFormExists && ParentForm.TopMost != formInitialTopMostState)
@@ -715,14 +715,14 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
             // tooltip is hidden.
             if (address.Contains("!"))
             {
-                rng = Cell.Application.GetRange(address);
+                rng = Cell.Application.GetRangeByReference(address);
                 if (rng == null)
                 {
                     //Check the file exists
                     if (address.Contains("]"))
                     {
                         //Get the file from the address
-                        var fileName = address.Substring(0, address.IndexOf("]") - 1).Replace("[", "").Replace("'", "");
+                        var fileName = address.Substring(0, address.IndexOf("]")).Replace("[", "").Replace("'", "");
 
                         //Only relevant for UNC or drive paths
                         if (fileName.StartsWith(@"\\") || fileName.IndexOf(":") == 1)
@@ -747,7 +747,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
             }
             else
             {
-                rng = Cell.Worksheet.GetRange(address);
+                rng = Cell.Worksheet.GetSheetRange(address);
             }
 
             if (rng == null)
@@ -758,7 +758,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
 
 
             // Get the value; if no value, use ""
-            var val = rng.Value ?? "";
+            var val = rng.Value is object[,] values ? string.Join(", ", values.Cast<object>()) : rng.Value ?? "";
 
             // Target range address and value
             var tooltipText = String.Format("{0}:   {1}", address, val);
@@ -797,8 +797,8 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
         {            
             if (!toolTip1.Active) return;
 
-            // Hide targets the Parent window while Show targets this control.
-            IWin32Window w = this.Parent;
+            // Hide targets the window Show showed the tip for.
+            IWin32Window w = this;
             toolTip1.Hide(w);
         }
 
@@ -834,7 +834,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
                 NativeWindowMethods.ShowWindow(excelHwnd, 9);
             }
 
-            NativeWindowMethods.ForceToForeground(excelHwnd, false);
+            NativeWindowMethods.ForceForegroundWindow(excelHwnd, false);
 
             //Restore TopMost state back to original
             if (ParentForm.TopMost != TopMost) ParentForm.TopMost = TopMost;

@@ -6,35 +6,21 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using com.JalbeVex.Logging.LogWriterFactory;
-using JalbeVex.Common.Extensions;
 using JalbeVex.Common.Forms.UserControls;
-using JalbeVex.Common.Helpers;
-using JalbeVex.Common.Helpers.ToleratedResults;
-using JalbeVex.Common.Interfaces.ExcelAddInHelper;
 using JalbeVex.Common.Models;
-using JalbeVex.Common.Parsers.FormulaIntellisense;
 using JalbeVex.Common.Services.Events;
-using JalbeVex.Common.Services.Settings.Enumerators;
 using JalbeVex.CommonForExcelAddins;
 using JalbeVex.CommonForExcelAddins.ExtensionMethods;
-using JalbeVex.CommonForExcelAddins.Helpers;
 using JalbeVex.CommonForExcelAddins.Parsers;
 using JalbeVex.CommonForExcelAddins.Services;
-using JalbeVex.CommonForExcelAddins.Services.VersionManagement;
-using JalbeVex.CommonForExcelAddins.Services.VersionManagement.Properties;
 using JalbeVex.FormulaSpy.Services;
 using Application = System.Windows.Forms.Application;
 using JalbeVex.Common.Models.BuildingBlockText;
-using JalbeVex.Common.Models.BuildingBlockText.RangeBlocks;
 using JalbeVex.Common.Parsers.FormulaParser;
 using Microsoft.Office.Interop.Excel;
-using JalbeVex.Common.Structures;
 using Point = System.Drawing.Point;
 using Excel = Microsoft.Office.Interop.Excel;
-using JalbeVex.CommonForExcelAddins.Helpers.RemarkHelper;
 using Microsoft.Win32;
-using JalbeVex.Common.Structures.FormulaParserToken;
 using System.Web.Services.Description;
 using TextBoxBehaviors;
 using BlockPainters;
@@ -578,7 +564,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
         /// </summary>
         private void WriteErrorNode(Token token, string extraCssClass, RolledBlock parentBlock)
         {
-            string id = token.ExcelToken.GetDefinedNameString();
+            string id = token.ExcelToken.GetNote();
             TaggedBlock block = new TaggedBlock(token.ExcelToken.Value, id, token);
 
             parentBlock.AddChild(block);
@@ -675,7 +661,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
             // it is activated.
             if (NativeWindowMethods.IsIconic(hWndParent))
                 NativeWindowMethods.ShowWindow(hWndParent, 9);
-            NativeWindowMethods.SetForegroundWindow(hWndParent, false);
+            NativeWindowMethods.ForceForegroundWindow(hWndParent, false);
             if (hasParentForm && parentForm.TopMost != original)
                 parentForm.TopMost = original;
 
@@ -758,12 +744,12 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
 
             // An empty cell shows an empty string after the address instead of failing on a null
             // value.
-            var value = cnell.Value ?? "";
+            var value = cnell.Value is object[,] values ? string.Join(", ", values.Cast<object>()) : cnell.Value ?? "";
             var tooltipText = $"{address}:   {value}";
 
             // The tooltip is prefixed with the local-language function note only when one is
             // reported and it is not blank.
-            if (RangeExtensions.GetIsUsingLocalLanguageFunctions(cnell, out var usingLocalLanguageFunctions) && string.IsNullOrWhiteSpace(usingLocalLanguageFunctions) == false)
+            if (RangeExtensions.IsNamedRange(cnell, out var usingLocalLanguageFunctions) && string.IsNullOrWhiteSpace(usingLocalLanguageFunctions) == false)
             {
                 tooltipText = $"({usingLocalLanguageFunctions})  {tooltipText}";
             }
@@ -790,7 +776,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
         {
             if (toolTip1.Active)
             {
-                IWin32Window parent = this.Parent;
+                IWin32Window parent = this;
                 toolTip1.Hide(parent);
             }
         }
@@ -830,7 +816,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
             var hWndParent = new IntPtr(ServiceRegistry.GetAppServices().App.Hwnd);
             if (NativeWindowMethods.IsIconic(hWndParent))
                 NativeWindowMethods.ShowWindow(hWndParent, 9);
-            NativeWindowMethods.SetForegroundWindow(hWndParent, false);
+            NativeWindowMethods.ForceForegroundWindow(hWndParent, false);
             if (hasParentForm && parentForm.TopMost != original)
                 parentForm.TopMost = original;
 
