@@ -1,5 +1,5 @@
 // Stand-in for Excel-DNA (ExcelDna.Integration): the attributes that export an add-in's methods
-// to Excel as worksheet functions and commands.
+// to Excel as worksheet functions.
 using System;
 
 namespace ExcelDna.Integration

@@ -1,5 +1,5 @@
-// Stand-in for Excel-DNA (ExcelDna.Integration): a COM add-in that Excel tells of its own start
-// and shutdown.
+// Stand-in for Excel-DNA (ExcelDna.Integration): a COM add-in that Excel tells of its
+// shutdown.
 using System;
 
 namespace ExcelDna.Integration
