@@ -632,14 +632,7 @@ Namespace ExcelStandIn
         ''' <summary>A single cell's value; a 1-based two-dimensional array for a block.</summary>
         Public Property Value(Optional RangeValueDataType As Object = Nothing) As Object Implements Range.Value
             Get
-                If First.IsSingleCell Then Return Values.ToCom(Sheet.CellValue(First.Row1, First.Col1))
-                Dim result = Array.CreateInstance(GetType(Object), {First.Row2 - First.Row1 + 1, First.Col2 - First.Col1 + 1}, {1, 1})
-                For r = First.Row1 To First.Row2
-                    For c = First.Col1 To First.Col2
-                        result.SetValue(Values.ToCom(Sheet.CellValue(r, c)), r - First.Row1 + 1, c - First.Col1 + 1)
-                    Next
-                Next
-                Return result
+                Return PerCell(Function(r, c) Values.ToCom(Sheet.CellValue(r, c)))
             End Get
             Set(value As Object)
                 For Each cell In EachCell()
@@ -651,14 +644,7 @@ Namespace ExcelStandIn
         ''' <summary>A single cell's formula, or its constant as text; a 1-based array of those for a block.</summary>
         Public Property Formula As Object Implements Range.Formula
             Get
-                If Not First.IsSingleCell Then
-                    Dim result = Array.CreateInstance(GetType(Object), {First.Row2 - First.Row1 + 1, First.Col2 - First.Col1 + 1}, {1, 1})
-                    For Each cell In EachCell()
-                        result.SetValue(CellFormula(cell.Item1, cell.Item2), cell.Item1 - First.Row1 + 1, cell.Item2 - First.Col1 + 1)
-                    Next
-                    Return result
-                End If
-                Return CellFormula(First.Row1, First.Col1)
+                Return PerCell(Function(r, c) CellFormula(r, c))
             End Get
             Set(value As Object)
                 Dim text = CStr(value)
@@ -678,6 +664,18 @@ Namespace ExcelStandIn
                 Formula = value
             End Set
         End Property
+
+        ''' <summary>What item gives for the range's cell, or a 1-based array of it for each cell of a block.</summary>
+        Private Function PerCell(item As Func(Of Integer, Integer, Object)) As Object
+            If First.IsSingleCell Then Return item(First.Row1, First.Col1)
+            Dim result = Array.CreateInstance(GetType(Object), {First.Row2 - First.Row1 + 1, First.Col2 - First.Col1 + 1}, {1, 1})
+            For r = First.Row1 To First.Row2
+                For c = First.Col1 To First.Col2
+                    result.SetValue(item(r, c), r - First.Row1 + 1, c - First.Col1 + 1)
+                Next
+            Next
+            Return result
+        End Function
 
         Private Function CellFormula(row As Integer, column As Integer) As String
             Dim found = Sheet.Cell(row, column)
