@@ -81,7 +81,8 @@ namespace ExcelDna.Integration
         /// <summary>
         /// Calls a worksheet function by its Excel name, as Excel does: a reference goes to an
         /// argument that allows references and is read as its value for any other; values are
-        /// converted to the parameter's type; a missing argument takes the parameter's default.
+        /// converted to the parameter's type; a missing argument takes the parameter's default, or
+        /// the missing-argument marker where an object parameter has none.
         /// </summary>
         public static object Call(string name, params object[] args)
         {
@@ -97,7 +98,7 @@ namespace ExcelDna.Integration
                 if (arg is ExcelReference reference && !allowReference)
                     arg = reference.GetValue();
                 if (arg == Type.Missing)
-                    values[i] = parameters[i].HasDefaultValue ? parameters[i].DefaultValue : (parameters[i].ParameterType == typeof(object) ? arg : null);
+                    values[i] = parameters[i].HasDefaultValue ? parameters[i].DefaultValue : (parameters[i].ParameterType == typeof(object) ? ExcelMissing.Value : null);
                 else if (parameters[i].ParameterType == typeof(object))
                     values[i] = arg;
                 else

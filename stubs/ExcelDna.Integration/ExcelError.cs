@@ -14,6 +14,16 @@ namespace ExcelDna.Integration
         ExcelErrorNum = 36,
         ExcelErrorNA = 42
     }
+
+    /// <summary>What a function receives for an argument the caller left out.</summary>
+    public sealed class ExcelMissing
+    {
+        public static readonly ExcelMissing Value = new ExcelMissing();
+
+        private ExcelMissing()
+        {
+        }
+    }
 }
 
 namespace ExcelDna.Integration

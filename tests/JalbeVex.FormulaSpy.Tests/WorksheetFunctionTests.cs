@@ -92,12 +92,13 @@ namespace JalbeVex.FormulaSpy.Tests
                 AddInHost.Call("FD.Internal.CheckIfCellChanged", AddInHost.Reference("B2"), "B2");
                 AddInHost.Call("FD.Internal.CheckIfCellChanged", AddInHost.Reference("B2:C3"), "B2:C3");
                 AddInHost.Call("FD.Internal.CheckIfCellChanged", 5.0, "B2");
+                AddInHost.Call("FD.Internal.CheckIfCellChanged", AddInHost.Reference("B2"));
                 VolatilityHelperFunctions.BusySettingRangesToMonitorForChanges = true;
                 AddInHost.Call("FD.Internal.CheckIfCellChanged", AddInHost.Reference("B2"), "B2");
                 return reported;
             });
 
-            Assert.Equal("'[Book1]Sheet1'!B2;'[Book1]Sheet1'!B2:C3;", seen);
+            Assert.Equal("'[Book1]Sheet1'!B2;'[Book1]Sheet1'!B2:C3;'[Book1]Sheet1'!B2;", seen);
         }
 
         [Fact]
