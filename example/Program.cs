@@ -8,8 +8,10 @@ using System.Linq;
 using System.Windows.Forms;
 using ExcelDna.Integration;
 using ExcelStandIn;
+using JalbeVex.CommonForExcelAddins.Forms.Controls;
 using JalbeVex.FormulaSpy;
 using JalbeVex.FormulaSpy.FormulaTools.UserControls;
+using WorksheetMapping;
 using Excel = Microsoft.Office.Interop.Excel;
 
 internal static class Program
@@ -19,7 +21,9 @@ internal static class Program
   --call F A ...  calls the worksheet function F by its Excel name; an argument that is an
                   address (Sheet1!A1) is passed as a reference to that cell, a number as a number
   --show V CELL   shows the formula viewer V (slim or horizontal) for CELL in a window, as
-                  Excel shows a task pane; prints Excel's selection when the window is closed";
+                  Excel shows a task pane; prints Excel's selection when the window is closed
+  --show map      shows the worksheet map of the active sheet's cells, marking the columns and
+                  rows that hold formulas; prints the cells clicked";
 
     [STAThread]
     private static int Main(string[] args)
@@ -50,6 +54,8 @@ internal static class Program
                 Call(action[1], action.Skip(2).ToArray());
             else if (action[0] == "--show" && action.Length == 3)
                 Show(action[1], ((Excel.Application)excel).Range[action[2]]);
+            else if (action[0] == "--show" && action.Length == 2 && action[1] == "map")
+                ShowMap((Excel.Application)excel);
             else
                 Console.WriteLine(Usage);
             i = next < 0 ? args.Length : next;
@@ -77,6 +83,23 @@ internal static class Program
         Application.Run(pane);
         var selection = (Excel.Range)cell.Application.Selection;
         Console.WriteLine("Selection: {0}!{1}", selection.Worksheet.Name, selection.Address[false, false]);
+    }
+
+    private static void ShowMap(Excel.Application excel)
+    {
+        // As a host calls Init: the used range of the active sheet, with markers at the columns
+        // and rows of its formulas.
+        var sheet = (XlWorksheet)excel.ActiveSheet;
+        var used = sheet.CellMap.Keys.ToList();
+        var formulas = sheet.CellMap.Where(c => c.Value.Formula != null).Select(c => c.Key).ToList();
+        var pane = new Form { Text = "Worksheet map: " + sheet.Name, Width = 720, Height = 420 };
+        var map = new UcWorksheetMapContainer { Dock = DockStyle.Fill };
+        pane.Controls.Add(map);
+        map.Init(formulas.Select(c => c.Item2 - 1).Distinct().Select(c => new UcWorksheetMap.MapItem(c)).ToList(),
+            formulas.Select(c => c.Item1 - 1).Distinct().Select(r => new UcWorksheetMap.MapItem(r)).ToList(),
+            used.Max(c => c.Item2), used.Max(c => c.Item1));
+        map.delegate1_0 += cell => Console.WriteLine("Clicked: column {0}, row {1}", cell.method_0() + 1, cell.method_1() + 1);
+        Application.Run(pane);
     }
 
     private static void Call(string function, string[] arguments)

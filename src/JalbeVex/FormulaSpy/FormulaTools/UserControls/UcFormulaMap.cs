@@ -1,20 +1,12 @@
 using System.Security.Policy;
 using JalbeVex.Common.Models;
 using JalbeVex.Common.Models.BuildingBlockText;
-using JalbeVex.Common.Models.BuildingBlockText.RangeBlocks;
 using JalbeVex.Common.Parsers.FormulaParser;
 using JalbeVex.CommonForExcelAddins;
 using JalbeVex.CommonForExcelAddins.Parsers;
-using JalbeVex.Common.Services.Settings.Enumerators;
 using JalbeVex.CommonForExcelAddins.Services;
 using System.Windows.Forms;
-using JalbeVex.Common.Helpers;
-using JalbeVex.Common.Parsers.FormulaIntellisense;
 using JalbeVex.CommonForExcelAddins.ExtensionMethods;
-using JalbeVex.CommonForExcelAddins.Helpers;
-using JalbeVex.CommonForExcelAddins.Models;
-using JalbeVex.CommonForExcelAddins.Services.VersionManagement;
-using JalbeVex.CommonForExcelAddins.Services.VersionManagement.Properties;
 using JalbeVex.FormulaSpy.Services;
 
 namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
