@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using ExcelDna.Integration;
 using ExcelStandIn;
 using JalbeVex.FormulaSpy;
+using JalbeVex.FormulaSpy.Forms.UserControls;
 using JalbeVex.FormulaSpy.FormulaTools.UserControls;
 using Excel = Microsoft.Office.Interop.Excel;
 
@@ -18,7 +19,7 @@ internal static class Program
   CELL=ENTRY      types ENTRY into CELL: Sheet1!A1=5, B1==A1*2 (on the sheet named before)
   --call F A ...  calls the worksheet function F by its Excel name; an argument that is an
                   address (Sheet1!A1) is passed as a reference to that cell, a number as a number
-  --show V CELL   shows the formula viewer V (slim or horizontal) for CELL in a window, as
+  --show V CELL   shows the formula viewer V (slim, horizontal or tree) for CELL in a window, as
                   Excel shows a task pane; prints Excel's selection when the window is closed";
 
     [STAThread]
@@ -71,6 +72,14 @@ internal static class Program
             var slim = new UcFormulaSlim { Dock = DockStyle.Fill };
             pane.Controls.Add(slim);
             slim.SetFormula((string)cell.FormulaLocal, cell, false, new List<string>());
+        }
+        else if (viewer == "tree")
+        {
+            var tree = new UcFormulaTree { Dock = DockStyle.Fill };
+            pane.Controls.Add(tree);
+            pane.Height = 400;
+            tree.Refresh(cell.Worksheet.Name + "!" + cell.Address[false, false]);
+            tree.Expand();
         }
         else
             pane.Controls.Add(new UcFormulaHorizontal { Dock = DockStyle.Fill, IncludeBreakdownView = viewer == "breakdown", Cell = cell });

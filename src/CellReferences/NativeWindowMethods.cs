@@ -25,6 +25,14 @@ namespace CellReferences
         public static extern bool ShowWindow(IntPtr windowHandle, int command);
 
         [DllImport("user32.dll")]
+        public static extern bool ShowWindow(IntPtr windowHandle, WindowShowStyle command);
+
+        public enum WindowShowStyle
+        {
+            Restore = 9
+        }
+
+        [DllImport("user32.dll")]
         private static extern IntPtr GetForegroundWindow();
 
         [DllImport("user32.dll")]

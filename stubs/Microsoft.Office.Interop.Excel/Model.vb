@@ -198,6 +198,13 @@ Namespace ExcelStandIn
         Friend Shared Function IsMissing(value As Object) As Boolean
             Return value Is Nothing OrElse TypeOf value Is Missing
         End Function
+
+        ''' <summary>Activates the range's sheet and selects the range.</summary>
+        Public Sub [Goto](Optional Reference As Object = Nothing) Implements Application.Goto
+            Dim target = DirectCast(Reference, XlRange)
+            target.Sheet.Activate()
+            target.Select()
+        End Sub
     End Class
 
     Public Class XlCommandBar
@@ -522,6 +529,12 @@ Namespace ExcelStandIn
             If found.Formula Is Nothing Then Return found.Constant
             Return Evaluator.CellResult(Me, row, column, found.Formula)
         End Function
+
+        ''' <summary>Makes the sheet the active sheet of its workbook, and the workbook the active one.</summary>
+        Public Sub Activate() Implements Worksheet.Activate
+            Book.ActiveSheetItem = Me
+            Book.Activate()
+        End Sub
     End Class
 
     Public Class XlWindow

@@ -77,5 +77,10 @@ namespace JalbeVex.CommonForExcelAddins.ExtensionMethods
             string first = formulas.Cast<object>().First() as string;
             return first != null && first.StartsWith("=TABLE(", StringComparison.OrdinalIgnoreCase) && formulas.Cast<object>().All(f => first.Equals(f));
         }
+
+        public static string GetAddress(this Excel.Range range, bool rowAbsolute, bool columnAbsolute)
+        {
+            return range.Address[rowAbsolute, columnAbsolute];
+        }
     }
 }

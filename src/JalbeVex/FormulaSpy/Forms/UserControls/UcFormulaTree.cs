@@ -283,13 +283,13 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
 
             string formula = "";
             string text = "";
-            bool isInEditMode = cell.IsInEditMode();
+            bool isInEditMode = cell.IsSingleCellTableFormula();
 
             // While Excel is in edit mode, the text being typed is read. Text that starts with "="
             // is treated as a formula, and anything else is only shown as plain text.
             if (isInEditMode)
             {
-                var formulaLocal = this.Cell.FormulaLocal[1, 1] as string;
+                var formulaLocal = ((dynamic)this.Cell.FormulaLocal)[1, 1] as string;
                 if (formulaLocal != null && formulaLocal.StartsWith("="))
                     formula = formulaLocal;
                 else
@@ -325,12 +325,12 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
 
             // Activates the cell's workbook when no workbook is active, before any parsing.
             if (ServiceRegistry.GetAppServices().ActiveWorkbook == null)
-                cell.Worksheet.GetWorkbook().Activate();
+                cell.Worksheet.GetParentWorkbook().Activate();
 
             // Passes f and tokenIndex by ref, and f is passed on to FormulaTreeProcessor.Load and
             // shown in the formula box afterwards.
             var token = new GraphProcessor(ServiceRegistry.GetAppServices(), ref f, ref tokenIndex, ExcelDnaHelper.Instance.GetSheetNames(), cell2, ServiceRegistry.GetAppServices().NamesLocalLowerCase, ServiceRegistry.GetAppServices().WorkbookNamesLower, false, null)
-                .Process(false, true);
+                .GetAllTokensGraph(false, true);
 
             var lines = new FormulaTreeProcessor().Load(token, f, cell);
 
@@ -464,7 +464,7 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
 
             // Resets every character to regular black first, so only the selected part stays bold
             // and coloured.
-            richTextBoxFormula.SuspendLayoutEx();
+            richTextBoxFormula.SuspendRedraw();
 
             richTextBoxFormula.SelectAll();
             richTextBoxFormula.SelectionFont = defaultFont;
@@ -498,7 +498,7 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
 
             richTextBoxParamDesc.Rtf = s;
 
-            richTextBoxFormula.ResumeLayoutEx();
+            richTextBoxFormula.ResumeRedraw();
         }
 
         private void treeListView1_CellClick(object sender, CellClickEventArgs e)
@@ -544,9 +544,9 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
                 // application. Without "!" it is resolved against the worksheet of the displayed
                 // cell.
                 if (strCell.Contains("!"))
-                    range = Cell.Application.TryParseRange(strCell);
+                    range = Cell.Application.GetRangeByReference(strCell);
                 else
-                    range = Cell.Worksheet.TryParseRange(strCell);
+                    range = Cell.Worksheet.GetSheetRange(strCell);
 
                 if (range == null)
                     return;
