@@ -3,8 +3,10 @@
 // unloads it.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using ExcelDna.Integration;
 using ExcelStandIn;
@@ -19,7 +21,10 @@ internal static class Program
   --call F A ...  calls the worksheet function F by its Excel name; an argument that is an
                   address (Sheet1!A1) is passed as a reference to that cell, a number as a number
   --show V CELL   shows the formula viewer V (slim or horizontal) for CELL in a window, as
-                  Excel shows a task pane; prints Excel's selection when the window is closed";
+                  Excel shows a task pane; prints Excel's selection when the window is closed
+  --open NAME     opens a workbook NAME, as File > Open does
+  --watch SECONDS lets Excel run for SECONDS and prints what the add-in's watching reports
+  --services      prints what the add-in's Excel helper answers";
 
     [STAThread]
     private static int Main(string[] args)
@@ -50,6 +55,12 @@ internal static class Program
                 Call(action[1], action.Skip(2).ToArray());
             else if (action[0] == "--show" && action.Length == 3)
                 Show(action[1], ((Excel.Application)excel).Range[action[2]]);
+            else if (action[0] == "--open" && action.Length == 2)
+                Console.WriteLine("Opened " + excel.OpenWorkbook(action[1], "Sheet1").Name);
+            else if (action[0] == "--watch" && action.Length == 2)
+                Watch(helper, double.Parse(action[1], CultureInfo.InvariantCulture));
+            else if (action[0] == "--services")
+                Services(helper);
             else
                 Console.WriteLine(Usage);
             i = next < 0 ? args.Length : next;
@@ -77,6 +88,40 @@ internal static class Program
         Application.Run(pane);
         var selection = (Excel.Range)cell.Application.Selection;
         Console.WriteLine("Selection: {0}!{1}", selection.Worksheet.Name, selection.Address[false, false]);
+    }
+
+    private static bool watching;
+
+    private static void Watch(ExcelDnaHelper helper, double seconds)
+    {
+        if (!watching)
+        {
+            watching = true;
+            helper.OnNewWindowActivated += () => Console.WriteLine("Seen: window activated: " + helper.App.ActiveWindow.Caption);
+            helper.ViewWindowsChanged += () => Console.WriteLine("Seen: windows of the active workbook: " + helper.ViewWindowsCount);
+            helper.ZoomChanged += () => Console.WriteLine("Seen: visible range: " + helper.App.ActiveWindow.VisibleRange.Address[false, false]);
+            helper.CopyCells += text => Console.WriteLine("Seen: cells copied: " + text);
+            helper.RibbonHeightChanged += changed => Console.WriteLine("Seen: ribbon height changed");
+            helper.EditModeChanged += editing => Console.WriteLine("Seen: edit mode: " + editing);
+        }
+        // Excel's message loop: the add-in's timer, queued macros and forms run in it.
+        var clock = Stopwatch.StartNew();
+        while (clock.Elapsed.TotalSeconds < seconds)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        foreach (Form form in Application.OpenForms)
+            Console.WriteLine("Open window: " + form.Text + ": " + string.Join(" ", form.Controls.Cast<Control>().Select(c => c.Text)));
+    }
+
+    private static void Services(ExcelDnaHelper helper)
+    {
+        Console.WriteLine("LAMBDA, LET, UNIQUE available: {0}, {1}, {2}", helper.IsFunctionAvailable_Lambda, helper.IsFunctionAvailable_Let, helper.IsFunctionAvailable_Unique);
+        Console.WriteLine("Local name of SUM: " + helper.GetLocalFunctionNameLower("SUM") + "; active cell holds a formula: " + helper.ActiveCellIsFormula);
+        Excel.Workbook temp = helper.SharedTempWorkbook;
+        Console.WriteLine("Shared temp workbook: {0} (visible: {1}, saved: {2}); active workbook: {3}", temp.FullName, temp.Windows.Cast<Excel.Window>().First().Visible, temp.Saved, helper.ActiveWorkbookName);
+        Console.WriteLine("Workbooks: " + string.Join(", ", helper.WorkbookNames));
     }
 
     private static void Call(string function, string[] arguments)

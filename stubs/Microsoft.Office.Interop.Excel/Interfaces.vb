@@ -43,6 +43,7 @@ Namespace Microsoft.Office.Interop.Excel
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000001")>
     Public Interface Application
+        Inherits AppEvents_Event
         ReadOnly Property ActiveWorkbook As Workbook
         ReadOnly Property ActiveWindow As Window
         ReadOnly Property ActiveSheet As Object

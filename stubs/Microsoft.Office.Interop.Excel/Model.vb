@@ -69,7 +69,7 @@ Namespace ExcelStandIn
 
         Public ReadOnly Property ActiveWindow As Window Implements Application.ActiveWindow
             Get
-                Return If(_activeWorkbook Is Nothing, Nothing, _activeWorkbook.Window)
+                Return If(_activeWorkbook Is Nothing, Nothing, If(_activeWorkbook.ActiveWindowItem, _activeWorkbook.Window))
             End Get
         End Property
 
@@ -139,7 +139,7 @@ Namespace ExcelStandIn
         Public ReadOnly Property Item(Index As Object) As CommandBar Implements CommandBars.Item
             Get
                 If Not "Ribbon".Equals(Index) Then Throw NoSuchThing()
-                Return New XlCommandBar()
+                Return Ribbon
             End Get
         End Property
 
@@ -203,7 +203,7 @@ Namespace ExcelStandIn
     Public Class XlCommandBar
         Implements CommandBar
 
-        Public ReadOnly Property Height As Integer = 150 Implements CommandBar.Height
+        Public Property Height As Integer = 150 Implements CommandBar.Height
     End Class
 
     Public Class XlWorkbooks
@@ -234,7 +234,7 @@ Namespace ExcelStandIn
             While Named("Book" & number) IsNot Nothing
                 number += 1
             End While
-            Return app.AddWorkbook("Book" & number, "Sheet1")
+            Return app.Created(app.AddWorkbook("Book" & number, "Sheet1"))
         End Function
     End Class
 
@@ -293,7 +293,7 @@ Namespace ExcelStandIn
 
         Public ReadOnly Property Windows As Windows Implements Workbook.Windows
             Get
-                Return New XlList(Of XlWindow)(Function(w) CStr(w.Caption), {Window})
+                Return New XlList(Of XlWindow)(Function(w) CStr(w.Caption), {Window}.Concat(MoreWindows))
             End Get
         End Property
 
@@ -529,7 +529,7 @@ Namespace ExcelStandIn
 
         Private ReadOnly book As XlWorkbook
 
-        ''' <summary>The first row and column that the window shows; it shows 40 rows and 20 columns.</summary>
+        ''' <summary>The first row and column that the window shows; it shows 40 rows and 20 columns at 100% zoom.</summary>
         Public ScrollRow As Integer = 1, ScrollColumn As Integer = 1
 
         Friend Sub New(book As XlWorkbook)
@@ -538,12 +538,14 @@ Namespace ExcelStandIn
 
         Public ReadOnly Property VisibleRange As Range Implements Window.VisibleRange
             Get
-                Return New XlRange(book.ActiveSheetItem, {New Area(ScrollRow, ScrollColumn, ScrollRow + 39, ScrollColumn + 19)})
+                Return New XlRange(book.ActiveSheetItem, {New Area(ScrollRow, ScrollColumn, ScrollRow + 4000 \ Zoom - 1, ScrollColumn + 2000 \ Zoom - 1)})
             End Get
         End Property
 
+        ''' <summary>The workbook's name; "Book1:2" for its second window while it has more than one.</summary>
         Public ReadOnly Property Caption As Object Implements Window.Caption
             Get
+                If book.MoreWindows.Count > 0 Then Return book.Name & ":" & (book.MoreWindows.IndexOf(Me) + 2)
                 Return book.Name
             End Get
         End Property
@@ -655,10 +657,10 @@ Namespace ExcelStandIn
             End Set
         End Property
 
-        ''' <summary>This Excel speaks English, so the local formula is the formula.</summary>
+        ''' <summary>The formula with the function names of Excel's user interface language.</summary>
         Public Property FormulaLocal As Object Implements Range.FormulaLocal
             Get
-                Return Formula
+                Return LocalFunctionNames.ToLocal(Formula, Sheet.Book.Application.UILanguage)
             End Get
             Set(value As Object)
                 Formula = value

@@ -87,6 +87,37 @@ namespace JalbeVex.CommonForExcelAddins
             excelThreadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
         }
 
+        private System.Windows.Forms.Timer watchTimer;
+        private Thread updateCheckThread;
+
+        /// <summary>
+        /// Sets the watching going, on Excel's thread once the services are registered: the timer
+        /// that runs OnTick, the handlers of Excel's workbook open and new workbook events, the
+        /// function-name translations and the update check.
+        /// </summary>
+        public void StartWatching()
+        {
+            watchTimer = new System.Windows.Forms.Timer { Interval = 250 };
+            watchTimer.Tick += (sender, e) => OnTick();
+            watchTimer.Start();
+            App.WorkbookOpen += OnWorkbookOpen1;
+            App.NewWorkbook += OnNewWorkbook;
+            LoadFunctionTranslations();
+            StartUpdateCheck();
+        }
+
+        /// <summary>
+        /// Stops what StartWatching set going, while Excel can still be reached.
+        /// </summary>
+        public override void DisposeManagedResources()
+        {
+            if (watchTimer == null) return;
+            watchTimer.Dispose();
+            App.WorkbookOpen -= OnWorkbookOpen1;
+            App.NewWorkbook -= OnNewWorkbook;
+            updateCheckThread?.Abort();
+        }
+
         /// <summary>
         /// Keeps a reference to Excel's command bars for each workbook, so their events stay
         /// connected while the workbook is open.
@@ -459,7 +490,7 @@ namespace JalbeVex.CommonForExcelAddins
         {
             // The update check runs on a background thread only when CheckForUpdates allows it.
             if (!this.CheckForUpdates()) return;
-            new Thread(new ThreadStart(this.WaitThenCheckForUpdates)).Start();
+            (updateCheckThread = new Thread(new ThreadStart(this.WaitThenCheckForUpdates))).Start();
         }
         /// <summary>
         /// The check is due when both the assembly file and the last update check are at least one
@@ -902,7 +933,8 @@ namespace JalbeVex.CommonForExcelAddins
                         this.selectionColors.Add(System.Drawing.Color.FromArgb(192, 53, 62));
                         this.selectionColors.Add(System.Drawing.Color.FromArgb(129, 87, 183));
                         this.selectionColors.Add(System.Drawing.Color.FromArgb(0, 124, 32));
-                        this.selectionColors.Add(System.Drawing.Color.FromArgb(247, 235, 242));
+                        // Mended: was (247, 235, 242), almost white; Colors/ExcelPalettes.cs has this colour.
+                        this.selectionColors.Add(System.Drawing.Color.FromArgb(189, 62, 154));
                         this.selectionColors.Add(System.Drawing.Color.FromArgb(182, 73, 0)); 
                         this.selectionColors.Add(System.Drawing.Color.FromArgb(38, 115, 146));
                     }

@@ -21,6 +21,8 @@ namespace JalbeVex.FormulaSpy
             ExcelDnaHelper helper = ExcelDnaHelper.Instance;
             helper.BindToExcel();
             ServiceRegistry.Init(helper, new FileLogger(dataAccess.Folder), dataAccess);
+            helper.MySettings = new ExcelDnaHelpSettings(true, true, true, true, true, true);
+            helper.StartWatching();
 
             closeDetector = new ExcelCloseDetector();
             closeDetector.ExcelBeginShutdown += OnExcelBeginShutdown;
