@@ -19,7 +19,10 @@ internal static class Program
   --call F A ...  calls the worksheet function F by its Excel name; an argument that is an
                   address (Sheet1!A1) is passed as a reference to that cell, a number as a number
   --show V CELL   shows the formula viewer V (slim or horizontal) for CELL in a window, as
-                  Excel shows a task pane; prints Excel's selection when the window is closed";
+                  Excel shows a task pane; prints Excel's selection when the window is closed
+  --run COMMAND   runs one of the add-in's commands (macros) by name, as Application.Run does
+  --key KEY       presses KEY, written as Application.OnKey takes it (""^+{F2}"" is Ctrl+Shift+F2):
+                  runs the macro bound to it";
 
     [STAThread]
     private static int Main(string[] args)
@@ -39,6 +42,7 @@ internal static class Program
         ExcelDnaHelper helper = ExcelDnaHelper.Instance;
         Console.WriteLine("Active workbook: " + helper.ActiveWorkbook.Name);
         Console.WriteLine("Sheets: " + string.Join(", ", helper.GetSheetNames()));
+        Console.WriteLine("Keys: " + string.Join(", ", excel.KeyBindings.Select(b => b.Key + " runs " + b.Value)));
         foreach (Excel.Range cell in cells)
             Console.WriteLine("{0}!{1}: {2}  ->  {3}", cell.Worksheet.Name, cell.Address[false, false], cell.Formula, cell.Text);
 
@@ -50,6 +54,13 @@ internal static class Program
                 Call(action[1], action.Skip(2).ToArray());
             else if (action[0] == "--show" && action.Length == 3)
                 Show(action[1], ((Excel.Application)excel).Range[action[2]]);
+            else if (action[0] == "--run" && action.Length == 2)
+            {
+                Console.WriteLine("Running " + action[1]);
+                AddInHost.Run(action[1]);
+            }
+            else if (action[0] == "--key" && action.Length == 2)
+                Console.WriteLine("Pressed {0}: {1}", action[1], excel.PressKey(action[1]) is string macro ? "ran " + macro : "no macro is bound to it");
             else
                 Console.WriteLine(Usage);
             i = next < 0 ? args.Length : next;

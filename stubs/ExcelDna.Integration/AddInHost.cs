@@ -1,6 +1,6 @@
 // Stand-in for Excel-DNA's loader: loads an add-in assembly into the in-memory Excel
-// (ExcelStandIn) as Excel-DNA loads it into Excel: it registers the worksheet functions under their
-// Excel names and opens the add-in; it unloads it as Excel does when it closes.
+// (ExcelStandIn) as Excel-DNA loads it into Excel: it registers the worksheet functions and the
+// commands under their Excel names and opens the add-in; it unloads it as Excel does when it closes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,14 +16,16 @@ namespace ExcelDna.Integration
 
         private static readonly Dictionary<string, MethodInfo> functions = new Dictionary<string, MethodInfo>(StringComparer.OrdinalIgnoreCase);
 
+        private static readonly Dictionary<string, MethodInfo> commands = new Dictionary<string, MethodInfo>(StringComparer.OrdinalIgnoreCase);
+
         internal static readonly List<ExcelComAddIn> ComAddIns = new List<ExcelComAddIn>();
 
         /// <summary>The Excel the add-in is loaded in.</summary>
         public static XlApplication Excel { get; private set; }
 
         /// <summary>
-        /// On Excel's thread: registers the [ExcelFunction] methods, builds each IExcelAddIn class
-        /// of the assembly and calls AutoOpen.
+        /// On Excel's thread: registers the [ExcelFunction] and [ExcelCommand] methods, builds each
+        /// IExcelAddIn class of the assembly and calls AutoOpen.
         /// </summary>
         public static void Load(Assembly addIn, XlApplication excel)
         {
@@ -34,7 +36,11 @@ namespace ExcelDna.Integration
                 var function = method.GetCustomAttribute<ExcelFunctionAttribute>();
                 if (function != null)
                     functions[function.Name ?? method.Name] = method;
+                var command = method.GetCustomAttribute<ExcelCommandAttribute>();
+                if (command != null)
+                    commands[command.Name ?? method.Name] = method;
             }
+            excel.MacroRunner = Run;
             foreach (Type type in addIn.GetTypes().Where(t => typeof(IExcelAddIn).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract))
                 addIns.Add((IExcelAddIn)Activator.CreateInstance(type));
             foreach (IExcelAddIn loaded in addIns)
@@ -55,6 +61,7 @@ namespace ExcelDna.Integration
             addIns.Clear();
             ComAddIns.Clear();
             functions.Clear();
+            commands.Clear();
             ExcelAsyncUtil.Unbind();
             Excel = null;
         }
@@ -114,6 +121,18 @@ namespace ExcelDna.Integration
                 }
             }
             return method.Invoke(null, values);
+        }
+
+        /// <summary>
+        /// Runs a command by its Excel name, as Application.Run and a key bound by OnKey do; Excel
+        /// fails so for a name no add-in has registered.
+        /// </summary>
+        public static void Run(string name)
+        {
+            MethodInfo command;
+            if (!commands.TryGetValue(name, out command))
+                throw new System.Runtime.InteropServices.COMException("Cannot run the macro '" + name + "'.", unchecked((int)0x800A03EC));
+            command.Invoke(null, null);
         }
 
         /// <summary>

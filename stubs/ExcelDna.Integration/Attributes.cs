@@ -1,5 +1,5 @@
 // Stand-in for Excel-DNA (ExcelDna.Integration): the attributes that export an add-in's methods
-// to Excel as worksheet functions.
+// to Excel as worksheet functions and as commands (macros).
 using System;
 
 namespace ExcelDna.Integration
@@ -18,5 +18,11 @@ namespace ExcelDna.Integration
     public class ExcelArgumentAttribute : Attribute
     {
         public bool AllowReference { get; set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ExcelCommandAttribute : Attribute
+    {
+        public string Name { get; set; }
     }
 }

@@ -65,6 +65,7 @@ Namespace Microsoft.Office.Interop.Excel
         ReadOnly Property CommandBars As CommandBars
         ReadOnly Property Range(Cell1 As Object, Optional Cell2 As Object = Nothing) As Range
         Function Union(Arg1 As Range, Arg2 As Range) As Range
+        Sub OnKey(Key As String, Optional Procedure As Object = Nothing)
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000002")>

@@ -198,6 +198,28 @@ Namespace ExcelStandIn
         Friend Shared Function IsMissing(value As Object) As Boolean
             Return value Is Nothing OrElse TypeOf value Is Missing
         End Function
+
+        ''' <summary>The macro bound to each key by OnKey; keys as OnKey writes them, such as "^+{F2}".</summary>
+        Public ReadOnly KeyBindings As New Dictionary(Of String, String)(StringComparer.OrdinalIgnoreCase)
+
+        ''' <summary>Runs a macro by name (Application.Run); the add-in loader supplies it.</summary>
+        Public MacroRunner As Action(Of String)
+
+        ''' <summary>Binds the key to the macro; a missing procedure gives the key back to Excel.</summary>
+        Public Sub OnKey(Key As String, Optional Procedure As Object = Nothing) Implements Application.OnKey
+            If IsMissing(Procedure) Then
+                KeyBindings.Remove(Key)
+            Else
+                KeyBindings(Key) = CStr(Procedure)
+            End If
+        End Sub
+
+        ''' <summary>What pressing a key does: runs the macro bound to it. Gives that macro, or Nothing when none is bound.</summary>
+        Public Function PressKey(key As String) As String
+            Dim macro As String = Nothing
+            If KeyBindings.TryGetValue(key, macro) AndAlso macro <> "" Then MacroRunner(macro)
+            Return macro
+        End Function
     End Class
 
     Public Class XlCommandBar

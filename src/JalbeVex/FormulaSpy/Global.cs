@@ -1,9 +1,12 @@
+using System.Collections.Generic;
 using ExcelDna.Integration;
 using HostSupport;
 using JalbeVex.Common;
 using JalbeVex.Common.Services;
 using JalbeVex.CommonForExcelAddins;
 using JalbeVex.CommonForExcelAddins.Utilities;
+using JalbeVex.FormulaSpy.FormulaTools.Ribbon;
+using JalbeVex.FormulaSpy.Shortcuts;
 
 namespace JalbeVex.FormulaSpy
 {
@@ -15,6 +18,8 @@ namespace JalbeVex.FormulaSpy
     {
         private static ExcelCloseDetector closeDetector;
 
+        private static readonly Dictionary<string, FormulaToolManager> formulaToolManagers = new Dictionary<string, FormulaToolManager>();
+
         public static void Init()
         {
             SettingsDataAccess dataAccess = new SettingsDataAccess(UpdateHelper.RegSection);
@@ -25,6 +30,18 @@ namespace JalbeVex.FormulaSpy
             closeDetector = new ExcelCloseDetector();
             closeDetector.ExcelBeginShutdown += OnExcelBeginShutdown;
             ExcelComAddInHelper.LoadComAddIn(closeDetector);
+            ShortcutManager.Init();
+        }
+
+        /// <summary>
+        /// The formula tools of a workbook, made on first use.
+        /// </summary>
+        public static FormulaToolManager GetFormulaToolManager(string workbookId)
+        {
+            FormulaToolManager manager;
+            if (!formulaToolManagers.TryGetValue(workbookId, out manager))
+                formulaToolManagers[workbookId] = manager = new FormulaToolManager();
+            return manager;
         }
 
         public static void Killresources()
@@ -32,6 +49,11 @@ namespace JalbeVex.FormulaSpy
             ExcelDnaHelperBase.IsKilling = true;
             if (closeDetector != null)
                 closeDetector.ExcelBeginShutdown -= OnExcelBeginShutdown;
+            formulaToolManagers.Clear();
+            // The keys go back to Excel while it can still be told; the saved keys stay.
+            foreach (ShortcutManager.Command command in ShortcutManager.Shortcuts.Keys)
+                ShortcutManager.ClearShortcut(command);
+            ShortcutManager.KillResources();
             ExcelDnaHelper.Kill();
             ServiceRegistry.Kill();
         }

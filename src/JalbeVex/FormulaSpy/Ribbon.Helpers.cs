@@ -112,5 +112,10 @@ namespace JalbeVex.FormulaSpy
         public IntPtr AppHwndPtr => AppHwndCached;
 
         public string LicenseEmail => ServiceRegistry.GetDataAccess().LicenseEmail;
+
+        /// <summary>
+        /// The active workbook's name, which Excel keeps unique among the open workbooks.
+        /// </summary>
+        public string ActiveWorkbookId => ActiveWorkbook?.Name;
     }
 }

@@ -68,5 +68,10 @@ namespace JalbeVex.Common.Services
         IntPtr AppHwndPtr { get; }
 
         string LicenseEmail { get; }
+
+        /// <summary>
+        /// Tells the active workbook from the other open ones.
+        /// </summary>
+        string ActiveWorkbookId { get; }
     }
 }

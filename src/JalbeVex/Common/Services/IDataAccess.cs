@@ -26,5 +26,9 @@ namespace JalbeVex.Common.Services
         string UpdateAddress { get; }
 
         bool TryUpdateSetting(string key, string value);
+
+        string ShortcutKeys_ShowPrecedentsExplorer { get; }
+
+        string ShortcutKeys_ShowDependentsExplorer { get; }
     }
 }

@@ -54,6 +54,10 @@ namespace JalbeVex.Common.Services
 
         public string UpdateAddress => XmlSettingsHelper.GetString(root, "UpdateAddress", "");
 
+        public string ShortcutKeys_ShowPrecedentsExplorer => XmlSettingsHelper.GetString(root, "ShortcutKeys_ShowPrecedentsExplorer", "");
+
+        public string ShortcutKeys_ShowDependentsExplorer => XmlSettingsHelper.GetString(root, "ShortcutKeys_ShowDependentsExplorer", "");
+
         public bool TryUpdateSetting(string key, string value)
         {
             try

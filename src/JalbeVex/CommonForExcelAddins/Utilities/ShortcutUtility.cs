@@ -22,8 +22,9 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
                 // Order matters: braces are stripped first, so only the wrappers added below
                 // survive; "{107}" (the Add key) becomes "{+}" and brackets are wrapped because
                 // SendKeys treats "+", "[" and "]" as special. Example: "^+A" gives
-                // "{CTRL}{SHIFT}A".
-                return keys.Replace("{", "").Replace("}", "").Replace("^", "{CTRL}").Replace("+", "{SHIFT}").Replace("%", "{ALT}").Replace("{107}", "{+}").Replace("[", "{[}").Replace("]", "{]}");
+                // "{CTRL}{SHIFT}A". Mended: it replaced "{107}", which the stripping had already
+                // made "107", so the Add key never became "{+}".
+                return keys.Replace("{", "").Replace("}", "").Replace("^", "{CTRL}").Replace("+", "{SHIFT}").Replace("%", "{ALT}").Replace("107", "{+}").Replace("[", "{[}").Replace("]", "{]}");
             }
 
             /// <summary>
