@@ -20,9 +20,12 @@ internal static class Program
                   address (Sheet1!A1) is passed as a reference to that cell, a number as a number
   --show V CELL   shows the formula viewer V (slim or horizontal) for CELL in a window, as
                   Excel shows a task pane; prints Excel's selection when the window is closed
+  --select CELL   selects CELL (Sheet1!C1), as the user does
   --run COMMAND   runs one of the add-in's commands (macros) by name, as Application.Run does
   --key KEY       presses KEY, written as Application.OnKey takes it (""^+{F2}"" is Ctrl+Shift+F2):
-                  runs the macro bound to it";
+                  runs the macro bound to it
+                  After --run and --key, Excel goes on until the windows the command opened are
+                  closed, then the example prints Excel's selection";
 
     [STAThread]
     private static int Main(string[] args)
@@ -54,13 +57,19 @@ internal static class Program
                 Call(action[1], action.Skip(2).ToArray());
             else if (action[0] == "--show" && action.Length == 3)
                 Show(action[1], ((Excel.Application)excel).Range[action[2]]);
+            else if (action[0] == "--select" && action.Length == 2)
+                Select(((Excel.Application)excel).Range[action[1]]);
             else if (action[0] == "--run" && action.Length == 2)
             {
                 Console.WriteLine("Running " + action[1]);
                 AddInHost.Run(action[1]);
+                WaitForWindows(excel);
             }
             else if (action[0] == "--key" && action.Length == 2)
+            {
                 Console.WriteLine("Pressed {0}: {1}", action[1], excel.PressKey(action[1]) is string macro ? "ran " + macro : "no macro is bound to it");
+                WaitForWindows(excel);
+            }
             else
                 Console.WriteLine(Usage);
             i = next < 0 ? args.Length : next;
@@ -74,8 +83,7 @@ internal static class Program
     private static void Show(string viewer, Excel.Range cell)
     {
         // The user has the cell selected, as when Excel shows a pane for it.
-        cell.Worksheet.Select();
-        cell.Select();
+        Select(cell);
         var pane = new Form { Text = "Formula viewer: " + cell.Worksheet.Name + "!" + cell.Address[false, false], Width = 720, Height = 260 };
         if (viewer == "slim")
         {
@@ -88,6 +96,22 @@ internal static class Program
         Application.Run(pane);
         var selection = (Excel.Range)cell.Application.Selection;
         Console.WriteLine("Selection: {0}!{1}", selection.Worksheet.Name, selection.Address[false, false]);
+    }
+
+    private static void Select(Excel.Range cell)
+    {
+        cell.Worksheet.Select();
+        cell.Select();
+    }
+
+    private static void WaitForWindows(XlApplication excel)
+    {
+        var windows = Application.OpenForms.Cast<Form>().ToList();
+        foreach (Form window in windows)
+            Application.Run(window);
+        var selection = (Excel.Range)((Excel.Application)excel).Selection;
+        if (windows.Count > 0)
+            Console.WriteLine("Selection: {0}!{1}", selection.Worksheet.Name, selection.Address[false, false]);
     }
 
     private static void Call(string function, string[] arguments)

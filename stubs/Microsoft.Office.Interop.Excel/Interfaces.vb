@@ -66,6 +66,7 @@ Namespace Microsoft.Office.Interop.Excel
         ReadOnly Property Range(Cell1 As Object, Optional Cell2 As Object = Nothing) As Range
         Function Union(Arg1 As Range, Arg2 As Range) As Range
         Sub OnKey(Key As String, Optional Procedure As Object = Nothing)
+        Function Intersect(Arg1 As Range, Arg2 As Range, Optional Arg3 As Object = Nothing, Optional Arg4 As Object = Nothing, Optional Arg5 As Object = Nothing, Optional Arg6 As Object = Nothing, Optional Arg7 As Object = Nothing, Optional Arg8 As Object = Nothing, Optional Arg9 As Object = Nothing, Optional Arg10 As Object = Nothing, Optional Arg11 As Object = Nothing, Optional Arg12 As Object = Nothing, Optional Arg13 As Object = Nothing, Optional Arg14 As Object = Nothing, Optional Arg15 As Object = Nothing, Optional Arg16 As Object = Nothing, Optional Arg17 As Object = Nothing, Optional Arg18 As Object = Nothing, Optional Arg19 As Object = Nothing, Optional Arg20 As Object = Nothing, Optional Arg21 As Object = Nothing, Optional Arg22 As Object = Nothing, Optional Arg23 As Object = Nothing, Optional Arg24 As Object = Nothing, Optional Arg25 As Object = Nothing, Optional Arg26 As Object = Nothing, Optional Arg27 As Object = Nothing, Optional Arg28 As Object = Nothing, Optional Arg29 As Object = Nothing, Optional Arg30 As Object = Nothing) As Range
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000002")>
@@ -110,6 +111,7 @@ Namespace Microsoft.Office.Interop.Excel
         ReadOnly Property Range(Cell1 As Object, Optional Cell2 As Object = Nothing) As Range
         ReadOnly Property Cells As Range
         Function Evaluate(Name As Object) As Object
+        ReadOnly Property UsedRange As Range
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000006")>

@@ -42,10 +42,10 @@ namespace JalbeVex.FormulaSpy.Tests
             string seen = AddInDomain.Run(() =>
             {
                 XlApplication excel = AddInDomain.LoadInto("Sheet1!A1=1");
-                return Bound(excel) + " | " + excel.PressKey("^{101}") + " | " + excel.PressKey("^6");
+                return Bound(excel) + " | " + excel.PressKey("^{101}") + " " + Application.OpenForms[0].Text + " | " + excel.PressKey("^6");
             });
 
-            Assert.Equal("^{101}:ShowPrecedentsExplorer ^5:ShowPrecedentsExplorer | ShowPrecedentsExplorer | ", seen);
+            Assert.Equal("^{101}:ShowPrecedentsExplorer ^5:ShowPrecedentsExplorer | ShowPrecedentsExplorer Precedents of Sheet1!A1 | ", seen);
         }
 
         [Fact]

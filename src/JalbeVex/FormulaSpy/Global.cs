@@ -49,6 +49,8 @@ namespace JalbeVex.FormulaSpy
             ExcelDnaHelperBase.IsKilling = true;
             if (closeDetector != null)
                 closeDetector.ExcelBeginShutdown -= OnExcelBeginShutdown;
+            foreach (FormulaToolManager manager in formulaToolManagers.Values)
+                manager.Dispose();
             formulaToolManagers.Clear();
             // The keys go back to Excel while it can still be told; the saved keys stay.
             foreach (ShortcutManager.Command command in ShortcutManager.Shortcuts.Keys)
