@@ -29,7 +29,13 @@ internal static class Program
                   rows that hold formulas; prints the cells clicked
   --open NAME     opens a workbook NAME, as File > Open does
   --watch SECONDS lets Excel run for SECONDS and prints what the add-in's watching reports
-  --services      prints what the add-in's Excel helper answers";
+  --services      prints what the add-in's Excel helper answers
+  --select CELL   selects CELL (Sheet1!C1), as the user does
+  --run COMMAND   runs one of the add-in's commands (macros) by name, as Application.Run does
+  --key KEY       presses KEY, written as Application.OnKey takes it (""^+{F2}"" is Ctrl+Shift+F2):
+                  runs the macro bound to it
+                  After --run and --key, Excel goes on until the windows the command opened are
+                  closed, then the example prints Excel's selection";
 
     [STAThread]
     private static int Main(string[] args)
@@ -49,6 +55,7 @@ internal static class Program
         ExcelDnaHelper helper = ExcelDnaHelper.Instance;
         Console.WriteLine("Active workbook: " + helper.ActiveWorkbook.Name);
         Console.WriteLine("Sheets: " + string.Join(", ", helper.GetSheetNames()));
+        Console.WriteLine("Keys: " + string.Join(", ", excel.KeyBindings.Select(b => b.Key + " runs " + b.Value)));
         foreach (Excel.Range cell in cells)
             Console.WriteLine("{0}!{1}: {2}  ->  {3}", cell.Worksheet.Name, cell.Address[false, false], cell.Formula, cell.Text);
 
@@ -68,6 +75,19 @@ internal static class Program
                 Watch(helper, double.Parse(action[1], CultureInfo.InvariantCulture));
             else if (action[0] == "--services")
                 Services(helper);
+            else if (action[0] == "--select" && action.Length == 2)
+                Select(((Excel.Application)excel).Range[action[1]]);
+            else if (action[0] == "--run" && action.Length == 2)
+            {
+                Console.WriteLine("Running " + action[1]);
+                AddInHost.Run(action[1]);
+                WaitForWindows(excel);
+            }
+            else if (action[0] == "--key" && action.Length == 2)
+            {
+                Console.WriteLine("Pressed {0}: {1}", action[1], excel.PressKey(action[1]) is string macro ? "ran " + macro : "no macro is bound to it");
+                WaitForWindows(excel);
+            }
             else
                 Console.WriteLine(Usage);
             i = next < 0 ? args.Length : next;
@@ -81,8 +101,7 @@ internal static class Program
     private static void Show(string viewer, Excel.Range cell)
     {
         // The user has the cell selected, as when Excel shows a pane for it.
-        cell.Worksheet.Select();
-        cell.Select();
+        Select(cell);
         var pane = new Form { Text = "Formula viewer: " + cell.Worksheet.Name + "!" + cell.Address[false, false], Width = 720, Height = 260 };
         if (viewer == "slim")
         {
@@ -154,6 +173,22 @@ internal static class Program
         Excel.Workbook temp = helper.SharedTempWorkbook;
         Console.WriteLine("Shared temp workbook: {0} (visible: {1}, saved: {2}); active workbook: {3}", temp.FullName, temp.Windows.Cast<Excel.Window>().First().Visible, temp.Saved, helper.ActiveWorkbookName);
         Console.WriteLine("Workbooks: " + string.Join(", ", helper.WorkbookNames));
+    }
+
+    private static void Select(Excel.Range cell)
+    {
+        cell.Worksheet.Select();
+        cell.Select();
+    }
+
+    private static void WaitForWindows(XlApplication excel)
+    {
+        var windows = Application.OpenForms.Cast<Form>().ToList();
+        foreach (Form window in windows)
+            Application.Run(window);
+        var selection = (Excel.Range)((Excel.Application)excel).Selection;
+        if (windows.Count > 0)
+            Console.WriteLine("Selection: {0}!{1}", selection.Worksheet.Name, selection.Address[false, false]);
     }
 
     private static void Call(string function, string[] arguments)

@@ -23,7 +23,7 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
                 // survive; "{107}" (the Add key) becomes "{+}" and brackets are wrapped because
                 // SendKeys treats "+", "[" and "]" as special. Example: "^+A" gives
                 // "{CTRL}{SHIFT}A".
-                return keys.Replace("{", "").Replace("}", "").Replace("^", "{CTRL}").Replace("+", "{SHIFT}").Replace("%", "{ALT}").Replace("{107}", "{+}").Replace("[", "{[}").Replace("]", "{]}");
+                return keys.Replace("{", "").Replace("}", "").Replace("^", "{CTRL}").Replace("+", "{SHIFT}").Replace("%", "{ALT}").Replace("107", "{+}").Replace("[", "{[}").Replace("]", "{]}");
             }
 
             /// <summary>
