@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using ExcelDna.Integration;
 using ExcelStandIn;
 using JalbeVex.FormulaSpy;
+using JalbeVex.FormulaSpy.Forms;
 using JalbeVex.FormulaSpy.FormulaTools.UserControls;
 using Excel = Microsoft.Office.Interop.Excel;
 
@@ -19,7 +20,9 @@ internal static class Program
   --call F A ...  calls the worksheet function F by its Excel name; an argument that is an
                   address (Sheet1!A1) is passed as a reference to that cell, a number as a number
   --show V CELL   shows the formula viewer V (slim or horizontal) for CELL in a window, as
-                  Excel shows a task pane; prints Excel's selection when the window is closed";
+                  Excel shows a task pane; prints Excel's selection when the window is closed
+  --show lambda CELL  opens the Create-LAMBDA dialog on CELL; prints the workbook's names
+                  when it is closed";
 
     [STAThread]
     private static int Main(string[] args)
@@ -65,6 +68,13 @@ internal static class Program
         // The user has the cell selected, as when Excel shows a pane for it.
         cell.Worksheet.Select();
         cell.Select();
+        if (viewer == "lambda")
+        {
+            Application.Run(new FormLambdaCreate());
+            foreach (Excel.Name name in cell.Application.ActiveWorkbook.Names)
+                Console.WriteLine("Name {0}: {1}", name.Name, name.RefersTo);
+            return;
+        }
         var pane = new Form { Text = "Formula viewer: " + cell.Worksheet.Name + "!" + cell.Address[false, false], Width = 720, Height = 260 };
         if (viewer == "slim")
         {

@@ -19,6 +19,12 @@ namespace CellReferences
         public static extern bool IsIconic(IntPtr windowHandle);
 
         /// <summary>
+        /// Flashes the window's caption once; invert false gives the caption back its own state.
+        /// </summary>
+        [DllImport("user32.dll")]
+        public static extern bool FlashWindow(IntPtr windowHandle, bool invert);
+
+        /// <summary>
         /// command is a SW_ value, such as 9 to restore a minimised window.
         /// </summary>
         [DllImport("user32.dll")]

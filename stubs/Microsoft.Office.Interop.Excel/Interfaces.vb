@@ -65,6 +65,7 @@ Namespace Microsoft.Office.Interop.Excel
         ReadOnly Property CommandBars As CommandBars
         ReadOnly Property Range(Cell1 As Object, Optional Cell2 As Object = Nothing) As Range
         Function Union(Arg1 As Range, Arg2 As Range) As Range
+        ReadOnly Property Names As Names
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000002")>
@@ -157,6 +158,7 @@ Namespace Microsoft.Office.Interop.Excel
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000009")>
     Public Interface Names
         Inherits IEnumerable
+        Function Add(Optional Name As Object = Nothing, Optional RefersTo As Object = Nothing, Optional Visible As Object = Nothing, Optional MacroType As Object = Nothing, Optional ShortcutKey As Object = Nothing, Optional Category As Object = Nothing, Optional NameLocal As Object = Nothing, Optional RefersToLocal As Object = Nothing, Optional CategoryLocal As Object = Nothing, Optional RefersToR1C1 As Object = Nothing, Optional RefersToR1C1Local As Object = Nothing) As Name
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-00000000000A")>

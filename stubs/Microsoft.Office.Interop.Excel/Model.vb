@@ -12,7 +12,7 @@ Imports Microsoft.Office.Interop.Excel
 
 Namespace ExcelStandIn
 
-    Public Class XlApplication
+    Partial Public Class XlApplication
         Implements Application, CommandBars, LanguageSettings
 
         Public ReadOnly WorkbookList As New XlWorkbooks(Me)
@@ -276,7 +276,7 @@ Namespace ExcelStandIn
         End Property
 
         ''' <summary>The workbook's defined names.</summary>
-        Public ReadOnly NameList As New XlList(Of XlName)(Function(name) name.Name)
+        Public ReadOnly NameList As New XlNames()
 
         Public ReadOnly Property Names As Names Implements Workbook.Names
             Get
@@ -371,7 +371,7 @@ Namespace ExcelStandIn
 
     ''' <summary>A collection of Excel's: counted, walked through, and read by 1-based position or by name.</summary>
     Public Class XlList(Of T)
-        Implements Names, Windows
+        Implements Windows
 
         Public ReadOnly Items As New List(Of T)
         Private ReadOnly nameOfItem As Func(Of T, String)

@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Forms;
 
 namespace JalbeVex.Common.Services
 {
@@ -26,5 +27,16 @@ namespace JalbeVex.Common.Services
         string UpdateAddress { get; }
 
         bool TryUpdateSetting(string key, string value);
+
+        /// <summary>
+        /// Keeps the form's size and position, and extra, a text of the form's own (null for none).
+        /// </summary>
+        void UpsertFormSettings(Form form, string extra);
+
+        /// <summary>
+        /// Gives the form the size and position kept for it, if any; extra is what was kept with
+        /// them, null when nothing was.
+        /// </summary>
+        void ApplyFormSettings(Form form, out string extra);
     }
 }

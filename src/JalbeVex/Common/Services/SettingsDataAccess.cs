@@ -1,5 +1,8 @@
 using System;
+using System.Drawing;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using System.Xml;
 using Colors;
 
@@ -65,6 +68,28 @@ namespace JalbeVex.Common.Services
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Kept under the form's name as "x,y,width,height;extra"; a minimised or maximised form
+        /// keeps its normal bounds.
+        /// </summary>
+        public void UpsertFormSettings(Form form, string extra)
+        {
+            Rectangle bounds = form.WindowState == FormWindowState.Normal ? form.Bounds : form.RestoreBounds;
+            Write(form.Name, string.Join(",", bounds.X, bounds.Y, bounds.Width, bounds.Height) + ";" + extra);
+        }
+
+        public void ApplyFormSettings(Form form, out string extra)
+        {
+            extra = null;
+            string[] kept = XmlSettingsHelper.GetString(root, form.Name, "").Split(new[] { ';' }, 2);
+            if (kept.Length < 2)
+                return;
+            int[] bounds = kept[0].Split(',').Select(int.Parse).ToArray();
+            extra = kept[1];
+            form.StartPosition = FormStartPosition.Manual;
+            form.Bounds = new Rectangle(bounds[0], bounds[1], bounds[2], bounds[3]);
         }
 
         private void Write(string key, object value)

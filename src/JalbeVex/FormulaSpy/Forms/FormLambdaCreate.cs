@@ -2,13 +2,9 @@ namespace JalbeVex.FormulaSpy.Forms
 {
     using Common.Forms.UserControls;
     using Common.Models.BuildingBlockText;
-    using JalbeVex.KernelN;
-    using CommonForExcelAddins.AppFocusHelper;
     using CommonForExcelAddins.Forms.Controls;
     using CommonForExcelAddins.Parsers;
-    using FormsHelpers;
     using FormulaTools.UserControls;
-    using HelpersXll;
     using HostSupport;
     using CellReferences;
     using System;
@@ -303,7 +299,9 @@ namespace JalbeVex.FormulaSpy.Forms
 
             // Each placeholder is "{name}", which is Name.Length + 2 characters long. The offset
             // arithmetic used on deletion depends on this exact width.
-            this.ModifiedFormula = this.ModifiedFormula.Substring(0, start) + "{" + name + "}" +
+            // Mended: the placeholder had the name as typed, so a name matching an existing variable
+            // in another case stayed "{name}" in the LAMBDA text; it takes the variable's name.
+            this.ModifiedFormula = this.ModifiedFormula.Substring(0, start) + "{" + variable.Name + "}" +
                                    this.ModifiedFormula.Substring(start + length);
 
             this.PopulateLambdaFunction();
@@ -358,6 +356,10 @@ namespace JalbeVex.FormulaSpy.Forms
                         // the left, keep their Start.
                         foreach (var item in positions.Where(p => p.Start > pos.Start && p.CreationTime > pos.CreationTime).ToList())
                             item.Start += diff;
+                        // Mended: a later span enclosing the placeholder kept its length, so its
+                        // replay cut text after it (removing X from "={Y}+B1", Y = "{X}*2", gave "={Y}B1").
+                        foreach (var item in positions.Where(p => p.Start <= pos.Start && p.Start + p.Length >= pos.Start + pos.ParentVariable.Name.Length + 2 && p.CreationTime > pos.CreationTime).ToList())
+                            item.Length += diff;
                         continue;
                     }
                     var start = pos.Start;
@@ -452,7 +454,7 @@ namespace JalbeVex.FormulaSpy.Forms
                 = new GraphProcessor(ServiceRegistry.GetAppServices(),
                     ref formulaText, ref currentRow, ServiceRegistry.GetAppServices().GetSheetNames(), null, names,
                     ServiceRegistry.GetAppServices().WorkbookNamesLower, false, VariableNamesLower);
-            contentProcessor.Process(true, true);
+            contentProcessor.GetAllTokensGraph(true, true);
 
             if (Variables.Count == 0)
             {
