@@ -12,6 +12,7 @@ using ExcelDna.Integration;
 using ExcelStandIn;
 using JalbeVex.CommonForExcelAddins.Forms.Controls;
 using JalbeVex.FormulaSpy;
+using JalbeVex.FormulaSpy.Forms;
 using JalbeVex.FormulaSpy.Forms.UserControls;
 using JalbeVex.FormulaSpy.FormulaTools.UserControls;
 using WorksheetMapping;
@@ -35,7 +36,9 @@ internal static class Program
   --key KEY       presses KEY, written as Application.OnKey takes it (""^+{F2}"" is Ctrl+Shift+F2):
                   runs the macro bound to it
                   After --run and --key, Excel goes on until the windows the command opened are
-                  closed, then the example prints Excel's selection";
+                  closed, then the example prints Excel's selection
+  --show lambda CELL  opens the Create-LAMBDA dialog on CELL; prints the workbook's names
+                  when it is closed";
 
     [STAThread]
     private static int Main(string[] args)
@@ -102,6 +105,13 @@ internal static class Program
     {
         // The user has the cell selected, as when Excel shows a pane for it.
         Select(cell);
+        if (viewer == "lambda")
+        {
+            Application.Run(new FormLambdaCreate());
+            foreach (Excel.Name name in cell.Application.ActiveWorkbook.Names)
+                Console.WriteLine("Name {0}: {1}", name.Name, name.RefersTo);
+            return;
+        }
         var pane = new Form { Text = "Formula viewer: " + cell.Worksheet.Name + "!" + cell.Address[false, false], Width = 720, Height = 260 };
         if (viewer == "slim")
         {
