@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using ExcelDna.Integration;
 using ExcelStandIn;
 using JalbeVex.FormulaSpy;
+using JalbeVex.FormulaSpy.AuditTools.Detective;
 using JalbeVex.FormulaSpy.FormulaTools.UserControls;
 using Excel = Microsoft.Office.Interop.Excel;
 
@@ -19,7 +20,12 @@ internal static class Program
   --call F A ...  calls the worksheet function F by its Excel name; an argument that is an
                   address (Sheet1!A1) is passed as a reference to that cell, a number as a number
   --show V CELL   shows the formula viewer V (slim or horizontal) for CELL in a window, as
-                  Excel shows a task pane; prints Excel's selection when the window is closed";
+                  Excel shows a task pane; prints Excel's selection when the window is closed
+  --show inspector  shows the workbook inspector in a window; prints its sheet when closed
+  --comment CELL TEXT, --name NAME REFERS_TO, --chart CELL SERIES_FORMULA,
+  --validate CELL list|custom RULE, --connection NAME TYPE CONNECTION QUERY CELLS
+                  put a comment, a name, a chart, a validation rule (list: Yes,No or =A1:A3),
+                  a connection (TYPE: ODBC, OLEDB, ...) into the workbook";
 
     [STAThread]
     private static int Main(string[] args)
@@ -50,6 +56,22 @@ internal static class Program
                 Call(action[1], action.Skip(2).ToArray());
             else if (action[0] == "--show" && action.Length == 3)
                 Show(action[1], ((Excel.Application)excel).Range[action[2]]);
+            else if (action[0] == "--show" && action.Length == 2 && action[1] == "inspector")
+                ShowInspector(excel);
+            else if (action[0] == "--comment" && action.Length == 3)
+                ((XlRange)((Excel.Application)excel).Range[action[1]]).AddComment(action[2]);
+            else if (action[0] == "--name" && action.Length == 3)
+                ((XlWorkbook)excel.ActiveWorkbook).AddName(action[1], action[2]);
+            else if (action[0] == "--chart" && action.Length == 3)
+            {
+                var cell = (XlRange)((Excel.Application)excel).Range[action[1]];
+                cell.Sheet.AddChart(cell, action[2]);
+            }
+            else if (action[0] == "--validate" && action.Length == 4)
+                ((XlRange)((Excel.Application)excel).Range[action[1]]).Validate(action[2] == "list" ? Excel.XlDVType.xlValidateList : Excel.XlDVType.xlValidateCustom, action[3]);
+            else if (action[0] == "--connection" && action.Length == 6)
+                ((XlWorkbook)excel.ActiveWorkbook).ConnectionList.Items.Add(new XlConnection(action[1],
+                    (Excel.XlConnectionType)Enum.Parse(typeof(Excel.XlConnectionType), "xlConnectionType" + action[2].ToUpperInvariant()), action[3], action[4], (XlRange)((Excel.Application)excel).Range[action[5]]));
             else
                 Console.WriteLine(Usage);
             i = next < 0 ? args.Length : next;
@@ -77,6 +99,20 @@ internal static class Program
         Application.Run(pane);
         var selection = (Excel.Range)cell.Application.Selection;
         Console.WriteLine("Selection: {0}!{1}", selection.Worksheet.Name, selection.Address[false, false]);
+    }
+
+    private static void ShowInspector(XlApplication excel)
+    {
+        var pane = new Form { Text = "Workbook Detective", Width = 800, Height = 560 };
+        pane.Controls.Add(new CommentsViewer { Dock = DockStyle.Fill });
+        Application.Run(pane);
+        XlWorksheet saved = ((XlWorkbook)excel.ActiveWorkbook).Sheet("Workbook Detective");
+        if (saved == null)
+            return;
+        Console.WriteLine("Sheet Workbook Detective:");
+        var rows = (object[,])((Excel.Worksheet)saved).UsedRange.Value;
+        for (int row = 1; row <= rows.GetLength(0); row++)
+            Console.WriteLine(string.Join(" | ", Enumerable.Range(1, rows.GetLength(1)).Select(column => rows[row, column])));
     }
 
     private static void Call(string function, string[] arguments)

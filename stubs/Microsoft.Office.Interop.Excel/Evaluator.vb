@@ -27,8 +27,9 @@ Namespace ExcelStandIn
             {"#NULL!", -2146826288}, {"#DIV/0!", -2146826281}, {"#VALUE!", -2146826273}, {"#REF!", -2146826265},
             {"#NAME?", -2146826259}, {"#NUM!", -2146826252}, {"#N/A", -2146826246}}
 
-        ''' <summary>What a typed entry means: a number, TRUE/FALSE, an error value, or text.</summary>
+        ''' <summary>What a typed entry means: a number, TRUE/FALSE, an error value, or text ('12 is the text 12).</summary>
         Public Function FromEntry(text As String) As Object
+            If text.StartsWith("'") Then Return text.Substring(1)
             Dim number As Double
             If Double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, number) Then Return number
             If text.Equals("TRUE", StringComparison.OrdinalIgnoreCase) Then Return True

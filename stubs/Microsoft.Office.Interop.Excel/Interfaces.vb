@@ -65,6 +65,7 @@ Namespace Microsoft.Office.Interop.Excel
         ReadOnly Property CommandBars As CommandBars
         ReadOnly Property Range(Cell1 As Object, Optional Cell2 As Object = Nothing) As Range
         Function Union(Arg1 As Range, Arg2 As Range) As Range
+        Function Intersect(Arg1 As Range, Arg2 As Range, Optional Arg3 As Object = Nothing, Optional Arg4 As Object = Nothing, Optional Arg5 As Object = Nothing, Optional Arg6 As Object = Nothing, Optional Arg7 As Object = Nothing, Optional Arg8 As Object = Nothing, Optional Arg9 As Object = Nothing, Optional Arg10 As Object = Nothing, Optional Arg11 As Object = Nothing, Optional Arg12 As Object = Nothing, Optional Arg13 As Object = Nothing, Optional Arg14 As Object = Nothing, Optional Arg15 As Object = Nothing, Optional Arg16 As Object = Nothing, Optional Arg17 As Object = Nothing, Optional Arg18 As Object = Nothing, Optional Arg19 As Object = Nothing, Optional Arg20 As Object = Nothing, Optional Arg21 As Object = Nothing, Optional Arg22 As Object = Nothing, Optional Arg23 As Object = Nothing, Optional Arg24 As Object = Nothing, Optional Arg25 As Object = Nothing, Optional Arg26 As Object = Nothing, Optional Arg27 As Object = Nothing, Optional Arg28 As Object = Nothing, Optional Arg29 As Object = Nothing, Optional Arg30 As Object = Nothing) As Range
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000002")>
@@ -91,6 +92,7 @@ Namespace Microsoft.Office.Interop.Excel
         Sub Activate()
         Sub SaveAs(Optional Filename As Object = Nothing, Optional FileFormat As Object = Nothing, Optional Password As Object = Nothing, Optional WriteResPassword As Object = Nothing, Optional ReadOnlyRecommended As Object = Nothing, Optional CreateBackup As Object = Nothing, Optional AccessMode As XlSaveAsAccessMode = XlSaveAsAccessMode.xlNoChange)
         Sub Close(Optional SaveChanges As Object = Nothing)
+        ReadOnly Property Connections As Connections
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000004")>
@@ -98,21 +100,27 @@ Namespace Microsoft.Office.Interop.Excel
         Inherits IEnumerable
         ReadOnly Property Count As Integer
         Default ReadOnly Property Item(Index As Object) As Object
+        Function Add() As Object
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000005")>
     Public Interface Worksheet
-        ReadOnly Property Name As String
+        Property Name As String
         ReadOnly Property Parent As Object
         Property Visible As XlSheetVisibility
         Sub [Select](Optional Replace As Object = Nothing)
         ReadOnly Property Range(Cell1 As Object, Optional Cell2 As Object = Nothing) As Range
         ReadOnly Property Cells As Range
         Function Evaluate(Name As Object) As Object
+        ReadOnly Property UsedRange As Range
+        Sub Activate()
+        ReadOnly Property ListObjects As ListObjects
+        Function ChartObjects() As Object
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000006")>
     Public Interface Range
+        Inherits IEnumerable
         ReadOnly Property Worksheet As Worksheet
         ReadOnly Property Address(Optional RowAbsolute As Object = Nothing, Optional ColumnAbsolute As Object = Nothing, Optional ReferenceStyle As XlReferenceStyle = XlReferenceStyle.xlA1, Optional External As Object = Nothing, Optional RelativeTo As Object = Nothing) As String
         Default ReadOnly Property Item(RowIndex As Object, Optional ColumnIndex As Object = Nothing) As Object
@@ -131,6 +139,15 @@ Namespace Microsoft.Office.Interop.Excel
         <System.Runtime.CompilerServices.Dynamic> ReadOnly Property HasFormula As <System.Runtime.CompilerServices.Dynamic> Object
         Sub [Select]()
         Sub Show()
+        ReadOnly Property Areas As Areas
+        ReadOnly Property Columns As Range
+        ReadOnly Property Rows As Range
+        ReadOnly Property Comment As Comment
+        ReadOnly Property Errors As Errors
+        ReadOnly Property Validation As Validation
+        Function SpecialCells(Type As XlCellType) As Range
+        Function Clear() As Object
+        Property Value2 As Object
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000007")>
@@ -150,8 +167,7 @@ Namespace Microsoft.Office.Interop.Excel
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000008")>
     Public Interface Chart
-        ReadOnly Property Name As String
-        ReadOnly Property Parent As Object
+        Inherits _Chart
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000009")>
@@ -164,6 +180,7 @@ Namespace Microsoft.Office.Interop.Excel
         ReadOnly Property Name As String
         ReadOnly Property NameLocal As String
         ReadOnly Property RefersTo As Object
+        ReadOnly Property Parent As Object
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-00000000000B")>

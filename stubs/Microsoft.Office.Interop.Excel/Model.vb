@@ -91,7 +91,7 @@ Namespace ExcelStandIn
         Public ReadOnly Property Selection As Object Implements Application.Selection
             Get
                 Dim sheet = TryCast(ActiveSheet, XlWorksheet)
-                Return If(sheet Is Nothing, Nothing, sheet.Selection)
+                Return If(sheet Is Nothing, Nothing, If(sheet.SelectedObject, sheet.Selection))
             End Get
         End Property
 
@@ -253,6 +253,7 @@ Namespace ExcelStandIn
             _name = name
             _fullName = name
             Window = New XlWindow(Me)
+            SheetList.Book = Me
         End Sub
 
         Public ReadOnly Property Name As String Implements Workbook.Name
@@ -286,7 +287,7 @@ Namespace ExcelStandIn
 
         ''' <summary>Defines a name; refersTo is a formula such as "=Sheet1!$A$1".</summary>
         Public Function AddName(name As String, refersTo As String) As XlName
-            Dim defined As New XlName(name, refersTo)
+            Dim defined As New XlName(name, refersTo) With {.Book = Me}
             NameList.Items.Add(defined)
             Return defined
         End Function
@@ -448,7 +449,7 @@ Namespace ExcelStandIn
         Implements Worksheet
 
         Public ReadOnly Book As XlWorkbook
-        Private ReadOnly _name As String
+        Private _name As String
         Public ReadOnly CellMap As New Dictionary(Of (Integer, Integer), XlCell)
         Public Selection As XlRange
 
@@ -458,10 +459,13 @@ Namespace ExcelStandIn
             Selection = New XlRange(Me, {New Area(1, 1, 1, 1)})
         End Sub
 
-        Public ReadOnly Property Name As String Implements Worksheet.Name
+        Public Property Name As String Implements Worksheet.Name
             Get
                 Return _name
             End Get
+            Set(value As String)
+                _name = value
+            End Set
         End Property
 
         Public ReadOnly Property Parent As Object Implements Worksheet.Parent
@@ -729,6 +733,7 @@ Namespace ExcelStandIn
         Public Sub [Select]() Implements Range.Select
             If Application.ActiveSheet IsNot Sheet Then Throw XlApplication.NoSuchThing()
             Sheet.Selection = Me
+            Sheet.SelectedObject = Nothing
         End Sub
 
         ''' <summary>Scrolls the window of the range's workbook so that the range is in view.</summary>

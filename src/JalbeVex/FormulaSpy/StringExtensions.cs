@@ -10,5 +10,15 @@ namespace JalbeVex.FormulaSpy
         public static bool IsLong(this string value) => long.TryParse(value, out _);
 
         public static bool IsDouble(this string value) => double.TryParse(value, out _);
+
+        /// <summary>
+        /// The sheet part of a reference, unquoted: 'C:\d\[a.xlsx]My S'!$A$1 gives C:\d\[a.xlsx]My S;
+        /// empty for a reference without one.
+        /// </summary>
+        public static string StripRelativeRangePrefix(this string address)
+        {
+            int bang = address.LastIndexOf('!');
+            return bang < 0 ? "" : address.Substring(0, bang).Trim('\'');
+        }
     }
 }

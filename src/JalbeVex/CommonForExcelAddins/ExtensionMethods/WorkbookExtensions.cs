@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using HostSupport;
+using JalbeVex.CommonForExcelAddins.Parsers;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace JalbeVex.CommonForExcelAddins.ExtensionMethods
@@ -34,6 +37,80 @@ namespace JalbeVex.CommonForExcelAddins.ExtensionMethods
         public static IEnumerable<Excel.Window> smethod_10(Excel.Workbook workbook)
         {
             return workbook.Windows.Cast<Excel.Window>();
+        }
+
+        /// <summary>
+        /// One series of a chart whose formula refers to another workbook.
+        /// </summary>
+        public class ChartWrapper
+        {
+            private Excel.Chart chart;
+            private readonly string formula;
+
+            public ChartWrapper(Excel.Chart chart, string formula)
+            {
+                this.chart = chart;
+                this.formula = formula;
+            }
+
+            /// <summary>
+            /// The chart.
+            /// </summary>
+            public Excel.Chart method_0()
+            {
+                return chart;
+            }
+
+            /// <summary>
+            /// The series formula.
+            /// </summary>
+            public string method_2()
+            {
+                return formula;
+            }
+
+            public void Clear()
+            {
+                chart = null;
+            }
+        }
+
+        /// <summary>
+        /// The cells, names and chart series of the workbook whose formulas refer to other
+        /// workbooks, by the workbook as the formula names it: a file name, or a path and file name
+        /// ("C:\d\a.xlsx" for 'C:\d\[a.xlsx]S1'!A1).
+        /// </summary>
+        public static Dictionary<string, List<object>> FindExternallLinkCells(this Excel.Workbook workbook, bool cellFormulas, bool names, bool charts)
+        {
+            var links = new Dictionary<string, List<object>>(StringComparer.OrdinalIgnoreCase);
+            foreach (Excel.Worksheet sheet in workbook.Worksheets)
+            {
+                if (cellFormulas)
+                    foreach (Excel.Range cell in sheet.UsedRange)
+                        if (cell.HasFormula)
+                            AddLinks(links, (string)cell.FormulaLocal, cell);
+                if (charts)
+                    foreach (Excel.ChartObject chartObject in (Excel.ChartObjects)sheet.ChartObjects())
+                        foreach (Excel.Series series in (Excel.SeriesCollection)chartObject.Chart.SeriesCollection())
+                            AddLinks(links, series.Formula, new ChartWrapper(chartObject.Chart, series.Formula));
+            }
+            if (names)
+                foreach (Excel.Name name in workbook.Names)
+                    AddLinks(links, (string)name.RefersTo, name);
+            return links;
+        }
+
+        private static void AddLinks(Dictionary<string, List<object>> links, string formula, object user)
+        {
+            int readUpTo = 0;
+            var graph = new GraphProcessor(ServiceRegistry.GetAppServices(), ref formula, ref readUpTo, null, null, null, null, false, null);
+            foreach (string file in graph.Refs.Select(r => r.Address).Where(a => a.IndexOf(']') > 0)
+                         .Select(a => a.Substring(0, a.IndexOf(']')).Replace("[", "").Trim('\'')).Distinct(StringComparer.OrdinalIgnoreCase))
+            {
+                if (!links.TryGetValue(file, out List<object> users))
+                    links.Add(file, users = new List<object>());
+                users.Add(user);
+            }
         }
     }
 }

@@ -244,6 +244,8 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
             // SearchLocation from the combo texts.
             comboBoxSearchLocation.SelectedIndex = (int)Common.Enums.SearchLocations.AllSheets;
             comboBoxFind.SelectedIndex = (int)CellDisplayTypes.Errors;
+            // Mended: a change of "Look in" is read as well (only a change of Find was).
+            comboBoxSearchLocation.SelectedIndexChanged += comboBoxFind_SelectedIndexChanged;
 
             checkBoxErrorsEmptyCellReferences.Checked = false;
             checkBoxErrorsFormulas.Checked = true;
@@ -415,7 +417,10 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                             {
                                 // Intersect with UsedRange limits the comment scan to cells that
                                 // hold content; a null result means the sheet contributes no node.
-                                var visibleRange = ServiceRegistry.GetAppServices().App.Intersect(rngToSearch, ws.UsedRange);
+                                // Mended: only the cells with a comment are scanned (it listed every
+                                // used cell).
+                                var commented = rngToSearch.SpecialCellsWrapper(XlCellType.xlCellTypeComments);
+                                var visibleRange = commented == null ? null : ServiceRegistry.GetAppServices().App.Intersect(commented, ws.UsedRange);
                                 
                                 if (visibleRange != null)
                                 {
@@ -668,7 +673,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                 }
                 else if (SearchLocation == Common.Enums.SearchLocations.AllSheets)
                 {
-                    foreach (var ws in ExcelDnaHelper.Instance.App.GetWorksheetObjects())
+                    foreach (var ws in ExcelDnaHelper.Instance.App.GetWorksheets())
                         rngsToSearch.Add(((Worksheet)ws).UsedRange);
                 }
 
@@ -858,7 +863,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                         rng, localNames, workbookNames, false, null);
                                     var iRange = new InternalRange(rng, sheetName);
                                     isheet.InternalRanges.Add(iRange);
-                                    var refPositions = gp.list_0;
+                                    var refPositions = gp.Refs;
                                     
                                     foreach (var ex in refPositions)
                                     {
@@ -889,7 +894,8 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                                 dir = string.Empty;
                                             }
 
-                                            if (file.ToLowerInvariant().Contains(file.ToLowerInvariant()))
+                                            // Mended: compares with the file being processed (it compared file with itself).
+                                            if (file.ToLowerInvariant().Equals(efl.FileName.ToLowerInvariant()))
                                             {
                                                 // The text after "]" is split on "!" into sheet and
                                                 // address; e.g. "S1'!$A$1" gives sheet "S1" and
@@ -986,7 +992,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                 var pos = -1;
                                 var gp = new CommonForExcelAddins.Parsers.GraphProcessor(ServiceRegistry.GetAppServices(), ref formula, ref pos,
                                     sheetNames, null, localNames, workbookNames, false, null);
-                                var refPositions = gp.list_0;
+                                var refPositions = gp.Refs;
                                 
                                 foreach (var rng in refPositions)
                                 {
@@ -1068,7 +1074,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                 var formula = c.method_2().ToString(); // Must be a local variable to pass as ref to arg
                                 var pos = -1;
                                 var gp = new CommonForExcelAddins.Parsers.GraphProcessor(ServiceRegistry.GetAppServices(), ref formula, ref pos, sheetNames, null, localNames, workbookNames, false, null);
-                                var refPositions = gp.list_0;
+                                var refPositions = gp.Refs;
                                 
                                 foreach (var rng in refPositions)
                                 {
@@ -1138,7 +1144,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                             var formula = c.method_2().ToString(); // Must be a local variable to pass as ref to arg
                             var pos = -1;
                             var gp = new CommonForExcelAddins.Parsers.GraphProcessor(ServiceRegistry.GetAppServices(), ref formula, ref pos, sheetNames, null, localNames, workbookNames, false, null);
-                            var refPositions = gp.list_0;
+                            var refPositions = gp.Refs;
                             
                             foreach (var rng in refPositions)
                             {
@@ -1162,7 +1168,8 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                         dir = string.Empty;
                                     }
 
-                                    if (file.ToLowerInvariant().Contains(file.ToLowerInvariant()))
+                                    // Mended: compares with the file being processed (it compared file with itself).
+                                    if (file.ToLowerInvariant().Equals(efl.FileName.ToLowerInvariant()))
                                     {
                                         var sheetRange = rng.Address.Substring(endFileNamePos).Split(new[] { '!' });
                                         var externalSheetName = sheetRange[0].Trim(new[] { '\'' });
@@ -1223,7 +1230,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                         var formula = n.RefersTo.ToString();
                         var pos = -1;
                         var gp = new CommonForExcelAddins.Parsers.GraphProcessor(ServiceRegistry.GetAppServices(), ref formula, ref pos, sheetNames, null, localNames, workbookNames, false, null);
-                        var refPositions = gp.list_0;
+                        var refPositions = gp.Refs;
                         
                         foreach (var rng in refPositions)
                         {
@@ -1372,7 +1379,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                     var iSheetNode = usedByNode.Nodes.Add(string.Format(@"{0}   ({1} cells)", iSheet.SheetName, iSheet.InternalRanges.Count));
 
                     // Single throws unless exactly one worksheet carries this name.
-                    iSheetNode.SelectedImageIndex = iSheetNode.ImageIndex = ((Worksheet)ExcelDnaHelper.Instance.App.GetWorksheetObjects().Single(w => w is Worksheet && ((Worksheet)w).Name == iSheet.SheetName)).Visible == XlSheetVisibility.xlSheetVisible
+                    iSheetNode.SelectedImageIndex = iSheetNode.ImageIndex = ((Worksheet)ExcelDnaHelper.Instance.App.GetWorksheets().Single(w => w is Worksheet && ((Worksheet)w).Name == iSheet.SheetName)).Visible == XlSheetVisibility.xlSheetVisible
                                                                                 ? (int)ImageIndexes.Sheet
                                                                                 : (int)ImageIndexes.HiddenSheet;
 
@@ -1573,7 +1580,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
 
                             var worksheet = default(Worksheet);
 
-                            foreach (var s in ExcelDnaHelper.Instance.App.GetWorksheetObjects())
+                            foreach (var s in ExcelDnaHelper.Instance.App.GetWorksheets())
                             {
                                 // The match ignores case, while the filters above compare sheet
                                 // names exactly.
@@ -1690,8 +1697,10 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                     // only leave the tooltip shorter.
                     if (conn.ODBCConnection != null)
                     {
-                        tt += string.Format(string.Format("\nConnection: {0}", conn.ODBCConnection.Connection));
-                        tt += string.Format(string.Format("\n\nQuery: {0}", conn.ODBCConnection.CommandText));
+                        // Mended: the text is no longer used as a format itself, which failed on
+                        // the braces of "DRIVER={...}".
+                        tt += string.Format("\nConnection: {0}", conn.ODBCConnection.Connection);
+                        tt += string.Format("\n\nQuery: {0}", conn.ODBCConnection.CommandText);
                     }
                 }
                 catch
@@ -1988,7 +1997,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
         private void buttonSaveToSheet_Click(object sender, EventArgs e)
         {
             var outputSheetName = "Workbook Detective";
-            var sh = ((Worksheet)ExcelDnaHelper.Instance.App.GetWorksheetObjects().SingleOrDefault(s => s is Worksheet && ((Worksheet)s).Name == outputSheetName));
+            var sh = ((Worksheet)ExcelDnaHelper.Instance.App.GetWorksheets().SingleOrDefault(s => s is Worksheet && ((Worksheet)s).Name == outputSheetName));
 
             if (sh == null)
             {
@@ -2047,6 +2056,8 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                 rng.Value2 = (object)values;
                 t = sh.ListObjects.Add(XlListObjectSourceType.xlSrcRange,
                         rng, null, XlYesNoGuess.xlYes, missing);
+                // Mended: the table is named, so that the next save finds and deletes it.
+                t.Name = "WorkbookDetectiveResultTable";
             }
             finally
             {
@@ -2237,6 +2248,10 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                 if (nd.Nodes.Count == 0)
                     nd.Remove();
             }
+
+            // Mended: the sweep above removed the "No Cells Found" node too.
+            if (treeView1.Nodes.Count == 0)
+                treeView1.Nodes.Add("No Cells Found");
 
             #endregion
 
@@ -2885,6 +2900,9 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
             // imageList1
             // 
             this.imageList1.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("imageList1.ImageStream")));
+            // Missing art: the .resx holds no image stream, so 14 blank images stand for it.
+            for (var i = 0; i < 14; i++)
+                this.imageList1.Images.Add(new System.Drawing.Bitmap(16, 16));
             this.imageList1.TransparentColor = System.Drawing.Color.Transparent;
             this.imageList1.Images.SetKeyName(0, "sheet.png");
             this.imageList1.Images.SetKeyName(1, "charts_color.png");
