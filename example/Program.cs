@@ -12,6 +12,7 @@ using ExcelDna.Integration;
 using ExcelStandIn;
 using JalbeVex.CommonForExcelAddins.Forms.Controls;
 using JalbeVex.FormulaSpy;
+using JalbeVex.FormulaSpy.AuditTools.Detective;
 using JalbeVex.FormulaSpy.Forms;
 using JalbeVex.FormulaSpy.Forms.UserControls;
 using JalbeVex.FormulaSpy.FormulaTools.UserControls;
@@ -38,7 +39,13 @@ internal static class Program
                   After --run and --key, Excel goes on until the windows the command opened are
                   closed, then the example prints Excel's selection
   --show lambda CELL  opens the Create-LAMBDA dialog on CELL; prints the workbook's names
-                  when it is closed";
+                  when it is closed
+
+  --show inspector  shows the workbook inspector in a window; prints its sheet when closed
+  --comment CELL TEXT, --name NAME REFERS_TO, --chart CELL SERIES_FORMULA,
+  --validate CELL list|custom RULE, --connection NAME TYPE CONNECTION QUERY CELLS
+                  put a comment, a name, a chart, a validation rule (list: Yes,No or =A1:A3),
+                  a connection (TYPE: ODBC, OLEDB, ...) into the workbook";
 
     [STAThread]
     private static int Main(string[] args)
@@ -91,6 +98,22 @@ internal static class Program
                 Console.WriteLine("Pressed {0}: {1}", action[1], excel.PressKey(action[1]) is string macro ? "ran " + macro : "no macro is bound to it");
                 WaitForWindows(excel);
             }
+            else if (action[0] == "--show" && action.Length == 2 && action[1] == "inspector")
+                ShowInspector(excel);
+            else if (action[0] == "--comment" && action.Length == 3)
+                ((XlRange)((Excel.Application)excel).Range[action[1]]).AddComment(action[2]);
+            else if (action[0] == "--name" && action.Length == 3)
+                ((XlWorkbook)excel.ActiveWorkbook).AddName(action[1], action[2]);
+            else if (action[0] == "--chart" && action.Length == 3)
+            {
+                var cell = (XlRange)((Excel.Application)excel).Range[action[1]];
+                cell.Sheet.AddChart(cell, action[2]);
+            }
+            else if (action[0] == "--validate" && action.Length == 4)
+                ((XlRange)((Excel.Application)excel).Range[action[1]]).Validate(action[2] == "list" ? Excel.XlDVType.xlValidateList : Excel.XlDVType.xlValidateCustom, action[3]);
+            else if (action[0] == "--connection" && action.Length == 6)
+                ((XlWorkbook)excel.ActiveWorkbook).ConnectionList.Items.Add(new XlConnection(action[1],
+                    (Excel.XlConnectionType)Enum.Parse(typeof(Excel.XlConnectionType), "xlConnectionType" + action[2].ToUpperInvariant()), action[3], action[4], (XlRange)((Excel.Application)excel).Range[action[5]]));
             else
                 Console.WriteLine(Usage);
             i = next < 0 ? args.Length : next;
@@ -199,6 +222,20 @@ internal static class Program
         var selection = (Excel.Range)((Excel.Application)excel).Selection;
         if (windows.Count > 0)
             Console.WriteLine("Selection: {0}!{1}", selection.Worksheet.Name, selection.Address[false, false]);
+    }
+
+    private static void ShowInspector(XlApplication excel)
+    {
+        var pane = new Form { Text = "Workbook Detective", Width = 800, Height = 560 };
+        pane.Controls.Add(new CommentsViewer { Dock = DockStyle.Fill });
+        Application.Run(pane);
+        XlWorksheet saved = ((XlWorkbook)excel.ActiveWorkbook).Sheet("Workbook Detective");
+        if (saved == null)
+            return;
+        Console.WriteLine("Sheet Workbook Detective:");
+        var rows = (object[,])((Excel.Worksheet)saved).UsedRange.Value;
+        for (int row = 1; row <= rows.GetLength(0); row++)
+            Console.WriteLine(string.Join(" | ", Enumerable.Range(1, rows.GetLength(1)).Select(column => rows[row, column])));
     }
 
     private static void Call(string function, string[] arguments)
