@@ -299,8 +299,6 @@ namespace JalbeVex.FormulaSpy.Forms
 
             // Each placeholder is "{name}", which is Name.Length + 2 characters long. The offset
             // arithmetic used on deletion depends on this exact width.
-            // Mended: the placeholder had the name as typed, so a name matching an existing variable
-            // in another case stayed "{name}" in the LAMBDA text; it takes the variable's name.
             this.ModifiedFormula = this.ModifiedFormula.Substring(0, start) + "{" + variable.Name + "}" +
                                    this.ModifiedFormula.Substring(start + length);
 
@@ -356,8 +354,6 @@ namespace JalbeVex.FormulaSpy.Forms
                         // the left, keep their Start.
                         foreach (var item in positions.Where(p => p.Start > pos.Start && p.CreationTime > pos.CreationTime).ToList())
                             item.Start += diff;
-                        // Mended: a later span enclosing the placeholder kept its length, so its
-                        // replay cut text after it (removing X from "={Y}+B1", Y = "{X}*2", gave "={Y}B1").
                         foreach (var item in positions.Where(p => p.Start <= pos.Start && p.Start + p.Length >= pos.Start + pos.ParentVariable.Name.Length + 2 && p.CreationTime > pos.CreationTime).ToList())
                             item.Length += diff;
                         continue;

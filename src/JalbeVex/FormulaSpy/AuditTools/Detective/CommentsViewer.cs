@@ -244,7 +244,6 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
             // SearchLocation from the combo texts.
             comboBoxSearchLocation.SelectedIndex = (int)Common.Enums.SearchLocations.AllSheets;
             comboBoxFind.SelectedIndex = (int)CellDisplayTypes.Errors;
-            // Mended: a change of "Look in" is read as well (only a change of Find was).
             comboBoxSearchLocation.SelectedIndexChanged += comboBoxFind_SelectedIndexChanged;
 
             checkBoxErrorsEmptyCellReferences.Checked = false;
@@ -417,8 +416,6 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                             {
                                 // Intersect with UsedRange limits the comment scan to cells that
                                 // hold content; a null result means the sheet contributes no node.
-                                // Mended: only the cells with a comment are scanned (it listed every
-                                // used cell).
                                 var commented = rngToSearch.SpecialCellsWrapper(XlCellType.xlCellTypeComments);
                                 var visibleRange = commented == null ? null : ServiceRegistry.GetAppServices().App.Intersect(commented, ws.UsedRange);
                                 
@@ -894,7 +891,6 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                                 dir = string.Empty;
                                             }
 
-                                            // Mended: compares with the file being processed (it compared file with itself).
                                             if (file.ToLowerInvariant().Equals(efl.FileName.ToLowerInvariant()))
                                             {
                                                 // The text after "]" is split on "!" into sheet and
@@ -1168,7 +1164,6 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                         dir = string.Empty;
                                     }
 
-                                    // Mended: compares with the file being processed (it compared file with itself).
                                     if (file.ToLowerInvariant().Equals(efl.FileName.ToLowerInvariant()))
                                     {
                                         var sheetRange = rng.Address.Substring(endFileNamePos).Split(new[] { '!' });
@@ -1697,8 +1692,6 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                     // only leave the tooltip shorter.
                     if (conn.ODBCConnection != null)
                     {
-                        // Mended: the text is no longer used as a format itself, which failed on
-                        // the braces of "DRIVER={...}".
                         tt += string.Format("\nConnection: {0}", conn.ODBCConnection.Connection);
                         tt += string.Format("\n\nQuery: {0}", conn.ODBCConnection.CommandText);
                     }
@@ -2056,7 +2049,6 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                 rng.Value2 = (object)values;
                 t = sh.ListObjects.Add(XlListObjectSourceType.xlSrcRange,
                         rng, null, XlYesNoGuess.xlYes, missing);
-                // Mended: the table is named, so that the next save finds and deletes it.
                 t.Name = "WorkbookDetectiveResultTable";
             }
             finally
@@ -2249,7 +2241,6 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                     nd.Remove();
             }
 
-            // Mended: the sweep above removed the "No Cells Found" node too.
             if (treeView1.Nodes.Count == 0)
                 treeView1.Nodes.Add("No Cells Found");
 
