@@ -59,6 +59,7 @@ internal static class Program
         }
         var excel = new XlApplication();
         var cells = excel.AddWorkbook("Book1").Enter(entries);
+        Excel.Application app = excel;
 
         AddInHost.Load(typeof(DnaStartup).Assembly, excel);
         Console.WriteLine("Add-in loaded.");
@@ -76,9 +77,9 @@ internal static class Program
             if (action[0] == "--call" && action.Length > 1)
                 Call(action[1], action.Skip(2).ToArray());
             else if (action[0] == "--show" && action.Length == 3)
-                Show(action[1], ((Excel.Application)excel).Range[action[2]]);
+                Show(action[1], app.Range[action[2]]);
             else if (action[0] == "--show" && action.Length == 2 && action[1] == "map")
-                ShowMap((Excel.Application)excel);
+                ShowMap(app);
             else if (action[0] == "--open" && action.Length == 2)
                 Console.WriteLine("Opened " + excel.OpenWorkbook(action[1], "Sheet1").Name);
             else if (action[0] == "--watch" && action.Length == 2)
@@ -86,7 +87,7 @@ internal static class Program
             else if (action[0] == "--services")
                 Services(helper);
             else if (action[0] == "--select" && action.Length == 2)
-                Select(((Excel.Application)excel).Range[action[1]]);
+                Select(app.Range[action[1]]);
             else if (action[0] == "--run" && action.Length == 2)
             {
                 Console.WriteLine("Running " + action[1]);
@@ -101,19 +102,19 @@ internal static class Program
             else if (action[0] == "--show" && action.Length == 2 && action[1] == "inspector")
                 ShowInspector(excel);
             else if (action[0] == "--comment" && action.Length == 3)
-                ((XlRange)((Excel.Application)excel).Range[action[1]]).AddComment(action[2]);
+                ((XlRange)app.Range[action[1]]).AddComment(action[2]);
             else if (action[0] == "--name" && action.Length == 3)
                 ((XlWorkbook)excel.ActiveWorkbook).AddName(action[1], action[2]);
             else if (action[0] == "--chart" && action.Length == 3)
             {
-                var cell = (XlRange)((Excel.Application)excel).Range[action[1]];
+                var cell = (XlRange)app.Range[action[1]];
                 cell.Sheet.AddChart(cell, action[2]);
             }
             else if (action[0] == "--validate" && action.Length == 4)
-                ((XlRange)((Excel.Application)excel).Range[action[1]]).Validate(action[2] == "list" ? Excel.XlDVType.xlValidateList : Excel.XlDVType.xlValidateCustom, action[3]);
+                ((XlRange)app.Range[action[1]]).Validate(action[2] == "list" ? Excel.XlDVType.xlValidateList : Excel.XlDVType.xlValidateCustom, action[3]);
             else if (action[0] == "--connection" && action.Length == 6)
                 ((XlWorkbook)excel.ActiveWorkbook).ConnectionList.Items.Add(new XlConnection(action[1],
-                    (Excel.XlConnectionType)Enum.Parse(typeof(Excel.XlConnectionType), "xlConnectionType" + action[2].ToUpperInvariant()), action[3], action[4], (XlRange)((Excel.Application)excel).Range[action[5]]));
+                    (Excel.XlConnectionType)Enum.Parse(typeof(Excel.XlConnectionType), "xlConnectionType" + action[2].ToUpperInvariant()), action[3], action[4], (XlRange)app.Range[action[5]]));
             else
                 Console.WriteLine(Usage);
             i = next < 0 ? args.Length : next;
@@ -153,7 +154,12 @@ internal static class Program
         else
             pane.Controls.Add(new UcFormulaHorizontal { Dock = DockStyle.Fill, IncludeBreakdownView = viewer == "breakdown", Cell = cell });
         Application.Run(pane);
-        var selection = (Excel.Range)cell.Application.Selection;
+        PrintSelection(cell.Application);
+    }
+
+    private static void PrintSelection(Excel.Application excel)
+    {
+        var selection = (Excel.Range)excel.Selection;
         Console.WriteLine("Selection: {0}!{1}", selection.Worksheet.Name, selection.Address[false, false]);
     }
 
@@ -219,9 +225,8 @@ internal static class Program
         var windows = Application.OpenForms.Cast<Form>().ToList();
         foreach (Form window in windows)
             Application.Run(window);
-        var selection = (Excel.Range)((Excel.Application)excel).Selection;
         if (windows.Count > 0)
-            Console.WriteLine("Selection: {0}!{1}", selection.Worksheet.Name, selection.Address[false, false]);
+            PrintSelection(excel);
     }
 
     private static void ShowInspector(XlApplication excel)

@@ -69,8 +69,8 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
         /// </summary>
         private static IEnumerable<Excel.Range> Dependents(Excel.Range cell)
         {
-            string bookName = cell.Worksheet.GetParentWorkbook().Name;
-            foreach (Excel.Worksheet sheet in cell.Worksheet.GetParentWorkbook().Worksheets)
+            Excel.Workbook book = cell.Worksheet.GetParentWorkbook();
+            foreach (Excel.Worksheet sheet in book.Worksheets)
             {
                 Excel.Range used = sheet.UsedRange;
                 object formulas = used.FormulaLocal;
@@ -84,7 +84,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
                             continue;
                         var formulaCell = (Excel.Range)used.Cells[row + 1, column + 1];
                         if (References(formulaCell, formula).Any(r => r.Value != null
-                            && r.Value.Worksheet.Name == cell.Worksheet.Name && r.Value.Worksheet.GetParentWorkbook().Name == bookName
+                            && r.Value.Worksheet.Name == cell.Worksheet.Name && r.Value.Worksheet.GetParentWorkbook().Name == book.Name
                             && cell.Application.Intersect(r.Value, cell) != null))
                             yield return formulaCell;
                     }
