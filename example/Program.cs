@@ -43,9 +43,10 @@ internal static class Program
 
   --show inspector  shows the workbook inspector in a window; prints its sheet when closed
   --comment CELL TEXT, --name NAME REFERS_TO, --chart CELL SERIES_FORMULA,
+  --chartsheet NAME SERIES_FORMULA,
   --validate CELL list|custom RULE, --connection NAME TYPE CONNECTION QUERY CELLS
-                  put a comment, a name, a chart, a validation rule (list: Yes,No or =A1:A3),
-                  a connection (TYPE: ODBC, OLEDB, ...) into the workbook";
+                  put a comment, a name, a chart, a chart sheet, a validation rule (list:
+                  Yes,No or =A1:A3), a connection (TYPE: ODBC, OLEDB, ...) into the workbook";
 
     [STAThread]
     private static int Main(string[] args)
@@ -110,6 +111,8 @@ internal static class Program
                 var cell = (XlRange)app.Range[action[1]];
                 cell.Sheet.AddChart(cell, action[2]);
             }
+            else if (action[0] == "--chartsheet" && action.Length == 3)
+                ((XlWorkbook)excel.ActiveWorkbook).AddChartSheet(action[1], action[2]);
             else if (action[0] == "--validate" && action.Length == 4)
                 ((XlRange)app.Range[action[1]]).Validate(action[2] == "list" ? Excel.XlDVType.xlValidateList : Excel.XlDVType.xlValidateCustom, action[3]);
             else if (action[0] == "--connection" && action.Length == 6)

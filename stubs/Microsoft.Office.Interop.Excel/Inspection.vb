@@ -1,6 +1,6 @@
 ' Stand-in for Excel's object model: what the workbook inspector reads besides values and formulas
 ' (comments, data validation, Excel's background error checks, special cells, the used range,
-' tables, workbook connections and embedded charts), declared as COM interfaces and implemented
+' tables, workbook connections, embedded charts and chart sheets), declared as COM interfaces and implemented
 ' over the in-memory workbook of Model.vb.
 Imports System.Collections
 Imports System.Collections.Generic
@@ -182,13 +182,42 @@ Namespace ExcelStandIn
                 Return ConnectionList
             End Get
         End Property
+
+        Public ReadOnly ChartSheets As New XlChartSheets()
+
+        Public ReadOnly Property Charts As Sheets Implements Workbook.Charts
+            Get
+                Return ChartSheets
+            End Get
+        End Property
+
+        ''' <summary>Adds a chart sheet with one series of that formula.</summary>
+        Public Function AddChartSheet(name As String, seriesFormula As String) As XlChart
+            Dim chart As New XlChart(Me, name, seriesFormula)
+            ChartSheets.Items.Add(chart)
+            Return chart
+        End Function
+    End Class
+
+    ''' <summary>The workbook's chart sheets.</summary>
+    Public Class XlChartSheets
+        Inherits XlSheetList(Of XlChart)
+
+        Friend Sub New()
+            MyBase.New(Function(chart) chart.Name)
+        End Sub
+
+        ''' <summary>Not used by the add-in: the example adds chart sheets with AddChartSheet.</summary>
+        Public Overrides Function Add() As Object
+            Throw New NotSupportedException()
+        End Function
     End Class
 
     Partial Public Class XlSheets
         Friend Book As XlWorkbook
 
         ''' <summary>Adds a worksheet before the active one and makes it the active one, as Excel does.</summary>
-        Public Function Add() As Object Implements Sheets.Add
+        Public Overrides Function Add() As Object
             Dim number = Count + 1
             While Named("Sheet" & number) IsNot Nothing
                 number += 1
@@ -707,11 +736,13 @@ Namespace ExcelStandIn
         End Sub
     End Class
 
-    ''' <summary>The chart of a chart object, with its series.</summary>
+    ''' <summary>The chart of a chart object, or a chart sheet of a workbook, with its series.</summary>
     Public Class XlChart
         Implements Chart, Series
 
         Private ReadOnly owner As XlChartObject
+        Private ReadOnly book As XlWorkbook
+        Private ReadOnly sheetName As String
         Private ReadOnly seriesFormula As String
 
         Friend Sub New(owner As XlChartObject, seriesFormula As String)
@@ -719,21 +750,37 @@ Namespace ExcelStandIn
             Me.seriesFormula = seriesFormula
         End Sub
 
-        ''' <summary>"Sheet1 Chart 1", as Excel names an embedded chart.</summary>
+        Friend Sub New(book As XlWorkbook, sheetName As String, seriesFormula As String)
+            Me.book = book
+            Me.sheetName = sheetName
+            Me.seriesFormula = seriesFormula
+        End Sub
+
+        ''' <summary>"Sheet1 Chart 1", as Excel names an embedded chart; a chart sheet's own name.</summary>
         Public ReadOnly Property Name As String Implements _Chart.Name
             Get
-                Return owner.Sheet.Name & " " & owner.Name
+                Return If(owner Is Nothing, sheetName, owner.Sheet.Name & " " & owner.Name)
             End Get
         End Property
 
+        ''' <summary>The chart object, or the workbook of a chart sheet.</summary>
         Public ReadOnly Property Parent As Object Implements _Chart.Parent
             Get
-                Return owner
+                Return If(owner, CObj(book))
             End Get
         End Property
 
+        ''' <summary>
+        ''' Selects the chart object; a chart sheet's workbook is activated and Application.Selection
+        ''' gives the chart sheet.
+        ''' </summary>
         Public Sub [Select](Optional Replace As Object = Nothing) Implements _Chart.Select
-            owner.Select()
+            If owner IsNot Nothing Then
+                owner.Select()
+                Return
+            End If
+            book.Activate()
+            book.ActiveSheetItem.SelectedObject = Me
         End Sub
 
         ''' <summary>The chart has one series: itself.</summary>

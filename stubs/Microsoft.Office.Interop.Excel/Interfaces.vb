@@ -97,6 +97,7 @@ Namespace Microsoft.Office.Interop.Excel
         Sub SaveAs(Optional Filename As Object = Nothing, Optional FileFormat As Object = Nothing, Optional Password As Object = Nothing, Optional WriteResPassword As Object = Nothing, Optional ReadOnlyRecommended As Object = Nothing, Optional CreateBackup As Object = Nothing, Optional AccessMode As XlSaveAsAccessMode = XlSaveAsAccessMode.xlNoChange)
         Sub Close(Optional SaveChanges As Object = Nothing)
         ReadOnly Property Connections As Connections
+        ReadOnly Property Charts As Sheets
     End Interface
 
     <ComImport, Guid("6A1C1E20-1D4B-4C5E-9D0A-000000000004")>

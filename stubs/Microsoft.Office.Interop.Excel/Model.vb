@@ -379,11 +379,20 @@ Namespace ExcelStandIn
     End Class
 
     Public Class XlSheets
-        Inherits XlList(Of XlWorksheet)
-        Implements Sheets
+        Inherits XlSheetList(Of XlWorksheet)
 
         Friend Sub New()
             MyBase.New(Function(sheet) sheet.Name)
+        End Sub
+    End Class
+
+    ''' <summary>A workbook's sheets of one kind: its worksheets or its chart sheets.</summary>
+    Public MustInherit Class XlSheetList(Of T)
+        Inherits XlList(Of T)
+        Implements Sheets
+
+        Protected Sub New(nameOfItem As Func(Of T, String))
+            MyBase.New(nameOfItem)
         End Sub
 
         Private ReadOnly Property SheetCount As Integer Implements Sheets.Count
@@ -397,6 +406,8 @@ Namespace ExcelStandIn
                 Return Find(Index)
             End Get
         End Property
+
+        Public MustOverride Function Add() As Object Implements Sheets.Add
     End Class
 
     ''' <summary>A collection of Excel's: counted, walked through, and read by 1-based position or by name.</summary>

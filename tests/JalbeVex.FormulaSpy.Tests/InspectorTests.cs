@@ -106,6 +106,7 @@ namespace JalbeVex.FormulaSpy.Tests
                 var excel = AddInDomain.LoadInto("Sheet1!A1==[Other.xlsx]Sheet1!A1+[Book9.xlsx]Sheet1!B2", "A2==SUM(A1)", "Data!A1=5");
                 ((XlWorkbook)excel.ActiveWorkbook).AddName("Rate", "=[Other.xlsx]Rates!$C$1");
                 ((XlWorkbook)excel.ActiveWorkbook).Sheet("Data").AddChart((XlRange)((Excel.Application)excel).Range["Data!B2"], "=SERIES(,,'[Book9.xlsx]Sheet1'!$A$1:$A$2,1)");
+                ((XlWorkbook)excel.ActiveWorkbook).AddChartSheet("Chart1", "=SERIES(,,[Other.xlsx]Sheet1!$A$1:$A$3,1)");
                 var viewer = Show(excel);
                 var local = Get<RadioButton>(viewer, "radioButtonExternalLinksView2");
                 return Scan(viewer, "External Links") + "\n\n" + Scan(viewer, "External Links", () => local.Checked = true);
@@ -114,9 +115,9 @@ namespace JalbeVex.FormulaSpy.Tests
             Assert.Equal(new[]
             {
                 "Book9.xlsx", "  Sheet1", "    A1:A2", "      Used by:", "        Data", "          Chart 1", "    B2", "      Used by:", "        Sheet1", "          A1",
-                "Other.xlsx", "  Sheet1", "    A1", "      Used by:", "        Sheet1", "          A1", "  Rates", "    C1", "      Used by:", "        Rate", "",
+                "Other.xlsx", "  Sheet1", "    A1", "      Used by:", "        Sheet1", "          A1", "    A1:A3", "      Used by:", "        Chart1", "  Rates", "    C1", "      Used by:", "        Rate", "",
                 "Book9.xlsx", "  Used by:", "    Data   (0 cells)", "      Chart 1", "    Sheet1   (1 cells)", "      A1", "        Formula Usages:", "          [Book9.xlsx]Sheet1!B2",
-                "Other.xlsx", "  Used by:", "    Rate", "    Sheet1   (1 cells)", "      A1", "        Formula Usages:", "          [Other.xlsx]Sheet1!A1"
+                "Other.xlsx", "  Used by:", "    Rate", "    Chart1", "    Sheet1   (1 cells)", "      A1", "        Formula Usages:", "          [Other.xlsx]Sheet1!A1"
             }, seen.Split('\n'));
         }
 

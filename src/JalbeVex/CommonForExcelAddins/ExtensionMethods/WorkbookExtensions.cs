@@ -76,9 +76,9 @@ namespace JalbeVex.CommonForExcelAddins.ExtensionMethods
         }
 
         /// <summary>
-        /// The cells, names and chart series of the workbook whose formulas refer to other
-        /// workbooks, by the workbook as the formula names it: a file name, or a path and file name
-        /// ("C:\d\a.xlsx" for 'C:\d\[a.xlsx]S1'!A1).
+        /// The cells, names and chart series (embedded or on chart sheets) of the workbook whose
+        /// formulas refer to other workbooks, by the workbook as the formula names it: a file name,
+        /// or a path and file name ("C:\d\a.xlsx" for 'C:\d\[a.xlsx]S1'!A1).
         /// </summary>
         public static Dictionary<string, List<object>> FindExternallLinkCells(this Excel.Workbook workbook, bool cellFormulas, bool names, bool charts)
         {
@@ -94,6 +94,10 @@ namespace JalbeVex.CommonForExcelAddins.ExtensionMethods
                         foreach (Excel.Series series in (Excel.SeriesCollection)chartObject.Chart.SeriesCollection())
                             AddLinks(links, series.Formula, new ChartWrapper(chartObject.Chart, series.Formula));
             }
+            if (charts)
+                foreach (Excel.Chart chart in workbook.Charts)
+                    foreach (Excel.Series series in (Excel.SeriesCollection)chart.SeriesCollection())
+                        AddLinks(links, series.Formula, new ChartWrapper(chart, series.Formula));
             if (names)
                 foreach (Excel.Name name in workbook.Names)
                     AddLinks(links, (string)name.RefersTo, name);
