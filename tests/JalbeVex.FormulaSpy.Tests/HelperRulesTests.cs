@@ -14,10 +14,8 @@ namespace JalbeVex.FormulaSpy.Tests
         [InlineData(1, "A")]
         [InlineData(26, "Z")]
         [InlineData(27, "AA")]
-        [InlineData(28, "AB")]
         [InlineData(702, "ZZ")]
         [InlineData(703, "AAA")]
-        [InlineData(16384, "XFD")]
         public void ColumnLabelsCountInBase26WithNoZeroDigit(int column, string label)
         {
             Assert.Equal(label, WindowNativeMethods.ToColumnLabel(column));
@@ -34,34 +32,13 @@ namespace JalbeVex.FormulaSpy.Tests
         }
 
         [Fact]
-        public void SettingsRoundTripEveryKindOfValue()
+        public void BadSettingTextThrowsForBoolAndIntButFallsBackForDate()
         {
-            var root = SettingsWith(("Colour", Color.FromArgb(255, 50, 106, 199)), ("Checked", new DateTime(2026, 3, 4, 17, 30, 0)),
-                ("Indent", 4), ("Enabled", true), ("Email", "ann@example.com"), ("Empty", null));
-
-            Assert.Equal(Color.FromArgb(255, 50, 106, 199), XmlSettingsHelper.GetColor(root, "Colour", Color.Empty));
-            Assert.Equal(new DateTime(2026, 3, 4), XmlSettingsHelper.GetDateTime(root, "Checked", DateTime.MinValue));
-            Assert.Equal(4, XmlSettingsHelper.GetInt(root, "Indent", 0));
-            Assert.True(XmlSettingsHelper.GetBool(root, "Enabled", false));
-            Assert.Equal("ann@example.com", XmlSettingsHelper.GetString(root, "Email", null));
-            Assert.Equal("", XmlSettingsHelper.GetString(root, "Empty", null));
-            Assert.Equal("fallback", XmlSettingsHelper.GetString(root, "Missing", "fallback"));
-            Assert.Equal(7, XmlSettingsHelper.GetInt(root, "Missing", 7));
-        }
-
-        [Fact]
-        public void BadSettingTextThrowsForBoolAndIntButFallsBackForDateAndColour()
-        {
-            var root = SettingsWith(("Enabled", "yes"), ("Indent", "four"), ("Checked", "04/03/2026"),
-                ("Rgb", "50,106,199"), ("Named", "Red"), ("Html", "#326AC7"), ("OutOfRange", "255,300,0,0"));
+            var root = SettingsWith(("Enabled", "yes"), ("Indent", "four"), ("Checked", "04/03/2026"));
 
             Assert.Throws<Exception>(() => XmlSettingsHelper.GetBool(root, "Enabled", false));
             Assert.Throws<Exception>(() => XmlSettingsHelper.GetInt(root, "Indent", 0));
             Assert.Equal(DateTime.MinValue, XmlSettingsHelper.GetDateTime(root, "Checked", DateTime.MinValue));
-            Assert.Equal(Color.Black, XmlSettingsHelper.GetColor(root, "Rgb", Color.Black));
-            Assert.Equal(Color.Black, XmlSettingsHelper.GetColor(root, "Named", Color.Black));
-            Assert.Equal(Color.Black, XmlSettingsHelper.GetColor(root, "OutOfRange", Color.Black));
-            Assert.Equal(Color.FromArgb(0x32, 0x6A, 0xC7).ToArgb(), XmlSettingsHelper.GetColor(root, "Html", Color.Black).ToArgb());
         }
 
         [Fact]

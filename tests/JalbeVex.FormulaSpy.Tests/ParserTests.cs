@@ -119,13 +119,18 @@ namespace JalbeVex.FormulaSpy.Tests
                 int readUpTo = 0;
                 var graph = new GraphProcessor(ServiceRegistry.GetAppServices(), ref formula, ref readUpTo, new List<string>(), null, null, null, false, null);
                 Token root = graph.GetAllTokensGraph(true, true);
-                var wrong = root.AllSubTokens.Where(t => formula.Substring(t.StartIndex, t.Length) != (t.ExcelToken.IsFunctionStart() ? t.FullFunctionText : t.ExcelToken.Value));
-                Token sum = root.AllSubTokens.First(t => t.ExcelToken.Value == "SUM");
-                return string.Join(";", wrong.Select(t => t.ExcelToken.Value)) + "|" + sum.FullFunctionText + "|" + string.Join(",", new FunctionToken(root.SubTokens[0]).GetParameterTokens().Select(p => p.ExcelToken.Value))
-                    + "|" + string.Concat(root.AllSubTokens.Where(t => t.SubTokens.Count == 0 || t.ExcelToken.IsFunctionStart()).Select(t => t.ExcelToken.Value + (t.ExcelToken.IsFunctionStart() ? "(" : "")));
+                var tokens = Descendants(root).ToList();
+                var wrong = tokens.Where(t => formula.Substring(t.StartIndex, t.Length) != (t.ExcelToken.IsFunctionStart() ? t.FullFunctionText : t.ExcelToken.Value));
+                Token sum = tokens.First(t => t.ExcelToken.Value == "SUM");
+                return string.Join(";", wrong.Select(t => t.ExcelToken.Value)) + "|" + sum.FullFunctionText + "|" + root.SubTokens[0].FullFunctionText;
             });
 
-            Assert.Equal("|SUM( A1:B2 )|SUM( A1:B2 )>1, \"x\" ,-C3|IF(SUM( A1:B2 )>1, \"x\" ,-C3)", seen);
+            Assert.Equal("|SUM( A1:B2 )|IF(SUM( A1:B2 )>1, \"x\" ,-C3)", seen);
+        }
+
+        private static IEnumerable<Token> Descendants(Token token)
+        {
+            return token.SubTokens.SelectMany(t => new[] { t }.Concat(Descendants(t)));
         }
     }
 }

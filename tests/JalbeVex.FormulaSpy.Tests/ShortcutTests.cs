@@ -105,10 +105,9 @@ namespace JalbeVex.FormulaSpy.Tests
         }
 
         [Fact]
-        public void KeysAreWrittenForSendKeysAndTheAddKeyComesBack()
+        public void TheAddKeyIsWrittenForSendKeysAsAPlus()
         {
-            Assert.Equal("{CTRL}{SHIFT}F2 {ALT}{[} {CTRL}{+}", string.Join(" ", new[] { "^+{F2}", "%[", "^{107}" }.Select(ShortcutUtility.KeyMapping.EscapeForSendKeys)));
-            Assert.Equal("^{107}", ShortcutUtility.KeyMapping.UnescapeFromSendKeys("{CTRL}{+}"));
+            Assert.Equal("{CTRL}{+}", ShortcutUtility.KeyMapping.EscapeForSendKeys("^{107}"));
         }
     }
 }

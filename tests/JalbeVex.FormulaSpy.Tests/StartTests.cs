@@ -25,7 +25,7 @@ namespace JalbeVex.FormulaSpy.Tests
         }
 
         [Theory]
-        [InlineData(true, ".", ":")]
+        [InlineData(true, ",", ":")]
         [InlineData(false, ".", ":")]
         [InlineData(false, ",", ";")]
         public void ListSeparatorIsASemicolonOnlyWhenCustomSeparatorsMakeTheDecimalAComma(bool systemSeparators, string decimalSeparator, string expected)

@@ -60,6 +60,7 @@ namespace JalbeVex.FormulaSpy.Tests
         [Fact]
         public void EachTickCheckRaisesItsEventOnTheChangeItWatchesOnly()
         {
+            string[] expected = { "zoom window:Book1 windows:1", "", "copied:5", "ribbon", "window:Book2", "window:Book2:2 windows:2", "zoom" };
             string seen = AddInDomain.Run(() =>
             {
                 var excel = AddInDomain.LoadInto("Sheet1!A1=5");
@@ -70,19 +71,26 @@ namespace JalbeVex.FormulaSpy.Tests
                 helper.RibbonHeightChanged += changed => log.Append("ribbon ");
                 helper.OnNewWindowActivated += () => log.Append("window:" + helper.App.ActiveWindow.Caption + " ");
                 helper.ViewWindowsChanged += () => log.Append("windows:" + helper.ViewWindowsCount + " ");
+                int steps = 0;
                 Func<Action, string> step = change =>
                 {
+                    string wanted = AddInDomain.Values[steps++];
                     log.Clear();
                     change();
-                    Pump(500);
+                    // Waits for the tick that reports the change, a few seconds at most; a change
+                    // that should raise nothing is given two ticks.
+                    var clock = Stopwatch.StartNew();
+                    do
+                        Pump(50);
+                    while ((log.ToString().Trim() != wanted && clock.ElapsedMilliseconds < 5000) || (wanted == "" && clock.ElapsedMilliseconds < 500));
                     return "[" + log.ToString().Trim() + "]";
                 };
                 return step(() => { }) + step(() => { }) + step(() => excel.DisabledMso.Remove("PasteFormatting"))
                     + step(() => excel.Ribbon.Height = 60) + step(() => excel.AddWorkbook("Book2", "Sheet1"))
                     + step(() => excel.FindWorkbook("Book2").NewWindow()) + step(() => ((XlWindow)excel.ActiveWindow).Zoom = 200);
-            });
+            }, expected);
 
-            Assert.Equal("[zoom window:Book1 windows:1][][copied:5][ribbon][window:Book2][window:Book2:2 windows:2][zoom]", seen);
+            Assert.Equal(string.Concat(expected.Select(e => "[" + e + "]")), seen);
         }
 
         [Fact]
@@ -213,6 +221,7 @@ namespace JalbeVex.FormulaSpy.Tests
                     // A first run, so the check is due: it asks 20 seconds after the start.
                     AddInDomain.LoadInto("Sheet1!A1=1");
                     ServiceRegistry.GetDataAccess().TryUpdateSetting("UpdateAddress", address + "/");
+                    DateTime today = DateTime.UtcNow.Date;
                     UpdateHelper.ProductInfo same;
                     string sameVersion = ExcelDnaHelper.Instance.TryCheckForUpdates(out same) + " " + same.method_3();
                     offered = "99.0";
@@ -221,7 +230,8 @@ namespace JalbeVex.FormulaSpy.Tests
                         Pump(200);
                     Form toast = Application.OpenForms.Cast<Form>().FirstOrDefault();
                     server.Stop();
-                    return sameVersion + " | " + toast?.Controls[0].Text + " " + (ServiceRegistry.GetDataAccess().LastUpdateCheck == DateTime.UtcNow.Date);
+                    DateTime checkedOn = ServiceRegistry.GetDataAccess().LastUpdateCheck;
+                    return sameVersion + " | " + toast?.Controls[0].Text + " " + (checkedOn == today || checkedOn == DateTime.UtcNow.Date);
                 });
 
                 Assert.Equal("True False | Version 99.0 is available. True", seen);

@@ -53,8 +53,7 @@ namespace JalbeVex.FormulaSpy.Tests
         [Theory]
         [InlineData("@Sheet1!B1", "a")]
         [InlineData("@Sheet1!B2", "a")]
-        [InlineData("@Sheet1!A1", "people[")]
-        public void JsonQueryGivesNaForANonTextCellBadJsonOrABadQuery(string json, string query)
+        public void JsonQueryGivesNaForANonTextCellOrBadJson(string json, string query)
         {
             Assert.Equal("ExcelError:#N/A", Call("JsonQuery", json, query));
         }

@@ -851,7 +851,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                 
                                 foreach (var rng in ranges)
                                 {
-                                    // The local-language formula is parsed; list_0 is treated as
+                                    // The local-language formula is parsed; Refs holds
                                     // the references it contains, with workbook references in the
                                     // "[file]Sheet!A1" form.
                                     var formula = rng.FormulaLocal.ToString();

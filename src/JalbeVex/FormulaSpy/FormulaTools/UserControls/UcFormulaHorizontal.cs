@@ -541,7 +541,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
                 var sheetNames = ExcelDnaHelper.Instance.IsExcelInEditMode ? new List<string>() : ExcelDnaHelper.Instance.GetSheetNames();
 
                 // idx is passed by reference and advanced by the parser; the same variable is then
-                // handed to GetFormulaBlock so both continue from one position.
+                // handed to GetTextBlocksNew so both continue from one position.
                 var formulaParser = new GraphProcessor(ServiceRegistry.GetAppServices(), ref formulaForParsing, ref idx, sheetNames, Cell, ServiceRegistry.GetAppServices().NamesLocalLowerCase, ServiceRegistry.GetAppServices().WorkbookNamesLower, false, null);
                 RolledBlock baseBlock;
 

@@ -747,8 +747,8 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
             var value = cnell.Value is object[,] values ? string.Join(", ", values.Cast<object>()) : cnell.Value ?? "";
             var tooltipText = $"{address}:   {value}";
 
-            // The tooltip is prefixed with the local-language function note only when one is
-            // reported and it is not blank.
+            // The tooltip is prefixed with the range's defined name only when it has one that is
+            // not blank.
             if (RangeExtensions.IsNamedRange(cnell, out var usingLocalLanguageFunctions) && string.IsNullOrWhiteSpace(usingLocalLanguageFunctions) == false)
             {
                 tooltipText = $"({usingLocalLanguageFunctions})  {tooltipText}";
