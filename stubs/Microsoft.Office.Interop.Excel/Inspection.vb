@@ -1,7 +1,7 @@
 ' Stand-in for Excel's object model: what the workbook inspector reads besides values and formulas
 ' (comments, data validation, Excel's background error checks, special cells, the used range,
-' tables, workbook connections, embedded charts and chart sheets), declared as COM interfaces and implemented
-' over the in-memory workbook of Model.vb.
+' tables, workbook connections, embedded charts and chart sheets), declared as COM interfaces
+' and implemented over the in-memory workbook of Model.vb.
 Imports System.Collections
 Imports System.Collections.Generic
 Imports System.Globalization

@@ -91,17 +91,21 @@ namespace JalbeVex.CommonForExcelAddins.ExtensionMethods
                             AddLinks(links, (string)cell.FormulaLocal, cell);
                 if (charts)
                     foreach (Excel.ChartObject chartObject in (Excel.ChartObjects)sheet.ChartObjects())
-                        foreach (Excel.Series series in (Excel.SeriesCollection)chartObject.Chart.SeriesCollection())
-                            AddLinks(links, series.Formula, new ChartWrapper(chartObject.Chart, series.Formula));
+                        AddChartLinks(links, chartObject.Chart);
             }
             if (charts)
                 foreach (Excel.Chart chart in workbook.Charts)
-                    foreach (Excel.Series series in (Excel.SeriesCollection)chart.SeriesCollection())
-                        AddLinks(links, series.Formula, new ChartWrapper(chart, series.Formula));
+                    AddChartLinks(links, chart);
             if (names)
                 foreach (Excel.Name name in workbook.Names)
                     AddLinks(links, (string)name.RefersTo, name);
             return links;
+        }
+
+        private static void AddChartLinks(Dictionary<string, List<object>> links, Excel.Chart chart)
+        {
+            foreach (Excel.Series series in (Excel.SeriesCollection)chart.SeriesCollection())
+                AddLinks(links, series.Formula, new ChartWrapper(chart, series.Formula));
         }
 
         private static void AddLinks(Dictionary<string, List<object>> links, string formula, object user)
