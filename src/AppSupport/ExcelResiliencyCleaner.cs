@@ -18,7 +18,7 @@ namespace AppSupport
 			// For an enum value of 16, this opens
 			// Software\Microsoft\Office\16.0\Excel\Resiliency\DisabledItems under HKCU.
 			string name = string.Format("Software\\Microsoft\\Office\\{0}.0\\Excel\\Resiliency\\DisabledItems", version);
-			RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(name, RegistryKeyPermissionCheck.ReadWriteSubTree);
+			using RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(name, RegistryKeyPermissionCheck.ReadWriteSubTree);
 			if (registryKey != null)
 			{
 				string[] valueNames = registryKey.GetValueNames();

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Net;
 using System.Text;
+using System.Threading.Tasks;
 
 namespace AppSupport
 {
@@ -65,7 +66,9 @@ namespace AppSupport
 				webClient.DownloadProgressChanged += this.OnDownloadProgressChanged;
 				webClient.DownloadFileCompleted += this.OnDownloadFileCompleted;
 				webClient.UseDefaultCredentials = true;
-				webClient.DownloadFile(new Uri(url), fileName);
+				// Only an asynchronous download raises the progress and completed events; it is
+				// started on a pool thread, so the events are not posted to a waiting UI thread.
+				Task.Run(() => webClient.DownloadFileTaskAsync(new Uri(url), fileName)).GetAwaiter().GetResult();
 			}
 		}
 

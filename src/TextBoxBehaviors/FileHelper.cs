@@ -37,13 +37,13 @@ namespace TextBoxBehaviors
                 var directorySecurity = directoryInfo.GetAccessControl();
 
 
-                // InheritOnly means the rule grants nothing on this folder itself. Only the
-                // subfolders and files beneath it inherit Modify.
+                // The rule grants Modify on this folder itself, and the subfolders and files
+                // beneath it inherit it.
                 var accessRule = new FileSystemAccessRule(
                     authenticatedSID,
                     FileSystemRights.Modify,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
-                    PropagationFlags.InheritOnly,
+                    PropagationFlags.None,
                     AccessControlType.Allow);
 
 

@@ -30,7 +30,11 @@ namespace TextBoxBehaviors
 				registryKey = parentKey.OpenSubKey(subKeyPath, permissionCheck);
 				if (registryKey == null)
 				{
-					parentKey.CreateSubKey(subKeyPath);
+					parentKey.CreateSubKey(subKeyPath)?.Close();
+				}
+				else
+				{
+					registryKey.Close();
 				}
 			}
 			return parentKey.OpenSubKey(subKeyPath, permissionCheck);

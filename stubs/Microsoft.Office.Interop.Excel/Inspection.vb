@@ -159,6 +159,14 @@ End Namespace
 Namespace ExcelStandIn
 
     Partial Public Class XlApplication
+        ''' <summary>The active workbook's sheets: its worksheets, then its chart sheets.</summary>
+        Public ReadOnly Property Sheets As Sheets Implements Application.Sheets
+            Get
+                If _activeWorkbook Is Nothing Then Throw NoSuchThing()
+                Return New XlAllSheets(_activeWorkbook)
+            End Get
+        End Property
+
         ''' <summary>The cells that all the ranges have in common, or Nothing; they must be on one sheet.</summary>
         Public Function Intersect(Arg1 As Range, Arg2 As Range, Optional Arg3 As Object = Nothing, Optional Arg4 As Object = Nothing, Optional Arg5 As Object = Nothing, Optional Arg6 As Object = Nothing, Optional Arg7 As Object = Nothing, Optional Arg8 As Object = Nothing, Optional Arg9 As Object = Nothing, Optional Arg10 As Object = Nothing, Optional Arg11 As Object = Nothing, Optional Arg12 As Object = Nothing, Optional Arg13 As Object = Nothing, Optional Arg14 As Object = Nothing, Optional Arg15 As Object = Nothing, Optional Arg16 As Object = Nothing, Optional Arg17 As Object = Nothing, Optional Arg18 As Object = Nothing, Optional Arg19 As Object = Nothing, Optional Arg20 As Object = Nothing, Optional Arg21 As Object = Nothing, Optional Arg22 As Object = Nothing, Optional Arg23 As Object = Nothing, Optional Arg24 As Object = Nothing, Optional Arg25 As Object = Nothing, Optional Arg26 As Object = Nothing, Optional Arg27 As Object = Nothing, Optional Arg28 As Object = Nothing, Optional Arg29 As Object = Nothing, Optional Arg30 As Object = Nothing) As Range Implements Application.Intersect
             If Arg1 Is Nothing OrElse Arg2 Is Nothing Then Throw NoSuchThing()
@@ -208,6 +216,22 @@ Namespace ExcelStandIn
         End Sub
 
         ''' <summary>Not used by the add-in: the example adds chart sheets with AddChartSheet.</summary>
+        Public Overrides Function Add() As Object
+            Throw New NotSupportedException()
+        End Function
+    End Class
+
+    ''' <summary>A workbook's worksheets and chart sheets together.</summary>
+    Public Class XlAllSheets
+        Inherits XlSheetList(Of Object)
+
+        Friend Sub New(book As XlWorkbook)
+            MyBase.New(Function(sheet) If(TypeOf sheet Is XlChart, DirectCast(sheet, XlChart).Name, DirectCast(sheet, XlWorksheet).Name))
+            Items.AddRange(book.SheetList.Items)
+            Items.AddRange(book.ChartSheets.Items)
+        End Sub
+
+        ''' <summary>Not used by the add-in.</summary>
         Public Overrides Function Add() As Object
             Throw New NotSupportedException()
         End Function

@@ -51,6 +51,7 @@ Namespace Microsoft.Office.Interop.Excel
         ReadOnly Property Selection As Object
         ReadOnly Property Workbooks As Workbooks
         ReadOnly Property Worksheets As Sheets
+        ReadOnly Property Sheets As Sheets
         Property DisplayAlerts As Boolean
         Property EnableEvents As Boolean
         Property ScreenUpdating As Boolean

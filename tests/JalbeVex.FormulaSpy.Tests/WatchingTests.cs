@@ -166,6 +166,8 @@ namespace JalbeVex.FormulaSpy.Tests
                 excel.AddWorkbook("Book1", "Sheet1");
                 AddInHost.Load(typeof(DnaStartup).Assembly, excel);
                 var helper = ExcelDnaHelper.Instance;
+                // Opened again: under Mono a key opened before does not see what a key closed since wrote.
+                key = Registry.CurrentUser.OpenSubKey(@"Software\JalbeVex\FD_FORMULAS");
                 return string.Join(" ", helper.GetLocalFunctionNameLower("SUM"), helper.GetLocalFunctionNameLower("If"), helper.GetLocalFunctionNameLower("PI"),
                     excel.Workbooks.Count, (key.GetValue(name) as string)?.Contains("<sum>summe</sum>"));
             };

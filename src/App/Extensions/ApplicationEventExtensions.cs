@@ -69,7 +69,7 @@ namespace App.Extensions
                 {
                     return null;
                 }
-                foreach (object current in ApplicationExtensions.GetWorksheets(ServiceRegistry.GetAppServices().App))
+                foreach (object current in ServiceRegistry.GetAppServices().App.Sheets)
                 {
                     if (current is Excel.Worksheet)
                     {

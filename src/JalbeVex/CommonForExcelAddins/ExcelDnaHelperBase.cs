@@ -1045,7 +1045,7 @@ namespace JalbeVex.CommonForExcelAddins
             foreach (string name in localFunctionNames.Keys)
                 funcsNode.AppendChild(Colors.XmlSettingsHelper.CreateValueElement(newDoc, name, this.localFunctionNames[name]));
             var registryPath1 = string.Format("Software\\JalbeVex\\{0}", UpdateHelper.RegSection);
-            var registryKey1 = TextBoxBehaviors.RegistryHelper.OpenOrCreateSubKey(Microsoft.Win32.Registry.CurrentUser, registryPath1, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
+            using var registryKey1 = TextBoxBehaviors.RegistryHelper.OpenOrCreateSubKey(Microsoft.Win32.Registry.CurrentUser, registryPath1, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
             registryKey1?.SetValue($"Function Translations ({cultureCode})", newDoc.OuterXml);
         }
         /// <summary>
@@ -1055,7 +1055,7 @@ namespace JalbeVex.CommonForExcelAddins
         private void GetCachedDictionaryFromRegistry()
         {
             var registryPath = string.Format("Software\\JalbeVex\\{0}", UpdateHelper.RegSection);
-            var registryKey1 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(registryPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
+            using var registryKey1 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(registryPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
 
             if (registryKey1 == null)
                 return;

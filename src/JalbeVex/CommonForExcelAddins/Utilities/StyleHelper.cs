@@ -173,7 +173,8 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
                 {
                     // With onlyConstants only blank cells are kept here, and with onlyFormulas
                     // both constants and formulas are kept. If neither filter returns cells, the
-                    // selection is left as it is.
+                    // selection is left as it is; with onlyConstants and no blank cells nothing is
+                    // recorded.
                     if (onlyConstants) range = range.FilterCells(XlCellType.xlCellTypeBlanks);
                     else if (onlyFormulas)
                     {
@@ -183,6 +184,7 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
                         else if (constantCellsRange != null) range = constantCellsRange;
                         else if (formulaCellsRange != null) range = formulaCellsRange;
                     }
+                    if (range == null) return;
                     foreach (Range cellRange in range.Cells)
                         stylesDict.Values.First().AddCellAddress(currentWorksheetName, cellRange.get_Address());
                 }
@@ -209,10 +211,10 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
                         // be in stylesDict, or the lookup throws.
                         if (useGridMode && actualRowIndex > actualRowIndexPlus)
                         {
-                            // Column numbers run from 1 to columnCount, not offset by columnIndex.
-                            // This lines up with the sheet only when the area starts in column A.
+                            // Column numbers run over the area's columns, columnIndex + 1 through
+                            // columnIndex + columnCount.
                             for (int actualRow = actualRowIndexPlus; actualRow < actualRowIndex; actualRow++)
-                                for (int columnNumber = 1; columnNumber <= columnCount; columnNumber++)
+                                for (int columnNumber = columnIndex + 1; columnNumber <= columnIndex + columnCount; columnNumber++)
                                 {
                                     var columnLetter = columnNumber.GetColumnLetterFromColumnNumber();
                                     string cellAddressR1C1 = String.Format("{0}{1}", columnLetter, actualRow);
@@ -276,13 +278,12 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
                         stylesDict[styleIdFromCell].AddCellAddress(currentWorksheetName, cellAddress);
                     }
 
-                    // The check and the fill compare actualColumnIndex, a sheet column, with
-                    // columnCount, a width. The trailing cells they fill are the right ones only
-                    // when the area starts in column A.
-                    if (useGridMode && actualColumnIndex < columnCount)
+                    // The cells after the row's last one, up to the area's last sheet column
+                    // (columnIndex + columnCount), are filed under "Default".
+                    if (useGridMode && actualColumnIndex < columnIndex + columnCount)
                     {
                         actualColumnIndex += 1;
-                        for (int columnNumber = actualColumnIndex; columnNumber <= columnCount; columnNumber++)
+                        for (int columnNumber = actualColumnIndex; columnNumber <= columnIndex + columnCount; columnNumber++)
                         {
                             var columnLetter = columnNumber.GetColumnLetterFromColumnNumber();
                             string cellAddressR1C1 = String.Format("{0}{1}", columnLetter, actualRowIndex);

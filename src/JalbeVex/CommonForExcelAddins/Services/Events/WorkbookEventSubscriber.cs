@@ -275,7 +275,7 @@ namespace JalbeVex.CommonForExcelAddins.Services.Events
             try
             {
                 sheetActivated = (SheetEventHandler)Delegate.Remove(sheetActivated, handler);
-                SubscriptionStates[WorkbookEventKind.SheetActivated] = false;
+                SubscriptionStates[WorkbookEventKind.SheetActivated] = sheetActivated != null;
                 NotifySubscriptionChanged(WorkbookEventKind.SheetActivated);
             }
             catch (Exception e)
@@ -303,7 +303,7 @@ namespace JalbeVex.CommonForExcelAddins.Services.Events
             try
             {
                 sheetDeactivated = (SheetEventHandler)Delegate.Remove(sheetDeactivated, handler);
-                SubscriptionStates[WorkbookEventKind.SheetDeactivated] = false;
+                SubscriptionStates[WorkbookEventKind.SheetDeactivated] = sheetDeactivated != null;
                 NotifySubscriptionChanged(WorkbookEventKind.SheetDeactivated);
             }
             catch (Exception e)
@@ -331,7 +331,7 @@ namespace JalbeVex.CommonForExcelAddins.Services.Events
             try
             {
                 workbookOpened = (SheetEventHandler)Delegate.Remove(workbookOpened, handler);
-                SubscriptionStates[WorkbookEventKind.WorkbookOpened] = false;
+                SubscriptionStates[WorkbookEventKind.WorkbookOpened] = workbookOpened != null;
                 NotifySubscriptionChanged(WorkbookEventKind.WorkbookOpened);
             }
             catch (Exception e)
@@ -384,7 +384,7 @@ namespace JalbeVex.CommonForExcelAddins.Services.Events
             try
             {
                 workbookKeyPressed = (PathEventHandler)Delegate.Remove(workbookKeyPressed, handler);
-                SubscriptionStates[WorkbookEventKind.WorkbookKeyPressed] = false;
+                SubscriptionStates[WorkbookEventKind.WorkbookKeyPressed] = workbookKeyPressed != null;
                 NotifySubscriptionChanged(WorkbookEventKind.WorkbookKeyPressed);
             }
             catch (Exception e)
