@@ -59,12 +59,13 @@ namespace BlockPainters
         public Pen guidePen = new Pen(Color.LightGray, 1f);
         public BlockStyle(Graphics g, string fontFamily = "Courier New", float fontSize = 10f)
         {
-            Reset(g, fontFamily, fontSize);
             // GenericTypographic drops GDI+ padding, so measured widths let adjacent blocks touch.
-            // MeasureTrailingSpaces keeps padding spaces in the width.
+            // MeasureTrailingSpaces keeps padding spaces in the width. It is set before Reset
+            // measures the line height with it.
             textFormat = StringFormat.GenericTypographic;
             textFormat.Trimming = StringTrimming.None;
             textFormat.FormatFlags = StringFormatFlags.MeasureTrailingSpaces;
+            Reset(g, fontFamily, fontSize);
         }
         public override void DisposeManagedResources()
         {
@@ -77,6 +78,7 @@ namespace BlockPainters
             LiveCheckerQueue.DisposeItem(outlinePen);
             LiveCheckerQueue.DisposeItem(errorPen);
             LiveCheckerQueue.DisposeItem(guidePen);
+            LiveCheckerQueue.DisposeItem(textFormat);
         }
         public override void DisposeNativeResources()
         {

@@ -82,12 +82,12 @@ namespace BlockPainters
                 {
                     if (IsSelected())
                     {
-                        Brush linearGradientBrush = new LinearGradientBrush(rectangle2, GetErrorColor(), GetErrorColor(), 90f);
+                        using Brush linearGradientBrush = new LinearGradientBrush(rectangle2, GetErrorColor(), GetErrorColor(), 90f);
                         graphics.FillRectangle(linearGradientBrush, rectangle2);
                     }
                     else
                     {
-                        Brush linearGradientBrush2 = new LinearGradientBrush(rectangle2, GetOkColor(), GetOkColor(), 90f);
+                        using Brush linearGradientBrush2 = new LinearGradientBrush(rectangle2, GetOkColor(), GetOkColor(), 90f);
                         graphics.FillRectangle(linearGradientBrush2, rectangle2);
                     }
                 }

@@ -70,15 +70,20 @@ namespace JalbeVex.FormulaSpy.Tests
             typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { e });
         }
 
+        private static void Paint(UcTextBox textBox)
+        {
+            using (var bitmap = new Bitmap(800, 200))
+            using (Graphics graphics = Graphics.FromImage(bitmap))
+                Raise(textBox, "OnPaint", new PaintEventArgs(graphics, new Rectangle(0, 0, 800, 200)));
+        }
+
         /// <summary>
         /// Paints the text box and clicks the middle of the block with that text in its line of
         /// formula text.
         /// </summary>
         private static void PaintAndClick(UcTextBox textBox, string blockText)
         {
-            using (var bitmap = new Bitmap(800, 200))
-            using (Graphics graphics = Graphics.FromImage(bitmap))
-                Raise(textBox, "OnPaint", new PaintEventArgs(graphics, new Rectangle(0, 0, 800, 200)));
+            Paint(textBox);
             Rectangle bounds = textBox.BaseBlock.GetFlattenedBlocks().First(b => b.Text == blockText).GetBoundsNested();
             Raise(textBox, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2, 0));
         }
@@ -102,6 +107,30 @@ namespace JalbeVex.FormulaSpy.Tests
 
             Assert.StartsWith("B1 True;text *;", seen);
             Assert.True(int.Parse(seen.Substring(seen.LastIndexOf(';') + 1)) > 20, "the box grows to the text and the bars below it");
+        }
+
+        [Fact]
+        public void TheSlimAndBreakdownViewersEndAGapBelowTheLowestBlockTheyDraw()
+        {
+            string seen = AddInDomain.Run(() =>
+            {
+                var excel = AddInDomain.LoadInto("Sheet1!A1=1", "A2=2", "A3=3", "B1=4", "C1=5", "D1=" + Formula);
+                Excel.Range cell = ((Excel.Application)excel).Range["D1"];
+                var slim = new UcFormulaSlim();
+                slim.SetFormula((string)cell.FormulaLocal, cell, false, new List<string>());
+                var breakdown = new UcFormulaHorizontal { IncludeBreakdownView = true, Cell = cell };
+                // The functions' results are shown with their own parts below them.
+                breakdown.Expand();
+                var boxes = new[] { slim.ActiveTextBox, (UcTextBox)typeof(UcFormulaHorizontal).GetProperty("ActiveTextBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(breakdown) };
+                return string.Join(" ", boxes.Select(box =>
+                {
+                    Paint(box);
+                    return box.Height - box.BaseBlock.GetFlattenedBlocks().Where(b => !(b is RolledBlock rolled && rolled.NestedBlocks.Count > 0)).Max(b => b.GetBounds().Bottom);
+                }));
+            });
+
+            // The text box leaves a gap of 6 below what it drew.
+            Assert.Equal("6 6", seen);
         }
 
         [Fact]

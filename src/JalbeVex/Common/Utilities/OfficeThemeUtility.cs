@@ -105,9 +105,9 @@ namespace JalbeVex.Common.Utilities
 			SetFont(Control.DefaultFont);
 			if (ExcelVersion >= 12.0)
 			{
-				// The version is formatted with one decimal place, so 16 gives
-				// "Software\Microsoft\Office\16.0\Common".
-				using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(string.Format("Software\\Microsoft\\Office\\{0:0.0}\\Common", ExcelVersion), writable: false))
+				// The version is formatted with one decimal place and a point whatever the culture,
+				// so 16 gives "Software\Microsoft\Office\16.0\Common".
+				using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(string.Format(System.Globalization.CultureInfo.InvariantCulture, "Software\\Microsoft\\Office\\{0:0.0}\\Common", ExcelVersion), writable: false))
 				{
 					// A missing key leaves registryKey null, so GetValue throws here. The catch
 					// sets index 0, and palette 0 then applies.

@@ -94,9 +94,9 @@ namespace JalbeVex.Common.Models.BuildingBlockText
             isClick = false;
             if (this.BaseBlock == null || this.BaseBlock.GetFlattenedBlocks() == null || this.BaseBlock.GetFlattenedBlocks().Count <= 0)
                 return;
-            // Matches are sorted by level, so the last one is the deepest. Blocks can appear more
-            // than once, because the flattened lists are flattened again.
-            List<BaseBlock> containedBlocks = this.BaseBlock.GetFlattenedBlocks().SelectMany(x => x.GetFlattenedBlocks()).Where(x => x.GetBounds().Contains(location) || x.GetBoundsNested().Contains(location)).OrderBy(x => x.GetLevel()).ToList();
+            // Matches are sorted by level, so the last one is the deepest. The flattened lists are
+            // flattened again, so repeated blocks are dropped.
+            List<BaseBlock> containedBlocks = this.BaseBlock.GetFlattenedBlocks().SelectMany(x => x.GetFlattenedBlocks()).Distinct().Where(x => x.GetBounds().Contains(location) || x.GetBoundsNested().Contains(location)).OrderBy(x => x.GetLevel()).ToList();
 
             int containedBlocksCount = containedBlocks.Count();
 
@@ -106,6 +106,7 @@ namespace JalbeVex.Common.Models.BuildingBlockText
             if (containedBlocksCount == 1)
             {
                 clickedOrSelectedBlock = containedBlocks[0];
+                isClick = clickedOrSelectedBlock.GetBoundsNested().Contains(location);
                 return;
             }
 

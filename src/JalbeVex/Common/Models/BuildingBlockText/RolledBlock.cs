@@ -197,7 +197,7 @@ namespace JalbeVex.Common.Models.BuildingBlockText
             Rectangle boundsBlockResult = new Rectangle(currentPosition, blockResultSize);
 
             // A prototype has a zero-size header. The children start one line down, and the total
-            // height is counted from Y 0 of this empty rectangle.
+            // height is counted from the drawing position.
             if (isPrototype) boundsBlockResult = new Rectangle();
 
             // measure blockNested:
@@ -208,23 +208,24 @@ namespace JalbeVex.Common.Models.BuildingBlockText
                 foreach (var nestedBlock in this.NestedBlocks)
                 {
                     // Hover is set on the children only while they draw, so they share the
-                    // parent's highlight. It is cleared again right after, so their own state is
+                    // parent's highlight. It is put back right after, so their own state is
                     // kept between paints.
+                    bool isHovered = nestedBlock.IsHovered;
                     if (this.IsSelected() || this.IsHovered || this.IsFocused) nestedBlock.IsHovered = true;
                     Rectangle boundsBlockNested = nestedBlock.Draw(graphics, newLocation);
                     newLocation = GeometryHelper.smethod_2(boundsBlockNested);
-                    // The height is measured from the header top. Each child's bottom edge, less
-                    // that top, gives the tallest extent.
-                    int offsetY = boundsBlockNested.Y - boundsBlockResult.Y;
+                    // The height is measured from the drawing position, the header top. Each
+                    // child's bottom edge, less that top, gives the tallest extent.
+                    int offsetY = boundsBlockNested.Y - currentPosition.Y;
                     nestedHeight = Math.Max(nestedHeight, offsetY + boundsBlockNested.Height);
-                    if (this.IsSelected() || this.IsHovered || this.IsFocused) nestedBlock.IsHovered = false;
+                    if (this.IsSelected() || this.IsHovered || this.IsFocused) nestedBlock.IsHovered = isHovered;
                 }
 
                 // set Bounds:
                 int width = Math.Max(boundsBlockResult.Width, newLocation.X - currentPosition.X);
                 // Example: a 20px header and a tallest child reaching 35px below the header top
-                // give a height of 55.
-                int height = boundsBlockResult.Height + nestedHeight;
+                // give a height of 35.
+                int height = Math.Max(boundsBlockResult.Height, nestedHeight);
                 SetBounds(new Rectangle(currentPosition.X, currentPosition.Y, width, height));
                 if (boundsBlockResult.Width != width)
                 {
@@ -270,7 +271,7 @@ namespace JalbeVex.Common.Models.BuildingBlockText
                 // headers are skipped.
                 if (boundsBlockResult.Width > 0 && boundsBlockResult.Height > 0)
                 {
-                    Brush gradientBrush = new LinearGradientBrush(boundsBlockResult, colorStart, colorEnd, 90f);
+                    using Brush gradientBrush = new LinearGradientBrush(boundsBlockResult, colorStart, colorEnd, 90f);
                     if (this.IsRange && this.IsSelected()) graphics.FillRectangle(HighlightBrush, boundsBlockResult);
                     else graphics.FillRectangle(gradientBrush, boundsBlockResult);
                 }
@@ -326,17 +327,18 @@ namespace JalbeVex.Common.Models.BuildingBlockText
             // or not.
             foreach (var nestedBlock in this.NestedBlocks)
             {
+                bool isHovered = nestedBlock.IsHovered;
                 if (this.IsSelected() || this.IsHovered || this.IsFocused) nestedBlock.IsHovered = true;
                 Rectangle boundsBlockNested = nestedBlock.Draw(graphics, newLocation);
                 newLocation = GeometryHelper.smethod_2(boundsBlockNested);
-                int offsetY = boundsBlockNested.Y - boundsBlockResult.Y;
+                int offsetY = boundsBlockNested.Y - currentPosition.Y;
                 nestedHeight = Math.Max(nestedHeight, offsetY + boundsBlockNested.Height);
-                if (this.IsSelected() || this.IsHovered || this.IsFocused) nestedBlock.IsHovered = false;
+                if (this.IsSelected() || this.IsHovered || this.IsFocused) nestedBlock.IsHovered = isHovered;
             }
 
             // set Bounds:
             int width = Math.Max(boundsBlockResult.Width, newLocation.X - currentPosition.X);
-            int height = boundsBlockResult.Height + nestedHeight;
+            int height = Math.Max(boundsBlockResult.Height, nestedHeight);
             SetBounds(new Rectangle(currentPosition.X, currentPosition.Y, width, height));
             if (boundsBlockResult.Width != width)
             {
@@ -349,12 +351,12 @@ namespace JalbeVex.Common.Models.BuildingBlockText
             {
                 if (this.IsSelected())
                 {
-                    Brush errorGradientBrush = new LinearGradientBrush(boundsBlockResult, GetErrorColor(), GetErrorColor(), 90f);
+                    using Brush errorGradientBrush = new LinearGradientBrush(boundsBlockResult, GetErrorColor(), GetErrorColor(), 90f);
                     graphics.FillRectangle(errorGradientBrush, boundsBlockResult);
                 }
                 else
                 {
-                    Brush okGradientBrush = new LinearGradientBrush(boundsBlockResult, GetOkColor(), GetOkColor(), 90f);
+                    using Brush okGradientBrush = new LinearGradientBrush(boundsBlockResult, GetOkColor(), GetOkColor(), 90f);
                     graphics.FillRectangle(okGradientBrush, boundsBlockResult);
                 }
             }
@@ -388,12 +390,13 @@ namespace JalbeVex.Common.Models.BuildingBlockText
                 // own flag is put back afterwards, so the colouring does not stay.
                 foreach (var nestedBlock in this.NestedBlocks)
                 {
-                    bool isError = nestedBlock.IsError;
+                    bool isCustomColored = nestedBlock.IsCustomColored();
+                    bool isHovered = nestedBlock.IsHovered;
                     if (IsRootError) nestedBlock.SetCustomColored(true);
                     if (this.IsSelected() || this.IsHovered) nestedBlock.IsHovered = true;
                     newLocation = GeometryHelper.smethod_2(nestedBlock.Draw(graphics, newLocation));
-                    if (this.IsSelected() || this.IsHovered) nestedBlock.IsHovered = false;
-                    if (IsRootError) nestedBlock.SetCustomColored(isError);
+                    if (this.IsSelected() || this.IsHovered) nestedBlock.IsHovered = isHovered;
+                    if (IsRootError) nestedBlock.SetCustomColored(isCustomColored);
                 }
 
                 // set Bounds:

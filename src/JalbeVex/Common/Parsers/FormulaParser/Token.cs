@@ -289,22 +289,19 @@ namespace JalbeVex.Common.Parsers.FormulaParser
                     this.Parent.ExcelToken.Type == ExcelFormulaTokenType.ParameterGFH &&
                     this.Parent.SubTokens.Count == 1)
                 {
-                    // On this branch the result is always 0, whatever the wrapper's position among
-                    // its siblings.
                     parent = this.Parent.Parent;
                     current = this.Parent;
-                    return 0;
                 }
                 else
                 {
                     parent = this.Parent;
                     current = this;
-
-                    // Only parameter siblings are counted, so a token that is not a parameter gets
-                    // -1.
-                    var list = parent.SubTokens.Where(x => x.ExcelToken.Type == ExcelFormulaTokenType.ParameterGFH).ToList();
-                    return list.IndexOf(current);
                 }
+
+                // Only parameter siblings are counted, so a token that is not a parameter gets
+                // -1.
+                var list = parent.SubTokens.Where(x => x.ExcelToken.Type == ExcelFormulaTokenType.ParameterGFH).ToList();
+                return list.IndexOf(current);
 
             }
         }
