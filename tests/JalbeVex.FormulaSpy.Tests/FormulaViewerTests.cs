@@ -78,14 +78,14 @@ namespace JalbeVex.FormulaSpy.Tests
         }
 
         /// <summary>
-        /// Paints the text box and clicks the middle of the block with that text in its line of
-        /// formula text.
+        /// Paints the text box and clicks (or double-clicks) the middle of the block with that
+        /// text in its line of formula text.
         /// </summary>
-        private static void PaintAndClick(UcTextBox textBox, string blockText)
+        private static void PaintAndClick(UcTextBox textBox, string blockText, string handler = "OnMouseClick")
         {
             Paint(textBox);
             Rectangle bounds = textBox.BaseBlock.GetFlattenedBlocks().First(b => b.Text == blockText).GetBoundsNested();
-            Raise(textBox, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2, 0));
+            Raise(textBox, handler, new MouseEventArgs(MouseButtons.Left, 1, bounds.X + bounds.Width / 2, bounds.Y + bounds.Height / 2, 0));
         }
 
         [Fact]
@@ -157,6 +157,10 @@ namespace JalbeVex.FormulaSpy.Tests
                     var selection = (Excel.Range)excel.Selection;
                     selected.Add(selection.Worksheet.Name + "!" + selection.Address[false, false]);
                 }
+                // A double click on a reference to a hidden sheet starts no drilldown.
+                ((Excel.Worksheet)excel.Worksheets["Sheet2"]).Visible = Excel.XlSheetVisibility.xlSheetHidden;
+                viewer.OnDrilldownStart += (block, button, flat) => selected.Add("started");
+                PaintAndClick(viewer.ActiveTextBox, "Sheet2!A1", "OnMouseDoubleClick");
                 return string.Join(" ", selected);
             });
 

@@ -17,8 +17,9 @@ namespace JalbeVex.FormulaSpy.Tests
                 AddInDomain.LoadInto("Summary!A1=1", "Data!A1=2");
                 IAppServices services = ServiceRegistry.GetAppServices();
                 string loaded = services.ActiveWorkbook.Name + " " + string.Join(",", services.GetSheetNames()) + " " + services.IsEnglish;
+                ExcelDnaHelper helper = ExcelDnaHelper.Instance;
                 AddInHost.Unload();
-                return loaded + " " + (ServiceRegistry.GetAppServices() == null) + " " + ExcelDnaHelper.Instance.ExcelIsShuttingDown;
+                return loaded + " " + (ServiceRegistry.GetAppServices() == null) + " " + helper.ExcelIsShuttingDown;
             });
 
             Assert.Equal("Book1 Data,Summary True True True", seen);

@@ -42,12 +42,13 @@ namespace JalbeVex.FormulaSpy.Tests
         }
 
         [Fact]
-        public void JsonQueryReturnsTypedScalarsUnquotedTextAndObjectsAsJson()
+        public void JsonQueryReturnsTypedScalarsUnquotedTextObjectsAsJsonAndArraysWithNulls()
         {
             Assert.Equal("Int32:31", Call("JsonQuery", "@Sheet1!A1", "people[0].age"));
             Assert.Equal("String:Ann", Call("JsonQuery", "@Sheet1!A1", "people[0].name"));
             Assert.Equal("String:[{\"name\":\"Bo\",\"age\":27}]", Call("JsonQuery", "@Sheet1!A1", "people[?age < `30`]", "3"));
             Assert.Equal("Double:2.5", Call("JsonQuery", "{\"a\":2.5}", "a"));
+            Assert.Equal("String:x, , 2", Call("JsonQuery", "{\"a\":[\"x\",null,2]}", "a"));
         }
 
         [Theory]

@@ -47,12 +47,12 @@ namespace JalbeVex.FormulaSpy
         {
             // The flag is set before disposing so no later Instance call can build a fresh helper.
             IsKilled = true;
-            // _Instance keeps pointing at the disposed helper.
             ExcelDnaHelper excelDAddIn = _Instance;
             if (excelDAddIn != null)
             {
                 excelDAddIn.Dispose();
             }
+            _Instance = null;
         }
 
         private HashSet<string> namesLocalLowerCase;

@@ -176,9 +176,9 @@ namespace JalbeVex.FormulaSpy.Forms
                 this.panelInsertLine.Parent = this.splitContainer2.Panel1;
                 this.panelInsertLine.BringToFront();
             }
-            catch
+            catch (Exception ex)
             {
-
+                ServiceRegistry.GetLogger()?.LogError(ex);
             }
 
         }

@@ -83,7 +83,7 @@ namespace JalbeVex.FormulaSpy.UDF
                                 {
                                     for (int index = 0; index < jArray.Count; index++)
                                     {
-                                        var value = (jArray[index] as JValue).Value.ToString();
+                                        var value = Convert.ToString((jArray[index] as JValue).Value);
                                         result[index] = ConvertToCorrectType(value);
                                     }
 
@@ -96,7 +96,7 @@ namespace JalbeVex.FormulaSpy.UDF
 
                                     for (int index = 0; index < rowCount; index++)
                                     {
-                                        var value = (jArray[index] as JValue).Value.ToString();
+                                        var value = Convert.ToString((jArray[index] as JValue).Value);
                                         resultVertical[index, 0] = ConvertToCorrectType(value);
                                     }
 
@@ -106,7 +106,7 @@ namespace JalbeVex.FormulaSpy.UDF
                                 {
                                     for (int index = 0; index < jArray.Count; index++)
                                     {
-                                        var value = (jArray[index] as JValue).Value.ToString();
+                                        var value = Convert.ToString((jArray[index] as JValue).Value);
                                         result[index] = ConvertToCorrectType(value);
                                     }
 

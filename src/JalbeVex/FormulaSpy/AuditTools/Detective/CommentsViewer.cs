@@ -1290,7 +1290,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
             {
                 // Releases every COM object reference held in the lookup before the dictionary is
                 // cleared.
-                for (var c = usedInCells.Keys.Count - 1; c >= 0; c--)
+                for (var c = (usedInCells?.Keys.Count ?? 0) - 1; c >= 0; c--)
                 {
                     var k = usedInCells.Keys.ElementAt(c);
 
@@ -1300,7 +1300,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                     usedInCells[k] = null;
                 }
 
-                usedInCells.Clear();
+                usedInCells?.Clear();
             }
         }
 

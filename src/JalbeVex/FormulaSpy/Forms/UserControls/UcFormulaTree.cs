@@ -490,10 +490,10 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
                 description = line.Description.Replace("<b>", @" \b ").Replace("</b>", @" \b0 ");
             }
 
-            // Builds the description as RTF, with the description text placed directly after the
-            // header and not escaped. The Replace above turns <b> and </b> into the RTF bold-on
-            // and bold-off control words.
-            string s = @"{\rtf1\ansi" + description + @"}";
+            // Builds the description as RTF, with the description text placed after the header's
+            // closing space and not escaped. The Replace above turns <b> and </b> into the RTF
+            // bold-on and bold-off control words.
+            string s = @"{\rtf1\ansi " + description;
             s += @"\par}";
 
             richTextBoxParamDesc.Rtf = s;
@@ -689,7 +689,7 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
 
         /// <summary>
         /// Walks from the end so RemoveAt never shifts an index still to be visited. The removed
-        /// trees are taken off the panel but are not disposed here.
+        /// trees are taken off the panel and disposed.
         /// </summary>
         private void ClearTextboxes(int newCount)
         {
@@ -697,6 +697,7 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
             {
                 var tv = TreeListViews[i];
                 panelTree.Controls.Remove(tv);
+                tv.Dispose();
                 TreeListViews.RemoveAt(i);
             }
         }

@@ -456,7 +456,8 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
                     return;
                 }
 
-                IsArrayFormula = (bool)_Cell.HasArray;
+                // HasArray is null for a range only partly in an array formula, which counts as none.
+                IsArrayFormula = _Cell.HasArray is true;
                 ActiveSheetName = RangeExtensions.GetWorksheetName(_Cell);
             }
         }
@@ -785,7 +786,9 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
 
         /// <summary>
         /// This handler does not catch COM errors, so an address that cannot be resolved throws
-        /// here. Show scrolls the cell into view before the sheet and the cell are selected.
+        /// here. Show scrolls the cell into view before the sheet and the cell are selected. A
+        /// cell on a hidden sheet cannot be selected and is left alone: the click before the
+        /// double click has warned of it.
         /// </summary>
         private void ucTextBox1_OnRangeBoxDoubleClicked(BaseBlock block, MouseButtons e, string address, bool flatBlockClicked)
         {
@@ -798,7 +801,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
             {
                 cell = Cell.Worksheet.Range[address];
             }
-            if (cell == null) { return; }
+            if (cell == null || cell.Worksheet.Visible != XlSheetVisibility.xlSheetVisible) { return; }
 
             OnDrilldownStart?.Invoke(block, e, flatBlockClicked);
 
