@@ -214,11 +214,6 @@ Namespace ExcelStandIn
         Friend Sub New()
             MyBase.New(Function(chart) chart.Name)
         End Sub
-
-        ''' <summary>Not used by the add-in: the example adds chart sheets with AddChartSheet.</summary>
-        Public Overrides Function Add() As Object
-            Throw New NotSupportedException()
-        End Function
     End Class
 
     ''' <summary>A workbook's worksheets and chart sheets together.</summary>
@@ -230,11 +225,6 @@ Namespace ExcelStandIn
             Items.AddRange(book.SheetList.Items)
             Items.AddRange(book.ChartSheets.Items)
         End Sub
-
-        ''' <summary>Not used by the add-in.</summary>
-        Public Overrides Function Add() As Object
-            Throw New NotSupportedException()
-        End Function
     End Class
 
     Partial Public Class XlSheets

@@ -407,7 +407,10 @@ Namespace ExcelStandIn
             End Get
         End Property
 
-        Public MustOverride Function Add() As Object Implements Sheets.Add
+        ''' <summary>Only a workbook's worksheets take new sheets (XlSheets); the example adds chart sheets with AddChartSheet.</summary>
+        Public Overridable Function Add() As Object Implements Sheets.Add
+            Throw New NotSupportedException()
+        End Function
     End Class
 
     ''' <summary>A collection of Excel's: counted, walked through, and read by 1-based position or by name.</summary>
