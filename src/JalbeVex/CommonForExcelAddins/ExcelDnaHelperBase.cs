@@ -53,7 +53,7 @@ namespace JalbeVex.CommonForExcelAddins
         private void DummyToPreventOptimizingAwayUnusedMethods()
         {
             {
-                string[] files = System.IO.Directory.GetFiles(ns15.TempFolderLocator.smethod_0(), "_DELETE_*");
+                string[] files = System.IO.Directory.GetFiles(TempFiles.TempFolderLocator.smethod_0(), "_DELETE_*");
                 for (int j = 0; j < files.Length; j++)
                 {
                     string str1 = files[j];
@@ -222,7 +222,7 @@ namespace JalbeVex.CommonForExcelAddins
                 {
                     // COM errors that the checker accepts are swallowed, because Excel can refuse
                     // these property writes while it is busy. Any other error is rethrown.
-                    if (!ns11.ComExceptionChecker.smethod_0(ex))
+                    if (!Helpers.ComExceptionChecker.smethod_0(ex))
                         throw;
                 }
             }
@@ -257,7 +257,7 @@ namespace JalbeVex.CommonForExcelAddins
                 }
                 catch (System.Exception ex)
                 {
-                    if (!ns11.ComExceptionChecker.smethod_0(ex))
+                    if (!Helpers.ComExceptionChecker.smethod_0(ex))
                         throw;
                 }
             }
@@ -499,7 +499,7 @@ namespace JalbeVex.CommonForExcelAddins
         /// </summary>
         private bool CheckForUpdates()
         {
-            DateTime dateTime1 = new System.IO.FileInfo(ns11.AssemblyInfoReader.smethod_0(System.Reflection.Assembly.GetExecutingAssembly())).LastWriteTimeUtc;
+            DateTime dateTime1 = new System.IO.FileInfo(Helpers.AssemblyInfoReader.smethod_0(System.Reflection.Assembly.GetExecutingAssembly())).LastWriteTimeUtc;
             var timeSpan1 = DateTime.UtcNow - dateTime1;
             int int1 = timeSpan1.Days;
             timeSpan1 = DateTime.UtcNow - HostSupport.ServiceRegistry.GetDataAccess().LastUpdateCheck;
@@ -1037,11 +1037,11 @@ namespace JalbeVex.CommonForExcelAddins
             var cultureCode = App.LanguageSettings.LanguageID[Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI];
             var newDoc = new XmlDocument();
             var documentRoot = newDoc.CreateElement("function-translations");
-            ns11.XmlAttributeHelper.AddAttribute(documentRoot, "language-id", cultureCode);
-            ns11.XmlAttributeHelper.AddAttribute(documentRoot, "version", translationsVersion);
-            ns11.XmlAttributeHelper.AddAttribute(documentRoot, "build-date", ns11.AssemblyInfoReader.smethod_1(System.Reflection.Assembly.GetExecutingAssembly()));
+            Helpers.XmlAttributeHelper.AddAttribute(documentRoot, "language-id", cultureCode);
+            Helpers.XmlAttributeHelper.AddAttribute(documentRoot, "version", translationsVersion);
+            Helpers.XmlAttributeHelper.AddAttribute(documentRoot, "build-date", Helpers.AssemblyInfoReader.smethod_1(System.Reflection.Assembly.GetExecutingAssembly()));
             newDoc.AppendChild(documentRoot);
-            var funcsNode = ns11.XmlAttributeHelper.smethod_0(documentRoot, "functions");
+            var funcsNode = Helpers.XmlAttributeHelper.smethod_0(documentRoot, "functions");
             foreach (string name in localFunctionNames.Keys)
                 funcsNode.AppendChild(Colors.XmlSettingsHelper.CreateValueElement(newDoc, name, this.localFunctionNames[name]));
             var registryPath1 = string.Format("Software\\JalbeVex\\{0}", UpdateHelper.RegSection);
@@ -1384,7 +1384,7 @@ namespace JalbeVex.CommonForExcelAddins
                 // The toast is shown only when an update applies, and it is queued so the form is
                 // created in Excel's macro context.
                 if (TryCheckForUpdates(out productInfo) && productInfo != null && productInfo.method_3())
-                    ExcelDna.Integration.ExcelAsyncUtil.QueueAsMacro(() => new ns10.FormUpdateToast(productInfo, 10, HostSupport.ServiceRegistry.GetAppServices().AppHwndPtr).Show());
+                    ExcelDna.Integration.ExcelAsyncUtil.QueueAsMacro(() => new Updates.FormUpdateToast(productInfo, 10, HostSupport.ServiceRegistry.GetAppServices().AppHwndPtr).Show());
             }
             catch (System.Exception ex)
             {

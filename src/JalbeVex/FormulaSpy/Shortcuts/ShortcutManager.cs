@@ -8,7 +8,7 @@ using JalbeVex.FormulaSpy.Services;
 using System;
 using System.Collections.Generic;
 using HostSupport;
-using ns11;
+using Helpers;
 
 #endregion
 

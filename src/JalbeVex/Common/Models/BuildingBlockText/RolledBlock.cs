@@ -3,7 +3,7 @@ namespace JalbeVex.Common.Models.BuildingBlockText
     using BlockPainters;
     using JalbeVex.Common.Models;
     using FormulaParser = JalbeVex.Common.Parsers.FormulaParser;
-    using ns11;
+    using Helpers;
     using System;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;

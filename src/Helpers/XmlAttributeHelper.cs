@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Xml;
 
-namespace ns11
+namespace Helpers
 {
     internal static class XmlAttributeHelper
     {

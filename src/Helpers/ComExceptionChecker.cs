@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace ns11
+namespace Helpers
 {
     internal static class ComExceptionChecker
     {

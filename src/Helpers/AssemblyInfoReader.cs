@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 
-namespace ns11
+namespace Helpers
 {
     internal static class AssemblyInfoReader
     {

@@ -1,6 +1,6 @@
 using System.Drawing;
 
-namespace ns11
+namespace Helpers
 {
     internal static class GeometryHelper
     {

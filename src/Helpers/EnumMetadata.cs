@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 
-namespace ns11
+namespace Helpers
 {
     /// <summary>
     /// What an enum value is called on screen, read from the CommandDescription attribute on it.

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using JalbeVex.Common;
 
-namespace ns10
+namespace Updates
 {
     /// <summary>
     /// A small note in the corner of Excel's screen that a newer version is available. It closes

@@ -1,6 +1,6 @@
 using System.IO;
 
-namespace ns15
+namespace TempFiles
 {
     internal static class TempFolderLocator
     {
