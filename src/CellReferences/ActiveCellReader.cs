@@ -9,7 +9,7 @@ namespace CellReferences
         /// The active cell's formula (or constant) and its row and column; throws when there is no
         /// active cell.
         /// </summary>
-        public static bool smethod_0(out string formula, out int row, out int column)
+        public static bool ReadActiveCell(out string formula, out int row, out int column)
         {
             Excel.Range cell = ServiceRegistry.GetAppServices().App.ActiveCell;
             formula = (string)cell.Formula;

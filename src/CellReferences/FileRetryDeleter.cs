@@ -9,7 +9,7 @@ namespace CellReferences
         /// Deletes the file, trying again after delayMilliseconds while it is locked; the last
         /// failure is thrown.
         /// </summary>
-        public static void smethod_1(string path, int tries, int delayMilliseconds)
+        public static void DeleteWithRetries(string path, int tries, int delayMilliseconds)
         {
             for (int attempt = 1; ; attempt++)
             {

@@ -76,7 +76,7 @@ namespace CellReferences
         /// <summary>
         /// The window's class name.
         /// </summary>
-        public static string smethod_6(IntPtr windowHandle)
+        public static string GetWindowClassName(IntPtr windowHandle)
         {
             StringBuilder className = new StringBuilder(256);
             GetClassName(windowHandle, className, className.Capacity);

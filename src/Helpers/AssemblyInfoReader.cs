@@ -10,7 +10,7 @@ namespace Helpers
         /// The assembly's file. An assembly loaded from bytes has no location; then the file is
         /// the one the application domain started from.
         /// </summary>
-        public static string smethod_0(Assembly assembly)
+        public static string GetAssemblyFile(Assembly assembly)
         {
             if (!string.IsNullOrEmpty(assembly.Location))
                 return assembly.Location;
@@ -20,9 +20,9 @@ namespace Helpers
         /// <summary>
         /// The build date: when the assembly's file was written, as yyyy-MM-dd.
         /// </summary>
-        public static string smethod_1(Assembly assembly)
+        public static string GetBuildDate(Assembly assembly)
         {
-            return File.GetLastWriteTimeUtc(smethod_0(assembly)).ToString("yyyy-MM-dd");
+            return File.GetLastWriteTimeUtc(GetAssemblyFile(assembly)).ToString("yyyy-MM-dd");
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Helpers
         /// <summary>
         /// True when Excel refused the call because it is busy, so the call can be dropped.
         /// </summary>
-        public static bool smethod_0(Exception ex)
+        public static bool IsExcelBusy(Exception ex)
         {
             COMException comException = ex as COMException;
             return comException != null && (comException.ErrorCode == RPC_E_CALL_REJECTED || comException.ErrorCode == RPC_E_SERVERCALL_RETRYLATER || comException.ErrorCode == VBA_E_IGNORE);
@@ -21,7 +21,7 @@ namespace Helpers
         /// <summary>
         /// True when Excel could not resolve what it was asked for, such as a bad reference.
         /// </summary>
-        public static bool smethod_1(Exception ex)
+        public static bool IsUnresolvedReference(Exception ex)
         {
             return ex is COMException;
         }

@@ -7,7 +7,7 @@ namespace Helpers
         /// <summary>
         /// The bottom-left corner.
         /// </summary>
-        public static Point smethod_0(Rectangle bounds)
+        public static Point BottomLeft(Rectangle bounds)
         {
             return new Point(bounds.Left, bounds.Bottom);
         }
@@ -15,7 +15,7 @@ namespace Helpers
         /// <summary>
         /// The bottom-right corner.
         /// </summary>
-        public static Point smethod_1(Rectangle bounds)
+        public static Point BottomRight(Rectangle bounds)
         {
             return new Point(bounds.Right, bounds.Bottom);
         }
@@ -23,7 +23,7 @@ namespace Helpers
         /// <summary>
         /// Where the next block on the same line starts: the top-right corner.
         /// </summary>
-        public static Point smethod_2(Rectangle bounds)
+        public static Point TopRight(Rectangle bounds)
         {
             return new Point(bounds.Right, bounds.Top);
         }

@@ -16,7 +16,7 @@ namespace Helpers
         /// <summary>
         /// Adds a child element and returns it.
         /// </summary>
-        public static XmlNode smethod_0(XmlNode parent, string name)
+        public static XmlNode AddElement(XmlNode parent, string name)
         {
             return parent.AppendChild(parent.OwnerDocument.CreateElement(name));
         }

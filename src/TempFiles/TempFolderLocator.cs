@@ -7,7 +7,7 @@ namespace TempFiles
         /// <summary>
         /// The folder that holds the add-in's temporary files.
         /// </summary>
-        public static string smethod_0()
+        public static string GetTempFolder()
         {
             return Path.GetTempPath();
         }

@@ -30,7 +30,7 @@ namespace App.Extensions
             {
                 // Exceptions accepted by this check are ignored; all others are rethrown to the
                 // caller.
-                if (global::Helpers.ComExceptionChecker.smethod_0(ex))
+                if (global::Helpers.ComExceptionChecker.IsExcelBusy(ex))
                     return;
                 else throw;
             }
@@ -99,7 +99,7 @@ namespace App.Extensions
             catch (Exception ex)
             {
                 // Exceptions accepted by this check give null; all others are rethrown.
-                if (global::Helpers.ComExceptionChecker.smethod_1(ex))
+                if (global::Helpers.ComExceptionChecker.IsUnresolvedReference(ex))
                     return null;
                 else throw;
             }

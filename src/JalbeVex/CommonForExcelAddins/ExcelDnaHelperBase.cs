@@ -53,13 +53,13 @@ namespace JalbeVex.CommonForExcelAddins
         private void DummyToPreventOptimizingAwayUnusedMethods()
         {
             {
-                string[] files = System.IO.Directory.GetFiles(TempFiles.TempFolderLocator.smethod_0(), "_DELETE_*");
+                string[] files = System.IO.Directory.GetFiles(TempFiles.TempFolderLocator.GetTempFolder(), "_DELETE_*");
                 for (int j = 0; j < files.Length; j++)
                 {
                     string str1 = files[j];
                     try
                     {
-                        CellReferences.FileRetryDeleter.smethod_1(str1, 1, 80);
+                        CellReferences.FileRetryDeleter.DeleteWithRetries(str1, 1, 80);
                     }
                     catch
                     {
@@ -222,7 +222,7 @@ namespace JalbeVex.CommonForExcelAddins
                 {
                     // COM errors that the checker accepts are swallowed, because Excel can refuse
                     // these property writes while it is busy. Any other error is rethrown.
-                    if (!Helpers.ComExceptionChecker.smethod_0(ex))
+                    if (!Helpers.ComExceptionChecker.IsExcelBusy(ex))
                         throw;
                 }
             }
@@ -257,7 +257,7 @@ namespace JalbeVex.CommonForExcelAddins
                 }
                 catch (System.Exception ex)
                 {
-                    if (!Helpers.ComExceptionChecker.smethod_0(ex))
+                    if (!Helpers.ComExceptionChecker.IsExcelBusy(ex))
                         throw;
                 }
             }
@@ -499,7 +499,7 @@ namespace JalbeVex.CommonForExcelAddins
         /// </summary>
         private bool CheckForUpdates()
         {
-            DateTime dateTime1 = new System.IO.FileInfo(Helpers.AssemblyInfoReader.smethod_0(System.Reflection.Assembly.GetExecutingAssembly())).LastWriteTimeUtc;
+            DateTime dateTime1 = new System.IO.FileInfo(Helpers.AssemblyInfoReader.GetAssemblyFile(System.Reflection.Assembly.GetExecutingAssembly())).LastWriteTimeUtc;
             var timeSpan1 = DateTime.UtcNow - dateTime1;
             int int1 = timeSpan1.Days;
             timeSpan1 = DateTime.UtcNow - HostSupport.ServiceRegistry.GetDataAccess().LastUpdateCheck;
@@ -675,7 +675,7 @@ namespace JalbeVex.CommonForExcelAddins
                         flag1 = false;
                     else if (!editorWindowHandles.Contains(focus))
                     {
-                        string lower = CellReferences.NativeWindowMethods.smethod_6(focus).ToLower();
+                        string lower = CellReferences.NativeWindowMethods.GetWindowClassName(focus).ToLower();
                         if (lower == "excel6" || lower == "excel<")
                             editorWindowHandles.Add(focus);
                         else
@@ -699,7 +699,7 @@ namespace JalbeVex.CommonForExcelAddins
                     // and the active workbook's value matches the one stored on entry. Until both
                     // hold, the state stays true.
                     if (!this.IsExcelInEditModeColDa) return;
-                    string lower = CellReferences.NativeWindowMethods.smethod_6(CellReferences.NativeWindowMethods.GetFocus()).ToLowerInvariant();
+                    string lower = CellReferences.NativeWindowMethods.GetWindowClassName(CellReferences.NativeWindowMethods.GetFocus()).ToLowerInvariant();
                     try
                     {
                         bool flag2 = HostSupport.ServiceRegistry.GetAppServices().ActiveWorkbook != null && WorkbookExtensions.smethod_9(HostSupport.ServiceRegistry.GetAppServices().ActiveWorkbook) == EditWindowHwnd;
@@ -886,7 +886,7 @@ namespace JalbeVex.CommonForExcelAddins
                     string formula;
                     int num2 = 0;
                     int num3 = 0;
-                    CellReferences.ActiveCellReader.smethod_0(out formula, out num2, out num3);
+                    CellReferences.ActiveCellReader.ReadActiveCell(out formula, out num2, out num3);
                     // Any lookup failure is treated as "not a formula".
                     return !string.IsNullOrEmpty(formula) && (formula.TrimStart(new char[0])).StartsWith("=");
                 }
@@ -1039,9 +1039,9 @@ namespace JalbeVex.CommonForExcelAddins
             var documentRoot = newDoc.CreateElement("function-translations");
             Helpers.XmlAttributeHelper.AddAttribute(documentRoot, "language-id", cultureCode);
             Helpers.XmlAttributeHelper.AddAttribute(documentRoot, "version", translationsVersion);
-            Helpers.XmlAttributeHelper.AddAttribute(documentRoot, "build-date", Helpers.AssemblyInfoReader.smethod_1(System.Reflection.Assembly.GetExecutingAssembly()));
+            Helpers.XmlAttributeHelper.AddAttribute(documentRoot, "build-date", Helpers.AssemblyInfoReader.GetBuildDate(System.Reflection.Assembly.GetExecutingAssembly()));
             newDoc.AppendChild(documentRoot);
-            var funcsNode = Helpers.XmlAttributeHelper.smethod_0(documentRoot, "functions");
+            var funcsNode = Helpers.XmlAttributeHelper.AddElement(documentRoot, "functions");
             foreach (string name in localFunctionNames.Keys)
                 funcsNode.AppendChild(Colors.XmlSettingsHelper.CreateValueElement(newDoc, name, this.localFunctionNames[name]));
             var registryPath1 = string.Format("Software\\JalbeVex\\{0}", UpdateHelper.RegSection);

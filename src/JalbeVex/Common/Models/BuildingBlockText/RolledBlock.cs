@@ -213,7 +213,7 @@ namespace JalbeVex.Common.Models.BuildingBlockText
                     bool isHovered = nestedBlock.IsHovered;
                     if (this.IsSelected() || this.IsHovered || this.IsFocused) nestedBlock.IsHovered = true;
                     Rectangle boundsBlockNested = nestedBlock.Draw(graphics, newLocation);
-                    newLocation = GeometryHelper.smethod_2(boundsBlockNested);
+                    newLocation = GeometryHelper.TopRight(boundsBlockNested);
                     // The height is measured from the drawing position, the header top. Each
                     // child's bottom edge, less that top, gives the tallest extent.
                     int offsetY = boundsBlockNested.Y - currentPosition.Y;
@@ -330,7 +330,7 @@ namespace JalbeVex.Common.Models.BuildingBlockText
                 bool isHovered = nestedBlock.IsHovered;
                 if (this.IsSelected() || this.IsHovered || this.IsFocused) nestedBlock.IsHovered = true;
                 Rectangle boundsBlockNested = nestedBlock.Draw(graphics, newLocation);
-                newLocation = GeometryHelper.smethod_2(boundsBlockNested);
+                newLocation = GeometryHelper.TopRight(boundsBlockNested);
                 int offsetY = boundsBlockNested.Y - currentPosition.Y;
                 nestedHeight = Math.Max(nestedHeight, offsetY + boundsBlockNested.Height);
                 if (this.IsSelected() || this.IsHovered || this.IsFocused) nestedBlock.IsHovered = isHovered;
@@ -394,7 +394,7 @@ namespace JalbeVex.Common.Models.BuildingBlockText
                     bool isHovered = nestedBlock.IsHovered;
                     if (IsRootError) nestedBlock.SetCustomColored(true);
                     if (this.IsSelected() || this.IsHovered) nestedBlock.IsHovered = true;
-                    newLocation = GeometryHelper.smethod_2(nestedBlock.Draw(graphics, newLocation));
+                    newLocation = GeometryHelper.TopRight(nestedBlock.Draw(graphics, newLocation));
                     if (this.IsSelected() || this.IsHovered) nestedBlock.IsHovered = isHovered;
                     if (IsRootError) nestedBlock.SetCustomColored(isCustomColored);
                 }
@@ -412,13 +412,13 @@ namespace JalbeVex.Common.Models.BuildingBlockText
 
             if (this.GetManager().GetCompactMode() && IsRootError)
             {
-                graphics.DrawLine(BlockStyle.Current.errorPen, GeometryHelper.smethod_0(GetBoundsNested()), GeometryHelper.smethod_1(GetBoundsNested()));
+                graphics.DrawLine(BlockStyle.Current.errorPen, GeometryHelper.BottomLeft(GetBoundsNested()), GeometryHelper.BottomRight(GetBoundsNested()));
                 string caption = GetCaption();
                 SizeF captionSize = graphics.MeasureString(caption, BlockStyle.Current.smallFont, 0, BlockStyle.Current.textFormat);
                 // The caption is centred under the block. A caption wider than the block gives a
                 // negative offset, and the text runs past both sides.
                 int offsetX = Convert.ToInt32((GetBoundsNested().Width - captionSize.Width) / 2f);
-                Point captionLocation = new Point(GeometryHelper.smethod_0(GetBoundsNested()).X + offsetX, GeometryHelper.smethod_0(GetBoundsNested()).Y);
+                Point captionLocation = new Point(GeometryHelper.BottomLeft(GetBoundsNested()).X + offsetX, GeometryHelper.BottomLeft(GetBoundsNested()).Y);
                 graphics.DrawString(caption, BlockStyle.Current.smallFont, this.errorBrush, captionLocation, BlockStyle.Current.textFormat);
                 // The caption's height is added to BoundsNested, so parents and hit tests take in
                 // the caption line.
