@@ -57,13 +57,13 @@ namespace App.Extensions
         }
 
         /// <summary>
-        /// Returns the first workbook whose name from WorkbookExtensions.smethod_4 equals the given
+        /// Returns the first workbook whose name from WorkbookExtensions.GetName equals the given
         /// name, or null if none matches.
         /// </summary>
         public static Excel.Workbook FindWorkbookByName(this Excel.Application application, string name)
         {
             foreach (Excel.Workbook workbook in application.Workbooks)
-                if (WorkbookExtensions.smethod_4(workbook) == name)
+                if (WorkbookExtensions.GetName(workbook) == name)
                     return workbook;
 
             return null;

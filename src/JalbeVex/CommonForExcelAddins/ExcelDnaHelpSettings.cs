@@ -23,21 +23,21 @@ namespace JalbeVex.CommonForExcelAddins
         }
 
         /// <summary>Watch the visible range for zoom and scroll changes.</summary>
-        public bool method_0() => zoom;
+        public bool WatchZoom() => zoom;
 
         /// <summary>Watch for cells being copied.</summary>
-        public bool method_2() => paste;
+        public bool WatchPaste() => paste;
 
         /// <summary>Watch for Excel entering and leaving cell edit mode.</summary>
-        public bool method_4() => editMode;
+        public bool WatchEditMode() => editMode;
 
         /// <summary>Watch the ribbon's height.</summary>
-        public bool method_6() => ribbonHeight;
+        public bool WatchRibbonHeight() => ribbonHeight;
 
         /// <summary>Watch which window is active.</summary>
-        public bool method_8() => activeWindow;
+        public bool WatchActiveWindow() => activeWindow;
 
         /// <summary>Watch the number of windows of the active workbook.</summary>
-        public bool method_10() => windowCount;
+        public bool WatchWindowCount() => windowCount;
     }
 }

@@ -283,7 +283,7 @@ namespace JalbeVex.CommonForExcelAddins
                     // Workbooks.Add makes the new workbook active, so ActiveWorkbook now returns
                     // it.
                     var newWorkbook = ActiveWorkbook;
-                    WorkbookExtensions.smethod_10(newWorkbook).First().Visible = false;
+                    WorkbookExtensions.GetWindows(newWorkbook).First().Visible = false;
 
                     // This is switched off around SaveAs and back on afterwards. If SaveAs throws,
                     // it is not switched back on here.
@@ -376,7 +376,7 @@ namespace JalbeVex.CommonForExcelAddins
                 {
                     // A zero result means the workbook is not ready to be handled yet, so it goes
                     // to the delayed retry path.
-                    if (WorkbookExtensions.smethod_9(workbook) == 0)
+                    if (WorkbookExtensions.GetFirstWindowHwnd(workbook) == 0)
                     {
                        OnWorkbookOpen2(workbook);
                     }
@@ -416,7 +416,7 @@ namespace JalbeVex.CommonForExcelAddins
                             if (ExcelDnaHelperBase.IsKilling) return;
                             try
                             {
-                                if (WorkbookExtensions.smethod_9(workbook) == 0)
+                                if (WorkbookExtensions.GetFirstWindowHwnd(workbook) == 0)
                                     OnWorkbookOpen2(workbook);
                                 else
                                     OnWorkbookOpen1(workbook);
@@ -441,19 +441,19 @@ namespace JalbeVex.CommonForExcelAddins
         {
             try
             {
-                if (MySettings.method_0())
+                if (MySettings.WatchZoom())
                     this.CheckZoomChanged();
 
-                if (MySettings.method_4())
+                if (MySettings.WatchEditMode())
                     this.CheckEditModeChanged();
 
-                if (MySettings.method_2())
+                if (MySettings.WatchPaste())
                     this.CheckPasteAvailable();
 
-                if (MySettings.method_6())
+                if (MySettings.WatchRibbonHeight())
                     this.CheckCommandHeightDa();
 
-                if (MySettings.method_8())
+                if (MySettings.WatchActiveWindow())
                     this.CheckActiveWindow();
 
                 // The command bar update event fires on every tick while it has a subscriber, not
@@ -461,7 +461,7 @@ namespace JalbeVex.CommonForExcelAddins
                 if (OnExcelCommandBars_Update != null)
                     this.FireCommandBarUpdateEvent();
 
-                if (MySettings.method_10())
+                if (MySettings.WatchWindowCount())
                     CheckWindowCountChanged();
             }
             catch (System.Exception ex)
@@ -650,7 +650,7 @@ namespace JalbeVex.CommonForExcelAddins
                 Excel.Range selection = this.App.Selection as Excel.Range;
                 if (selection != null)
                 {
-                    string clip_text = RangeExtensions.smethod_18(selection, true, false);
+                    string clip_text = RangeExtensions.GetCopiedText(selection, true, false);
                     HostSupport.ServiceRegistry.GetAppServices().RaiseCopyCellsEvent(clip_text);
                 }
             }
@@ -690,7 +690,7 @@ namespace JalbeVex.CommonForExcelAddins
                     this.IsExcelInEditModeColDa = true;
                     this.EditCell = HostSupport.ServiceRegistry.GetAppServices().App.ActiveCell;
                     this.EditWorkbook = HostSupport.ServiceRegistry.GetAppServices().ActiveWorkbook;
-                    this.EditWindowHwnd = WorkbookExtensions.smethod_9(this.EditWorkbook);
+                    this.EditWindowHwnd = WorkbookExtensions.GetFirstWindowHwnd(this.EditWorkbook);
                     HostSupport.ServiceRegistry.GetAppServices().RaiseEditModeChanged(this.IsExcelInEditModeColDa);
                 }
                 else
@@ -702,7 +702,7 @@ namespace JalbeVex.CommonForExcelAddins
                     string lower = CellReferences.NativeWindowMethods.GetWindowClassName(CellReferences.NativeWindowMethods.GetFocus()).ToLowerInvariant();
                     try
                     {
-                        bool flag2 = HostSupport.ServiceRegistry.GetAppServices().ActiveWorkbook != null && WorkbookExtensions.smethod_9(HostSupport.ServiceRegistry.GetAppServices().ActiveWorkbook) == EditWindowHwnd;
+                        bool flag2 = HostSupport.ServiceRegistry.GetAppServices().ActiveWorkbook != null && WorkbookExtensions.GetFirstWindowHwnd(HostSupport.ServiceRegistry.GetAppServices().ActiveWorkbook) == EditWindowHwnd;
                         // The state is cleared after the event has been raised, so handlers can
                         // still read EditCell and EditWorkbook.
                         if (lower == "excel7" & flag2)
@@ -970,7 +970,7 @@ namespace JalbeVex.CommonForExcelAddins
                     // workbook throws.
                     if (ActiveWorkbook == null)
                         return true;
-                    WorkbookExtensions.smethod_0(ActiveWorkbook);
+                    WorkbookExtensions.GetFullName(ActiveWorkbook);
                     return false;
                 }
                 catch

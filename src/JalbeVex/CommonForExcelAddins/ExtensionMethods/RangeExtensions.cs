@@ -13,7 +13,7 @@ namespace JalbeVex.CommonForExcelAddins.ExtensionMethods
         /// The cells as copied text: a tab between cells, a line break between rows. Each cell
         /// gives its shown text, or its formula where it has one and formulas is set.
         /// </summary>
-        public static string smethod_18(Excel.Range range, bool shownText, bool formulas)
+        public static string GetCopiedText(Excel.Range range, bool shownText, bool formulas)
         {
             object[,] values = range.Value as object[,];
             if (values == null)

@@ -12,7 +12,7 @@ namespace JalbeVex.CommonForExcelAddins.ExtensionMethods
         /// <summary>
         /// The workbook's full name; throws when the workbook can no longer be reached.
         /// </summary>
-        public static string smethod_0(Excel.Workbook workbook)
+        public static string GetFullName(Excel.Workbook workbook)
         {
             return workbook.FullName;
         }
@@ -20,7 +20,7 @@ namespace JalbeVex.CommonForExcelAddins.ExtensionMethods
         /// <summary>
         /// The workbook's name, as Excel shows it in the window title.
         /// </summary>
-        public static string smethod_4(Excel.Workbook workbook)
+        public static string GetName(Excel.Workbook workbook)
         {
             return workbook.Name;
         }
@@ -28,13 +28,13 @@ namespace JalbeVex.CommonForExcelAddins.ExtensionMethods
         /// <summary>
         /// The handle of the workbook's first window; 0 while it has none yet.
         /// </summary>
-        public static int smethod_9(Excel.Workbook workbook)
+        public static int GetFirstWindowHwnd(Excel.Workbook workbook)
         {
-            Excel.Window window = smethod_10(workbook).FirstOrDefault();
+            Excel.Window window = GetWindows(workbook).FirstOrDefault();
             return window == null ? 0 : window.Hwnd;
         }
 
-        public static IEnumerable<Excel.Window> smethod_10(Excel.Workbook workbook)
+        public static IEnumerable<Excel.Window> GetWindows(Excel.Workbook workbook)
         {
             return workbook.Windows.Cast<Excel.Window>();
         }
@@ -56,7 +56,7 @@ namespace JalbeVex.CommonForExcelAddins.ExtensionMethods
             /// <summary>
             /// The chart.
             /// </summary>
-            public Excel.Chart method_0()
+            public Excel.Chart GetChart()
             {
                 return chart;
             }
@@ -64,7 +64,7 @@ namespace JalbeVex.CommonForExcelAddins.ExtensionMethods
             /// <summary>
             /// The series formula.
             /// </summary>
-            public string method_2()
+            public string GetFormula()
             {
                 return formula;
             }

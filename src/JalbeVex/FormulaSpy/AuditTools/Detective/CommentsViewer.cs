@@ -1051,10 +1051,10 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                         // to this sheet; chart sheets are handled once per file after the sheet
                         // loop.
                         var charts = usedInCells[k].Where(c => c is JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper 
-                                        && ((_Chart)(((JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper)c).method_0()))
+                                        && ((_Chart)(((JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper)c).GetChart()))
                                         .Parent is Excel.ChartObject)
                                         .Select(c => (JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper)c)
-                                        .Where(c => ((Worksheet)((Excel.ChartObject)((_Chart)(((JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper)c).method_0())).Parent).Parent).Name.Equals(sheetName))
+                                        .Where(c => ((Worksheet)((Excel.ChartObject)((_Chart)(((JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper)c).GetChart())).Parent).Parent).Name.Equals(sheetName))
                                         .ToList();
                         
                         if (charts.Count > 0)
@@ -1064,10 +1064,10 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
 
                             foreach (var c in charts)
                             {
-                                var addressKey = string.Format(@"{0}.{1}", sheetName, ((Excel.ChartObject)((_Chart)(c.method_0())).Parent).Name);
+                                var addressKey = string.Format(@"{0}.{1}", sheetName, ((Excel.ChartObject)((_Chart)(c.GetChart())).Parent).Name);
                                 // Charts are tracked under the ChartObject name on this sheet, so
                                 // several series of one chart share one entry.
-                                var formula = c.method_2().ToString(); // Must be a local variable to pass as ref to arg
+                                var formula = c.GetFormula().ToString(); // Must be a local variable to pass as ref to arg
                                 var pos = -1;
                                 var gp = new CommonForExcelAddins.Parsers.GraphProcessor(ServiceRegistry.GetAppServices(), ref formula, ref pos, sheetNames, null, localNames, workbookNames, false, null);
                                 var refPositions = gp.Refs;
@@ -1130,14 +1130,14 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                      // Chart sheets have the workbook as parent and belong to no worksheet, so
                      // they are collected once per linked file.
                      var chartSheets = usedInCells[k].Where(c => c is JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper 
-                                     && ((_Chart)(((JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper)c).method_0())).Parent is Excel.Workbook)
+                                     && ((_Chart)(((JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper)c).GetChart())).Parent is Excel.Workbook)
                                      .Select(c => (JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper)c)
                                      .Distinct()
                                      .ToList();
                         
                         foreach (var c in chartSheets)
                         {
-                            var formula = c.method_2().ToString(); // Must be a local variable to pass as ref to arg
+                            var formula = c.GetFormula().ToString(); // Must be a local variable to pass as ref to arg
                             var pos = -1;
                             var gp = new CommonForExcelAddins.Parsers.GraphProcessor(ServiceRegistry.GetAppServices(), ref formula, ref pos, sheetNames, null, localNames, workbookNames, false, null);
                             var refPositions = gp.Refs;
@@ -1197,11 +1197,11 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                         if (!efl.ExternalLinkRangeLookups.ContainsKey(refKey))
                                             efl.ExternalLinkRangeLookups.Add(refKey, externalLinkRange);
 
-                                        var parent = ((_Chart)c.method_0()).Parent;
+                                        var parent = ((_Chart)c.GetChart()).Parent;
                                         // For a chart sheet the parent is the workbook, so the key
                                         // becomes "WorkbookName.ChartName".
-                                        var sheetName = parent is Excel.Workbook ? ((Excel.Workbook)((_Chart)c.method_0()).Parent).Name : ((Worksheet)((_Chart)c.method_0()).Parent).Name;
-                                        var usedByKey = string.Format(@"{0}.{1}", sheetName, ((_Chart)c.method_0()).Name);
+                                        var sheetName = parent is Excel.Workbook ? ((Excel.Workbook)((_Chart)c.GetChart()).Parent).Name : ((Worksheet)((_Chart)c.GetChart()).Parent).Name;
+                                        var usedByKey = string.Format(@"{0}.{1}", sheetName, ((_Chart)c.GetChart()).Name);
                                         
                                         if (!externalLinkRange.UsedByCharts.ContainsKey(usedByKey))
                                             externalLinkRange.UsedByCharts.Add(usedByKey, c);
@@ -1343,7 +1343,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                 
                 // Chart sheets are listed directly under "Used by:", one node per chart name, with
                 // repeated formulas appended to the tooltip.
-                var xlCharts = file.ExternalLinkRangeLookups.SelectMany(r => r.Value.UsedByCharts).Where(n => ((_Chart)(((JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper)n.Value).method_0())).Parent is Excel.Workbook).ToList(); // where parent is workbook
+                var xlCharts = file.ExternalLinkRangeLookups.SelectMany(r => r.Value.UsedByCharts).Where(n => ((_Chart)(((JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper)n.Value).GetChart())).Parent is Excel.Workbook).ToList(); // where parent is workbook
 
                 if (xlCharts.Count > 0)
                 {
@@ -1351,12 +1351,12 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
 
                     foreach (var chart in xlCharts)
                     {
-                        var txt = ((_Chart)chart.Value.method_0()).Name;
+                        var txt = ((_Chart)chart.Value.GetChart()).Name;
                         
                         if (!textChartNodes.ContainsKey(txt))
                         {
                             var chartNode = usedByNode.Nodes.Add(txt);
-                            chartNode.ToolTipText = chart.Value.method_2();
+                            chartNode.ToolTipText = chart.Value.GetFormula();
                             chartNode.Tag = chart;
                             chartNode.SelectedImageIndex = chartNode.ImageIndex = (int)ImageIndexes.ChartSheet;
                             textChartNodes.Add(txt, chartNode);
@@ -1364,7 +1364,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                         else
                         {
                             var chartNode = textChartNodes[txt];
-                            chartNode.ToolTipText = chartNode.ToolTipText + Environment.NewLine + Environment.NewLine + chart.Value.method_2();
+                            chartNode.ToolTipText = chartNode.ToolTipText + Environment.NewLine + Environment.NewLine + chart.Value.GetFormula();
                         }
                     }
                 }
@@ -1396,16 +1396,16 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
 
                         // Ordering by chart name groups entries of the same chart so repeats can
                         // be merged into one node's tooltip by comparing with the previous name.
-                        foreach (var chart in iSheet.Charts.OrderBy(c => ((_Chart)c.method_0()).Name))
+                        foreach (var chart in iSheet.Charts.OrderBy(c => ((_Chart)c.GetChart()).Name))
                         {
-                            var chartObjName = ((Excel.ChartObject)((_Chart)chart.method_0()).Parent).Name;
+                            var chartObjName = ((Excel.ChartObject)((_Chart)chart.GetChart()).Parent).Name;
 
                             if (prevChartObjName == chartObjName)
-                                node.ToolTipText = node.ToolTipText + Environment.NewLine + Environment.NewLine + chart.method_2();
+                                node.ToolTipText = node.ToolTipText + Environment.NewLine + Environment.NewLine + chart.GetFormula();
                             else
                             {
                                 var chartObjNode = iSheetNode.Nodes.Add(chartObjName);
-                                chartObjNode.ToolTipText = chart.method_2();
+                                chartObjNode.ToolTipText = chart.GetFormula();
                                 chartObjNode.Tag = chart;
                                 chartObjNode.SelectedImageIndex = chartObjNode.ImageIndex = (int)ImageIndexes.Chart;
                                 node = chartObjNode;
@@ -1538,16 +1538,16 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                             }
                         }
 
-                        var xlCharts = rng.Value.UsedByCharts.Where(c => ((_Chart)(((JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper)c.Value).method_0())).Parent is Excel.Workbook).ToList(); // where parent is workbook
+                        var xlCharts = rng.Value.UsedByCharts.Where(c => ((_Chart)(((JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper)c.Value).GetChart())).Parent is Excel.Workbook).ToList(); // where parent is workbook
 
                         if (xlCharts.Count > 0)
                         {
                             foreach (var c in xlCharts)
                             {
-                                var chartName = ((_Chart)c.Value.method_0()).Name;
+                                var chartName = ((_Chart)c.Value.GetChart()).Name;
                                 var chartNode = usedByNode.Nodes.Add(chartName);
-                                chartNode.ToolTipText = "Chart sheet formula: " + c.Value.method_2();
-                                chartNode.Tag = c.Value.method_0();
+                                chartNode.ToolTipText = "Chart sheet formula: " + c.Value.GetFormula();
+                                chartNode.Tag = c.Value.GetChart();
                                 chartNode.SelectedImageIndex = chartNode.ImageIndex = (int)ImageIndexes.ChartSheet;
                             }
                         }
@@ -1566,7 +1566,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                     sheetNames.Add(n);
                             }
 
-                            var charts = rng.Value.UsedByCharts.Where(c => ((_Chart)c.Value.method_0()).Parent is Excel.ChartObject && ((Worksheet)((Excel.ChartObject)((_Chart)c.Value.method_0()).Parent).Parent).Name.Equals(internalSheetName)).ToList();
+                            var charts = rng.Value.UsedByCharts.Where(c => ((_Chart)c.Value.GetChart()).Parent is Excel.ChartObject && ((Worksheet)((Excel.ChartObject)((_Chart)c.Value.GetChart()).Parent).Parent).Name.Equals(internalSheetName)).ToList();
 
                             if (internalRanges.Count == 0 && sheetNames.Count == 0 && charts.Count == 0)
                                 continue;
@@ -1610,11 +1610,11 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                             {
                                 foreach (var c in charts)
                                 {
-                                    var parent = c.Value.method_0();
+                                    var parent = c.Value.GetChart();
                                     var a = ((Excel.ChartObject)((_Chart)parent).Parent).Name;
                                     var parentNode = internalSheetNode.Nodes.Add(a);
-                                    parentNode.ToolTipText = "Formula: " + c.Value.method_2();
-                                    parentNode.Tag = ((Excel.ChartObject)((_Chart)c.Value.method_0()).Parent);
+                                    parentNode.ToolTipText = "Formula: " + c.Value.GetFormula();
+                                    parentNode.Tag = ((Excel.ChartObject)((_Chart)c.Value.GetChart()).Parent);
                                     parentNode.SelectedImageIndex = parentNode.ImageIndex = (int)ImageIndexes.Chart;
                                 }
                             }
@@ -1903,9 +1903,9 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                     var c = (JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper)e.Node.Tag;
 
                     // For an embedded chart the cell under its top-left corner is selected.
-                    if (((_Chart)c.method_0()).Parent is Excel.ChartObject)
+                    if (((_Chart)c.GetChart()).Parent is Excel.ChartObject)
                     {
-                        var o = (Excel.ChartObject)((_Chart)c.method_0()).Parent;
+                        var o = (Excel.ChartObject)((_Chart)c.GetChart()).Parent;
                         ((Worksheet)o.Parent).Select();
                         o.TopLeftCell.Select();
                     }
