@@ -32,8 +32,8 @@ namespace JalbeVex.FormulaSpy.Tests
             var map = Field<UcWorksheetMap>(container, "ucWorksheetMap1");
             container.Init(new List<UcWorksheetMap.MapItem> { new UcWorksheetMap.MapItem(2) }, new List<UcWorksheetMap.MapItem> { new UcWorksheetMap.MapItem(4) }, 30, 20);
             var seen = new List<string>();
-            container.delegate1_0 += cell => seen.Add(cell.method_0() + "," + cell.method_1());
-            container.delegate0_1 += item => seen.Add("marker " + item.Position);
+            container.OnCellClick += cell => seen.Add(cell.method_0() + "," + cell.method_1());
+            container.OnMarkerClick += item => seen.Add("marker " + item.Position);
             Mouse(map, "OnMouseClick", 25, 45);
             Mouse(map, "OnMouseMove", 25, 45);
             string tip = Field<ToolTip>(container, "toolTip").GetToolTip(map);

@@ -14,9 +14,9 @@ namespace JalbeVex.CommonForExcelAddins.Forms.Controls
     /// </summary>
     public sealed class UcWorksheetMapContainer : UserControl
     {
-        public UcWorksheetMap.ItemEventHandler delegate0_0;
-        public UcWorksheetMap.ItemEventHandler delegate0_1;
-        public UcWorksheetMap.CellEventHandler delegate1_0;
+        public UcWorksheetMap.ItemEventHandler OnMarkerHover;
+        public UcWorksheetMap.ItemEventHandler OnMarkerClick;
+        public UcWorksheetMap.CellEventHandler OnCellClick;
         private IContainer components;
         private Panel panel1;
         private UcWorksheetMap ucWorksheetMap1;
@@ -31,17 +31,17 @@ namespace JalbeVex.CommonForExcelAddins.Forms.Controls
             InitializeComponent();
             ucWorksheetMap1.BorderStyle = BorderStyle.None;
             // register events
-            ucWorksheetMap1.delegate0_0 += (UcWorksheetMap.ItemEventHandler)ForwardFirstItemEvent;
-            ucWorksheetMap1.delegate0_1 += (UcWorksheetMap.ItemEventHandler)ForwardSecondItemEvent;
-            ucWorksheetMap1.delegate1_0 += (UcWorksheetMap.CellEventHandler)ShowCellToolTip;
-            ucWorksheetMap1.delegate1_1 += (UcWorksheetMap.CellEventHandler)ForwardCellEvent;
+            ucWorksheetMap1.delegate0_0 += ForwardMarkerHover;
+            ucWorksheetMap1.delegate0_1 += ForwardMarkerClick;
+            ucWorksheetMap1.delegate1_0 += ShowCellToolTip;
+            ucWorksheetMap1.delegate1_1 += ForwardCellClick;
 
             // Starts the slider at the map's current zoom so the two agree before any user input.
             trackBar1.Value = ucWorksheetMap1.method_6();
             // The same handler serves the slider and the control itself; only the slider or a
             // Ctrl-held wheel changes zoom.
-            trackBar1.MouseWheel += (MouseEventHandler)UcWorksheetMapContainer_MouseWheel;
-            MouseWheel += (MouseEventHandler)UcWorksheetMapContainer_MouseWheel;
+            trackBar1.MouseWheel += UcWorksheetMapContainer_MouseWheel;
+            MouseWheel += UcWorksheetMapContainer_MouseWheel;
         }
 
         private void UcWorksheetMapContainer_MouseWheel(object sender, MouseEventArgs e)
@@ -62,7 +62,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms.Controls
                 --trackBar1.Value;
             ucWorksheetMap1.method_7(trackBar1.Value);
             // Shows the zoom the map reports after the change, not the raw slider value.
-            label1.Text = string.Format("Zoom ({0}):", (object)ucWorksheetMap1.method_6());
+            label1.Text = string.Format("Zoom ({0}):", ucWorksheetMap1.method_6());
         }
 
         public void Init(List<UcWorksheetMap.MapItem> xmarkers, List<UcWorksheetMap.MapItem> ymarkers, long xmax, long ymax)
@@ -77,35 +77,35 @@ namespace JalbeVex.CommonForExcelAddins.Forms.Controls
         {
             // The map's column and row are zero-based, so one is added to each; column 0, row 4
             // shows as "A5".
-            string str = string.Format("{0}{1}", (object)WindowNativeMethods.ToColumnLabel(cell.method_0() + 1), (object)(cell.method_1() + 1));
-            toolTip.SetToolTip((Control)ucWorksheetMap1, str);
+            string address = string.Format("{0}{1}", WindowNativeMethods.ToColumnLabel(cell.method_0() + 1), cell.method_1() + 1);
+            toolTip.SetToolTip(ucWorksheetMap1, address);
         }
 
-        private void ForwardCellEvent(UcWorksheetMap.CellReference cell)
+        private void ForwardCellClick(UcWorksheetMap.CellReference cell)
         {
-            if (delegate1_0 == null)
+            if (OnCellClick == null)
                 return;
-            delegate1_0(cell);
+            OnCellClick(cell);
         }
 
-        private void ForwardFirstItemEvent(UcWorksheetMap.MapItem item)
+        private void ForwardMarkerHover(UcWorksheetMap.MapItem item)
         {
-            if (delegate0_0 == null)
+            if (OnMarkerHover == null)
                 return;
-            delegate0_0(item);
+            OnMarkerHover(item);
         }
 
-        private void ForwardSecondItemEvent(UcWorksheetMap.MapItem item)
+        private void ForwardMarkerClick(UcWorksheetMap.MapItem item)
         {
-            if (delegate0_1 == null)
+            if (OnMarkerClick == null)
                 return;
-            delegate0_1(item);
+            OnMarkerClick(item);
         }
 
         private void trackBar1_Scroll(object sender, EventArgs e)
         {
             ucWorksheetMap1.method_7(trackBar1.Value);
-            label1.Text = string.Format("Zoom ({0}):", (object)ucWorksheetMap1.method_6());
+            label1.Text = string.Format("Zoom ({0}):", ucWorksheetMap1.method_6());
         }
 
         private void checkBoxGridlines_CheckedChanged(object sender, EventArgs e)
@@ -136,7 +136,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms.Controls
             SuspendLayout();
             panel1.AutoScroll = true;
             panel1.BackColor = Color.White;
-            panel1.Controls.Add((Control)ucWorksheetMap1);
+            panel1.Controls.Add(ucWorksheetMap1);
             panel1.Dock = DockStyle.Fill;
             panel1.Location = new Point(0, 0);
             panel1.Name = "panel1";
@@ -147,15 +147,15 @@ namespace JalbeVex.CommonForExcelAddins.Forms.Controls
             ucWorksheetMap1.method_5(true);
             ucWorksheetMap1.Location = new Point(0, 0);
             ucWorksheetMap1.Name = "ucWorksheetMap1";
-            ucWorksheetMap1.method_1((UcWorksheetMap.ItemEventHandler)null);
+            ucWorksheetMap1.method_1(null);
             ucWorksheetMap1.method_7(10);
             ucWorksheetMap1.Size = new Size(96, 83);
             ucWorksheetMap1.TabIndex = 0;
-            ucWorksheetMap1.method_3((UcWorksheetMap.CellEventHandler)null);
+            ucWorksheetMap1.method_3(null);
             panel2.BackColor = SystemColors.ControlDark;
-            panel2.Controls.Add((Control)checkBoxGridlines);
-            panel2.Controls.Add((Control)label1);
-            panel2.Controls.Add((Control)trackBar1);
+            panel2.Controls.Add(checkBoxGridlines);
+            panel2.Controls.Add(label1);
+            panel2.Controls.Add(trackBar1);
             panel2.Dock = DockStyle.Bottom;
             panel2.Location = new Point(0, 313);
             panel2.Name = "panel2";
@@ -191,8 +191,8 @@ namespace JalbeVex.CommonForExcelAddins.Forms.Controls
             trackBar1.Scroll += new EventHandler(trackBar1_Scroll);
             AutoScaleDimensions = new SizeF(6f, 13f);
             AutoScaleMode = AutoScaleMode.Font;
-            Controls.Add((Control)panel1);
-            Controls.Add((Control)panel2);
+            Controls.Add(panel1);
+            Controls.Add(panel2);
             Name = "UcWorksheetMapContainer";
             Size = new Size(577, 344);
             panel1.ResumeLayout(false);
