@@ -28,7 +28,7 @@ namespace JalbeVex.CommonForExcelAddins
         public ExcelDnaHelpSettings MySettings;
         public EventHandler OnLanguageChanged;
 
-        public bool IsExcelInEditMode => this.IsExcelInEditModeColDa;
+        public bool IsExcelInEditMode => this.IsEditModeDetected;
         public bool ExcelIsShuttingDown { get; set; }
         private Excel.Application excelApp;
         private int excelVersionCached;
@@ -36,11 +36,11 @@ namespace JalbeVex.CommonForExcelAddins
         private bool? excelIs32bit;
         private Excel.Range ZoomRange;
         public bool IgnoreEditModeChangeEvent;
-        private string ActiveWindow_to_CheckDa;
+        private string activeWindowKey;
         public Excel.Range EditCell;
         public Excel.Workbook EditWorkbook;
         public int EditWindowHwnd;
-        private bool IsExcelInEditModeColDa { get; set; }
+        private bool IsEditModeDetected { get; set; }
         private JalbeVex.CommonForExcelAddins.Services.EvaluationService evaluationService = new JalbeVex.CommonForExcelAddins.Services.EvaluationService();
         private string activeSheetName;
         public string _ActiveWorkbookName;
@@ -56,10 +56,10 @@ namespace JalbeVex.CommonForExcelAddins
                 string[] files = System.IO.Directory.GetFiles(TempFiles.TempFolderLocator.GetTempFolder(), "_DELETE_*");
                 for (int j = 0; j < files.Length; j++)
                 {
-                    string str1 = files[j];
+                    string file = files[j];
                     try
                     {
-                        CellReferences.FileRetryDeleter.DeleteWithRetries(str1, 1, 80);
+                        CellReferences.FileRetryDeleter.DeleteWithRetries(file, 1, 80);
                     }
                     catch
                     {
@@ -100,7 +100,7 @@ namespace JalbeVex.CommonForExcelAddins
             watchTimer = new System.Windows.Forms.Timer { Interval = 250 };
             watchTimer.Tick += (sender, e) => OnTick();
             watchTimer.Start();
-            App.WorkbookOpen += OnWorkbookOpen1;
+            App.WorkbookOpen += OnWorkbookOpen;
             App.NewWorkbook += OnNewWorkbook;
             LoadFunctionTranslations();
             StartUpdateCheck();
@@ -113,7 +113,7 @@ namespace JalbeVex.CommonForExcelAddins
         {
             if (watchTimer == null) return;
             watchTimer.Dispose();
-            App.WorkbookOpen -= OnWorkbookOpen1;
+            App.WorkbookOpen -= OnWorkbookOpen;
             App.NewWorkbook -= OnNewWorkbook;
             updateCheckThread?.Abort();
         }
@@ -144,20 +144,19 @@ namespace JalbeVex.CommonForExcelAddins
         public ExcelInfoServiceEvents.EmptyEvent OnExcelCommandBars_Update;
 
 
-        private void CheckCommandHeightDa()
+        private void CheckRibbonHeight()
         {
-            var bars1 = HostSupport.ServiceRegistry.GetAppServices().App.CommandBars;
-            int int1 = HostSupport.ServiceRegistry.GetAppServices().App.CommandBars["Ribbon"].Height;
+            int height = HostSupport.ServiceRegistry.GetAppServices().App.CommandBars["Ribbon"].Height;
             // On the first tick the height is only recorded, so no change event fires at startup.
             // After that, an event fires only when the height differs from the last value seen.
             if (ribbonHeight == int.MinValue)
             {
-                ribbonHeight = int1;
+                ribbonHeight = height;
                 return;
             }
-            if (int1 != ribbonHeight)
+            if (height != ribbonHeight)
             {
-                ribbonHeight = int1;
+                ribbonHeight = height;
                 HostSupport.ServiceRegistry.GetAppServices().RaiseRibbonHeightChanged(true);
             }
         }
@@ -368,7 +367,7 @@ namespace JalbeVex.CommonForExcelAddins
                 }
             }
         }
-        private void OnWorkbookOpen1(Excel.Workbook workbook)
+        private void OnWorkbookOpen(Excel.Workbook workbook)
         {
             try
             {
@@ -378,11 +377,11 @@ namespace JalbeVex.CommonForExcelAddins
                     // to the delayed retry path.
                     if (WorkbookExtensions.GetFirstWindowHwnd(workbook) == 0)
                     {
-                       OnWorkbookOpen2(workbook);
+                       RetryWorkbookOpenLater(workbook);
                     }
                     else
                     {
-                        OnWorkbookWorkbookOpen3();
+                        RefreshCommandBarsLater();
                     }
                 }
             }
@@ -391,16 +390,16 @@ namespace JalbeVex.CommonForExcelAddins
                 HostSupport.ServiceRegistry.GetLogger()?.LogErrorSilent(ex);
             }
         }
-        private void OnWorkbookWorkbookOpen3()
+        private void RefreshCommandBarsLater()
         {
             new Thread(new ThreadStart(WaitThenRefreshCommandBars)).Start();
         }
         /// <summary>
         /// Waits about 100 ms on a worker thread, then queues the check back onto Excel's macro
         /// context. It repeats, with no limit, for as long as the check still returns zero. Once it
-        /// is nonzero, it hands the workbook to OnWorkbookOpen1.
+        /// is nonzero, it hands the workbook to OnWorkbookOpen.
         /// </summary>
-        private void OnWorkbookOpen2(Excel.Workbook workbook)
+        private void RetryWorkbookOpenLater(Excel.Workbook workbook)
         {
             if (ExcelDnaHelperBase.IsKilling) return;
             {
@@ -417,9 +416,9 @@ namespace JalbeVex.CommonForExcelAddins
                             try
                             {
                                 if (WorkbookExtensions.GetFirstWindowHwnd(workbook) == 0)
-                                    OnWorkbookOpen2(workbook);
+                                    RetryWorkbookOpenLater(workbook);
                                 else
-                                    OnWorkbookOpen1(workbook);
+                                    OnWorkbookOpen(workbook);
                             }
                             catch
                             {
@@ -451,7 +450,7 @@ namespace JalbeVex.CommonForExcelAddins
                     this.CheckPasteAvailable();
 
                 if (MySettings.WatchRibbonHeight())
-                    this.CheckCommandHeightDa();
+                    this.CheckRibbonHeight();
 
                 if (MySettings.WatchActiveWindow())
                     this.CheckActiveWindow();
@@ -499,14 +498,14 @@ namespace JalbeVex.CommonForExcelAddins
         /// </summary>
         private bool CheckForUpdates()
         {
-            DateTime dateTime1 = new System.IO.FileInfo(Helpers.AssemblyInfoReader.GetAssemblyFile(System.Reflection.Assembly.GetExecutingAssembly())).LastWriteTimeUtc;
-            var timeSpan1 = DateTime.UtcNow - dateTime1;
-            int int1 = timeSpan1.Days;
-            timeSpan1 = DateTime.UtcNow - HostSupport.ServiceRegistry.GetDataAccess().LastUpdateCheck;
-            int int2 = timeSpan1.Days;
-            return Math.Min(int1, int2) > 0 || HostSupport.ServiceRegistry.GetDataAccess().IsFirstRun;
+            DateTime assemblyWritten = new System.IO.FileInfo(Helpers.AssemblyInfoReader.GetAssemblyFile(System.Reflection.Assembly.GetExecutingAssembly())).LastWriteTimeUtc;
+            var age = DateTime.UtcNow - assemblyWritten;
+            int assemblyAgeDays = age.Days;
+            age = DateTime.UtcNow - HostSupport.ServiceRegistry.GetDataAccess().LastUpdateCheck;
+            int daysSinceLastCheck = age.Days;
+            return Math.Min(assemblyAgeDays, daysSinceLastCheck) > 0 || HostSupport.ServiceRegistry.GetDataAccess().IsFirstRun;
         }
-        private void OnMustCreateNewGlobalWorkbookEventMonitorDa()
+        private void RaiseMustCreateNewGlobalWorkbookEventMonitor()
         {
             try
             {
@@ -515,7 +514,7 @@ namespace JalbeVex.CommonForExcelAddins
             }
             catch { }
         }
-        private void OnMustDisposeGlobalWorkbookEventMonitorDa()
+        private void RaiseMustDisposeGlobalWorkbookEventMonitor()
         {
             try
             {
@@ -531,10 +530,10 @@ namespace JalbeVex.CommonForExcelAddins
                 // The global workbook monitor is disposed before and after fetching the
                 // application, then recreated, so it never stays bound to a stale application
                 // object.
-                OnMustDisposeGlobalWorkbookEventMonitorDa();
+                RaiseMustDisposeGlobalWorkbookEventMonitor();
                 this.excelApp = (Excel.Application)ExcelDnaUtil.Application;
-                OnMustDisposeGlobalWorkbookEventMonitorDa();
-                OnMustCreateNewGlobalWorkbookEventMonitorDa();
+                RaiseMustDisposeGlobalWorkbookEventMonitor();
+                RaiseMustCreateNewGlobalWorkbookEventMonitor();
             }
             catch
             {
@@ -591,10 +590,10 @@ namespace JalbeVex.CommonForExcelAddins
         {
             if (HostSupport.ServiceRegistry.GetAppServices().IsZoomChangedLive)
             {
-                Excel.Range range2 = null;
+                Excel.Range visibleRange = null;
                 try
                 {
-                    range2 = global::App.Extensions.ApplicationExtensions.GetVisibleRange(HostSupport.ServiceRegistry.GetAppServices().App);
+                    visibleRange = global::App.Extensions.ApplicationExtensions.GetVisibleRange(HostSupport.ServiceRegistry.GetAppServices().App);
                 }
                 catch
                 {
@@ -610,14 +609,14 @@ namespace JalbeVex.CommonForExcelAddins
                 }
                 catch
                 {
-                    this.ZoomRange = range2;
+                    this.ZoomRange = visibleRange;
                 }
                 {
-                    if (range2 != null)
-                        if (this.ZoomRange?.Address[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing] != range2.Address[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing])
+                    if (visibleRange != null)
+                        if (this.ZoomRange?.Address[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing] != visibleRange.Address[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing])
                         {
                             HostSupport.ServiceRegistry.GetAppServices().RaiseZoomChangedEvent();
-                            this.ZoomRange = range2;
+                            this.ZoomRange = visibleRange;
                         }
                 }
             }
@@ -642,10 +641,10 @@ namespace JalbeVex.CommonForExcelAddins
         {
             // The enabled state of PasteFormatting is used as a sign that something has been
             // copied.
-            bool flag = HostSupport.ServiceRegistry.GetAppServices().App.CommandBars.GetEnabledMso("PasteFormatting");
+            bool pasteEnabled = HostSupport.ServiceRegistry.GetAppServices().App.CommandBars.GetEnabledMso("PasteFormatting");
             // A copy event is raised only on the change from "not available" to "available". It
             // carries the text from the current selection.
-            if (!HostSupport.ServiceRegistry.GetAppServices().IsPasteAvailable & flag)
+            if (!HostSupport.ServiceRegistry.GetAppServices().IsPasteAvailable & pasteEnabled)
             {
                 Excel.Range selection = this.App.Selection as Excel.Range;
                 if (selection != null)
@@ -654,7 +653,7 @@ namespace JalbeVex.CommonForExcelAddins
                     HostSupport.ServiceRegistry.GetAppServices().RaiseCopyCellsEvent(clip_text);
                 }
             }
-            HostSupport.ServiceRegistry.GetAppServices().IsPasteAvailable = flag;
+            HostSupport.ServiceRegistry.GetAppServices().IsPasteAvailable = pasteEnabled;
         }
         /// <summary>
         /// Edit mode is inferred from two signs: FileNewDefault becomes disabled, and keyboard
@@ -665,50 +664,50 @@ namespace JalbeVex.CommonForExcelAddins
         {
             if (!this.IgnoreEditModeChangeEvent && HostSupport.ServiceRegistry.GetAppServices().App != null)
             {
-                bool flag1;
-                if ((flag1 = !HostSupport.ServiceRegistry.GetAppServices().App.CommandBars.GetEnabledMso("FileNewDefault")) && !this.IsExcelInEditModeColDa)
+                bool editing;
+                if ((editing = !HostSupport.ServiceRegistry.GetAppServices().App.CommandBars.GetEnabledMso("FileNewDefault")) && !this.IsEditModeDetected)
                 {
                     IntPtr focus = CellReferences.NativeWindowMethods.GetFocus();
                     // With no focused window there is nothing to confirm, so this does not count
                     // as entering edit mode.
                     if (focus == IntPtr.Zero)
-                        flag1 = false;
+                        editing = false;
                     else if (!editorWindowHandles.Contains(focus))
                     {
                         string lower = CellReferences.NativeWindowMethods.GetWindowClassName(focus).ToLower();
                         if (lower == "excel6" || lower == "excel<")
                             editorWindowHandles.Add(focus);
                         else
-                            flag1 = false;
+                            editing = false;
                     }
                 }
-                if (flag1)
+                if (editing)
                 {
                     // Entering edit mode fires the event once and records the cell, the workbook
                     // and the workbook's value, which are used later to confirm leaving.
-                    if (this.IsExcelInEditModeColDa) return;
-                    this.IsExcelInEditModeColDa = true;
+                    if (this.IsEditModeDetected) return;
+                    this.IsEditModeDetected = true;
                     this.EditCell = HostSupport.ServiceRegistry.GetAppServices().App.ActiveCell;
                     this.EditWorkbook = HostSupport.ServiceRegistry.GetAppServices().ActiveWorkbook;
                     this.EditWindowHwnd = WorkbookExtensions.GetFirstWindowHwnd(this.EditWorkbook);
-                    HostSupport.ServiceRegistry.GetAppServices().RaiseEditModeChanged(this.IsExcelInEditModeColDa);
+                    HostSupport.ServiceRegistry.GetAppServices().RaiseEditModeChanged(this.IsEditModeDetected);
                 }
                 else
                 {
                     // Leaving edit mode is accepted only when focus is back on an EXCEL7 window
                     // and the active workbook's value matches the one stored on entry. Until both
                     // hold, the state stays true.
-                    if (!this.IsExcelInEditModeColDa) return;
+                    if (!this.IsEditModeDetected) return;
                     string lower = CellReferences.NativeWindowMethods.GetWindowClassName(CellReferences.NativeWindowMethods.GetFocus()).ToLowerInvariant();
                     try
                     {
-                        bool flag2 = HostSupport.ServiceRegistry.GetAppServices().ActiveWorkbook != null && WorkbookExtensions.GetFirstWindowHwnd(HostSupport.ServiceRegistry.GetAppServices().ActiveWorkbook) == EditWindowHwnd;
+                        bool sameWindow = HostSupport.ServiceRegistry.GetAppServices().ActiveWorkbook != null && WorkbookExtensions.GetFirstWindowHwnd(HostSupport.ServiceRegistry.GetAppServices().ActiveWorkbook) == EditWindowHwnd;
                         // The state is cleared after the event has been raised, so handlers can
                         // still read EditCell and EditWorkbook.
-                        if (lower == "excel7" & flag2)
+                        if (lower == "excel7" & sameWindow)
                         {
-                            this.IsExcelInEditModeColDa = false;
-                            HostSupport.ServiceRegistry.GetAppServices().RaiseEditModeChanged(this.IsExcelInEditModeColDa);
+                            this.IsEditModeDetected = false;
+                            HostSupport.ServiceRegistry.GetAppServices().RaiseEditModeChanged(this.IsEditModeDetected);
                             EditCell = null;
                             EditWorkbook = null;
                             EditWindowHwnd = 0;
@@ -729,10 +728,10 @@ namespace JalbeVex.CommonForExcelAddins
             Excel.Workbook workbook = window.Parent as Excel.Workbook;
             // The key has the form "workbook name:window caption", so switching between two
             // windows of the same workbook also counts as a change.
-            string str = string.Format("{0}:{1}", (object)workbook.Name, caption);
-            if (str != this.ActiveWindow_to_CheckDa)
+            string windowKey = string.Format("{0}:{1}", workbook.Name, caption);
+            if (windowKey != this.activeWindowKey)
             {
-                this.ActiveWindow_to_CheckDa = str;
+                this.activeWindowKey = windowKey;
                 RaiseWindowChanged();
             }
         }
@@ -773,9 +772,9 @@ namespace JalbeVex.CommonForExcelAddins
                     return;
                 }
                 // This assumes an active workbook exists whenever a non-null sheet name is set.
-                var ttt = ActiveWorkbook;
+                var activeWorkbook = ActiveWorkbook;
                 {
-                    _ActiveWorkbookName = ttt.Name;
+                    _ActiveWorkbookName = activeWorkbook.Name;
                 }
             }
         }
@@ -810,22 +809,21 @@ namespace JalbeVex.CommonForExcelAddins
         {
             get
             {
-                System.Collections.Generic.List<string> strList = new System.Collections.Generic.List<string>();
-                Excel.Workbooks workbooks1 = this.App.Workbooks;
+                System.Collections.Generic.List<string> names = new System.Collections.Generic.List<string>();
+                Excel.Workbooks workbooks = this.App.Workbooks;
                 // Excel collections are 1-based, so the loop runs from 1 to Count inclusive.
-                for (int index = 1; index <= workbooks1.Count; ++index)
+                for (int index = 1; index <= workbooks.Count; ++index)
                 {
-                    Excel.Workbook workbook1 = workbooks1[index];
-                    strList.Add(workbook1.Name);
+                    Excel.Workbook workbook = workbooks[index];
+                    names.Add(workbook.Name);
                 }
-                return strList;
+                return names;
             }
         }
         [System.Diagnostics.DebuggerStepThrough]
         public void ExecuteMso(JalbeVex.Common.Services.Enums.MsoNames name)
         {
-            var tt = App.CommandBars;
-            tt.ExecuteMso(name.ToString());
+            App.CommandBars.ExecuteMso(name.ToString());
         }
         public nint GetFormulaEditorPointer(nint excelAppHwnd)
         {
@@ -838,32 +836,32 @@ namespace JalbeVex.CommonForExcelAddins
             if (this.ExcelIsShuttingDown) return IntPtr.Zero;
             // EXCEL6 is searched for first as a direct child of the Excel window, and then under
             // the XLDESK child when that first search finds nothing.
-            var intPtr = CellReferences.NativeWindowMethods.FindWindowEx(excelAppHwnd, IntPtr.Zero, "EXCEL6", "");
-            if (intPtr == IntPtr.Zero)
+            var editorHwnd = CellReferences.NativeWindowMethods.FindWindowEx(excelAppHwnd, IntPtr.Zero, "EXCEL6", "");
+            if (editorHwnd == IntPtr.Zero)
             {
-                var tempHwnd = CellReferences.NativeWindowMethods.FindWindowEx(excelAppHwnd, IntPtr.Zero, "XLDESK", "");
-                if (tempHwnd != IntPtr.Zero)
-                    intPtr = CellReferences.NativeWindowMethods.FindWindowEx(tempHwnd, IntPtr.Zero, "EXCEL6", "");
+                var deskHwnd = CellReferences.NativeWindowMethods.FindWindowEx(excelAppHwnd, IntPtr.Zero, "XLDESK", "");
+                if (deskHwnd != IntPtr.Zero)
+                    editorHwnd = CellReferences.NativeWindowMethods.FindWindowEx(deskHwnd, IntPtr.Zero, "EXCEL6", "");
             }
-            return intPtr;
+            return editorHwnd;
         }
         public List<string> GetSheetNames()
         {
             if (this.ExcelIsShuttingDown) return new List<string>();
             
-            List<string> strList = new List<string>();
+            List<string> names = new List<string>();
             if (ActiveWorkbook != null)
             {
                 foreach (Excel.Worksheet sheet in global::App.Extensions.ApplicationExtensions.GetWorksheets(App))
                 {
                     if (sheet != null)
-                        strList.Add(sheet.Name);
-                    else if ((object)sheet is Excel.Chart)
-                        strList.Add(((Excel.Chart)(object)sheet).Name);
+                        names.Add(sheet.Name);
+                    else if (sheet is Excel.Chart)
+                        names.Add(((Excel.Chart)sheet).Name);
                 }
             }
             // Names are returned sorted with the default string comparison, not in tab order.
-            return strList.OrderBy(t => t).ToList();
+            return names.OrderBy(t => t).ToList();
         }
         public void SetFormulaBarHeight(int height)
         {
@@ -884,11 +882,11 @@ namespace JalbeVex.CommonForExcelAddins
                 try
                 {
                     string formula;
-                    int num2 = 0;
-                    int num3 = 0;
-                    CellReferences.ActiveCellReader.ReadActiveCell(out formula, out num2, out num3);
+                    int row;
+                    int column;
+                    CellReferences.ActiveCellReader.ReadActiveCell(out formula, out row, out column);
                     // Any lookup failure is treated as "not a formula".
-                    return !string.IsNullOrEmpty(formula) && (formula.TrimStart(new char[0])).StartsWith("=");
+                    return !string.IsNullOrEmpty(formula) && formula.TrimStart().StartsWith("=");
                 }
                 catch
                 {
@@ -993,11 +991,11 @@ namespace JalbeVex.CommonForExcelAddins
             {
                 if (this.listSeparator.HasValue && System.DateTime.Now.Subtract(this.listSeparatorTime).TotalSeconds < 10.0)
                     return this.listSeparator.Value;
-                this.listSeparator = new char?(((string)this.App.International[Excel.XlApplicationInternational.xlListSeparator])[0]);
+                this.listSeparator = ((string)this.App.International[Excel.XlApplicationInternational.xlListSeparator])[0];
                 // When custom separators make the decimal separator a comma, a semicolon is used
                 // instead. This keeps formula arguments unambiguous.
                 if (!HostSupport.ServiceRegistry.GetAppServices().App.UseSystemSeparators && HostSupport.ServiceRegistry.GetAppServices().App.DecimalSeparator == ",")
-                    this.listSeparator = new char?(';');
+                    this.listSeparator = ';';
                 this.listSeparatorTime = System.DateTime.Now;
                 this.listSeparatorString = this.listSeparator.Value.ToString();
                 return this.listSeparator.Value;
@@ -1044,9 +1042,9 @@ namespace JalbeVex.CommonForExcelAddins
             var funcsNode = Helpers.XmlAttributeHelper.AddElement(documentRoot, "functions");
             foreach (string name in localFunctionNames.Keys)
                 funcsNode.AppendChild(Colors.XmlSettingsHelper.CreateValueElement(newDoc, name, this.localFunctionNames[name]));
-            var registryPath1 = string.Format("Software\\JalbeVex\\{0}", UpdateHelper.RegSection);
-            using var registryKey1 = TextBoxBehaviors.RegistryHelper.OpenOrCreateSubKey(Microsoft.Win32.Registry.CurrentUser, registryPath1, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
-            registryKey1?.SetValue($"Function Translations ({cultureCode})", newDoc.OuterXml);
+            var registryPath = string.Format("Software\\JalbeVex\\{0}", UpdateHelper.RegSection);
+            using var registryKey = TextBoxBehaviors.RegistryHelper.OpenOrCreateSubKey(Microsoft.Win32.Registry.CurrentUser, registryPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
+            registryKey?.SetValue($"Function Translations ({cultureCode})", newDoc.OuterXml);
         }
         /// <summary>
         /// A missing key, a missing value, unparsable XML or a version mismatch all leave the
@@ -1055,31 +1053,31 @@ namespace JalbeVex.CommonForExcelAddins
         private void GetCachedDictionaryFromRegistry()
         {
             var registryPath = string.Format("Software\\JalbeVex\\{0}", UpdateHelper.RegSection);
-            using var registryKey1 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(registryPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
+            using var registryKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(registryPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
 
-            if (registryKey1 == null)
+            if (registryKey == null)
                 return;
 
             var cultureCode = App.LanguageSettings.LanguageID[Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI];
-            var registryValue = registryKey1.GetValue($"Function Translations ({cultureCode})");
+            var registryValue = registryKey.GetValue($"Function Translations ({cultureCode})");
 
             if (registryValue == null)
                 return;
 
             var xmlDocStr = registryValue as string;
 
-            var xmldoc1 = new XmlDocument();
+            var xmlDocument = new XmlDocument();
             try
             {
-                xmldoc1.LoadXml(xmlDocStr);
+                xmlDocument.LoadXml(xmlDocStr);
             }
             catch
             {
                 return;
             }
-            var rootNode = xmldoc1.SelectSingleNode("function-translations");
+            var rootNode = xmlDocument.SelectSingleNode("function-translations");
             int version;
-            if (!int.TryParse((string)rootNode.Attributes["version"]?.Value, out version))
+            if (!int.TryParse(rootNode.Attributes["version"]?.Value, out version))
                 return;
             if (version != this.translationsVersion) return;
             localFunctionNames = new System.Collections.Generic.Dictionary<string, string>();
@@ -1112,7 +1110,7 @@ namespace JalbeVex.CommonForExcelAddins
                 return;
             var cultureCode = App.LanguageSettings.LanguageID[Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI];
             // Only these functions are translated. Any name that is not listed maps to itself.
-            var strArray = "sum,if,sqrt,sqrtpi,product,abs,floor.math,ceiling.math,fact,factdouble,exp,round,degrees,radians,power,log,log10,pi".Split(',');
+            var functionNames = "sum,if,sqrt,sqrtpi,product,abs,floor.math,ceiling.math,fact,factdouble,exp,round,degrees,radians,power,log,log10,pi".Split(',');
             this.localFunctionNames = new System.Collections.Generic.Dictionary<string, string>();
             this.englishFunctionNames = new System.Collections.Generic.Dictionary<string, string>();
             Excel.Workbook templateWorkbook = null;
@@ -1120,10 +1118,10 @@ namespace JalbeVex.CommonForExcelAddins
             {
                 templateWorkbook = CreateTempWorkbook("JalbeVex_Function_Translations");
                 var cell = ((templateWorkbook.Worksheets[1] as Excel.Worksheet).Range["A1"]);
-                for (var index = 0; index < strArray.Length; ++index)
+                for (var index = 0; index < functionNames.Length; ++index)
                 {
-                    var str1 = strArray[index];
-                    var flag = false;
+                    var functionName = functionNames[index];
+                    var entered = false;
                     // Setting Formula throws when the argument count is wrong, so counts from 0 to
                     // 9 are tried. Example: a count of 2 gives "=round(1,1)". Each count is tried
                     // first with a comma and then with the local list separator.
@@ -1131,16 +1129,16 @@ namespace JalbeVex.CommonForExcelAddins
                     {
                         try
                         {
-                            var str2 = "";
+                            var arguments = "";
                             for (int l = 0; l < tryParamCount; l++)
                             {
                                 if (l == 0)
-                                    str2 += "1";
+                                    arguments += "1";
                                 else
-                                    str2 += ",1";
+                                    arguments += ",1";
                             }
-                            cell.Formula = "=" + str1 + "(" + str2 + ")";
-                            flag = true;
+                            cell.Formula = "=" + functionName + "(" + arguments + ")";
+                            entered = true;
                             break;
                         }
                         catch
@@ -1149,16 +1147,16 @@ namespace JalbeVex.CommonForExcelAddins
                         }
                         try
                         {
-                            var str2 = "";
+                            var arguments = "";
                             for (int l = 0; l < tryParamCount; l++)
                             {
                                 if (l == 0)
-                                    str2 += "1";
+                                    arguments += "1";
                                 else
-                                    str2 += string.Format("{0}1", HostSupport.ServiceRegistry.GetAppServices().ListSeparator);
+                                    arguments += string.Format("{0}1", HostSupport.ServiceRegistry.GetAppServices().ListSeparator);
                             }
-                            cell.Formula = "=" + str1 + "(" + str2 + ")";
-                            flag = true;
+                            cell.Formula = "=" + functionName + "(" + arguments + ")";
+                            entered = true;
                             break;
                         }
                         catch
@@ -1169,16 +1167,16 @@ namespace JalbeVex.CommonForExcelAddins
                     // If a function cannot be entered at any count, the whole load stops. The
                     // dictionaries keep what was built so far and nothing is saved to the
                     // registry.
-                    if (!flag)
-                        throw new System.Exception("Could not get translation for [" + str1 + "]");
+                    if (!entered)
+                        throw new System.Exception("Could not get translation for [" + functionName + "]");
                     var localFormulaName = cell.FormulaLocal.ToString();
-                    var index1 = str1.ToLowerInvariant();
+                    var englishName = functionName.ToLowerInvariant();
                     // FormulaLocal reads back the localized text, and the name sits between "="
                     // and the first "(". Example: "=xyz(1,1)" gives "xyz".
-                    var str5 = localFormulaName.Substring(1, localFormulaName.IndexOf("(")-1).ToLowerInvariant();
-                    localFunctionNames.Add(index1, str5);
+                    var localName = localFormulaName.Substring(1, localFormulaName.IndexOf("(")-1).ToLowerInvariant();
+                    localFunctionNames.Add(englishName, localName);
 
-                    englishFunctionNames.Add(str5, index1);
+                    englishFunctionNames.Add(localName, englishName);
                 }
                 SaveFunctionTranslationsToRegistry();
             }
@@ -1222,26 +1220,26 @@ namespace JalbeVex.CommonForExcelAddins
                     return this.lambdaAvailable.Value;
                 // The current state is saved and switched off during evaluation. In finally it is
                 // written back, but only if it differs from the saved value.
-                var bool_0 = global::App.Extensions.ApplicationEventExtensions.GetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App);
+                var displayAlerts = global::App.Extensions.ApplicationEventExtensions.GetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App);
                 try
                 {
-                    if (bool_0)
+                    if (displayAlerts)
                         global::App.Extensions.ApplicationEventExtensions.SetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App, false);
                     // Example with a comma separator: "=LAMBDA(x, x * 5)(3)", which evaluates to
                     // 15 where LAMBDA is supported.
-                    var str = string.Format("=LAMBDA(x{0} x * 5)(3)", ListSeparator);
+                    var formula = string.Format("=LAMBDA(x{0} x * 5)(3)", ListSeparator);
                     bool isError;
-                    var resultValue = this.evaluationService.EvaluateEx(GetFirstAvailableCell(), str, false, this.ActiveSheetName, out isError);
-                    this.lambdaAvailable = new System.Nullable<bool>(!resultValue.IsError);
+                    var resultValue = this.evaluationService.EvaluateEx(GetFirstAvailableCell(), formula, false, this.ActiveSheetName, out isError);
+                    this.lambdaAvailable = !resultValue.IsError;
                 }
                 catch
                 {
-                    this.lambdaAvailable = new System.Nullable<bool>(false);
+                    this.lambdaAvailable = false;
                 }
                 finally
                 {
-                    if (global::App.Extensions.ApplicationEventExtensions.GetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App) != bool_0)
-                        global::App.Extensions.ApplicationEventExtensions.SetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App, bool_0);
+                    if (global::App.Extensions.ApplicationEventExtensions.GetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App) != displayAlerts)
+                        global::App.Extensions.ApplicationEventExtensions.SetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App, displayAlerts);
                 }
                 return this.lambdaAvailable.Value;
             }
@@ -1252,24 +1250,24 @@ namespace JalbeVex.CommonForExcelAddins
             {
                 if (this.letAvailable.HasValue)
                     return this.letAvailable.Value;
-                var bool_0 = global::App.Extensions.ApplicationEventExtensions.GetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App);
+                var displayAlerts = global::App.Extensions.ApplicationEventExtensions.GetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App);
                 try
                 {
-                    if (bool_0)
+                    if (displayAlerts)
                         global::App.Extensions.ApplicationEventExtensions.SetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App, false);
-                    var str = string.Format("=LET(x{0} 3{0} x * 5)", ListSeparator);
+                    var formula = string.Format("=LET(x{0} 3{0} x * 5)", ListSeparator);
                     bool isError;
-                    var resultValue = this.evaluationService.EvaluateEx(GetFirstAvailableCell(), str, false, this.ActiveSheetName, out isError);
-                    this.letAvailable = new System.Nullable<bool>(!resultValue.IsError);
+                    var resultValue = this.evaluationService.EvaluateEx(GetFirstAvailableCell(), formula, false, this.ActiveSheetName, out isError);
+                    this.letAvailable = !resultValue.IsError;
                 }
                 catch
                 {
-                    this.letAvailable = new System.Nullable<bool>(false);
+                    this.letAvailable = false;
                 }
                 finally
                 {
-                    if (global::App.Extensions.ApplicationEventExtensions.GetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App) != bool_0)
-                        global::App.Extensions.ApplicationEventExtensions.SetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App, bool_0);
+                    if (global::App.Extensions.ApplicationEventExtensions.GetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App) != displayAlerts)
+                        global::App.Extensions.ApplicationEventExtensions.SetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App, displayAlerts);
                 }
                 return this.letAvailable.Value;
             }
@@ -1280,26 +1278,26 @@ namespace JalbeVex.CommonForExcelAddins
             {
                 if (this.uniqueAvailable.HasValue)
                     return this.uniqueAvailable.Value;
-                var bool_0 = global::App.Extensions.ApplicationEventExtensions.GetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App);
+                var displayAlerts = global::App.Extensions.ApplicationEventExtensions.GetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App);
                 try
                 {
-                    if (bool_0)
+                    if (displayAlerts)
                         global::App.Extensions.ApplicationEventExtensions.SetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App, false);
-                    var str = "=UNIQUE(A1)";
+                    var formula = "=UNIQUE(A1)";
                     bool isError;
                     // Unlike the other probes, this one evaluates against the active cell, so it
                     // throws and caches false when there is no active cell.
-                    var resultValue = this.evaluationService.EvaluateEx(this.App.ActiveCell, str, false, this.ActiveSheetName, out isError);
-                    this.uniqueAvailable = new System.Nullable<bool>(!resultValue.IsError);
+                    var resultValue = this.evaluationService.EvaluateEx(this.App.ActiveCell, formula, false, this.ActiveSheetName, out isError);
+                    this.uniqueAvailable = !resultValue.IsError;
                 }
                 catch
                 {
-                    this.uniqueAvailable = new System.Nullable<bool>(false);
+                    this.uniqueAvailable = false;
                 }
                 finally
                 {
-                    if (global::App.Extensions.ApplicationEventExtensions.GetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App) != bool_0)
-                        global::App.Extensions.ApplicationEventExtensions.SetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App, bool_0);
+                    if (global::App.Extensions.ApplicationEventExtensions.GetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App) != displayAlerts)
+                        global::App.Extensions.ApplicationEventExtensions.SetDisplayAlertsQuietly(HostSupport.ServiceRegistry.GetAppServices().App, displayAlerts);
                 }
                 return this.uniqueAvailable.Value;
             }
@@ -1319,12 +1317,12 @@ namespace JalbeVex.CommonForExcelAddins
         private static Excel.Range GetFirstAvailableCell()
         {
             Excel.Range range = null;
-            for (int int1 = 1; int1 <= HostSupport.ServiceRegistry.GetAppServices().App.Workbooks.Count; int1++)
+            for (int workbookIndex = 1; workbookIndex <= HostSupport.ServiceRegistry.GetAppServices().App.Workbooks.Count; workbookIndex++)
             {
-                var workbook1 = HostSupport.ServiceRegistry.GetAppServices().App.Workbooks[int1];
-                for (int int2 = 1; int2 <= workbook1.Worksheets.Count; int2++)
+                var workbook = HostSupport.ServiceRegistry.GetAppServices().App.Workbooks[workbookIndex];
+                for (int sheetIndex = 1; sheetIndex <= workbook.Worksheets.Count; sheetIndex++)
                 {
-                    var worksheet = workbook1.Worksheets[int2] as Excel.Worksheet;
+                    var worksheet = workbook.Worksheets[sheetIndex] as Excel.Worksheet;
                     if (worksheet != null)
                     {
                         range = (worksheet.Cells[1, 1] as Excel.Range);
@@ -1358,7 +1356,7 @@ namespace JalbeVex.CommonForExcelAddins
             try
             {
                 if (this.App.ActiveWorkbook == null)
-                    this.OnWorkbookWorkbookOpen3();
+                    this.RefreshCommandBarsLater();
                 else
                     this.RefreshCommandBarEventListener();
             }
