@@ -30,7 +30,7 @@ namespace Addressing
       }
       // Letters are produced least significant first.
       charList.Reverse();
-      return string.Join("", (IEnumerable<char>) charList);
+      return string.Join("", charList);
     }
 
     [SecuritySafeCritical]
@@ -52,7 +52,7 @@ namespace Addressing
       evidence.AddHostEvidence<Zone>(new Zone(SecurityZone.Internet));
       AppDomain domain = Thread.GetDomain();
       // This relies on the private field name; if GetField finds nothing, SetValue throws.
-      domain.GetType().GetField("_SecurityIdentity", BindingFlags.Instance | BindingFlags.NonPublic).SetValue((object) domain, (object) evidence);
+      domain.GetType().GetField("_SecurityIdentity", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(domain, evidence);
     }
   }
 }

@@ -42,8 +42,7 @@ namespace AppSupport
 							}
 							catch
 							{
-								bool result = false;
-								return result;
+								return false;
 							}
 						}
 					}

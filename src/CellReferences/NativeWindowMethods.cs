@@ -61,7 +61,7 @@ namespace CellReferences
         public static void ForceForegroundWindow(IntPtr windowHandle, bool restoreIfMinimized)
         {
             if (restoreIfMinimized && IsIconic(windowHandle))
-                ShowWindow(windowHandle, 9);
+                ShowWindow(windowHandle, WindowShowStyle.Restore);
             uint foregroundThread = GetWindowThreadProcessId(GetForegroundWindow(), IntPtr.Zero);
             uint thisThread = GetCurrentThreadId();
             bool attached = foregroundThread != thisThread && AttachThreadInput(thisThread, foregroundThread, true);

@@ -99,11 +99,11 @@ namespace Colors {
         public static int GetInt(XmlNode itemConfigs, string settingName, int defaultValue) {
             XmlNode node = itemConfigs.SelectSingleNode(settingName);
             if (node != null) {
-                int x;
+                int result;
                 // Parsed with the current culture, while CreateValueElement also writes with the
                 // current culture.
-                if (Int32.TryParse(node.InnerText, out x)) {
-                    return x;
+                if (Int32.TryParse(node.InnerText, out result)) {
+                    return result;
                 }
                 throw new Exception("Setting value expected to be integer but is not: " + node.InnerText);
             }

@@ -25,12 +25,12 @@ namespace Sorting {
         /// </summary>
         public ColumnComparer(SortOrder sortOrder, ValueKind valueKind, string colname) {
             _sortOrder = sortOrder;
-            _enum = valueKind;
+            _valueKind = valueKind;
             _colname = colname;
         }
 
         private readonly SortOrder _sortOrder;
-        private readonly ValueKind _enum;
+        private readonly ValueKind _valueKind;
         private readonly string _colname;
 
         private static Dictionary<string, object> GetValues(object item) {
@@ -40,7 +40,7 @@ namespace Sorting {
         }
 
         public int Compare(object x, object y) {
-            switch (_enum) {
+            switch (_valueKind) {
                 // NoValue is used for colour columns: colours are ordered by their packed ARGB
                 // integer, not by name or hue.
                 case ValueKind.NoValue: {

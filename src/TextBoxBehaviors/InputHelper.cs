@@ -10,14 +10,14 @@ namespace TextBoxBehaviors
 		public static string KeyToText(Keys key, bool shiftPressed)
 		{
 			StringBuilder stringBuilder = new StringBuilder(256);
-			byte[] array = new byte[256];
+			byte[] keyboardState = new byte[256];
 			if (shiftPressed)
 			{
-				// Index 16 is the Shift virtual key, and its high bit marks it down. Every other
-				// key, including Caps Lock, reads as up.
-				array[16] = byte.MaxValue;
+				// The Shift key's high bit marks it down. Every other key, including
+				// Caps Lock, reads as up.
+				keyboardState[(int)Keys.ShiftKey] = byte.MaxValue;
 			}
-			NativeWindowMethods.ToUnicode((uint)key, 0U, array, stringBuilder, 256, 0U);
+			NativeWindowMethods.ToUnicode((uint)key, 0U, keyboardState, stringBuilder, 256, 0U);
 			return stringBuilder.ToString();
 		}
 

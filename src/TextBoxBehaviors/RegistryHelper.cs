@@ -21,11 +21,11 @@ namespace TextBoxBehaviors
 			{
 				return registryKey;
 			}
-			string[] array = subKeyPath.Split(new char[]
+			string[] parts = subKeyPath.Split(new char[]
 			{
 				'\\'
 			});
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < parts.Length; i++)
 			{
 				registryKey = parentKey.OpenSubKey(subKeyPath, permissionCheck);
 				if (registryKey == null)

@@ -29,17 +29,17 @@ namespace TextBoxBehaviors
 		/// </summary>
 		public static float GetDpiScale(IntPtr hwnd)
 		{
-			float num = 0f;
+			float graphicsScale = 0f;
 			// Zero means not yet measured. After the first call the cached value is reused, so a
 			// later hwnd never changes it.
 			if (SessionBootstrap.monitorScale == 0f)
 			{
 				try
 				{
-					uint num3;
-					uint num4;
-					SessionBootstrap.NativeDpi.GetDpiForMonitor(SessionBootstrap.NativeDpi.MonitorFromWindow(hwnd, SessionBootstrap.NativeDpi.MonitorFlags.MonitorDefaultToPrimary), SessionBootstrap.NativeDpi.DpiType.EffectiveDpi, out num3, out num4);
-					SessionBootstrap.monitorScale = num3 / 96f;
+					uint dpiX;
+					uint dpiY;
+					SessionBootstrap.NativeDpi.GetDpiForMonitor(SessionBootstrap.NativeDpi.MonitorFromWindow(hwnd, SessionBootstrap.NativeDpi.MonitorFlags.MonitorDefaultToPrimary), SessionBootstrap.NativeDpi.DpiType.EffectiveDpi, out dpiX, out dpiY);
+					SessionBootstrap.monitorScale = dpiX / 96f;
 				}
 				catch
 				{
@@ -48,8 +48,8 @@ namespace TextBoxBehaviors
 					SessionBootstrap.monitorScale = SessionBootstrap.GdiDeviceCaps.GetDeviceCaps(NativeWindowMethods.GetDC(new IntPtr(0)), 88) / 96f;
 				}
 			}
-			num = SessionBootstrap.GdiDeviceCaps.GetGraphicsScale(IntPtr.Zero);
-			return (float)Math.Round((double)(SessionBootstrap.monitorScale * num), 2);
+			graphicsScale = SessionBootstrap.GdiDeviceCaps.GetGraphicsScale(IntPtr.Zero);
+			return (float)Math.Round(SessionBootstrap.monitorScale * graphicsScale, 2);
 		}
 
 		private static bool initialized;

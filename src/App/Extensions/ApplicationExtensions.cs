@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using ExcelFou = global::Microsoft.Office.Interop.Excel;
 using Excel = global::Microsoft.Office.Interop.Excel;
 
 using JalbeVex.CommonForExcelAddins.ExtensionMethods;
@@ -90,7 +89,7 @@ namespace App.Extensions
         }
 
         [DebuggerStepThrough]
-        public static ExcelFou.Range GetRangeByReference(this Excel.Application application, object reference)
+        public static Excel.Range GetRangeByReference(this Excel.Application application, object reference)
         {
             try
             {
@@ -110,7 +109,7 @@ namespace App.Extensions
         /// those cases are handled first. With skipChecks the caller must guarantee both ranges are
         /// non-null and on the same sheet.
         /// </summary>
-        public static ExcelFou.Range UnionRanges(this Excel.Application application, ExcelFou.Range first, ExcelFou.Range second, bool skipChecks = false)
+        public static Excel.Range UnionRanges(this Excel.Application application, Excel.Range first, Excel.Range second, bool skipChecks = false)
         {
             if (!skipChecks)
             {
@@ -139,7 +138,7 @@ namespace App.Extensions
         /// An empty sequence yields null, and a single range is returned as it is. The first pass
         /// works because UnionRanges returns the other range when one is null.
         /// </summary>
-        public static ExcelFou.Range UnionAllRanges(this Excel.Application application, IEnumerable<ExcelFou.Range> ranges)
+        public static Excel.Range UnionAllRanges(this Excel.Application application, IEnumerable<Excel.Range> ranges)
         {
             Excel.Range result = null;
             foreach (Excel.Range range in ranges)

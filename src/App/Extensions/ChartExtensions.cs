@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using ExcelFou = Microsoft.Office.Interop.Excel;
-
 using Excel = Microsoft.Office.Interop.Excel;
 using JalbeVex.Common;
 using JalbeVex.CommonForExcelAddins.ExtensionMethods;
@@ -15,12 +13,12 @@ namespace App.Extensions
 
         private static Dictionary<long, string> namesByKey = new Dictionary<long, string>();
 
-        public static string GetChartWorkbookName(this ExcelFou.Chart chart)
+        public static string GetChartWorkbookName(this Excel.Chart chart)
         {
             return chart.GetChartWorkbook().Name;
         }
 
-        public static Excel.Workbook GetChartWorkbook(this ExcelFou.Chart chart)
+        public static Excel.Workbook GetChartWorkbook(this Excel.Chart chart)
         {
             return (Excel.Workbook)chart.Parent;
         }
@@ -30,7 +28,7 @@ namespace App.Extensions
         /// The map stores the full label, for example "[Book1.xlsx]Chart1" for chart Chart1 in
         /// workbook Book1.xlsx.
         /// </summary>
-        public static long GetChartKey(this ExcelFou.Chart chart)
+        public static long GetChartKey(this Excel.Chart chart)
         {
             int hashCode = chart.Name.GetHashCode();
             string value = string.Format("[{0}]{1}", chart.GetChartWorkbookName(), chart.Name);

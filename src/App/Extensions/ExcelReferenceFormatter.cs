@@ -1,8 +1,5 @@
 using Addressing;
 using ExcelDna.Integration;
-using Microsoft.CSharp.RuntimeBinder;
-using System;
-using System.Runtime.CompilerServices;
 
 namespace App.Extensions
 {

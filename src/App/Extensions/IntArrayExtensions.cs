@@ -10,7 +10,7 @@ namespace App.Extensions
         /// </summary>
         public static bool ContainsValue(this int value, int[] values)
         {
-            return values.Contains<int>(value);
+            return values.Contains(value);
         }
     }
 }

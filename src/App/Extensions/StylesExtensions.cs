@@ -28,7 +28,7 @@ namespace App.Extensions
                     else if (style.NameLocal.Equals(name, StringComparison.InvariantCultureIgnoreCase))
                         return style;
                 }
-                return (Style)null;
+                return null;
             }
             finally
             {

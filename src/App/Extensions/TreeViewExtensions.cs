@@ -15,7 +15,7 @@ namespace App.Extensions
             foreach (TreeNode n in treeView.Nodes)
             {
                 list.Add(n);
-                list.AddRange((IEnumerable<TreeNode>)TreeViewExtensions.GetDescendants(n));
+                list.AddRange(TreeViewExtensions.GetDescendants(n));
             }
             return list;
         }
@@ -30,7 +30,7 @@ namespace App.Extensions
             foreach (TreeNode n in treeNode.Nodes)
             {
                 list.Add(n);
-                list.AddRange((IEnumerable<TreeNode>)TreeViewExtensions.GetDescendants(n));
+                list.AddRange(TreeViewExtensions.GetDescendants(n));
             }
             return list;
         }

@@ -163,8 +163,8 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
                 // Every call writes the setting as a comma-joined list under "ShortcutKeys_" plus
                 // the key, so SetKey must run before this, as the constructor does. A null list
                 // throws in string.Join.
-                string b = string.Join(",", shortcutKeys);
-                ServiceRegistry.GetDataAccess().TryUpdateSetting("ShortcutKeys_" + Key(), b);
+                string joined = string.Join(",", shortcutKeys);
+                ServiceRegistry.GetDataAccess().TryUpdateSetting("ShortcutKeys_" + Key(), joined);
             }
         }
 
@@ -195,42 +195,42 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
         {
             // SingleOrDefault throws if two commands share a key, so Commands must keep each macro
             // name at most once; this method only adds a command when none matches.
-            ShortcutCommand sc_if = Commands.SingleOrDefault(command => command.Key() == macroName);
+            ShortcutCommand shortcutCommand = Commands.SingleOrDefault(command => command.Key() == macroName);
             List<string> keys = new List<string>();
             if (!string.IsNullOrWhiteSpace(shortcutKey))
             {
                 keys.Add(shortcutKey);
             }
-            if (sc_if == null)
+            if (shortcutCommand == null)
             {
-                sc_if = new ShortcutCommand(macroName, shortcutText, description, keys);
-                Commands.Add(sc_if);
+                shortcutCommand = new ShortcutCommand(macroName, shortcutText, description, keys);
+                Commands.Add(shortcutCommand);
             }
             else
             {
-                sc_if.SetKey(macroName);
-                sc_if.SetShortcutKeys(keys);
-                sc_if.Text = shortcutText;
-                sc_if.Description = description;
+                shortcutCommand.SetKey(macroName);
+                shortcutCommand.SetShortcutKeys(keys);
+                shortcutCommand.Text = shortcutText;
+                shortcutCommand.Description = description;
             }
             string text = ToNumPadKey(shortcutKey);
             if (text != null)
             {
                 // The keypad variant is added after SetShortcutKeys has saved the setting, so the
                 // stored value holds only the main key and not this extra one.
-                sc_if.GetShortcutKeys().Add(text);
+                shortcutCommand.GetShortcutKeys().Add(text);
             }
             // With an empty shortcut nothing is bound; an existing command's key list has just
             // been replaced with an empty list, and the old Excel bindings are not released here.
             if (!string.IsNullOrWhiteSpace(shortcutKey))
             {
-                foreach (string item in sc_if.GetShortcutKeys())
+                foreach (string item in shortcutCommand.GetShortcutKeys())
                 {
                     try
                     {
                         // Each key is bound separately and a failing OnKey call is swallowed, so
                         // one key that Excel rejects does not stop the others from binding.
-                        ServiceRegistry.GetAppServices().App.OnKey(item, macroName.ToString());
+                        ServiceRegistry.GetAppServices().App.OnKey(item, macroName);
                     }
                     catch
                     {
@@ -239,7 +239,7 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
             }
             if (ShortcutChanged != null)
             {
-                ShortcutChanged(sc_if);
+                ShortcutChanged(shortcutCommand);
             }
         }
 
@@ -254,11 +254,11 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
             char c = shortcutKey.Last();
             if (char.IsNumber(c))
             {
-                int num = int.Parse(c.ToString());
+                int digit = int.Parse(c.ToString());
                 // The backquote character is code 96, so digit d becomes key code 96 + d. Example:
                 // "^5" gives "^{101}", the numeric keypad form of the same digit.
-                int num2 = '`' + num;
-                return shortcutKey.Substring(0, shortcutKey.Length - 1) + string.Format("{{{0}}}", num2);
+                int keyCode = '`' + digit;
+                return shortcutKey.Substring(0, shortcutKey.Length - 1) + string.Format("{{{0}}}", keyCode);
             }
             return null;
         }
@@ -267,16 +267,16 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
         {
             // ToList copies the matches first, so handlers raised by ShortcutChanged may change
             // Commands without breaking this loop.
-            IEnumerable<ShortcutCommand> enumerable = (from command in Commands
+            IEnumerable<ShortcutCommand> matches = (from command in Commands
                                                        where command.Key() == macroName
                                                        select command).ToList();
-            foreach (ShortcutCommand item in enumerable)
+            foreach (ShortcutCommand item in matches)
             {
-                foreach (string item2 in item.GetShortcutKeys())
+                foreach (string key in item.GetShortcutKeys())
                 {
                     // Passing Type.Missing to OnKey restores the key's default Excel behaviour.
                     // Unlike ReleaseKeys, a failure here is not caught and ends the loop.
-                    ServiceRegistry.GetAppServices().App.OnKey(item2, Type.Missing);
+                    ServiceRegistry.GetAppServices().App.OnKey(key, Type.Missing);
                 }
                 // Only the in-memory list is cleared; the saved "ShortcutKeys_" setting is not
                 // rewritten by this method.
