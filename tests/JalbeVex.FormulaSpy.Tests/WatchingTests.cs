@@ -225,7 +225,7 @@ namespace JalbeVex.FormulaSpy.Tests
                     ServiceRegistry.GetDataAccess().TryUpdateSetting("UpdateAddress", address + "/");
                     DateTime today = DateTime.UtcNow.Date;
                     UpdateHelper.ProductInfo same;
-                    string sameVersion = ExcelDnaHelper.Instance.TryCheckForUpdates(out same) + " " + same.method_3();
+                    string sameVersion = ExcelDnaHelper.Instance.TryCheckForUpdates(out same) + " " + same.IsNewer();
                     offered = "99.0";
                     var clock = Stopwatch.StartNew();
                     while (Application.OpenForms.Count == 0 && clock.Elapsed.TotalSeconds < 40)

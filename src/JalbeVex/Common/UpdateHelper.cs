@@ -19,7 +19,7 @@ namespace JalbeVex.Common
         /// <summary>
         /// The product's key, as the update service knows it.
         /// </summary>
-        public static string string_0;
+        public static string ProductKey;
 
         private readonly string updateAddress;
         private readonly string query;
@@ -38,14 +38,14 @@ namespace JalbeVex.Common
         /// </summary>
         public static void AddOldKey(string key)
         {
-            string_0 = key;
+            ProductKey = key;
         }
 
         /// <summary>
         /// Asks for the newest version. Null when there is no address or the lookup fails.
         /// The answer is JSON: {"version": "1.2.3", "url": "...", "notes": "..."}.
         /// </summary>
-        public ProductInfo method_0(string productKey, string excelVersion, bool excelIs32bit, string edition, string licenseEmail)
+        public ProductInfo GetNewestVersion(string productKey, string excelVersion, bool excelIs32bit, string edition, string licenseEmail)
         {
             string address = string.IsNullOrEmpty(updateAddress) ? ServiceRegistry.GetDataAccess().UpdateAddress : updateAddress;
             if (string.IsNullOrEmpty(address))
@@ -82,7 +82,7 @@ namespace JalbeVex.Common
             /// <summary>
             /// True when the newest version is newer than the one running.
             /// </summary>
-            public bool method_3()
+            public bool IsNewer()
             {
                 return Version > Assembly.GetExecutingAssembly().GetName().Version;
             }

@@ -1381,7 +1381,7 @@ namespace JalbeVex.CommonForExcelAddins
                 JalbeVex.Common.UpdateHelper.ProductInfo productInfo;
                 // The toast is shown only when an update applies, and it is queued so the form is
                 // created in Excel's macro context.
-                if (TryCheckForUpdates(out productInfo) && productInfo != null && productInfo.method_3())
+                if (TryCheckForUpdates(out productInfo) && productInfo != null && productInfo.IsNewer())
                     ExcelDna.Integration.ExcelAsyncUtil.QueueAsMacro(() => new Updates.FormUpdateToast(productInfo, 10, HostSupport.ServiceRegistry.GetAppServices().AppHwndPtr).Show());
             }
             catch (System.Exception ex)
@@ -1397,7 +1397,7 @@ namespace JalbeVex.CommonForExcelAddins
                 HostSupport.ServiceRegistry.GetLogger()?.LogErrorSilent(new System.Exception("ServiceFactory.ExcelInfoService is null in CheckForUpdates"));
                 return false;
             }
-            productInfo = new JalbeVex.Common.UpdateHelper("", "").method_0(UpdateHelper.string_0, ExcelVersion.ToString(), new CellReferences.ExcelBitnessChecker(this.ExcelVersion).ExcelIs32bit, "", HostSupport.ServiceRegistry.GetAppServices().LicenseEmail);
+            productInfo = new JalbeVex.Common.UpdateHelper("", "").GetNewestVersion(UpdateHelper.ProductKey, ExcelVersion.ToString(), new CellReferences.ExcelBitnessChecker(this.ExcelVersion).ExcelIs32bit, "", HostSupport.ServiceRegistry.GetAppServices().LicenseEmail);
             if (productInfo == null) return false;
             // The check time is recorded only after a successful lookup, so a failed lookup is
             // retried on the next start.
