@@ -179,7 +179,7 @@ internal static class Program
         map.Init(formulas.Select(c => c.Item2 - 1).Distinct().Select(c => new UcWorksheetMap.MapItem(c)).ToList(),
             formulas.Select(c => c.Item1 - 1).Distinct().Select(r => new UcWorksheetMap.MapItem(r)).ToList(),
             used.Max(c => c.Item2), used.Max(c => c.Item1));
-        map.OnCellClick += cell => Console.WriteLine("Clicked: column {0}, row {1}", cell.method_0() + 1, cell.method_1() + 1);
+        map.OnCellClick += cell => Console.WriteLine("Clicked: column {0}, row {1}", cell.Column() + 1, cell.Row() + 1);
         Application.Run(pane);
     }
 

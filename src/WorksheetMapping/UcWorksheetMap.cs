@@ -18,13 +18,13 @@ namespace WorksheetMapping
         public delegate void CellEventHandler(CellReference cell);
 
         /// <summary>Raised for each marker at the cell the mouse moves onto.</summary>
-        public ItemEventHandler delegate0_0;
+        public ItemEventHandler OnMarkerHover;
         /// <summary>Raised for each marker at the cell clicked.</summary>
-        public ItemEventHandler delegate0_1;
+        public ItemEventHandler OnMarkerClick;
         /// <summary>Raised for the cell the mouse moves onto.</summary>
-        public CellEventHandler delegate1_0;
+        public CellEventHandler OnCellHover;
         /// <summary>Raised for the cell clicked.</summary>
-        public CellEventHandler delegate1_1;
+        public CellEventHandler OnCellClick;
         private List<MapItem> xMarkers = new List<MapItem>();
         private List<MapItem> yMarkers = new List<MapItem>();
         private int columns;
@@ -42,28 +42,28 @@ namespace WorksheetMapping
             FitToSheet();
         }
 
-        public void method_1(ItemEventHandler handler)
+        public void SetMarkerHoverHandler(ItemEventHandler handler)
         {
-            delegate0_0 = handler;
+            OnMarkerHover = handler;
         }
 
-        public void method_3(CellEventHandler handler)
+        public void SetCellHoverHandler(CellEventHandler handler)
         {
-            delegate1_0 = handler;
+            OnCellHover = handler;
         }
 
-        public void method_5(bool gridlines)
+        public void SetGridlines(bool gridlines)
         {
             showGrid = gridlines;
             Invalidate();
         }
 
-        public int method_6()
+        public int GetZoom()
         {
             return zoom;
         }
 
-        public void method_7(int value)
+        public void SetZoom(int value)
         {
             zoom = value;
             FitToSheet();
@@ -105,7 +105,7 @@ namespace WorksheetMapping
         {
             if (handler == null)
                 return;
-            foreach (MapItem item in xMarkers.Where(m => m.Position == cell.method_0()).Concat(yMarkers.Where(m => m.Position == cell.method_1())))
+            foreach (MapItem item in xMarkers.Where(m => m.Position == cell.Column()).Concat(yMarkers.Where(m => m.Position == cell.Row())))
                 handler(item);
         }
 
@@ -114,11 +114,11 @@ namespace WorksheetMapping
             base.OnMouseMove(e);
             CellReference cell = CellAt(e.Location);
             // Only a move onto another cell is reported.
-            if (cell == null || lastCell != null && lastCell.method_0() == cell.method_0() && lastCell.method_1() == cell.method_1())
+            if (cell == null || lastCell != null && lastCell.Column() == cell.Column() && lastCell.Row() == cell.Row())
                 return;
             lastCell = cell;
-            delegate1_0?.Invoke(cell);
-            RaiseMarkers(delegate0_0, cell);
+            OnCellHover?.Invoke(cell);
+            RaiseMarkers(OnMarkerHover, cell);
         }
 
         protected override void OnMouseClick(MouseEventArgs e)
@@ -127,8 +127,8 @@ namespace WorksheetMapping
             CellReference cell = CellAt(e.Location);
             if (cell == null)
                 return;
-            delegate1_1?.Invoke(cell);
-            RaiseMarkers(delegate0_1, cell);
+            OnCellClick?.Invoke(cell);
+            RaiseMarkers(OnMarkerClick, cell);
         }
 
         /// <summary>
@@ -145,7 +145,7 @@ namespace WorksheetMapping
         }
 
         /// <summary>
-        /// A cell of the map by zero-based column (method_0) and row (method_1).
+        /// A cell of the map by zero-based column and row.
         /// </summary>
         public class CellReference
         {
@@ -158,12 +158,12 @@ namespace WorksheetMapping
                 this.row = row;
             }
 
-            public int method_0()
+            public int Column()
             {
                 return column;
             }
 
-            public int method_1()
+            public int Row()
             {
                 return row;
             }

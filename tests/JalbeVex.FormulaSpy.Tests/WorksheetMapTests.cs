@@ -32,12 +32,12 @@ namespace JalbeVex.FormulaSpy.Tests
             var map = Field<UcWorksheetMap>(container, "ucWorksheetMap1");
             container.Init(new List<UcWorksheetMap.MapItem> { new UcWorksheetMap.MapItem(2) }, new List<UcWorksheetMap.MapItem> { new UcWorksheetMap.MapItem(4) }, 30, 20);
             var seen = new List<string>();
-            container.OnCellClick += cell => seen.Add(cell.method_0() + "," + cell.method_1());
+            container.OnCellClick += cell => seen.Add(cell.Column() + "," + cell.Row());
             container.OnMarkerClick += item => seen.Add("marker " + item.Position);
             Mouse(map, "OnMouseClick", 25, 45);
             Mouse(map, "OnMouseMove", 25, 45);
             string tip = Field<ToolTip>(container, "toolTip").GetToolTip(map);
-            map.method_7(4);
+            map.SetZoom(4);
             Mouse(map, "OnMouseClick", 25, 45);
             Mouse(map, "OnMouseClick", 125, 45);
             Mouse(map, "OnMouseMove", 109, 0);
@@ -53,17 +53,17 @@ namespace JalbeVex.FormulaSpy.Tests
             var container = new UcWorksheetMapContainer();
             var map = Field<UcWorksheetMap>(container, "ucWorksheetMap1");
             var slider = Field<TrackBar>(container, "trackBar1");
-            string seen = slider.Value + "=" + map.method_6();
+            string seen = slider.Value + "=" + map.GetZoom();
             slider.Value = 24;
             Call(container, container.GetType(), "trackBar1_Scroll", slider, EventArgs.Empty);
-            seen += " " + slider.Value + "=" + map.method_6();
+            seen += " " + slider.Value + "=" + map.GetZoom();
             for (int i = 0; i < 2; i++)
                 Call(container, container.GetType(), "UcWorksheetMapContainer_MouseWheel", slider, new HandledMouseEventArgs(MouseButtons.None, 0, 0, 0, 120));
-            seen += " " + slider.Value + "=" + map.method_6();
+            seen += " " + slider.Value + "=" + map.GetZoom();
             Call(container, container.GetType(), "UcWorksheetMapContainer_MouseWheel", container, new HandledMouseEventArgs(MouseButtons.None, 0, 0, 0, -120));
 
             Assert.Equal("10=10 24=24 25=25", seen);
-            Assert.Equal(25, map.method_6());
+            Assert.Equal(25, map.GetZoom());
             Assert.Equal("Zoom (25):", Field<Label>(container, "label1").Text);
         }
     }

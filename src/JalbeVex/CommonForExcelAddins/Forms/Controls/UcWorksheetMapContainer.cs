@@ -31,13 +31,13 @@ namespace JalbeVex.CommonForExcelAddins.Forms.Controls
             InitializeComponent();
             ucWorksheetMap1.BorderStyle = BorderStyle.None;
             // register events
-            ucWorksheetMap1.delegate0_0 += ForwardMarkerHover;
-            ucWorksheetMap1.delegate0_1 += ForwardMarkerClick;
-            ucWorksheetMap1.delegate1_0 += ShowCellToolTip;
-            ucWorksheetMap1.delegate1_1 += ForwardCellClick;
+            ucWorksheetMap1.OnMarkerHover += ForwardMarkerHover;
+            ucWorksheetMap1.OnMarkerClick += ForwardMarkerClick;
+            ucWorksheetMap1.OnCellHover += ShowCellToolTip;
+            ucWorksheetMap1.OnCellClick += ForwardCellClick;
 
             // Starts the slider at the map's current zoom so the two agree before any user input.
-            trackBar1.Value = ucWorksheetMap1.method_6();
+            trackBar1.Value = ucWorksheetMap1.GetZoom();
             // The same handler serves the slider and the control itself; only the slider or a
             // Ctrl-held wheel changes zoom.
             trackBar1.MouseWheel += UcWorksheetMapContainer_MouseWheel;
@@ -60,9 +60,9 @@ namespace JalbeVex.CommonForExcelAddins.Forms.Controls
             }
             else if (trackBar1.Value > trackBar1.Minimum)
                 --trackBar1.Value;
-            ucWorksheetMap1.method_7(trackBar1.Value);
+            ucWorksheetMap1.SetZoom(trackBar1.Value);
             // Shows the zoom the map reports after the change, not the raw slider value.
-            label1.Text = string.Format("Zoom ({0}):", ucWorksheetMap1.method_6());
+            label1.Text = string.Format("Zoom ({0}):", ucWorksheetMap1.GetZoom());
         }
 
         public void Init(List<UcWorksheetMap.MapItem> xmarkers, List<UcWorksheetMap.MapItem> ymarkers, long xmax, long ymax)
@@ -77,7 +77,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms.Controls
         {
             // The map's column and row are zero-based, so one is added to each; column 0, row 4
             // shows as "A5".
-            string address = string.Format("{0}{1}", WindowNativeMethods.ToColumnLabel(cell.method_0() + 1), cell.method_1() + 1);
+            string address = string.Format("{0}{1}", WindowNativeMethods.ToColumnLabel(cell.Column() + 1), cell.Row() + 1);
             toolTip.SetToolTip(ucWorksheetMap1, address);
         }
 
@@ -104,13 +104,13 @@ namespace JalbeVex.CommonForExcelAddins.Forms.Controls
 
         private void trackBar1_Scroll(object sender, EventArgs e)
         {
-            ucWorksheetMap1.method_7(trackBar1.Value);
-            label1.Text = string.Format("Zoom ({0}):", ucWorksheetMap1.method_6());
+            ucWorksheetMap1.SetZoom(trackBar1.Value);
+            label1.Text = string.Format("Zoom ({0}):", ucWorksheetMap1.GetZoom());
         }
 
         private void checkBoxGridlines_CheckedChanged(object sender, EventArgs e)
         {
-            ucWorksheetMap1.method_5(checkBoxGridlines.Checked);
+            ucWorksheetMap1.SetGridlines(checkBoxGridlines.Checked);
         }
 
         protected override void Dispose(bool disposing)
@@ -144,14 +144,14 @@ namespace JalbeVex.CommonForExcelAddins.Forms.Controls
             panel1.TabIndex = 4;
             ucWorksheetMap1.BackColor = Color.White;
             ucWorksheetMap1.BorderStyle = BorderStyle.FixedSingle;
-            ucWorksheetMap1.method_5(true);
+            ucWorksheetMap1.SetGridlines(true);
             ucWorksheetMap1.Location = new Point(0, 0);
             ucWorksheetMap1.Name = "ucWorksheetMap1";
-            ucWorksheetMap1.method_1(null);
-            ucWorksheetMap1.method_7(10);
+            ucWorksheetMap1.SetMarkerHoverHandler(null);
+            ucWorksheetMap1.SetZoom(10);
             ucWorksheetMap1.Size = new Size(96, 83);
             ucWorksheetMap1.TabIndex = 0;
-            ucWorksheetMap1.method_3(null);
+            ucWorksheetMap1.SetCellHoverHandler(null);
             panel2.BackColor = SystemColors.ControlDark;
             panel2.Controls.Add(checkBoxGridlines);
             panel2.Controls.Add(label1);
