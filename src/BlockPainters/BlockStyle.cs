@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Management.Instrumentation;
 using JalbeVex.Common;
 using JalbeVex.Common.Parsers;
 using TextBoxBehaviors;

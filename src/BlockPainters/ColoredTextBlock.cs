@@ -12,7 +12,7 @@ namespace BlockPainters
         public Brush OrangeBrush = new SolidBrush(Color.Orange);
         public Brush RedBrush = new SolidBrush(Color.Red);
 
-        public ColoredTextBlock(string text, JalbeVex.Common.Parsers.FormulaParser.Token token) : base(text, token, (System.Collections.Generic.List<BaseBlock>)null)
+        public ColoredTextBlock(string text, JalbeVex.Common.Parsers.FormulaParser.Token token) : base(text, token, null)
         {
         }
 

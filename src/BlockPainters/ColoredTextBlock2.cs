@@ -74,27 +74,27 @@ namespace BlockPainters
         {
             if (this.GetManager().FormulaBlockGenerationMode == BlockManager.RenderMode.Mode2)
             {
-                Rectangle rectangle2 = new Rectangle(position, graphics.MeasureString(this.Text, BlockStyle.Current.regularFont, 0, BlockStyle.Current.textFormat).ToSize());
-                rectangle2.Height = BlockStyle.Current.HeaderHeight;
+                Rectangle bar = new Rectangle(position, graphics.MeasureString(this.Text, BlockStyle.Current.regularFont, 0, BlockStyle.Current.textFormat).ToSize());
+                bar.Height = BlockStyle.Current.HeaderHeight;
                 // A zero-width rectangle, for example from empty text, would make
                 // LinearGradientBrush throw, so the fill is skipped.
-                if (this.hasGradient && rectangle2.Width > 0 && rectangle2.Height > 0)
+                if (this.hasGradient && bar.Width > 0 && bar.Height > 0)
                 {
                     if (IsSelected())
                     {
-                        using Brush linearGradientBrush = new LinearGradientBrush(rectangle2, GetErrorColor(), GetErrorColor(), 90f);
-                        graphics.FillRectangle(linearGradientBrush, rectangle2);
+                        using Brush errorGradientBrush = new LinearGradientBrush(bar, GetErrorColor(), GetErrorColor(), 90f);
+                        graphics.FillRectangle(errorGradientBrush, bar);
                     }
                     else
                     {
-                        using Brush linearGradientBrush2 = new LinearGradientBrush(rectangle2, GetOkColor(), GetOkColor(), 90f);
-                        graphics.FillRectangle(linearGradientBrush2, rectangle2);
+                        using Brush okGradientBrush = new LinearGradientBrush(bar, GetOkColor(), GetOkColor(), 90f);
+                        graphics.FillRectangle(okGradientBrush, bar);
                     }
                 }
                 // Mode2 always stores Bounds, because this branch returns before the mode check at
                 // the end.
-                SetBounds(rectangle2);
-                return rectangle2;
+                SetBounds(bar);
+                return bar;
             }
             Rectangle rectangle = new Rectangle(position, graphics.MeasureString(this.Text, BlockStyle.Current.regularFont, 0, BlockStyle.Current.textFormat).ToSize());
             if (this.IsHovered) graphics.FillRectangle(this.selectedBrush, rectangle);
@@ -104,7 +104,7 @@ namespace BlockPainters
             if (this.IsHighlighted) brush = this.highlightTextBrush;
             graphics.DrawString(this.Text, BlockStyle.Current.regularFont, brush, position, BlockStyle.Current.textFormat);
             if (IsSelected()) graphics.DrawRectangle(BlockStyle.Current.outlinePen, rectangle);
-            if (this.GetManager().FormulaBlockGenerationMode == default(BlockManager.RenderMode)) SetBoundsNested(rectangle);
+            if (this.GetManager().FormulaBlockGenerationMode == BlockManager.RenderMode.Mode0) SetBoundsNested(rectangle);
             else SetBounds(rectangle);
             return rectangle;
         }

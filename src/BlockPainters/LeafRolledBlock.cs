@@ -1,4 +1,3 @@
-using System.Data.SqlTypes;
 using System.Drawing;
 using JalbeVex.Common.Models;
 using JalbeVex.Common.Models.BuildingBlockText;
@@ -36,7 +35,7 @@ namespace BlockPainters
             if (IsSelected()) graphics.DrawRectangle(BlockStyle.Current.outlinePen, rectangle);
             // The default render mode lays out inline and reads BoundsNested. The other modes read
             // Bounds.
-            if (GetManager().FormulaBlockGenerationMode == default(BlockManager.RenderMode)) SetBoundsNested(rectangle);
+            if (GetManager().FormulaBlockGenerationMode == BlockManager.RenderMode.Mode0) SetBoundsNested(rectangle);
             else SetBounds(rectangle);
             return rectangle;
         }

@@ -20,7 +20,7 @@ namespace BlockPainters
                 address = value;
             }
         }
-        public Brush errorBrush2 = new SolidBrush(Color.Red);
+        public Brush errorBrush = new SolidBrush(Color.Red);
         public Brush highlightBrush = new SolidBrush(Color.Salmon);
         public Brush selectedBrush = new SolidBrush(Color.LightBlue);
         public RangeReferenceBlock(string text, FormulaParser.Token token, string address, string title) : base(text, token, null)
@@ -36,10 +36,10 @@ namespace BlockPainters
                 plainBrush.Dispose();
                 plainBrush = null;
             }
-            if (errorBrush2 != null)
+            if (errorBrush != null)
             {
-                errorBrush2.Dispose();
-                errorBrush2 = null;
+                errorBrush.Dispose();
+                errorBrush = null;
             }
             if (highlightBrush != null)
             {
@@ -72,11 +72,11 @@ namespace BlockPainters
             if (IsHovered) graphics.FillRectangle(selectedBrush, rectangle);
             else if (IsSelected()) graphics.FillRectangle(highlightBrush, rectangle);
             Brush brush;
-            if (IsError || IsCustomColored()) brush = this.errorBrush2;
-            else brush = GetManager().BlockSettings.IsFormulaViewerRangesColored ? GetManager().FormulaEngine.GetBrush(Address) : this.plainBrush;
+            if (IsError || IsCustomColored()) brush = this.errorBrush;
+            else brush = GetManager().BlockSettings.IsFormulaViewerRangesColored ? GetManager().Palette.GetBrush(Address) : this.plainBrush;
             graphics.DrawString(Text, BlockStyle.Current.boldUnderlineFont, brush, position, BlockStyle.Current.textFormat);
             if (IsSelected()) graphics.DrawRectangle(BlockStyle.Current.outlinePen, rectangle);
-            if (GetManager().FormulaBlockGenerationMode == default(BlockManager.RenderMode)) SetBoundsNested(rectangle);
+            if (GetManager().FormulaBlockGenerationMode == BlockManager.RenderMode.Mode0) SetBoundsNested(rectangle);
             else SetBounds(rectangle);
             return rectangle;
         }

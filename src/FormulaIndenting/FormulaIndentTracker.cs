@@ -31,8 +31,8 @@ namespace FormulaIndenting
         {
             // ElementAt(0) is the stack top, so each push is one deeper than the current level;
             // this throws if nothing was pushed first.
-            int num = this.IndentStack.ElementAt<int>(0) + 1;
-            this.IndentStack.Push(num);
+            int level = this.IndentStack.ElementAt(0) + 1;
+            this.IndentStack.Push(level);
         }
 
         protected void PopIndent()

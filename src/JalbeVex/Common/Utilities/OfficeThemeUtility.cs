@@ -31,49 +31,41 @@ namespace JalbeVex.Common.Utilities
 			}
 		}
 
-		[System.Runtime.CompilerServices.SpecialName]
 		public int GetThemeIndex()
 		{
 			return themeIndex;
 		}
 
-		[System.Runtime.CompilerServices.SpecialName]
 		public void SetThemeIndex(int value)
 		{
 			themeIndex = value;
 		}
 
-		[System.Runtime.CompilerServices.SpecialName]
 		public void SetBackColor(Color color)
 		{
 			backColor = color;
 		}
 
-		[System.Runtime.CompilerServices.SpecialName]
 		public void SetBorderColor(Color color)
 		{
 			borderColor = color;
 		}
 
-		[System.Runtime.CompilerServices.SpecialName]
 		public void SetLightColor(Color color)
 		{
 			lightColor = color;
 		}
 
-		[System.Runtime.CompilerServices.SpecialName]
 		public void SetDarkColor(Color color)
 		{
 			darkColor = color;
 		}
 
-		[System.Runtime.CompilerServices.SpecialName]
 		public void SetTextColor(Color color)
 		{
 			textColor = color;
 		}
 
-		[System.Runtime.CompilerServices.SpecialName]
 		public void SetFont(Font value)
 		{
 			font = value;

@@ -14,7 +14,7 @@ namespace JalbeVex.Common.Models.BuildingBlockText
         public BlockManager.RenderMode FormulaBlockGenerationMode = BlockManager.RenderMode.Mode1;
         private readonly JalbeVex.Common.Services.Enums.ExcelVersions excelVersions;
         private readonly BlockSettings blockSettings;
-        public Colors.ColorPalette FormulaEngine;
+        public Colors.ColorPalette Palette;
         private readonly bool compactMode;
 
         public BlockSettings BlockSettings { get { return blockSettings; } }
@@ -25,13 +25,13 @@ namespace JalbeVex.Common.Models.BuildingBlockText
             this.compactMode = isPrimaryFormula;
             this.excelVersions = excelVersions;
             this.blockSettings = blockSettings;
-            this.FormulaEngine = new Colors.ColorPalette(excelVersions);
+            this.Palette = new Colors.ColorPalette(excelVersions);
         }
 
         public override void DisposeManagedResources()
         {
             if (this._BaseBlock != null) this._BaseBlock.Dispose();
-            this.FormulaEngine.Dispose();
+            this.Palette.Dispose();
         }
 
         public override void DisposeNativeResources()

@@ -167,12 +167,12 @@ namespace JalbeVex.Common.Models.BuildingBlockText
         {
             // Mode1 gives the dark stacked layout and Mode2 the white header layout. Any other
             // value, including the default, gives the inline layout.
-            if (this.GetManager().FormulaBlockGenerationMode == BlockManager.RenderMode.Mode1) return Color4Dark(graphics, currentPosition);
-            else if (this.GetManager().FormulaBlockGenerationMode == BlockManager.RenderMode.Mode2) return Color4White(graphics, currentPosition);
-            else return Color4Normal(graphics, currentPosition);
+            if (this.GetManager().FormulaBlockGenerationMode == BlockManager.RenderMode.Mode1) return DrawDarkLayout(graphics, currentPosition);
+            else if (this.GetManager().FormulaBlockGenerationMode == BlockManager.RenderMode.Mode2) return DrawWhiteLayout(graphics, currentPosition);
+            else return DrawNormalLayout(graphics, currentPosition);
         }
 
-        private Rectangle Color4Dark(Graphics graphics, Point currentPosition)
+        private Rectangle DrawDarkLayout(Graphics graphics, Point currentPosition)
         {
             // A childless block has nothing to stack under it. It draws nothing and leaves its
             // bounds unchanged.
@@ -295,7 +295,7 @@ namespace JalbeVex.Common.Models.BuildingBlockText
             return this.GetBounds();
         }
 
-        private Rectangle Color4White(Graphics graphics, Point currentPosition)
+        private Rectangle DrawWhiteLayout(Graphics graphics, Point currentPosition)
         {
             if (this.NestedBlocks.Count == 0) return new Rectangle();
 
@@ -365,7 +365,7 @@ namespace JalbeVex.Common.Models.BuildingBlockText
             return this.GetBounds();
         }
 
-        private Rectangle Color4Normal(Graphics graphics, Point currentPosition)
+        private Rectangle DrawNormalLayout(Graphics graphics, Point currentPosition)
         {
             Point newLocation = currentPosition;
 
