@@ -34,10 +34,9 @@ namespace JalbeVex.FormulaSpy
             // While Excel shuts down, errors are dropped and nothing is logged.
             if (ExcelDnaHelper.Instance.ExcelIsShuttingDown)
                 return;
-            Exception ex = e.Exception;
-            JalbeVex.Common.Services.ILoggerService l = HostSupport.ServiceRegistry.GetLogger();
-            if (l == null) return;
-            l.LogError(ex);
+            JalbeVex.Common.Services.ILoggerService logger = HostSupport.ServiceRegistry.GetLogger();
+            if (logger == null) return;
+            logger.LogError(e.Exception);
 
         }
 
@@ -54,17 +53,16 @@ namespace JalbeVex.FormulaSpy
             // Native errors thrown through COM interop reach this handler as SEHException.
             if (e.ExceptionObject is SEHException)
             {
-                var lSeh = (SEHException)e.ExceptionObject;
-                Exception lEx = lSeh.GetBaseException();
-                HostSupport.ServiceRegistry.GetLogger()?.LogError(lSeh);
+                var sehException = (SEHException)e.ExceptionObject;
+                HostSupport.ServiceRegistry.GetLogger()?.LogError(sehException);
             }
             else
             {
-                Exception lEx = (Exception)e.ExceptionObject;
-                JalbeVex.Common.Services.ILoggerService l = HostSupport.ServiceRegistry.GetLogger();
+                Exception exception = (Exception)e.ExceptionObject;
+                JalbeVex.Common.Services.ILoggerService logger = HostSupport.ServiceRegistry.GetLogger();
                 // With no logger registered yet, the error goes unlogged.
-                if (l == null) return;
-                l.LogError(lEx);
+                if (logger == null) return;
+                logger.LogError(exception);
             }
         }
 

@@ -1,4 +1,3 @@
-using System.Security.Policy;
 using JalbeVex.Common.Models;
 using JalbeVex.Common.Models.BuildingBlockText;
 using JalbeVex.Common.Parsers.FormulaParser;

@@ -47,10 +47,10 @@ namespace JalbeVex.FormulaSpy
         {
             // The flag is set before disposing so no later Instance call can build a fresh helper.
             IsKilled = true;
-            ExcelDnaHelper excelDAddIn = _Instance;
-            if (excelDAddIn != null)
+            ExcelDnaHelper instance = _Instance;
+            if (instance != null)
             {
-                excelDAddIn.Dispose();
+                instance.Dispose();
             }
             _Instance = null;
         }
