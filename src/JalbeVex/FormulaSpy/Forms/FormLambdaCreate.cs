@@ -223,15 +223,15 @@ namespace JalbeVex.FormulaSpy.Forms
                 end = block.Token.EndIndex;
             }
             var choices = this.Variables.Select(v => v.Name).OrderBy(n => n);
-            var result = FormPrompt.ShowDialog("Replace with variable", "Variable name:", "", out var text2, choices, "Choose an existing variable or enter a new one:");
+            var result = FormPrompt.ShowDialog("Replace with variable", "Variable name:", "", out var variableName, choices, "Choose an existing variable or enter a new one:");
             if (result != DialogResult.OK)
                 return;
             string failMsg;
-            if (IsValidVariableName(text2, out failMsg))
+            if (IsValidVariableName(variableName, out failMsg))
             {
                 // Length is end - start. For example, a token from 5 to 7 replaces 2 characters.
                 // The name is trimmed to match how the validation saw it.
-                CreateNewVariable(text2.Trim(), start, end - start);
+                CreateNewVariable(variableName.Trim(), start, end - start);
             }
             else
             {
@@ -316,8 +316,8 @@ namespace JalbeVex.FormulaSpy.Forms
             {
                 var variable = this.Variables[i];
 
-                var item1 = new TreeNode(variable.Name) { Tag = variable };
-                this.treeView1.Nodes.Add(item1);
+                var node = new TreeNode(variable.Name) { Tag = variable };
+                this.treeView1.Nodes.Add(node);
             }
             this.treeView1.EndUpdate();
         }
@@ -443,12 +443,12 @@ namespace JalbeVex.FormulaSpy.Forms
                     names.Remove(v);
 
             string formulaText = lambdaFormula;
-            int currentRow = 0;
+            int readUpTo = 0;
             // Parsing the generated LAMBDA collects the cell references still left in it, which
             // become Refs.
             var contentProcessor
                 = new GraphProcessor(ServiceRegistry.GetAppServices(),
-                    ref formulaText, ref currentRow, ServiceRegistry.GetAppServices().GetSheetNames(), null, names,
+                    ref formulaText, ref readUpTo, ServiceRegistry.GetAppServices().GetSheetNames(), null, names,
                     ServiceRegistry.GetAppServices().WorkbookNamesLower, false, VariableNamesLower);
             contentProcessor.GetAllTokensGraph(true, true);
 
@@ -525,25 +525,25 @@ namespace JalbeVex.FormulaSpy.Forms
             {
                 this.panelInsertLine.Visible = false;
                 var point = this.treeView1.PointToClient(new Point(e.X, e.Y));
-                var hover_Node = this.treeView1.GetNodeAt(point);
-                var dnode = (TreeNode)e.Data.GetData(typeof(TreeNode));
+                var hoverNode = this.treeView1.GetNodeAt(point);
+                var draggedNode = (TreeNode)e.Data.GetData(typeof(TreeNode));
 
-                if (dnode == null)
+                if (draggedNode == null)
                 {
                     this.panelInsertLine.Visible = false;
                     return;
                 }
 
                 // A drop below all nodes moves the variable to the end of the list.
-                if (hover_Node == null)
+                if (hoverNode == null)
                 {
-                    dnode.Remove();
-                    this.treeView1.Nodes.Insert(this.treeView1.Nodes.Count, dnode);
+                    draggedNode.Remove();
+                    this.treeView1.Nodes.Insert(this.treeView1.Nodes.Count, draggedNode);
                 }
                 else
                 {
-                    dnode.Remove();
-                    this.treeView1.Nodes.Insert(hover_Node.Index, dnode);
+                    draggedNode.Remove();
+                    this.treeView1.Nodes.Insert(hoverNode.Index, draggedNode);
                 }
 
                 // The variable list is rebuilt from the node order, so parameter order follows the
@@ -579,7 +579,7 @@ namespace JalbeVex.FormulaSpy.Forms
 
                 mousePoint = Cursor.Position;
 
-                TreeNode hover_Node = null;
+                TreeNode hoverNode = null;
                 var point = this.treeView1.PointToClient(new Point(e.X, e.Y));
 
                 if (e.Data.GetDataPresent(typeof(TreeNode)))
@@ -588,14 +588,14 @@ namespace JalbeVex.FormulaSpy.Forms
                     this.panelInsertLine.Left = this.treeView1.Left;
                     this.panelInsertLine.Width = this.treeView1.Width;
 
-                    hover_Node = this.treeView1.GetNodeAt(point);
+                    hoverNode = this.treeView1.GetNodeAt(point);
 
-                    if (hover_Node != null)
+                    if (hoverNode != null)
                     {
                         // The insert line is drawn at the top edge of the hovered node, which is
                         // where the drop will insert.
                         this.panelInsertLine.Top =
-                            this.treeView1.Top + hover_Node.Bounds.Top;
+                            this.treeView1.Top + hoverNode.Bounds.Top;
                         this.panelInsertLine.Visible = true;
                         e.Effect = DragDropEffects.Move;
                     }
@@ -603,9 +603,9 @@ namespace JalbeVex.FormulaSpy.Forms
                     {
                         // With no node under the cursor, the line is drawn under the last node,
                         // matching the append done on drop.
-                        hover_Node = this.treeView1.Nodes[this.treeView1.Nodes.Count - 1];
+                        hoverNode = this.treeView1.Nodes[this.treeView1.Nodes.Count - 1];
 
-                        this.panelInsertLine.Top = this.treeView1.Top + hover_Node.Bounds.Bottom;
+                        this.panelInsertLine.Top = this.treeView1.Top + hoverNode.Bounds.Bottom;
                         this.panelInsertLine.Visible = true;
                         e.Effect = DragDropEffects.Move;
                     }

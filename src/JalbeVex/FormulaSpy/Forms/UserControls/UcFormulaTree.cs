@@ -10,7 +10,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
-using System.Runtime.InteropServices;
 using System.Drawing;
 using BrightIdeasSoftware;
 using JalbeVex.Common;
@@ -192,8 +191,8 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
             RangeColors.Clear();
             RangeColors = null;
 
-            foreach (var o in TreeListViews)
-                o.Dispose();
+            foreach (var treeListView in TreeListViews)
+                treeListView.Dispose();
 
             TreeListViews.Clear();
             TreeListViews = null;
@@ -216,51 +215,51 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
 
         private TreeListView AddTreeListView()
         {
-            var treeListView1 = new TreeListView();
-            treeListView1.HighlightBackgroundColor = Color.LightGray;
-            treeListView1.Cursor = Cursors.Default;
-            treeListView1.CellEditUseWholeCell = false;
-            treeListView1.Dock = System.Windows.Forms.DockStyle.Fill;
-            treeListView1.Font = new Font(this.Font.FontFamily, 8F);
-            treeListView1.FullRowSelect = true;
-            treeListView1.HideSelection = false;
-            treeListView1.Margin = new System.Windows.Forms.Padding(2);
-            treeListView1.ShowItemToolTips = true;
-            treeListView1.UseCustomSelectionColors = true;
-            treeListView1.UseHotItem = true;
-            treeListView1.UseHyperlinks = true;
-            treeListView1.View = System.Windows.Forms.View.Details;
-            treeListView1.UseCellFormatEvents = true;
+            var treeListView = new TreeListView();
+            treeListView.HighlightBackgroundColor = Color.LightGray;
+            treeListView.Cursor = Cursors.Default;
+            treeListView.CellEditUseWholeCell = false;
+            treeListView.Dock = System.Windows.Forms.DockStyle.Fill;
+            treeListView.Font = new Font(this.Font.FontFamily, 8F);
+            treeListView.FullRowSelect = true;
+            treeListView.HideSelection = false;
+            treeListView.Margin = new System.Windows.Forms.Padding(2);
+            treeListView.ShowItemToolTips = true;
+            treeListView.UseCustomSelectionColors = true;
+            treeListView.UseHotItem = true;
+            treeListView.UseHyperlinks = true;
+            treeListView.View = System.Windows.Forms.View.Details;
+            treeListView.UseCellFormatEvents = true;
 
-            AddNewColumn(treeListView1, "Element", "Element", 160);
-            AddNewColumn(treeListView1, "Info", "Info", 90);
-            AddNewColumn(treeListView1, "Value", "Value", 90);
-            AddNewColumn(treeListView1, "LocationDisplay", "Location", 90);
+            AddNewColumn(treeListView, "Element", "Element", 160);
+            AddNewColumn(treeListView, "Info", "Info", 90);
+            AddNewColumn(treeListView, "Value", "Value", 90);
+            AddNewColumn(treeListView, "LocationDisplay", "Location", 90);
 
-            treeListView1.FormatRow += treeListView1_FormatRow;
-            treeListView1.FormatCell += treeListView1_FormatCell;
-            treeListView1.SelectedIndexChanged += treeListView1_SelectedIndexChanged;
-            treeListView1.DoubleClick += treeListView1_DoubleClick;
-            treeListView1.CellClick += treeListView1_CellClick;
+            treeListView.FormatRow += treeListView1_FormatRow;
+            treeListView.FormatCell += treeListView1_FormatCell;
+            treeListView.SelectedIndexChanged += treeListView1_SelectedIndexChanged;
+            treeListView.DoubleClick += treeListView1_DoubleClick;
+            treeListView.CellClick += treeListView1_CellClick;
 
-            TreeListViews.Add(treeListView1);
-            panelTree.Controls.Add(treeListView1);
-            treeListView1.BringToFront();
+            TreeListViews.Add(treeListView);
+            panelTree.Controls.Add(treeListView);
+            treeListView.BringToFront();
 
-            return treeListView1;
+            return treeListView;
         }
 
         private OLVColumn AddNewColumn(TreeListView tree, string aspect, string text, int width)
         {
-            var col1 = new BrightIdeasSoftware.OLVColumn();
-            col1.AspectName = aspect;
-            col1.Text = text;
-            col1.Width = width;
+            var column = new BrightIdeasSoftware.OLVColumn();
+            column.AspectName = aspect;
+            column.Text = text;
+            column.Width = width;
 
-            tree.AllColumns.Add(col1);
-            tree.Columns.Add(col1);
+            tree.AllColumns.Add(column);
+            tree.Columns.Add(column);
 
-            return col1;
+            return column;
         }
 
         internal void Refresh(string cellAddress)
@@ -283,11 +282,11 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
 
             string formula = "";
             string text = "";
-            bool isInEditMode = cell.IsSingleCellTableFormula();
+            bool isSingleCellTable = cell.IsSingleCellTableFormula();
 
             // For one table formula spread over several cells, the first cell's text is read. Text
             // that starts with "=" is treated as a formula, and anything else is only shown as plain text.
-            if (isInEditMode)
+            if (isSingleCellTable)
             {
                 var formulaLocal = ((dynamic)this.Cell.FormulaLocal)[1, 1] as string;
                 if (formulaLocal != null && formulaLocal.StartsWith("="))
@@ -302,7 +301,7 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
             {
                 string message;
 
-                if (isInEditMode)
+                if (isSingleCellTable)
                     message = text;
                 else
                 {
@@ -319,20 +318,19 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
             ActiveTreeListView.Visible = true;
             richTextBoxParamDesc.Visible = true;
 
-            string f = isInEditMode ? formula : cell.FormulaLocal as string;
-            int tokenIndex = 0;
-            var cell2 = cell;
+            string formulaText = isSingleCellTable ? formula : cell.FormulaLocal as string;
+            int readUpTo = 0;
 
             // Activates the cell's workbook when no workbook is active, before any parsing.
             if (ServiceRegistry.GetAppServices().ActiveWorkbook == null)
                 cell.Worksheet.GetParentWorkbook().Activate();
 
-            // Passes f and tokenIndex by ref, and f is passed on to FormulaTreeProcessor.Load and
-            // shown in the formula box afterwards.
-            var token = new GraphProcessor(ServiceRegistry.GetAppServices(), ref f, ref tokenIndex, ExcelDnaHelper.Instance.GetSheetNames(), cell2, ServiceRegistry.GetAppServices().NamesLocalLowerCase, ServiceRegistry.GetAppServices().WorkbookNamesLower, false, null)
+            // Passes formulaText and readUpTo by ref, and formulaText is passed on to
+            // FormulaTreeProcessor.Load and shown in the formula box afterwards.
+            var rootToken = new GraphProcessor(ServiceRegistry.GetAppServices(), ref formulaText, ref readUpTo, ExcelDnaHelper.Instance.GetSheetNames(), cell, ServiceRegistry.GetAppServices().NamesLocalLowerCase, ServiceRegistry.GetAppServices().WorkbookNamesLower, false, null)
                 .GetAllTokensGraph(false, true);
 
-            var lines = new FormulaTreeProcessor().Load(token, f, cell);
+            var lines = new FormulaTreeProcessor().Load(rootToken, formulaText, cell);
 
             // These getters are set before Roots is assigned, so the tree can ask for children
             // when the roots are loaded.
@@ -369,7 +367,7 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
 
             // For a multi-cell selection the tree is still built, but it is disabled and the
             // formula box shows a notice.
-            if (!isInEditMode && cell.Cells.Count > 1)
+            if (!isSingleCellTable && cell.Cells.Count > 1)
             {
                 panelTree.Enabled = false;
                 richTextBoxFormula.Text = "Multiple cells selected";
@@ -377,7 +375,7 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
             else
             {
                 panelTree.Enabled = true;
-                richTextBoxFormula.Text = f;
+                richTextBoxFormula.Text = formulaText;
             }
         }
 
@@ -387,9 +385,9 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
 
             foreach (var root in ActiveTreeListView.RootObjects)
             {
-                var objItem = root as FormulaTreeProcessor.FormulaLine;
-                result.Add(objItem);
-                result.AddRange(GetAllChildren(objItem));
+                var rootLine = root as FormulaTreeProcessor.FormulaLine;
+                result.Add(rootLine);
+                result.AddRange(GetAllChildren(rootLine));
             }
 
             return result;
@@ -471,7 +469,7 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
             richTextBoxFormula.SelectionColor = Color.Black;
 
             // StartPos and Length index into the formula text shown in richTextBoxFormula. This
-            // relies on that box holding the same string f that was parsed in Populate.
+            // relies on that box holding the same string formulaText that was parsed in Populate.
             richTextBoxFormula.Select(line.StartPos, line.Length);
             richTextBoxFormula.SelectionFont = new Font(defaultFont, FontStyle.Bold);
             if (line.IsRootError)
@@ -493,10 +491,10 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
             // Builds the description as RTF, with the description text placed after the header's
             // closing space and not escaped. The Replace above turns <b> and </b> into the RTF
             // bold-on and bold-off control words.
-            string s = @"{\rtf1\ansi " + description;
-            s += @"\par}";
+            string rtf = @"{\rtf1\ansi " + description;
+            rtf += @"\par}";
 
-            richTextBoxParamDesc.Rtf = s;
+            richTextBoxParamDesc.Rtf = rtf;
 
             richTextBoxFormula.ResumeRedraw();
         }
@@ -533,9 +531,9 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
             // returns before OnDrilldownStart.
             try
             {
-                var strCell = formulaLine.Location;
+                var location = formulaLine.Location;
 
-                if (string.IsNullOrWhiteSpace(strCell))
+                if (string.IsNullOrWhiteSpace(location))
                     return;
 
                 Excel.Range range = null;
@@ -543,10 +541,10 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
                 // A location containing "!" names its sheet and is resolved against the
                 // application. Without "!" it is resolved against the worksheet of the displayed
                 // cell.
-                if (strCell.Contains("!"))
-                    range = Cell.Application.GetRangeByReference(strCell);
+                if (location.Contains("!"))
+                    range = Cell.Application.GetRangeByReference(location);
                 else
-                    range = Cell.Worksheet.GetSheetRange(strCell);
+                    range = Cell.Worksheet.GetSheetRange(location);
 
                 if (range == null)
                     return;
@@ -669,7 +667,7 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
             if (level > TreeListViews.Count)
                 AddTreeListView();
             else if (level < TreeListViews.Count)
-                ClearTextboxes(level);
+                RemoveTreeListViews(level);
 
             for (int i = 0; i < TreeListViews.Count; i++)
             {
@@ -691,13 +689,13 @@ namespace JalbeVex.FormulaSpy.Forms.UserControls
         /// Walks from the end so RemoveAt never shifts an index still to be visited. The removed
         /// trees are taken off the panel and disposed.
         /// </summary>
-        private void ClearTextboxes(int newCount)
+        private void RemoveTreeListViews(int newCount)
         {
             for (int i = TreeListViews.Count - 1; i >= newCount; i--)
             {
-                var tv = TreeListViews[i];
-                panelTree.Controls.Remove(tv);
-                tv.Dispose();
+                var treeListView = TreeListViews[i];
+                panelTree.Controls.Remove(treeListView);
+                treeListView.Dispose();
                 TreeListViews.RemoveAt(i);
             }
         }
