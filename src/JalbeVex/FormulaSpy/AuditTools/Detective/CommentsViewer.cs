@@ -447,10 +447,10 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
 
                                         foreach (Range rng in area.Cells)
                                         {
-                                            var v3 = "";
+                                            var commentText = "";
 
                                             if (rng.Comment != null)
-                                                v3 = rng.Comment.Text(missing, missing, missing);
+                                                commentText = rng.Comment.Text(missing, missing, missing);
                                             else
                                             {
                                                 // Late binding reaches CommentThreaded, which the
@@ -461,11 +461,11 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                                 if (dynamicCell.CommentThreaded != null)
                                                 {
                                                     object threadedComment = dynamicCell.CommentThreaded;
-                                                    v3 = (string)((dynamic)threadedComment).Text;
+                                                    commentText = (string)((dynamic)threadedComment).Text;
                                                 }
                                             }
 
-                                            var key = string.Format(@"{0} - {1}", rng.get_Address(false, false, Excel.XlReferenceStyle.xlA1, missing, missing).Replace("$", ""), v3);
+                                            var key = string.Format(@"{0} - {1}", rng.get_Address(false, false, Excel.XlReferenceStyle.xlA1, missing, missing).Replace("$", ""), commentText);
                                             var cell = node.Nodes.Add(key);
                                             cell.SelectedImageIndex = cell.ImageIndex = (int)ImageIndexes.Comment;
                                             cell.Tag = rng;
@@ -532,18 +532,18 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                     }
                                 }
                                 
-                                Range xcel;
-                                // xcel is the search range with list-object table areas removed;
-                                // the formula-consistency checks run on it, while validation,
-                                // number-as-text and text-date checks use the full range or its
-                                // constants.
-                                rngToSearch.FilterOutMemberAreasListObjectTable(out xcel);
+                                Range rangeOutsideTables;
+                                // rangeOutsideTables is the search range with list-object table
+                                // areas removed; the formula-consistency checks run on it, while
+                                // validation, number-as-text and text-date checks use the full
+                                // range or its constants.
+                                rngToSearch.FilterOutMemberAreasListObjectTable(out rangeOutsideTables);
                                 
                                 if (checkBoxErrorsInconsistentFormulas.Checked)
-                                    FindErrorCells(ws.Name, xcel, sheetNode, @"Inconsistent Formulas", XlErrorChecks.xlInconsistentFormula, true);
+                                    FindErrorCells(ws.Name, rangeOutsideTables, sheetNode, @"Inconsistent Formulas", XlErrorChecks.xlInconsistentFormula, true);
 
                                 if (checkBoxErrorsEmptyCellReferences.Checked)
-                                    FindErrorCells(ws.Name, xcel, sheetNode, @"Empty Cell References", XlErrorChecks.xlEmptyCellReferences, true);
+                                    FindErrorCells(ws.Name, rangeOutsideTables, sheetNode, @"Empty Cell References", XlErrorChecks.xlEmptyCellReferences, true);
 
                                 if (checkBoxErrorsListDataValidation.Checked)
                                     FindErrorCells(ws.Name, rngToSearch, sheetNode, @"Invalid Data", XlErrorChecks.xlListDataValidation, true);
@@ -554,13 +554,13 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                     FindErrorCells(ws.Name, rngToSearch.SpecialCellsWrapper(XlCellType.xlCellTypeConstants), sheetNode, @"Number As Text", XlErrorChecks.xlNumberAsText, true);
 
                                 if (checkBoxErrorsOmittedCells.Checked)
-                                    FindErrorCells(ws.Name, xcel, sheetNode, @"Omitted Cells", XlErrorChecks.xlOmittedCells, true);
+                                    FindErrorCells(ws.Name, rangeOutsideTables, sheetNode, @"Omitted Cells", XlErrorChecks.xlOmittedCells, true);
 
                                 if (checkBoxErrorsTextDates.Checked)
                                     FindErrorCells(ws.Name, rngToSearch.SpecialCellsWrapper(XlCellType.xlCellTypeConstants), sheetNode, @"Text Dates", XlErrorChecks.xlTextDate, true);
 
                                 if (checkBoxErrorsUnlockedFormulaCells.Checked)
-                                    FindErrorCells(ws.Name, xcel, sheetNode, @"Unlocked FormulaCells", XlErrorChecks.xlUnlockedFormulaCells, true);
+                                    FindErrorCells(ws.Name, rangeOutsideTables, sheetNode, @"Unlocked FormulaCells", XlErrorChecks.xlUnlockedFormulaCells, true);
 
                                 // The sheet node is added now even if empty; batch results are
                                 // attached to it later, and empty top-level nodes are removed once
@@ -750,16 +750,16 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                 if (errorType == XlErrorChecks.xlInconsistentFormula
                     || errorType == XlErrorChecks.xlInconsistentListFormula)
                 {
-                    var rngs1 = range.FindVisibleCellsWithError(XlErrorChecks.xlInconsistentFormula);
-                    var rngs2 = range.FindVisibleCellsWithError(XlErrorChecks.xlInconsistentListFormula);
-                    if (rngs1 != null)
-                        rngs = rngs1;
-                    if (rngs2 != null)
+                    var inconsistentFormulaCells = range.FindVisibleCellsWithError(XlErrorChecks.xlInconsistentFormula);
+                    var inconsistentListFormulaCells = range.FindVisibleCellsWithError(XlErrorChecks.xlInconsistentListFormula);
+                    if (inconsistentFormulaCells != null)
+                        rngs = inconsistentFormulaCells;
+                    if (inconsistentListFormulaCells != null)
                     {
                         if (rngs != null)
-                            rngs = ApplicationExtensions.UnionRanges(ExcelDnaHelper.Instance.App, rngs, rngs2, false);
+                            rngs = ApplicationExtensions.UnionRanges(ExcelDnaHelper.Instance.App, rngs, inconsistentListFormulaCells, false);
                         else
-                            rngs = rngs2;
+                            rngs = inconsistentListFormulaCells;
                     }
                 }
                 else
@@ -862,13 +862,13 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                     isheet.InternalRanges.Add(iRange);
                                     var refPositions = gp.Refs;
                                     
-                                    foreach (var ex in refPositions)
+                                    foreach (var refPosition in refPositions)
                                     {
                                         #region Record External Workbook Reference, If Any
                                         
                                         // A "]" after position 0 marks a reference into another
                                         // workbook; references without one are skipped.
-                                        var endFileNamePos = ex.Address.IndexOf("]");
+                                        var endFileNamePos = refPosition.Address.IndexOf("]");
 
                                         if (endFileNamePos > 0)
                                         {
@@ -876,7 +876,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                             // Removes the brackets and quotes to leave the
                                             // workbook name or path; e.g. "'C:\d\[a.xlsx]S1'!$A$1"
                                             // gives "C:\d\a.xlsx".
-                                            var workbook = ex.Address.Substring(0, endFileNamePos).Replace("[", "").Replace("]", "").Trim(new[] { '\'' });
+                                            var workbook = refPosition.Address.Substring(0, endFileNamePos).Replace("[", "").Replace("]", "").Trim(new[] { '\'' });
                                             var dir = string.Empty;
                                             var file = string.Empty;
 
@@ -896,7 +896,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                                 // The text after "]" is split on "!" into sheet and
                                                 // address; e.g. "S1'!$A$1" gives sheet "S1" and
                                                 // address "A1", keyed as "S1!A1".
-                                                var sheetRange = ex.Address.Substring(endFileNamePos).Split(new[] { '!' });
+                                                var sheetRange = refPosition.Address.Substring(endFileNamePos).Split(new[] { '!' });
                                                 var externalSheetName = sheetRange[0].Trim(new[] { '\'' });
                                                 var externalRange = sheetRange[1].Replace("$", "");
                                                 var refKey = string.Format(@"{0}!{1}", externalSheetName, externalRange);
@@ -1027,7 +1027,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                             exLinkRange.UsedByNames.Add(addressKey, n);
                                     }
 
-                                    var exSheet = default(ExternalSheet);
+                                    ExternalSheet exSheet = null;
 
                                     if (!efl.ExternalSheets.ContainsKey(eSheetName))
                                     {
@@ -1054,7 +1054,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                         && ((_Chart)(((JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper)c).GetChart()))
                                         .Parent is Excel.ChartObject)
                                         .Select(c => (JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper)c)
-                                        .Where(c => ((Worksheet)((Excel.ChartObject)((_Chart)(((JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper)c).GetChart())).Parent).Parent).Name.Equals(sheetName))
+                                        .Where(c => ((Worksheet)((Excel.ChartObject)((_Chart)c.GetChart()).Parent).Parent).Name.Equals(sheetName))
                                         .ToList();
                         
                         if (charts.Count > 0)
@@ -1106,7 +1106,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                             exLinkRange.UsedByCharts.Add(addressKey, c);
                                     }
 
-                                    var exSheet = default(ExternalSheet);
+                                    ExternalSheet exSheet = null;
 
                                     if (!efl.ExternalSheets.ContainsKey(eSheetName))
                                     {
@@ -1260,7 +1260,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                     exLinkRange.UsedByNames.Add(n.Name, n);
                             }
 
-                            var exSheet = default(ExternalSheet);
+                            ExternalSheet exSheet = null;
 
                             if (!efl.ExternalSheets.ContainsKey(eSheetName))
                             {
@@ -1328,11 +1328,11 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                 nodes.Add(fileNode);
                 var usedByNode = fileNode.Nodes.Add(@"Used by:");
                 usedByNode.SelectedImageIndex = usedByNode.ImageIndex = (int)ImageIndexes.Arrow;
-                var xlNamesScopeschemeToUse = file.ExternalLinkRangeLookups.SelectMany(r => r.Value.UsedByNames).Where(n => n.Value.Parent is Excel.Workbook).ToList(); // where parent is workbook
+                var workbookScopedNames = file.ExternalLinkRangeLookups.SelectMany(r => r.Value.UsedByNames).Where(n => n.Value.Parent is Excel.Workbook).ToList(); // where parent is workbook
 
-                if (xlNamesScopeschemeToUse.Count > 0)
+                if (workbookScopedNames.Count > 0)
                 {
-                    foreach (var n in xlNamesScopeschemeToUse)
+                    foreach (var n in workbookScopedNames)
                     {
                         var namesNode = usedByNode.Nodes.Add(n.Value.Name);
                         namesNode.ToolTipText = string.Format(@"[Workbook Scope] {0}", n.Value.RefersTo);
@@ -1343,7 +1343,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                 
                 // Chart sheets are listed directly under "Used by:", one node per chart name, with
                 // repeated formulas appended to the tooltip.
-                var xlCharts = file.ExternalLinkRangeLookups.SelectMany(r => r.Value.UsedByCharts).Where(n => ((_Chart)(((JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper)n.Value).GetChart())).Parent is Excel.Workbook).ToList(); // where parent is workbook
+                var xlCharts = file.ExternalLinkRangeLookups.SelectMany(r => r.Value.UsedByCharts).Where(n => ((_Chart)n.Value.GetChart()).Parent is Excel.Workbook).ToList(); // where parent is workbook
 
                 if (xlCharts.Count > 0)
                 {
@@ -1428,7 +1428,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
 
                         foreach (Microsoft.Office.Interop.Excel.Range area in rngToSearch.Areas)
                         {
-                            var cellNode = default(TreeNode);
+                            TreeNode cellNode = null;
 
                             if (area.Cells.CellCount() == 1)
                             {
@@ -1440,9 +1440,9 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                 var argumentsNode = cellNode.Nodes.Add(@"Formula Usages:");
                                 argumentsNode.SelectedImageIndex = argumentsNode.ImageIndex = (int)ImageIndexes.Arrow;
                                 
-                                foreach (var rng in internalRange.ExternalCellAddresses)
+                                foreach (var externalAddress in internalRange.ExternalCellAddresses)
                                 {
-                                    var arg = argumentsNode.Nodes.Add(string.Concat("[", file.FileName, "]", rng));
+                                    var arg = argumentsNode.Nodes.Add(string.Concat("[", file.FileName, "]", externalAddress));
                                     arg.SelectedImageIndex = arg.ImageIndex = (int)ImageIndexes.Cell;
                                 }
 
@@ -1459,23 +1459,23 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
 
                             foreach (Microsoft.Office.Interop.Excel.Range rng in area.Cells)
                             {
-                                var cellXAddess = rng.get_Address(false, false, XlReferenceStyle.xlA1, missing, missing).Replace("$", "");
-                                var internalRange = iSheet.InternalRanges.Where(c => c.Address == cellXAddess).SingleOrDefault();
-                                var v3 = "";
+                                var cellAddress = rng.get_Address(false, false, XlReferenceStyle.xlA1, missing, missing).Replace("$", "");
+                                var internalRange = iSheet.InternalRanges.Where(c => c.Address == cellAddress).SingleOrDefault();
+                                var toolTipText = "";
 
                                 if (internalRange.ReferencedExternalRanges.Count > 0)
-                                    v3 = "Formula uses these cells " + internalRange.ReferencedExternalRanges.First().Value.ParentFile.FileName + @":  " + "\n\n" + string.Join("\n", internalRange.ExternalCellAddresses);
+                                    toolTipText = "Formula uses these cells " + internalRange.ReferencedExternalRanges.First().Value.ParentFile.FileName + @":  " + "\n\n" + string.Join("\n", internalRange.ExternalCellAddresses);
                                 else
-                                    v3 = @"Formula uses these external cells:  " + "\n\n" + string.Join("\n", internalRange.ExternalCellAddresses);
+                                    toolTipText = @"Formula uses these external cells:  " + "\n\n" + string.Join("\n", internalRange.ExternalCellAddresses);
 
-                                var cell = new TreeNode(internalRange.Address) { ToolTipText = v3, Tag = internalRange.Range };
+                                var cell = new TreeNode(internalRange.Address) { ToolTipText = toolTipText, Tag = internalRange.Range };
                                 cell.SelectedImageIndex = cell.ImageIndex = (int)ImageIndexes.Cell;
 
                                 var argumentsNode = cell.Nodes.Add(@"Formula uses external:");
 
-                                foreach (var extrng in internalRange.ExternalCellAddresses)
+                                foreach (var externalAddress in internalRange.ExternalCellAddresses)
                                 {
-                                    var arg = argumentsNode.Nodes.Add(extrng);
+                                    var arg = argumentsNode.Nodes.Add(externalAddress);
                                     arg.SelectedImageIndex = arg.ImageIndex = (int)ImageIndexes.Cell;
                                 }
 
@@ -1521,12 +1521,11 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                         var usedByNode = rangeNode.Nodes.Add(@"Used by:");
                         usedByNode.SelectedImageIndex = usedByNode.ImageIndex = (int)ImageIndexes.Arrow;
                         
-                        var names = allSheetNames;
-                        var xlNamesScopeschemeToUse = rng.Value.UsedByNames.Where(n => n.Value.Parent is Excel.Workbook).ToList();
+                        var workbookScopedNames = rng.Value.UsedByNames.Where(n => n.Value.Parent is Excel.Workbook).ToList();
 
-                        if (xlNamesScopeschemeToUse.Count > 0)
+                        if (workbookScopedNames.Count > 0)
                         {
-                            foreach (var n in xlNamesScopeschemeToUse)
+                            foreach (var n in workbookScopedNames)
                             {
                                 var text = n.Value.Name.Contains("!")
                                         ? n.Value.Name.Substring(n.Value.Name.IndexOf("!") + 1)
@@ -1538,7 +1537,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                             }
                         }
 
-                        var xlCharts = rng.Value.UsedByCharts.Where(c => ((_Chart)(((JalbeVex.CommonForExcelAddins.ExtensionMethods.WorkbookExtensions.ChartWrapper)c.Value).GetChart())).Parent is Excel.Workbook).ToList(); // where parent is workbook
+                        var xlCharts = rng.Value.UsedByCharts.Where(c => ((_Chart)c.Value.GetChart()).Parent is Excel.Workbook).ToList(); // where parent is workbook
 
                         if (xlCharts.Count > 0)
                         {
@@ -1554,26 +1553,26 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                         
                         // Every workbook sheet is checked per external range; a sheet without
                         // ranges, names or charts using the range gets no node.
-                        foreach (var internalSheetName in names)
+                        foreach (var internalSheetName in allSheetNames)
                         {
                             var internalRanges = rng.Value.UsedByRanges.Where(r => r.Value.SheetName == internalSheetName).ToList();
-                            var sheetNames = new List<KeyValuePair<string, Excel.Name>>();
+                            var sheetScopedNames = new List<KeyValuePair<string, Excel.Name>>();
 
                             foreach (var n in rng.Value.UsedByNames)
                             {
                                 var parent = n.Value.Parent;
                                 if (parent is Excel.Worksheet && ((Worksheet)parent).Name.Equals(internalSheetName))
-                                    sheetNames.Add(n);
+                                    sheetScopedNames.Add(n);
                             }
 
                             var charts = rng.Value.UsedByCharts.Where(c => ((_Chart)c.Value.GetChart()).Parent is Excel.ChartObject && ((Worksheet)((Excel.ChartObject)((_Chart)c.Value.GetChart()).Parent).Parent).Name.Equals(internalSheetName)).ToList();
 
-                            if (internalRanges.Count == 0 && sheetNames.Count == 0 && charts.Count == 0)
+                            if (internalRanges.Count == 0 && sheetScopedNames.Count == 0 && charts.Count == 0)
                                 continue;
 
                             var internalSheetNode = usedByNode.Nodes.Add(internalSheetName);
 
-                            var worksheet = default(Worksheet);
+                            Worksheet worksheet = null;
 
                             foreach (var s in ExcelDnaHelper.Instance.App.GetWorksheets())
                             {
@@ -1586,15 +1585,15 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                                 }
                             }
 
-                            var imageIndex = (int)worksheet.Visible == (int)XlSheetVisibility.xlSheetVisible
+                            var imageIndex = worksheet.Visible == XlSheetVisibility.xlSheetVisible
                                   ? (int)ImageIndexes.Sheet
                                   : (int)ImageIndexes.HiddenSheet;
                             
                             internalSheetNode.SelectedImageIndex = internalSheetNode.ImageIndex = imageIndex;
                             
-                            if (sheetNames.Count > 0)
+                            if (sheetScopedNames.Count > 0)
                             {
-                                foreach (var n in sheetNames)
+                                foreach (var n in sheetScopedNames)
                                 {
                                     var text = n.Value.Name.Contains("!")
                                         ? n.Value.Name.Substring(n.Value.Name.IndexOf("!") + 1)
@@ -1610,9 +1609,9 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                             {
                                 foreach (var c in charts)
                                 {
-                                    var parent = c.Value.GetChart();
-                                    var a = ((Excel.ChartObject)((_Chart)parent).Parent).Name;
-                                    var parentNode = internalSheetNode.Nodes.Add(a);
+                                    var chart = c.Value.GetChart();
+                                    var chartObjectName = ((Excel.ChartObject)((_Chart)chart).Parent).Name;
+                                    var parentNode = internalSheetNode.Nodes.Add(chartObjectName);
                                     parentNode.ToolTipText = "Formula: " + c.Value.GetFormula();
                                     parentNode.Tag = ((Excel.ChartObject)((_Chart)c.Value.GetChart()).Parent);
                                     parentNode.SelectedImageIndex = parentNode.ImageIndex = (int)ImageIndexes.Chart;
@@ -1631,7 +1630,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
 
                                 foreach (Microsoft.Office.Interop.Excel.Range area in rngToSearch.Areas)
                                 {
-                                    var areaNode = default(TreeNode);
+                                    TreeNode areaNode = null;
 
                                     if (area.Cells.CellCount() == 1)
                                     {
@@ -1684,7 +1683,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
             {
                 var node = new TreeNode(string.Format(@"{0}   [{1}]", conn.Name, conn.Type.ToString().Replace("xlConnectionType", ""))) { SelectedImageIndex = (int)ImageIndexes.Database, ImageIndex = (int)ImageIndexes.Database };
                 treeView1.Nodes.Add(node);
-                var tt = string.Concat("Connection: ", conn.Description);
+                var toolTip = string.Concat("Connection: ", conn.Description);
 
                 try
                 {
@@ -1692,15 +1691,15 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                     // only leave the tooltip shorter.
                     if (conn.ODBCConnection != null)
                     {
-                        tt += string.Format("\nConnection: {0}", conn.ODBCConnection.Connection);
-                        tt += string.Format("\n\nQuery: {0}", conn.ODBCConnection.CommandText);
+                        toolTip += string.Format("\nConnection: {0}", conn.ODBCConnection.Connection);
+                        toolTip += string.Format("\n\nQuery: {0}", conn.ODBCConnection.CommandText);
                     }
                 }
                 catch
                 {
                 }
 
-                node.ToolTipText = tt;
+                node.ToolTipText = toolTip;
 
                 foreach (Microsoft.Office.Interop.Excel.Range rng in conn.Ranges)
                 {
@@ -1766,7 +1765,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
 
                     if (invalidRngs != null)
                     {
-                        var rngs = (Microsoft.Office.Interop.Excel.Range)null;
+                        Microsoft.Office.Interop.Excel.Range rngs = null;
 
                         // Iterating a Range yields single cells, so this union rebuilds the result
                         // into contiguous areas.
@@ -2043,10 +2042,10 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                     for (var col = 1; col <= numCols; col++)
                         values[row - 1, col - 1] = list[row - 1][col - 1];
 
-                var c1 = (Microsoft.Office.Interop.Excel.Range)sh.Cells[(object)1, (object)1];
-                var c2 = (Microsoft.Office.Interop.Excel.Range)sh.Cells[(object)numRows, (object)numCols];
-                var rng = (Microsoft.Office.Interop.Excel.Range)sh.get_Range((object)c1, (object)c2);
-                rng.Value2 = (object)values;
+                var topLeftCell = (Microsoft.Office.Interop.Excel.Range)sh.Cells[1, 1];
+                var bottomRightCell = (Microsoft.Office.Interop.Excel.Range)sh.Cells[numRows, numCols];
+                var rng = sh.get_Range(topLeftCell, bottomRightCell);
+                rng.Value2 = values;
                 t = sh.ListObjects.Add(XlListObjectSourceType.xlSrcRange,
                         rng, null, XlYesNoGuess.xlYes, missing);
                 t.Name = "WorkbookDetectiveResultTable";
@@ -2135,7 +2134,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
         {
             try
             {
-                long i = default(long);
+                long i = 0;
                 
                 foreach (var key in BatchesOfCellsToProcess.Keys)
                 {
@@ -2177,11 +2176,11 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
             if (e.Error != null)
                 ServiceRegistry.GetLogger()?.LogError(e.Error);
 
-            foreach (var bcp in BatchesOfCellsToProcess.Keys)
+            foreach (var batch in BatchesOfCellsToProcess.Keys)
             {
-                var text = string.Format(@"{0}", bcp.Text);
-                var jalbeVexIssues = new TreeNode(text) { SelectedImageIndex = (int)ImageIndexes.Arrow, ImageIndex = (int)ImageIndexes.Arrow };
-                var rngs = bcp.CellsWithErrors;
+                var text = string.Format(@"{0}", batch.Text);
+                var batchNode = new TreeNode(text) { SelectedImageIndex = (int)ImageIndexes.Arrow, ImageIndex = (int)ImageIndexes.Arrow };
+                var rngs = batch.CellsWithErrors;
                 
                 // Batches with no failing cells add nothing.
                 if (rngs == null)
@@ -2194,8 +2193,8 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                     if (rng.Cells.CellCount() == 1)
                     {
                         var singleCell = rng.Cells.ToSingleCell();
-                        var key = string.Format(@"{0}: {1}", singleCell.get_Address(false, false, Excel.XlReferenceStyle.xlA1, missing, missing).Replace("$", ""), ((object)singleCell.Text).ToString());
-                        var cell = jalbeVexIssues.Nodes.Add(key);
+                        var key = string.Format(@"{0}: {1}", singleCell.get_Address(false, false, Excel.XlReferenceStyle.xlA1, missing, missing).Replace("$", ""), singleCell.Text.ToString());
+                        var cell = batchNode.Nodes.Add(key);
                         cell.SelectedImageIndex = cell.ImageIndex = (int)ImageIndexes.FormulaWarning;
                         cell.Tag = singleCell;
                         singleCell = null;
@@ -2206,15 +2205,15 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                         rng.get_Address(false, false, XlReferenceStyle.xlA1, missing, missing).Replace("$", ""),
                         rng.Cells.CellCount());
 
-                    var node = jalbeVexIssues.Nodes.Add(t);
+                    var node = batchNode.Nodes.Add(t);
                     node.SelectedImageIndex = node.ImageIndex = (int)ImageIndexes.MultipleCells;
 
                     for (var ii = 1; ii <= rng.Cells.CellCount(); ii++)
                     {
                         // Cells are read by linear index within the area, running across each row
                         // in turn.
-                        var rngC = (Excel.Range)rng.Cells[(object)ii, (object)missing];
-                        var key = string.Format(@"{0}: {1}", rngC.get_Address(false, false, XlReferenceStyle.xlA1, missing, missing).Replace("$", ""), ((object)rngC.Text).ToString());
+                        var rngC = (Excel.Range)rng.Cells[ii, missing];
+                        var key = string.Format(@"{0}: {1}", rngC.get_Address(false, false, XlReferenceStyle.xlA1, missing, missing).Replace("$", ""), rngC.Text.ToString());
                         var cell = node.Nodes.Add(key);
                         cell.SelectedImageIndex = cell.ImageIndex = (int)ImageIndexes.FormulaWarning;
                         cell.Tag = rngC;
@@ -2224,7 +2223,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                     node.Tag = rng;
                 }
 
-                bcp.SheetNode.Nodes.Add(jalbeVexIssues);
+                batch.SheetNode.Nodes.Add(batchNode);
                 rngs = null;
 
             }
@@ -2268,10 +2267,10 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
                 batchJob.CellsWithErrors = FindErrorCells(range, batchJob.ErrorType);
             else
             {
-                var ce = FindErrorCells(range, batchJob.ErrorType);
+                var errorCells = FindErrorCells(range, batchJob.ErrorType);
 
-                if (ce != null)
-                    batchJob.CellsWithErrors = ApplicationExtensions.UnionRanges(ExcelDnaHelper.Instance.App, batchJob.CellsWithErrors, ce, false);
+                if (errorCells != null)
+                    batchJob.CellsWithErrors = ApplicationExtensions.UnionRanges(ExcelDnaHelper.Instance.App, batchJob.CellsWithErrors, errorCells, false);
             }
         }
         
@@ -2891,7 +2890,7 @@ namespace JalbeVex.FormulaSpy.AuditTools.Detective
             // imageList1
             // 
             this.imageList1.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("imageList1.ImageStream")));
-            // Missing art: the .resx holds no image stream, so 14 blank images stand for it.
+            // The .resx holds no image stream; 14 blank images, one per ImageIndexes member, fill the list.
             for (var i = 0; i < 14; i++)
                 this.imageList1.Images.Add(new System.Drawing.Bitmap(16, 16));
             this.imageList1.TransparentColor = System.Drawing.Color.Transparent;
