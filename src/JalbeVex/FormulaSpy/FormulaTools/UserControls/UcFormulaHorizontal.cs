@@ -405,8 +405,8 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
                 Font = new Font(Font.FontFamily, Font.Size),
             };
 
-            tb.OnRangeBoxClicked += ucTextBox1_OnRangeBoxClicked;
-            tb.OnRangeBoxDoubleClicked += ucTextBox1_OnRangeBoxDoubleClicked;
+            tb.OnRangeBoxClicked += textBox_OnRangeBoxClicked;
+            tb.OnRangeBoxDoubleClicked += textBox_OnRangeBoxDoubleClicked;
             tb.OnTextboxHoverStart += textBox_OnTextboxHoverStart;
             tb.OnTextboxHoverEnd += textBox_OnTextboxHoverEnd;
 
@@ -453,8 +453,8 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
             for (var i = TextBoxes.Count - 1; i >= newCount; i--)
             {
                 var tb = TextBoxes[i];
-                tb.OnRangeBoxClicked -= ucTextBox1_OnRangeBoxClicked;
-                tb.OnRangeBoxDoubleClicked -= ucTextBox1_OnRangeBoxDoubleClicked;
+                tb.OnRangeBoxClicked -= textBox_OnRangeBoxClicked;
+                tb.OnRangeBoxDoubleClicked -= textBox_OnRangeBoxDoubleClicked;
                 Controls.Remove(tb);
                 LiveCheckerQueue.DisposeItem(tb);
                 TextBoxes.RemoveAt(i);
@@ -468,7 +468,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
         {
             // The calc mode is captured before anything changes; manual calculation is switched
             // off during parsing and the finally block puts back exactly this mode.
-            bool restoreCalcMode = ServiceRegistry.GetAppServices().App.IsManualCalc();
+            bool wasManualCalc = ServiceRegistry.GetAppServices().App.IsManualCalc();
 
             // The previous ignore flags are saved so the finally block restores them rather than
             // forcing them to false, which keeps any outer caller's suppression intact.
@@ -482,7 +482,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
                 ServiceRegistry.GetAppServices().IgnoreWorkbookActivationEvent = true;
                 ServiceRegistry.GetAppServices().IgnoreWorkbookDeactivateEvent = true;
 
-                if (restoreCalcMode) ServiceRegistry.GetAppServices().App.SetManualCalc(false);
+                if (wasManualCalc) ServiceRegistry.GetAppServices().App.SetManualCalc(false);
 
                 string parsedFormula = "";
                 string value = "";
@@ -535,32 +535,31 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
                 // Force activate the workbook when none is active
                 if (ServiceRegistry.GetAppServices().ActiveWorkbook == null) ((Excel._Workbook) Cell.Worksheet.GetParentWorkbook()).Activate();
 
-                var idx = 0;
+                var readUpTo = 0;
 
                 // Worksheet names cannot be read while Excel is in cell edit mode
                 var sheetNames = ExcelDnaHelper.Instance.IsExcelInEditMode ? new List<string>() : ExcelDnaHelper.Instance.GetSheetNames();
 
-                // idx is passed by reference and advanced by the parser; the same variable is then
-                // handed to GetTextBlocksNew so both continue from one position.
-                var formulaParser = new GraphProcessor(ServiceRegistry.GetAppServices(), ref formulaForParsing, ref idx, sheetNames, Cell, ServiceRegistry.GetAppServices().NamesLocalLowerCase, ServiceRegistry.GetAppServices().WorkbookNamesLower, false, null);
+                // readUpTo is passed by reference and advanced by the parser; the same variable is
+                // then handed to GetTextBlocksNew so both continue from one position.
+                var formulaParser = new GraphProcessor(ServiceRegistry.GetAppServices(), ref formulaForParsing, ref readUpTo, sheetNames, Cell, ServiceRegistry.GetAppServices().NamesLocalLowerCase, ServiceRegistry.GetAppServices().WorkbookNamesLower, false, null);
                 RolledBlock baseBlock;
 
 
-                using (var excelFormulaToken = formulaParser.GetAllTokensGraph(false, true))
-                using (var textBlockProcessor = new TextBlockProcessor(excelFormulaToken, formulaParser.ExcelFormulaParserFlatList, formulaForParsing, false, IncludeLeadingEquals, Cell))
+                using (var rootToken = formulaParser.GetAllTokensGraph(false, true))
+                using (var textBlockProcessor = new TextBlockProcessor(rootToken, formulaParser.ExcelFormulaParserFlatList, formulaForParsing, false, IncludeLeadingEquals, Cell))
                 {
-                    bool accountForStandAloneEqual = true;
-                    bool displayHardCodedValuesAsText = true;
-                    bool computeNamedRangeExpressions = false;
-                    bool namedRangeStandAloneEqual = true;
-                    var buildFlatIncompleteCheckerList = new Dictionary<long, string>();
+                    bool evaluateResults = true;
+                    bool linkReferences = true;
+                    bool evaluateNames = false;
+                    bool keepWhitespace = true;
 
-                    baseBlock = textBlockProcessor.GetTextBlocksNew(ref idx,
-                                                                    accountForStandAloneEqual,
-                                                                    displayHardCodedValuesAsText,
-                                                                    computeNamedRangeExpressions,
-                                                                    namedRangeStandAloneEqual,
-                                                                    out buildFlatIncompleteCheckerList,
+                    baseBlock = textBlockProcessor.GetTextBlocksNew(ref readUpTo,
+                                                                    evaluateResults,
+                                                                    linkReferences,
+                                                                    evaluateNames,
+                                                                    keepWhitespace,
+                                                                    out _,
                                                                     Cell.Worksheet.Name,
                                                                     BlockSettings);
                 }
@@ -580,9 +579,9 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
             }
             finally
             {
-                if (ServiceRegistry.GetAppServices().App.IsManualCalc() != restoreCalcMode)
+                if (ServiceRegistry.GetAppServices().App.IsManualCalc() != wasManualCalc)
                 {
-                    ServiceRegistry.GetAppServices().App.SetManualCalc(restoreCalcMode);
+                    ServiceRegistry.GetAppServices().App.SetManualCalc(wasManualCalc);
                 }
 
                 ServiceRegistry.GetAppServices().IgnoreWorkbookActivationEvent = prevIgnoreWorkbookActivationEvent;
@@ -601,14 +600,14 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
         }
         private void WriteErrorNode(Token token, string extraCssClass, RolledBlock parentBlock)
         {
-            string tokenString = token.ExcelToken.GetNote();
-            BaseBlock rb = new TaggedBlock(token.ExcelToken.Value, tokenString, token);
+            string id = token.ExcelToken.GetNote();
+            BaseBlock block = new TaggedBlock(token.ExcelToken.Value, id, token);
 
-            parentBlock.AddChild(rb);
+            parentBlock.AddChild(block);
         }
 
         #region TextBox Events
-        private void ucTextBox1_OnRangeBoxClicked(BaseBlock block, MouseButtons e, string address, bool flatBlockClicked)
+        private void textBox_OnRangeBoxClicked(BaseBlock block, MouseButtons e, string address, bool flatBlockClicked)
         {
             // Notify listeners of the selected range
             if(OnCellSelected != null)
@@ -624,9 +623,9 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
                 // through the Application; a bare address is resolved against the sheet of the
                 // cell being shown.
                 if (address.Contains("!"))
-                    rngToSelect = (Excel.Range)Cell.Application.Range[address];
+                    rngToSelect = Cell.Application.Range[address];
                 else
-                    rngToSelect = (Excel.Range)Cell.Worksheet.Range[address];
+                    rngToSelect = Cell.Worksheet.Range[address];
             }
             catch (System.Runtime.InteropServices.COMException ex)
             {
@@ -638,10 +637,9 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
 
             if(rngToSelect == null) return;
 
-            // -1 is the xlSheetVisible value; both hidden and very hidden sheets stop navigation
-            // here, before OnDrilldownStart fires, so listeners never see a start without a
-            // matching end.
-            if ((int)rngToSelect.Worksheet.Visible != -1 /* xlSheetVisible */)
+            // Both hidden and very hidden sheets stop navigation here, before OnDrilldownStart
+            // fires, so listeners never see a start without a matching end.
+            if (rngToSelect.Worksheet.Visible != Excel.XlSheetVisibility.xlSheetVisible)
             {
                 MessageBox.Show(this, "The cell cannot be selected as it's on a hidden worksheet.", "Hidden Worksheet",
                     MessageBoxButtons.OK,
@@ -653,7 +651,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
             if (OnDrilldownStart != null)
                 OnDrilldownStart(block, e, flatBlockClicked);
 
-            if ((int)rngToSelect.Worksheet.Visible == -1)
+            if (rngToSelect.Worksheet.Visible == Excel.XlSheetVisibility.xlSheetVisible)
             {
                 rngToSelect.Worksheet.Select();
                 rngToSelect.Select();
@@ -680,9 +678,8 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
             //If the Excel window is minimised then restore
             if (NativeWindowMethods.IsIconic(excelHwnd))
             {
-                // 9 is SW_RESTORE; a minimised Excel window must be restored before it can come to
-                // the foreground.
-                NativeWindowMethods.ShowWindow(excelHwnd, 9);
+                // A minimised Excel window must be restored before it can come to the foreground.
+                NativeWindowMethods.ShowWindow(excelHwnd, NativeWindowMethods.WindowShowStyle.Restore);
             }
 
             NativeWindowMethods.ForceForegroundWindow(excelHwnd, false);
@@ -776,16 +773,13 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
                 return;
 
             // Work out where the block sits so we can locate the tooltip correctly
-            IWin32Window w = this;
-
-
             var location = isFlatBlock ? rangeBlock.GetBoundsNested().Location : rangeBlock.GetBounds().Location;
             // The tooltip is raised 15 pixels above the block's top-left corner so it does not
             // cover the hovered text.
             location.Offset(0, -15);
 
             // The tooltip disappears after 5000 ms even while the pointer stays on the block.
-            toolTip1.Show(text, w, location, 5000);
+            toolTip1.Show(text, this, location, 5000);
         }
 
         private void textBox_OnTextboxHoverEnd(BaseBlock block, MouseButtons e, bool flatBlockClicked)
@@ -798,20 +792,19 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
             if (!toolTip1.Active) return;
 
             // Hide targets the window Show showed the tip for.
-            IWin32Window w = this;
-            toolTip1.Hide(w);
+            toolTip1.Hide(this);
         }
 
-        private void ucTextBox1_OnRangeBoxDoubleClicked(BaseBlock block, MouseButtons e, string address, bool flatBlockClicked)
+        private void textBox_OnRangeBoxDoubleClicked(BaseBlock block, MouseButtons e, string address, bool flatBlockClicked)
         {
             // Unlike a single click, a resolution failure here is not caught and hidden sheets are
             // not checked; Show first scrolls the target into view.
             Excel.Range cell = null;
 
             if (address.Contains("!"))
-                cell = (Excel.Range)Cell.Application.Range[address];
+                cell = Cell.Application.Range[address];
             else
-                cell = (Excel.Range)Cell.Worksheet.Range[address];
+                cell = Cell.Worksheet.Range[address];
 
             if (cell == null) return;
 
@@ -823,21 +816,21 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
             cell.Select();
 
             // Make parent form TopMost while Excel is brought to the foreground
-            bool TopMost = ParentForm.TopMost;
-            if (!TopMost) ParentForm.TopMost = true;
+            bool wasTopMost = ParentForm.TopMost;
+            if (!wasTopMost) ParentForm.TopMost = true;
 
             var excelHwnd = new IntPtr(ServiceRegistry.GetAppServices().App.Hwnd);
 
             //If the Excel window is minimised then restore
             if (NativeWindowMethods.IsIconic(excelHwnd))
             {
-                NativeWindowMethods.ShowWindow(excelHwnd, 9);
+                NativeWindowMethods.ShowWindow(excelHwnd, NativeWindowMethods.WindowShowStyle.Restore);
             }
 
             NativeWindowMethods.ForceForegroundWindow(excelHwnd, false);
 
             //Restore TopMost state back to original
-            if (ParentForm.TopMost != TopMost) ParentForm.TopMost = TopMost;
+            if (ParentForm.TopMost != wasTopMost) ParentForm.TopMost = wasTopMost;
 
             if (OnDrilldownEnd != null)
                 OnDrilldownEnd(block, e, flatBlockClicked);

@@ -20,8 +20,6 @@ using JalbeVex.Common.Parsers.FormulaParser;
 using Microsoft.Office.Interop.Excel;
 using Point = System.Drawing.Point;
 using Excel = Microsoft.Office.Interop.Excel;
-using Microsoft.Win32;
-using System.Web.Services.Description;
 using TextBoxBehaviors;
 using BlockPainters;
 using HostSupport;
@@ -350,11 +348,11 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
                 IsSlimMode = true,
                 IsDrawTextOnly = IsDrawTextOnly,
             };
-            textBox.OnRangeBoxClicked += ucTextBox1_OnRangeBoxClicked;
-            textBox.OnRangeBoxDoubleClicked += ucTextBox1_OnRangeBoxDoubleClicked;
-            textBox.OnNonRangeRolledBlockClicked += ucTextBox1_OnNonRangeRolledBlockClicked;
-            textBox.OnNonRangeRolledBlockDoubleClicked += ucTextBox1_OnNonRangeRolledBlockDoubleClicked;
-            textBox.OnTextboxClicked += ucTextBox1_OnTextBoxClicked;
+            textBox.OnRangeBoxClicked += textBox_OnRangeBoxClicked;
+            textBox.OnRangeBoxDoubleClicked += textBox_OnRangeBoxDoubleClicked;
+            textBox.OnNonRangeRolledBlockClicked += textBox_OnNonRangeRolledBlockClicked;
+            textBox.OnNonRangeRolledBlockDoubleClicked += textBox_OnNonRangeRolledBlockDoubleClicked;
+            textBox.OnTextboxClicked += textBox_OnTextBoxClicked;
             textBox.OnTextboxHoverStart += textBox_OnTextboxHoverStart;
             textBox.OnTextboxHoverEnd += textBox_OnTextboxHoverEnd;
             // Any size change of a text box is reported upward so the host can resize to
@@ -380,11 +378,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
         {
             get
             {
-                var max = TextBoxes
-                    .ToList()
-                    .Max(c => c.Bottom) + SystemInformation.HorizontalScrollBarHeight;
-
-                return max;
+                return TextBoxes.Max(c => c.Bottom) + SystemInformation.HorizontalScrollBarHeight;
             }
         }
 
@@ -430,8 +424,8 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
             for (var index = TextBoxes.Count - 1; index >= newCount; index--)
             {
                 var box = TextBoxes[index];
-                box.OnRangeBoxClicked -= ucTextBox1_OnRangeBoxClicked;
-                box.OnRangeBoxDoubleClicked -= ucTextBox1_OnRangeBoxDoubleClicked;
+                box.OnRangeBoxClicked -= textBox_OnRangeBoxClicked;
+                box.OnRangeBoxDoubleClicked -= textBox_OnRangeBoxDoubleClicked;
                 this.Controls.Remove(box);
                 LiveCheckerQueue.DisposeItem(box);
                 TextBoxes.RemoveAt(index);
@@ -518,17 +512,17 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
 
             // The token graph and the block processor are disposed as soon as the block tree has
             // been built; only finalBaseBlockRoll outlives them.
-            using (Token excelFormulaToken = graph.GetAllTokensGraph(forRefactor, true))
+            using (Token rootToken = graph.GetAllTokensGraph(forRefactor, true))
             {
-                using (TextBlockProcessor textBlockProcessor = new TextBlockProcessor(excelFormulaToken, graph.ExcelFormulaParserFlatList, formulaMutable, false, IncludeLeadingEquals, Cell))
+                using (TextBlockProcessor textBlockProcessor = new TextBlockProcessor(rootToken, graph.ExcelFormulaParserFlatList, formulaMutable, false, IncludeLeadingEquals, Cell))
                 {
-                    var insertIntellisense = true;
-                    var includeMissingDependents = true;
+                    var evaluateResults = true;
+                    var linkReferences = true;
 
-                    bool runParallel = false;
-                    bool bypassLegacyRangeParsing = true;
+                    bool evaluateNames = false;
+                    bool keepWhitespace = true;
 
-                    finalBaseBlockRoll = textBlockProcessor.GetTextBlocksNew(ref readUpTo, insertIntellisense, includeMissingDependents, runParallel, bypassLegacyRangeParsing, out var dependentRangeIntellisenseHints, Cell.Worksheet.Name, BlockSettings);
+                    finalBaseBlockRoll = textBlockProcessor.GetTextBlocksNew(ref readUpTo, evaluateResults, linkReferences, evaluateNames, keepWhitespace, out _, Cell.Worksheet.Name, BlockSettings);
                 }
             }
 
@@ -570,7 +564,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
 
             parentBlock.AddChild(block);
         }
-        private void ucTextBox1_OnNonRangeRolledBlockClicked(BaseBlock block, MouseButtons e, bool flatBlockClicked)
+        private void textBox_OnNonRangeRolledBlockClicked(BaseBlock block, MouseButtons e, bool flatBlockClicked)
         {
             OnDrilldownStart?.Invoke(block, e, flatBlockClicked);
 
@@ -578,7 +572,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
             OnDrilldownEnd?.Invoke(block, e, flatBlockClicked);
         }
 
-        private void ucTextBox1_OnNonRangeRolledBlockDoubleClicked(BaseBlock block, MouseButtons e, bool flatBlockClicked)
+        private void textBox_OnNonRangeRolledBlockDoubleClicked(BaseBlock block, MouseButtons e, bool flatBlockClicked)
         {
 
             OnDrilldownStart?.Invoke(block, e, flatBlockClicked);
@@ -587,7 +581,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
             OnDrilldownEnd?.Invoke(block, e, flatBlockClicked);
         }
 
-        private void ucTextBox1_OnTextBoxClicked(BaseBlock block, MouseButtons e, bool flatBlockClicked)
+        private void textBox_OnTextBoxClicked(BaseBlock block, MouseButtons e, bool flatBlockClicked)
         {
 
             OnDrilldownStart?.Invoke(block, e, flatBlockClicked);
@@ -601,7 +595,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
         /// against the formula's own sheet. COM error 0x800A03EC means the reference could not be
         /// resolved; the click is then ignored, and any other COM error is rethrown.
         /// </summary>
-        private void ucTextBox1_OnRangeBoxClicked(BaseBlock block, MouseButtons e, string address, bool flatBlockClicked)
+        private void textBox_OnRangeBoxClicked(BaseBlock block, MouseButtons e, string address, bool flatBlockClicked)
         {
             Microsoft.Office.Interop.Excel.Range sheetRange = null;
             try
@@ -654,17 +648,16 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
             var hasParentForm = parentForm != null;
             // TopMost is turned on for a moment so the panel stays in front while Excel is brought
             // forward, and is then set back to its earlier value.
-            bool original = hasParentForm && parentForm.TopMost;
-            if (hasParentForm && original != true)
+            bool wasTopMost = hasParentForm && parentForm.TopMost;
+            if (hasParentForm && wasTopMost != true)
                 parentForm.TopMost = true;
-            var hWndParent = new IntPtr(ServiceRegistry.GetAppServices().App.Hwnd);
-            // 9 is the ShowWindow restore command, so a minimised Excel window is restored before
-            // it is activated.
-            if (NativeWindowMethods.IsIconic(hWndParent))
-                NativeWindowMethods.ShowWindow(hWndParent, 9);
-            NativeWindowMethods.ForceForegroundWindow(hWndParent, false);
-            if (hasParentForm && parentForm.TopMost != original)
-                parentForm.TopMost = original;
+            var excelHwnd = new IntPtr(ServiceRegistry.GetAppServices().App.Hwnd);
+            // A minimised Excel window is restored before it is activated.
+            if (NativeWindowMethods.IsIconic(excelHwnd))
+                NativeWindowMethods.ShowWindow(excelHwnd, NativeWindowMethods.WindowShowStyle.Restore);
+            NativeWindowMethods.ForceForegroundWindow(excelHwnd, false);
+            if (hasParentForm && parentForm.TopMost != wasTopMost)
+                parentForm.TopMost = wasTopMost;
 
 
             OnDrilldownEnd?.Invoke(block, e, flatBlockClicked);
@@ -689,7 +682,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
             }
 
             string address = rangeBlock.Address;
-            Microsoft.Office.Interop.Excel.Range cnell = null;
+            Microsoft.Office.Interop.Excel.Range range = null;
             if (address.Contains("!"))
             {
                 try
@@ -697,7 +690,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
                     // A failure here means an external or missing workbook; a "File not found"
                     // message is shown only for a rooted local or UNC path that does not exist.
                     // All other cases hide the tooltip or show nothing.
-                    cnell = Cell.Application.Range[address];
+                    range = Cell.Application.Range[address];
                 }
                 catch
                 {
@@ -734,10 +727,10 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
             }
             else
             {
-                cnell = WorksheetHelper.GetSheetRange(Cell.Worksheet, address);
+                range = WorksheetHelper.GetSheetRange(Cell.Worksheet, address);
             }
 
-            if (cnell == null)
+            if (range == null)
             {
                 HideTooltip();
                 return;
@@ -745,14 +738,14 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
 
             // An empty cell shows an empty string after the address instead of failing on a null
             // value.
-            var value = cnell.Value is object[,] values ? string.Join(", ", values.Cast<object>()) : cnell.Value ?? "";
+            var value = range.Value is object[,] values ? string.Join(", ", values.Cast<object>()) : range.Value ?? "";
             var tooltipText = $"{address}:   {value}";
 
             // The tooltip is prefixed with the range's defined name only when it has one that is
             // not blank.
-            if (RangeExtensions.IsNamedRange(cnell, out var usingLocalLanguageFunctions) && string.IsNullOrWhiteSpace(usingLocalLanguageFunctions) == false)
+            if (RangeExtensions.IsNamedRange(range, out var rangeName) && string.IsNullOrWhiteSpace(rangeName) == false)
             {
-                tooltipText = $"({usingLocalLanguageFunctions})  {tooltipText}";
+                tooltipText = $"({rangeName})  {tooltipText}";
             }
 
             ShowTooltip(isFlatBlock, rangeBlock, address, tooltipText);
@@ -760,12 +753,11 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
 
         private void ShowTooltip(bool isFlatBlock, RangeReferenceBlock rangeBlock, string address, string text)
         {
-            var parent = this;
             // Flat blocks use nested bounds. The tooltip is shifted 15 pixels up so it sits above
             // the block, and it is shown for 5 seconds.
             var loc = isFlatBlock ? rangeBlock.GetBoundsNested().Location : rangeBlock.GetBounds().Location;
             loc.Offset(0, -15);
-            toolTip1.Show(text, parent, loc, 5000);
+            toolTip1.Show(text, this, loc, 5000);
         }
 
         private void textBox_OnTextboxHoverEnd(BaseBlock block, MouseButtons e, bool flatBlockClicked)
@@ -777,8 +769,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
         {
             if (toolTip1.Active)
             {
-                IWin32Window parent = this;
-                toolTip1.Hide(parent);
+                toolTip1.Hide(this);
             }
         }
 
@@ -790,7 +781,7 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
         /// cell on a hidden sheet cannot be selected and is left alone: the click before the
         /// double click has warned of it.
         /// </summary>
-        private void ucTextBox1_OnRangeBoxDoubleClicked(BaseBlock block, MouseButtons e, string address, bool flatBlockClicked)
+        private void textBox_OnRangeBoxDoubleClicked(BaseBlock block, MouseButtons e, string address, bool flatBlockClicked)
         {
             Microsoft.Office.Interop.Excel.Range cell = null;
             if (address.Contains("!"))
@@ -813,15 +804,15 @@ namespace JalbeVex.FormulaSpy.FormulaTools.UserControls
 
             var parentForm = this.ParentForm;
             var hasParentForm = parentForm != null;
-            bool original = hasParentForm && parentForm.TopMost;
-            if (hasParentForm && original != true)
+            bool wasTopMost = hasParentForm && parentForm.TopMost;
+            if (hasParentForm && wasTopMost != true)
                 parentForm.TopMost = true;
-            var hWndParent = new IntPtr(ServiceRegistry.GetAppServices().App.Hwnd);
-            if (NativeWindowMethods.IsIconic(hWndParent))
-                NativeWindowMethods.ShowWindow(hWndParent, 9);
-            NativeWindowMethods.ForceForegroundWindow(hWndParent, false);
-            if (hasParentForm && parentForm.TopMost != original)
-                parentForm.TopMost = original;
+            var excelHwnd = new IntPtr(ServiceRegistry.GetAppServices().App.Hwnd);
+            if (NativeWindowMethods.IsIconic(excelHwnd))
+                NativeWindowMethods.ShowWindow(excelHwnd, NativeWindowMethods.WindowShowStyle.Restore);
+            NativeWindowMethods.ForceForegroundWindow(excelHwnd, false);
+            if (hasParentForm && parentForm.TopMost != wasTopMost)
+                parentForm.TopMost = wasTopMost;
 
 
             OnDrilldownEnd?.Invoke(block, e, flatBlockClicked);
