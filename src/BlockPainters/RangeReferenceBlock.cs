@@ -20,7 +20,7 @@ namespace BlockPainters
                 address = value;
             }
         }
-        public Brush errorBrush = new SolidBrush(Color.Red);
+        public Brush referenceErrorBrush = new SolidBrush(Color.Red);
         public Brush highlightBrush = new SolidBrush(Color.Salmon);
         public Brush selectedBrush = new SolidBrush(Color.LightBlue);
         public RangeReferenceBlock(string text, FormulaParser.Token token, string address, string title) : base(text, token, null)
@@ -36,10 +36,10 @@ namespace BlockPainters
                 plainBrush.Dispose();
                 plainBrush = null;
             }
-            if (errorBrush != null)
+            if (referenceErrorBrush != null)
             {
-                errorBrush.Dispose();
-                errorBrush = null;
+                referenceErrorBrush.Dispose();
+                referenceErrorBrush = null;
             }
             if (highlightBrush != null)
             {
@@ -72,7 +72,7 @@ namespace BlockPainters
             if (IsHovered) graphics.FillRectangle(selectedBrush, rectangle);
             else if (IsSelected()) graphics.FillRectangle(highlightBrush, rectangle);
             Brush brush;
-            if (IsError || IsCustomColored()) brush = this.errorBrush;
+            if (IsError || IsCustomColored()) brush = this.referenceErrorBrush;
             else brush = GetManager().BlockSettings.IsFormulaViewerRangesColored ? GetManager().Palette.GetBrush(Address) : this.plainBrush;
             graphics.DrawString(Text, BlockStyle.Current.boldUnderlineFont, brush, position, BlockStyle.Current.textFormat);
             if (IsSelected()) graphics.DrawRectangle(BlockStyle.Current.outlinePen, rectangle);
