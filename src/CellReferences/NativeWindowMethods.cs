@@ -24,15 +24,12 @@ namespace CellReferences
         [DllImport("user32.dll")]
         public static extern bool FlashWindow(IntPtr windowHandle, bool invert);
 
-        /// <summary>
-        /// command is a SW_ value, such as 9 to restore a minimised window.
-        /// </summary>
-        [DllImport("user32.dll")]
-        public static extern bool ShowWindow(IntPtr windowHandle, int command);
-
         [DllImport("user32.dll")]
         public static extern bool ShowWindow(IntPtr windowHandle, WindowShowStyle command);
 
+        /// <summary>
+        /// The SW_ commands of ShowWindow that the add-in uses.
+        /// </summary>
         public enum WindowShowStyle
         {
             Restore = 9
